@@ -1,0 +1,12 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
+namespace WebRaporMotoru.Web;
+
+/// <summary>
+/// Carries a single OfficePermission and nothing else.
+/// </summary>
+internal sealed record OfficeAccess(OfficePermission Permission);

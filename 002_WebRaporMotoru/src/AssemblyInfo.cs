@@ -1,0 +1,6 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+
+[assembly: AssemblyTitle("WebRaporMotoru")]
+[assembly: AssemblyDescription("Web tabanlı rapor motoru")]
+[assembly: InternalsVisibleTo("WebRaporMotoru.Tests")]

@@ -59,3 +59,52 @@ public sealed record ReportLinkMapping(
     string Column,
     string TargetParameter
 );
+
+public sealed record ReportColumnDefinition(
+    string Name,
+    ReportValueType Type,
+    string? QueryColumn,
+    string? Expression
+)
+{
+    public ReportTextFormat DefaultFormat { get; init; } = ReportTextFormat.General;
+    public string? XrmColumn { get; init; }
+    public bool Binary { get; init; }
+}
+
+public sealed record ReportConditionalFormat(
+    string? Condition,
+    bool Hide,
+    string? TextColor,
+    string? FillColor,
+    string? ConditionId = null
+);
+
+public sealed record ReportGridCellRule(
+    string? Condition,
+    string? ConditionId,
+    bool Hide,
+    string? TextColor,
+    string? FillColor,
+    bool? Bold,
+    bool? Italic,
+    Guid? StyleId
+)
+{
+    internal ReportStyleVersion? ResolvedStyle { get; init; }
+}
+
+public sealed record ReportConditionDefinition(
+    string Id,
+    string Name,
+    string Expression,
+    string? DataSourceId
+);
+
+public sealed record ReportVariableDefinition(
+    string Name,
+    ReportVariableScope Scope,
+    string Formula,
+    string? DataSourceId,
+    string? GroupId
+);

@@ -218,3 +218,5 @@ internal sealed class BaseTemplateLibrary
         return command;
     }
 }
+
+internal sealed record BaseTemplateEdit(int ExpectedVersion, string? Name, ReportBand[] Bands, ReportResource[] Resources, string[] Slots);

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using WebRaporMotoru.Veritabani;
 
 namespace WebRaporMotoru.Web;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using WebRaporMotoru.Data;
 
 namespace WebRaporMotoru.Web;
 internal sealed record PackageDictionaryVersion(int Version, SharedField[] Fields);

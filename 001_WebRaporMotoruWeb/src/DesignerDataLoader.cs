@@ -597,3 +597,25 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
             new(report, Sources, Parameters, Images);
     }
 }
+
+/// <summary>
+/// One field of a report's parameter form. QueryInput tells that a saved query's input carries it;
+/// Choices lists the values other fields are conditioned on, LookupDependencies the fields its
+/// option list reads.
+/// </summary>
+internal sealed record ReportInputDefinition(
+    string Name,
+    string Type,
+    string Label,
+    bool Optional,
+    string? DefaultValue,
+    string? Minimum,
+    string? Maximum,
+    bool QueryInput,
+    ReportParameterCondition? Condition = null,
+    string? Group = null,
+    string? Help = null)
+{
+    public string[]? Choices { get; init; }
+    public string[]? LookupDependencies { get; init; }
+}

@@ -10,3 +10,17 @@ namespace WebRaporMotoru.Web;
 /// Carries a single OfficePermission and nothing else.
 /// </summary>
 internal sealed record OfficeAccess(OfficePermission Permission);
+
+/// <summary>
+/// What a route asks of the pilot session; OfficePilot.Allows maps each to the roles that hold it.
+/// </summary>
+internal enum OfficePermission
+{
+    SignedIn,
+    Render,
+    View,
+    Design,
+    Publish,
+    Monitor,
+    Admin
+}

@@ -239,6 +239,42 @@ sealed class OfficePilot : IDisposable
         .WithMetadata(new OfficeActivity("Denetim", "PDF", UsesRenderSlot: true));
     }
 
+    /// <summary>
+    /// Runs after routing and reads the chosen endpoint's OfficeAccess, OfficeLicensedRun and
+    /// OfficeActivity metadata. With the pilot disabled the session stays the local admin;
+    /// enabled, the actor comes from the Windows identity or the proxy headers and the role from
+    /// roles.json.
+    /// </summary>
+    internal async Task Invoke(HttpContext context, RequestDelegate next)
+    {
+        EndpointMetadataCollection? metadata = context.GetEndpoint()?.Metadata;
+        if (Enabled && metadata?.GetMetadata<OfficeAccess>() is { } access)
+        {
+            if (AuthenticatedActor(context) is not { } actor)
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
+            if (!ReadRoles().TryGetValue(actor, out string? role) || !Allows(role, access.Permission))
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                return;
+            }
+            context.Items[SessionKey] = (actor, role);
+        }
+        if (metadata?.GetMetadata<OfficeLicensedRun>() is not null && !License.CanStart)
+        {
+            await OfficeLicense.NewRunDenied().ExecuteAsync(context);
+            return;
+        }
+        if (metadata?.GetMetadata<OfficeActivity>() is { } activity)
+        {
+            await RunAsync(context, next, activity);
+            return;
+        }
+        await next(context);
+    }
+
     async Task RunAsync(HttpContext context, RequestDelegate next, OfficeActivity activity)
     {
         DateTimeOffset started = DateTimeOffset.UtcNow;

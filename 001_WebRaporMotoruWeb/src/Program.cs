@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.Net.Http.Headers;
-using pgsqlparser;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Npgsql;
 using Microsoft.Data.SqlClient;

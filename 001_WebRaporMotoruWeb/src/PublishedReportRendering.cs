@@ -30,14 +30,14 @@ internal sealed class PublishedReportRendering
     public async Task<PublishedRenderPlan> PinArchiveAsync(PublishedRenderPlan plan, ReportExportFormat format, System.Threading.CancellationToken cancellation)
     {
         // Non-archive formats leave the plan unchanged. Profile and tool checks run even for the
-        // None policy, and a signer is pinned only for real policies.
+        // unsigned PDF/A-2b policy, and a signer is pinned only for signed levels.
         if (format.Archive is not { } policy) return plan;
         ReportPdfArchive.RequireProfile(plan.Request.Document, plan.OutputProfileId, policy);
         archive.RequireTools(policy);
-        if (policy == ReportArchivePdfPolicy.None) return plan;
+        if (policy == ReportArchivePdfPolicy.PdfA2b) return plan;
         var signer = await archive.InspectAsync(cancellation);
         return plan with { PdfSignerFingerprint = signer.Fingerprint, PdfSignerId = signer.Id,
-            PdfTsa = policy == ReportArchivePdfPolicy.Ltv ? archive.PinTsa() : null };
+            PdfTsa = policy == ReportArchivePdfPolicy.ArchivalPdfA2b ? archive.PinTsa() : null };
     }
     public async Task<PublishedRenderResult> RenderAsync(PublishedRenderPlan plan, ReportExportFormat format,
         bool preview, System.Threading.CancellationToken cancellation, System.Action? rendering = null)
@@ -98,7 +98,7 @@ internal sealed class PublishedReportRendering
             ReportPdfArchive.RequireProfile(report, plan.OutputProfileId, archivePolicy);
             // Archived output needs the signer pinned by PinArchiveAsync; a plan that skipped it
             // fails here.
-            if (archivePolicy != ReportArchivePdfPolicy.None && plan.PdfSignerFingerprint is null)
+            if (archivePolicy != ReportArchivePdfPolicy.PdfA2b && plan.PdfSignerFingerprint is null)
                 throw new System.IO.InvalidDataException("Bu iş için imza sertifikası sabitlenmemiş.");
             var archived = await archive.CreateAsync(output.Pdf, report.Title, archivePolicy,
                 plan.PdfSignerId ?? "default", plan.PdfSignerFingerprint, cancellation, plan.PdfTsa);

@@ -9,6 +9,22 @@ namespace WebRaporMotoru.Web;
 /// </summary>
 internal sealed record PublicationStatus(string Code, int? ActiveVersion, IReadOnlyList<ReportVersion> Versions);
 
+internal sealed record ReportVersion(
+    int Number,
+    string Title,
+    DateTimeOffset PublishedAt,
+    string Note,
+    AcceptancePublication? Acceptance);
+
+internal enum PublishResult
+{
+    Published,
+    Unchanged,
+    DraftChanged,
+    CodeChanged,
+    Missing
+}
+
 /// <summary>
 /// Immutable query definition + column metadata stored alongside a report version.
 /// FileRevision, QueryRevision and Dataset are left out of the JSON when null.

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
-using WebRaporMotoru.Packaging;
 /// <summary>
 /// Revision is optional.
 /// </summary>

@@ -45,11 +45,11 @@ internal sealed record ReportExportFormat(string Code, string Label, string Cont
     /// Archive extensions start with '-' and carry their own ".pdf", which keeps their file names
     /// apart from plain Pdf's.
     /// </summary>
-    internal static readonly ReportExportFormat PdfA = new("pdfa", "PDF/A", "application/pdf", "-arsiv.pdf", ReportArchivePdfPolicy.Standard);
-    internal static readonly ReportExportFormat SignedPdfA = new("signed-pdfa", "İmzalı PDF/A", "application/pdf", "-imzali-arsiv.pdf", ReportArchivePdfPolicy.Signed);
-    internal static readonly ReportExportFormat TimestampedPdfA = new("timestamped-pdfa", "Zaman damgalı PDF/A", "application/pdf", "-zaman-damgali.pdf", ReportArchivePdfPolicy.Timestamped);
-    internal static readonly ReportExportFormat LongTermPdfA = new("long-term-pdfa", "Uzun dönem doğrulanabilir PDF/A", "application/pdf", "-uzun-donem.pdf", ReportArchivePdfPolicy.LongTerm);
-    internal static readonly ReportExportFormat ArchivalPdfA = new("archival-pdfa", "Yenilenebilir arşiv PDF/A", "application/pdf", "-arsiv-damgali.pdf", ReportArchivePdfPolicy.Archival);
+    internal static readonly ReportExportFormat PdfA = new("pdfa", "PDF/A", "application/pdf", "-arsiv.pdf", ReportArchivePdfPolicy.PdfA2b);
+    internal static readonly ReportExportFormat SignedPdfA = new("signed-pdfa", "İmzalı PDF/A", "application/pdf", "-imzali-arsiv.pdf", ReportArchivePdfPolicy.SignedPdfA2b);
+    internal static readonly ReportExportFormat TimestampedPdfA = new("timestamped-pdfa", "Zaman damgalı PDF/A", "application/pdf", "-zaman-damgali.pdf", ReportArchivePdfPolicy.TimestampedPdfA2b);
+    internal static readonly ReportExportFormat LongTermPdfA = new("long-term-pdfa", "Uzun dönem doğrulanabilir PDF/A", "application/pdf", "-uzun-donem.pdf", ReportArchivePdfPolicy.LongTermPdfA2b);
+    internal static readonly ReportExportFormat ArchivalPdfA = new("archival-pdfa", "Yenilenebilir arşiv PDF/A", "application/pdf", "-arsiv-damgali.pdf", ReportArchivePdfPolicy.ArchivalPdfA2b);
     internal static readonly ReportExportFormat Svg = new("svg", "SVG sayfaları", "application/zip", "-svg.zip", PageImages: true);
     internal static readonly ReportExportFormat Png = new("png", "PNG sayfaları", "application/zip", "-png.zip", PageImages: true);
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using WebRaporMotoru.JasperReports;
 
 namespace WebRaporMotoru.Web;
 

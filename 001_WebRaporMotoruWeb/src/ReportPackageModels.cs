@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using WebRaporMotoru.Data.Models;
 
 namespace WebRaporMotoru.Web;
 

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.VisualBasic;
-using WebRaporMotoru.ReportRevisions;
 
 namespace WebRaporMotoru.Web;
 

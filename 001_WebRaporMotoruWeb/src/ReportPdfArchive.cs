@@ -82,21 +82,21 @@ internal sealed class ReportPdfArchive(
         var supported = ReportOutputProfiles.Resolve(document, profile)?.ArchivePdf;
         // A profile without an archive setting rejects everything. When no signature is requested,
         // any archive setting suffices; otherwise it must equal the requested level exactly.
-        if (supported is null || (requested != ReportArchivePdfPolicy.None && supported != requested))
+        if (supported is null || (requested != ReportArchivePdfPolicy.PdfA2b && supported != requested))
             throw new InvalidDataException(
-                requested == ReportArchivePdfPolicy.None
+                requested == ReportArchivePdfPolicy.PdfA2b
                     ? "Bu çıktı profili PDF/A üretimine izin vermiyor."
                     : "Bu çıktı profili istenen PAdES düzeyiyle imzalı PDF/A üretimine izin vermiyor.");
     }
 
-    public void RequireTools(ReportArchivePdfPolicy policy = ReportArchivePdfPolicy.None)
+    public void RequireTools(ReportArchivePdfPolicy policy = ReportArchivePdfPolicy.PdfA2b)
     {
         foreach (var key in new[]
         {
             "JavaPath", "WorkerJar", "PdfBoxJar", "XmpBoxJar", "IccProfile", "ValidatorJar"
         }) RequireFile(key, MissingTools);
         // B-LTA needs a usable TSA pin; B-T and B-LT need the evidence configuration file.
-        if (policy == ReportArchivePdfPolicy.BLTA) PinTsa();
+        if (policy == ReportArchivePdfPolicy.ArchivalPdfA2b) PinTsa();
         else if (Extended(policy)) RequireFile("EvidenceConfigPath", MissingEvidence);
     }
     public async Task<ReportPdfSigner> InspectAsync(CancellationToken cancellation)
@@ -116,7 +116,7 @@ internal sealed class ReportPdfArchive(
     }
     async Task<ReportPdfSigner> InspectAsync(string id, CancellationToken cancellation)
     {
-        RequireTools(ReportArchivePdfPolicy.None);
+        RequireTools(ReportArchivePdfPolicy.PdfA2b);
         var (certificate, trust, password) = GetIdentity(id);
         var inspected = await RunWorkerAsync(["inspect", certificate, trust], password, cancellation);
         var parts = inspected.Trim().Split(' ');
@@ -140,7 +140,7 @@ internal sealed class ReportPdfArchive(
     /// </summary>
     public async Task<byte[]> CreateAsync(byte[] pdf, string title, string? signerFingerprint, CancellationToken cancellation)
         => (await CreateAsync(pdf, title, signerFingerprint is null
-            ? ReportArchivePdfPolicy.None : ReportArchivePdfPolicy.B, DefaultSigner,
+            ? ReportArchivePdfPolicy.PdfA2b : ReportArchivePdfPolicy.SignedPdfA2b, DefaultSigner,
             signerFingerprint, cancellation)).Pdf;
 
     public Task<ReportArchiveOutput> CreateAsync(byte[] pdf, string title,
@@ -179,7 +179,7 @@ internal sealed class ReportPdfArchive(
             await File.WriteAllBytesAsync(source, pdf, token);
             await RunWorkerAsync(["normalize", source, archived, _settings["IccProfile"]!, title], null, token);
             await ValidateAsync(archived, token);
-            if (policy == ReportArchivePdfPolicy.None)
+            if (policy == ReportArchivePdfPolicy.PdfA2b)
                 return new ReportArchiveOutput(await File.ReadAllBytesAsync(archived, token));
 
             if (signerFingerprint is null)
@@ -188,7 +188,7 @@ internal sealed class ReportPdfArchive(
             var (certificate, trust, password) = GetIdentity(signerId);
             var arguments = new[] { "sign", archived, signed, certificate, trust, signerFingerprint };
             string? documentRoot = null;
-            if (policy == ReportArchivePdfPolicy.BLTA)
+            if (policy == ReportArchivePdfPolicy.ArchivalPdfA2b)
             {
                 // A caller-supplied pin is kept; otherwise the currently active TSA is pinned
                 // here.
@@ -205,7 +205,7 @@ internal sealed class ReportPdfArchive(
             }
             else if (Extended(policy))
                 arguments = [.. arguments,
-                    policy == ReportArchivePdfPolicy.BLT ? "blt" : "bt",
+                    policy == ReportArchivePdfPolicy.LongTermPdfA2b ? "blt" : "bt",
                     _settings["EvidenceConfigPath"]!];
             // Extended levels give the signing run 70 seconds instead of the default two minutes,
             // still inside the overall 90-second budget.
@@ -225,7 +225,7 @@ internal sealed class ReportPdfArchive(
                         System.Globalization.DateTimeStyles.None, out var checkedAt))
                     throw new InvalidDataException("Zaman damgası doğrulama kaydı okunamadı.");
                 signature = tsa is null
-                    ? new ReportPdfSignature(policy == ReportArchivePdfPolicy.BLT ? "B-LT" : "B-T",
+                    ? new ReportPdfSignature(policy == ReportArchivePdfPolicy.LongTermPdfA2b ? "B-LT" : "B-T",
                         signerId, signerFingerprint, checkedAt, fields[1])
                     : new ReportPdfSignature("B-LTA", signerId, signerFingerprint, checkedAt, fields[1],
                         ParseArchiveStamp(fields[2..], tsa.Id), documentRoot);
@@ -240,7 +240,7 @@ internal sealed class ReportPdfArchive(
     }
 
     static bool Extended(ReportArchivePdfPolicy policy)
-        => policy is ReportArchivePdfPolicy.BT or ReportArchivePdfPolicy.BLT or ReportArchivePdfPolicy.BLTA;
+        => policy is ReportArchivePdfPolicy.TimestampedPdfA2b or ReportArchivePdfPolicy.LongTermPdfA2b or ReportArchivePdfPolicy.ArchivalPdfA2b;
     async Task<ReportPdfSignature> ProbeAsync(ReportPdfSigner signer,
         CancellationToken cancellation)
     {
@@ -248,8 +248,8 @@ internal sealed class ReportPdfArchive(
         // With evidence configured, the probe uses ProbeLevel (B-LT when unset), and it must be an
         // extended level. Without it, a plain B signature is probed.
         var policy = configured
-            ? _settings.GetValue("ProbeLevel", ReportArchivePdfPolicy.BLT)
-            : ReportArchivePdfPolicy.B;
+            ? _settings.GetValue("ProbeLevel", ReportArchivePdfPolicy.LongTermPdfA2b)
+            : ReportArchivePdfPolicy.SignedPdfA2b;
         if (configured && !Extended(policy))
             throw new InvalidDataException("İmza denemesi için B-T veya B-LT seçin.");
         var report = new ReportDefinition
@@ -330,7 +330,7 @@ internal sealed class ReportPdfArchive(
         var evidenceReady = ConfiguredEvidence();
         try
         {
-            RequireTools(ReportArchivePdfPolicy.None);
+            RequireTools(ReportArchivePdfPolicy.PdfA2b);
             // This is set before the signer is inspected, so tools can be reported ready while
             // signing is not.
             archiveReady = true;
@@ -632,7 +632,7 @@ internal sealed class ReportPdfArchive(
 
     async Task<PdfTsaProfile> ProbeTsaAsync(string id, CancellationToken cancellation)
     {
-        RequireTools(ReportArchivePdfPolicy.None);
+        RequireTools(ReportArchivePdfPolicy.PdfA2b);
         // The pin hashes the configuration as it is now; the TSA fingerprint is filled in from the
         // probe result.
         var pin = new PdfTsaPin(id, ConfigurationHash(File.ReadAllBytes(TsaConfiguration(id))), null);
@@ -686,7 +686,7 @@ internal sealed class ReportPdfArchive(
         string input, string output, string signer, string documentRoot,
         IEnumerable<string> historicRoots, PdfTsaPin tsa, CancellationToken cancellation)
     {
-        RequireTools(ReportArchivePdfPolicy.None);
+        RequireTools(ReportArchivePdfPolicy.PdfA2b);
         using var scratch = new TemporaryReportDirectory();
         using var root = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(documentRoot));
         var document = Path.Combine(scratch.Path, "belge-koku.cer");

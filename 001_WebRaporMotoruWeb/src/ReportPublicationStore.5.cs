@@ -4,8 +4,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using WebRaporMotoru.Infrastructure;
-using WebRaporMotoru.Rendering;
 
 namespace WebRaporMotoru.Web;
 

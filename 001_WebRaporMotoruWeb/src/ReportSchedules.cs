@@ -2,8 +2,6 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
-using WebRaporMotoru.Odata;
-using WebRaporMotoru.PowerQuery;
 
 namespace WebRaporMotoru.Web;
 

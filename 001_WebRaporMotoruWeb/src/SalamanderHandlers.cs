@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Data.Common;
 using System.Security.Claims;
 using System.Text.Json.Nodes;
@@ -41,3 +42,30 @@ internal sealed record QueryRun(
     string State,
     int? Rows,
     bool Truncated);
+
+/// <summary>
+/// A design XML to import, with the mappings that point its sources at this connection's queries,
+/// its columns at their query columns and its parameters at the queries' inputs.
+/// </summary>
+internal sealed record DesignerImportRequest(
+    string? Xml,
+    bool DetachBaseTemplate = false,
+    Dictionary<string, Guid>? QueryMappings = null,
+    Dictionary<string, Dictionary<string, string>>? ColumnMappings = null,
+    Dictionary<string, Dictionary<string, string>?>? ParameterBindings = null,
+    string? Title = null,
+    Guid? ReportId = null,
+    string? DraftRevision = null);
+
+internal sealed record ReportChainRequest(string? Code, string? DraftRevision);
+
+internal sealed record CompareReportDesignRequest(ReportDefinition? Document, int? Version);
+
+internal sealed record PublishedOptionsRequest(
+    string? Name,
+    Dictionary<string, JsonElement>? Parameters,
+    int ExpectedVersion,
+    string? Search = null,
+    int Page = 1,
+    int PageSize = 25,
+    int[]? Selected = null);

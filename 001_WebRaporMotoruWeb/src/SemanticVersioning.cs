@@ -1,7 +1,6 @@
 using System.Data;
 using System.Data.Common;
 using System.Text.Json;
-using WebRaporMotoru.Templates;
 
 namespace WebRaporMotoru.Web;
 

@@ -9,13 +9,13 @@ using static WebRaporMotoru.Web.OfficePermission;
 namespace WebRaporMotoru.Web;
 
 /// <summary>
-/// Format defaults to Normal, which ValidFormat accepts for every type.
+/// Format defaults to General, which ValidFormat accepts for every type.
 /// </summary>
 sealed record SharedField(
     string Key,
     string Label,
     [property: JsonConverter(typeof(JsonStringEnumConverter<ReportValueType>))] ReportValueType Type,
-    [property: JsonConverter(typeof(JsonStringEnumConverter<ReportTextFormat>))] ReportTextFormat Format = Normal);
+    [property: JsonConverter(typeof(JsonStringEnumConverter<ReportTextFormat>))] ReportTextFormat Format = ReportTextFormat.General);
 
 sealed record SharedDatasetDefinition(
     Guid Id,
@@ -181,15 +181,16 @@ internal static class SharedDatasetEndpoints
         !value.Any(char.IsControl);
 
     /// <summary>
-    /// Also rejects numeric enum values that name no member. Number formats need Number, El/En need
-    /// Date or DateTime, and Normal fits every type.
+    /// Also rejects numeric enum values that name no member. Number formats need Number, Date/DateTime need
+    /// Date or DateTime, and General fits every type.
     /// </summary>
     private static bool ValidFormat(SharedField field) =>
         Enum.IsDefined(field.Type) && field.Format switch
         {
-            Normal => true,
-            D4 or D6 or C4 or Kisaltilmis or Con2Hane => field.Type == ReportValueType.Number,
-            El or En => field.Type is ReportValueType.Date or ReportValueType.DateTime,
+            ReportTextFormat.General => true,
+            ReportTextFormat.Number0 or ReportTextFormat.Number2 or ReportTextFormat.Number4 or ReportTextFormat.Percent2
+                or ReportTextFormat.CurrencyTry => field.Type == ReportValueType.Number,
+            ReportTextFormat.Date or ReportTextFormat.DateTime => field.Type is ReportValueType.Date or ReportValueType.DateTime,
             _ => false
         };
 

@@ -52,7 +52,7 @@ internal static class ChainAcceptance
             var data = await loader.ReadAsync(request with { Parameters = normalized }, cancellation, queries);
             if (data.RowCount == 0)
                 throw new InvalidDataException("Rapor seçilen parametrelerle veri döndürmedi.");
-            if (report.Excel is null || !ReportWord.Supports(report))
+            if (report.Excel is null || !ReportWord.Supports(report, null!))
                 throw new InvalidDataException("Zincir kabulü için PDF, Excel ve Word çıktıları gerekli.");
             var pdf = await ReportPdfRenderer.RenderAsync(report, cancellation, data);
             var excel = ReportExcel.RenderSnapshot(report, data, null, cancellation);

@@ -43,7 +43,7 @@ internal static class ChainAcceptanceEndpoints
                 ReportTemplateStore templates, DesignerDataLoader loader, TimeProvider clock,
                 HttpContext http, CancellationToken cancellation) =>
             await Execute(() => RunAsync(connectionId, chainRoot, request.BatchId,
-                store, templates, loader, clock, OfficePilot.Session(http).Actor, cancellation)))
+                store, templates, loader, clock, OfficePilot.Session(http).User, cancellation)))
             .Office(OfficePermission.View)
             .WithMetadata(new OfficeLicensedRun(),
                 new OfficeActivity("Zincir kabulü", "PDF + Excel + Word", true));
@@ -51,7 +51,7 @@ internal static class ChainAcceptanceEndpoints
                 AcceptanceApproval request, ReportPublicationStore store, TimeProvider clock,
                 HttpContext http, CancellationToken cancellation) =>
             await Execute(async () => View(await store.ApproveChainAcceptanceAsync(
-                connectionId, chainRoot, request.RunId, OfficePilot.Session(http).Actor,
+                connectionId, chainRoot, request.RunId, OfficePilot.Session(http).User,
                 clock.GetUtcNow(), cancellation))))
             .Office(OfficePermission.Publish);
     }
@@ -120,7 +120,7 @@ internal static class ChainAcceptanceEndpoints
                 drafts.Add(new ChainPublication(expected.ReportId, expected.Code,
                     definition.Title, expected.FromVersion, xml,
                     JsonSerializer.Serialize(designer, JsonSerializerOptions.Web),
-                    SaveQueries: true));
+                    Draft: true));
             }
             chain = [.. drafts];
         }

@@ -3,6 +3,7 @@ using WebRaporMotoru.Web;
 using System.Net;
 using Microsoft.Extensions.FileProviders;
 using System.Security.Cryptography;
+using Microsoft.AspNetCore.DataProtection;
 
 internal static class ConnectionApplication {
     public static WebApplication Build(string[] args, Action<IServiceCollection>? configure = null) {

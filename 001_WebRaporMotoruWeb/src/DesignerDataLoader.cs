@@ -25,7 +25,7 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
         var catalog = await runtime.SchemaAsync(connection, cancellation);
         foreach (var query in captured.Values)
             QueryCompiler.Compile(query.Design, null, catalog, provider: connection.Provider,
-                postgreSqlSchemas: connection.PostgreSqlSchemas);
+                postgresSchemas: connection.PostgreSqlSchemas);
         DescribeInputs(report, captured);
         return captured;
     }
@@ -332,7 +332,7 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
             .SelectMany(document => document.AdditionalPages.Prepend(document.Page)
                 .Concat(document.SubreportPages))
             .SelectMany(page => page.Bands)
-            .Where(band => band.Kind == ReportBandKind.Detail)
+            .Where(band => band.Kind == ReportBandKind.Data)
             .SelectMany(band => band.Objects.OfType<ReportImageObject>().Where(image => image.ImageColumn is not null)
                 .Select(image => (Source: band.DataSourceId, Column: image.ImageColumn!)))
             .ToLookup(field => field.Source, field => field.Column, StringComparer.Ordinal);
@@ -360,7 +360,7 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
             foreach (var input in sqlInputs)
                 if (values.TryGetValue(ParameterName(source, input.Name), out var value)) sqlValues.Add(input.Name, value);
             var prepared = QueryCompiler.Compile(query.Design, new QueryInputValues(default, sqlValues), schema,
-                provider: connection.Provider, postgreSqlSchemas: connection.PostgreSqlSchemas);
+                provider: connection.Provider, postgresSchemas: connection.PostgreSqlSchemas);
             for (var index = 0; index < sqlInputs.Count; index++)
             {
                 var input = sqlInputs[index];
@@ -397,7 +397,7 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
         {
             // A truncated result fails the whole run, so no document is rendered from partial
             // rows.
-            var result = await runtime.ReadAsync(connection, prepared, cancellation, allowImageOverflow: true);
+            var result = await runtime.ReadAsync(connection, prepared, cancellation, forReport: true);
             if (result.Truncated)
                 throw new InvalidDataException("Rapor sorgusu kayıt sınırını aştı. Filtreyi daraltın; eksik veriyle PDF üretilmedi.");
             var indexes = MapColumns(source, result.Columns);
@@ -487,11 +487,11 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
     /// Any input type other than integer or date, including list types, compares as Text.
     /// </summary>
     private static ReportValueType InputValueType(string type) =>
-        type switch { "integer" => ReportValueType.Integer, "date" => ReportValueType.Date, _ => ReportValueType.Text };
+        type switch { "integer" => ReportValueType.Number, "date" => ReportValueType.Date, _ => ReportValueType.Text };
 
     private static string? DefaultInputType(ReportValueType type) => type switch
     {
-        ReportValueType.Integer => "integer",
+        ReportValueType.Number => "integer",
         ReportValueType.Date => "date",
         ReportValueType.Text => "text",
         _ => null
@@ -548,7 +548,7 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
 
     private static string TypeName(ReportValueType type) => type switch
     {
-        ReportValueType.Integer => "Sayı",
+        ReportValueType.Number => "Sayı",
         ReportValueType.Date => "Tarih",
         ReportValueType.DateTime => "Tarih/saat",
         ReportValueType.Boolean => "Mantıksal",
@@ -564,7 +564,7 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
         sqlType.Split('(', 2)[0].Trim().ToLowerInvariant() switch
         {
             "tinyint" or "integer" or "decimal" or "numeric" or "smallint" or "int" or "bigint" or "money" or
-            "float" or "smallmoney" or "real" or "double precision" => ReportValueType.Integer,
+            "float" or "smallmoney" or "real" or "double precision" => ReportValueType.Number,
             "date" => ReportValueType.Date,
             "datetime" or "datetime2" or "smalldatetime" or "datetimeoffset" or
             "timestamp without time zone" or "timestamp with time zone" => ReportValueType.DateTime,
@@ -580,8 +580,8 @@ sealed class DesignerDataLoader(ConnectionStore connections, SavedQueryStore que
     {
         JsonValueKind.Null => null,
         JsonValueKind.Array when parameter.Type == ReportValueType.Text => value.GetRawText(),
-        JsonValueKind.Number when parameter.Type == ReportValueType.Integer => value.GetRawText(),
-        JsonValueKind.String when parameter.Type == ReportValueType.Integer && parameter.InputType == "decimal" => value.GetString(),
+        JsonValueKind.Number when parameter.Type == ReportValueType.Number => value.GetRawText(),
+        JsonValueKind.String when parameter.Type == ReportValueType.Number && parameter.InputType == "decimal" => value.GetString(),
         JsonValueKind.String when parameter.Type is ReportValueType.Text or ReportValueType.Date or ReportValueType.DateTime => value.GetString(),
         JsonValueKind.True or JsonValueKind.False when parameter.Type == ReportValueType.Boolean => value.GetRawText(),
         _ => throw new InvalidDataException("Rapor parametresinin türü geçersiz.")

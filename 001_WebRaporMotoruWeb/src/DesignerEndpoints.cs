@@ -130,13 +130,13 @@ static class DesignerEndpoints
             {
                 // The output profile and archive tools are checked before the data read, so a
                 // missing profile or tool fails before any query runs.
-                ReportPdfArchive.RequireProfile(report, request.OutputProfileId);
+                ReportPdfArchive.RequireProfile(report, request.OutputProfileId, ReportArchivePdfPolicy.PdfA2b);
                 archive.RequireTools();
                 var data = await loader.ReadAsync(request, cancellation);
                 // This call passes the report object, whereas the preview call passes the XML
                 // produced by ReportXml.Write.
                 var document = await ReportPdfRenderer.RenderAsync(report, cancellation, data, request.OutputProfileId);
-                var bytes = await archive.CreateAsync(document.Pdf, report.Title, cancellation: cancellation);
+                var bytes = await archive.CreateAsync(document.Pdf, report.Title, null, cancellation);
                 return Results.File(bytes, ReportExportFormat.PdfA.ContentType, "taslak-rapor" + ReportExportFormat.PdfA.Extension);
             }
             catch (InvalidDataException error) { return Results.Problem(error.Message, statusCode: StatusCodes.Status422UnprocessableEntity); }
@@ -265,7 +265,7 @@ static class DesignerEndpoints
                 var selected = report.AdditionalPages.Prepend(report.Page).Concat(report.SubreportPages)
                     .SelectMany(section => section.Bands.Select(item => (section, item)))
                     .SingleOrDefault(item => request.Kind == "band" ? item.item.Id == request.Id
-                        : item.item.Kind == ReportBandKind.Detail && item.item.Objects.Any(obj => obj.Id == request.Id));
+                        : item.item.Kind == ReportBandKind.Data && item.item.Objects.Any(obj => obj.Id == request.Id));
                 (page, band) = selected;
                 if (band is null) throw new InvalidDataException("Koşulun bandı veya detay nesnesi bulunamadı.");
                 // The band's own data source wins, and the group's data source is used only when

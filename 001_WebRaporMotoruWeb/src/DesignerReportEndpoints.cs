@@ -58,14 +58,14 @@ internal sealed class DesignerReportEndpoints(
         group.MapPost("/{reportId:guid}/publication/chain", (Guid connectionId, Guid reportId, ReportChainRequest request, DesignerReportEndpoints endpoint, CancellationToken cancellation) =>
             endpoint.ChainAsync(connectionId, reportId, request, cancellation));
         group.MapPost("/{reportId:guid}/publication", (Guid connectionId, Guid reportId, PublishReportRequest request, HttpContext http, DesignerReportEndpoints endpoint, CancellationToken cancellation) =>
-            endpoint.PublishAsync(connectionId, reportId, request, OfficePilot.Session(http).Actor, cancellation)).Office(OfficePermission.Publish);
+            endpoint.PublishAsync(connectionId, reportId, request, OfficePilot.Session(http).User, cancellation)).Office(OfficePermission.Publish);
         group.MapPost("/{reportId:guid}/publication/compare", (Guid connectionId, Guid reportId, DesignerDocumentRequest request, DesignerReportEndpoints endpoint, CancellationToken cancellation) =>
                 endpoint.CompareAsync(connectionId, reportId, request, cancellation))
             .WithMetadata(new OfficeActivity("Karşılaştırma", "PDF + Excel + Word"));
         group.MapPost("/{reportId:guid}/publication/compare-design", (Guid connectionId, Guid reportId, CompareReportDesignRequest request, DesignerReportEndpoints endpoint, CancellationToken cancellation) =>
             endpoint.CompareDesignAsync(connectionId, reportId, request, cancellation));
         group.MapPost("/{reportId:guid}/publication/activate", (Guid connectionId, Guid reportId, ActivateReportRequest request, HttpContext http, DesignerReportEndpoints endpoint, CancellationToken cancellation) =>
-                endpoint.ActivateAsync(connectionId, reportId, request.Version, OfficePilot.Session(http).Actor, cancellation))
+                endpoint.ActivateAsync(connectionId, reportId, request.Version, OfficePilot.Session(http).User, cancellation))
             .Office(OfficePermission.Publish);
         // The /api/v1 routes are addressed by the fixed report code rather than the connection and
         // report ids, and always serve the active published version.
@@ -467,7 +467,7 @@ internal sealed class DesignerReportEndpoints(
                 draftReport,
                 request,
                 null,
-                persistLookups: false);
+                forOptions: false);
             // The order id and filter profile are cleared so neither render is narrowed by caller
             // context.
             request = request with

@@ -98,7 +98,7 @@ internal sealed class ReportAcceptanceEvaluator(DesignerDataLoader loader)
         // lines is not found.
         foreach (var term in item.PdfText ?? []) if (!text.Any(value => value.Contains(term, StringComparison.Ordinal))) errors.Add($"PDF metni eksik: {term}.");
         var summaryBands = report.AdditionalPages.Prepend(report.Page).Concat(report.SubreportPages)
-            .SelectMany(page => page.Bands).Where(band => band.Kind == ReportBandKind.Summary).Select(band => band.Id).ToHashSet(StringComparer.Ordinal);
+            .SelectMany(page => page.Bands).Where(band => band.Kind == ReportBandKind.ReportSummary).Select(band => band.Id).ToHashSet(StringComparer.Ordinal);
         // Each summary object's lines are joined with no separator. For matrices, the last row
         // supplies as many trailing cells as there are total columns.
         var normalizedSummaryText = pdf.Prepared.Pages.SelectMany(page => page.Objects)

@@ -57,7 +57,7 @@ internal static class PilotRolloutEndpoints
 			|| request.Targets.Any(id => id is null || !PilotRollouts.TargetId().IsMatch(id))
 			|| request.Targets.Distinct(StringComparer.Ordinal).Count() != request.Targets.Length)
 			return Results.BadRequest();
-		StoredReleaseAcceptance? receipt = await accepted.GetAsync(request.RunId, cancellation: cancellation);
+		StoredReleaseAcceptance? receipt = await accepted.GetAsync(request.RunId, linkReportZips: false, cancellation: cancellation);
 		// A missing receipt also fails this check, because its state reads as null. Past this
 		// point the receipt is non-null.
 		if (receipt?.Run.State != "passed")

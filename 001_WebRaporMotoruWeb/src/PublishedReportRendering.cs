@@ -24,8 +24,8 @@ internal sealed class PublishedReportRendering
         // SiparisId and FilterProfileId are cleared after parameters are resolved, so rendering
         // relies only on the pinned Parameters.
         return new(code, published.Version, document with { SiparisId = null,
-            Parameters = loader.ResolveParameters(definition, document, profileDate, resolveDynamic: false), FilterProfileId = "" }, queries, profileId, xrmUserId,
-            linkedParameters: linkedParameters);
+            Parameters = loader.ResolveParameters(definition, document, profileDate, forOptions: false), FilterProfileId = "" }, queries, profileId, xrmUserId,
+            LinkedParameters: linkedParameters);
     }
     public async Task<PublishedRenderPlan> PinArchiveAsync(PublishedRenderPlan plan, ReportExportFormat format, System.Threading.CancellationToken cancellation)
     {
@@ -145,7 +145,7 @@ internal sealed class PublishedReportRendering
         // navigation id was captured.
         return item => item.RowIndex is { } row && ((item.Definition is ReportTableObject { DataSourceId: var tableSource } &&
                 tableSource == action.SourceId && item.Table?.Any(cell => !cell.Header) == true) ||
-                (item.Definition is ReportTextObject { Value.Kind: ReportValueKind.Column } text &&
+                (item.Definition is ReportTextObject { Value.Kind: ReportValueKind.Field } text &&
                  text.Value.DataSourceId == action.SourceId && text.Value.Column == action.Column)) &&
             data.NavigationId(action, row) is { } id && ids.Contains(id) ? id : null;
     }
@@ -189,7 +189,7 @@ internal sealed class PublishedReportRendering
     }
     private async Task<(ReportDataContext Data, XrmReportScope Scope)> ReadXrmAsync(int user, PublishedRenderPlan plan, ReportDefinition report, System.Threading.CancellationToken cancellation)
     {
-        XrmReportColumns.Validate(report, requireBalance: true);
+        XrmReportColumns.Validate(report, protectedReport: true);
         // XRM reports must have exactly one data source.
         var source = report.DataSources.Single();
         var parameters = plan.Request.Parameters; var code = plan.Code;

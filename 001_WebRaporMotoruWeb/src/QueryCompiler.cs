@@ -31,7 +31,7 @@ internal static class QueryCompiler
         // This mode is handed over whole before any bindings are made, and it runs only on a
         // PostgreSQL connection.
         if (design.Mode == "postgres-sql") return provider == "postgresql"
-            ? Postgres.PostgreSqlSelect.Compile(design, values, catalog, postgresSchemas)
+            ? PostgreSqlSelect.Compile(design, values, catalog, postgresSchemas)
             : throw new QueryDesignException("Bu sorgu PostgreSQL bağlantısı gerektirir.");
         var bindings = new QueryInputBindings(design.Parameters, values);
         return design.Mode switch
@@ -45,7 +45,7 @@ internal static class QueryCompiler
     public static IReadOnlyList<QueryInputDefinition> DescribeInputs(QueryDesign design)
     {
         if (design.Mode == "postgres-sql")
-            return Postgres.PostgreSqlSelect.DescribeInputs(design);
+            return PostgreSqlSelect.DescribeInputs(design);
         var bindings = new QueryInputBindings(design.Parameters);
         if (design.Mode == "sql") ReadOnlySql.DiscoverInputs(design.Sql, bindings);
         else foreach (var filter in design.Visual?.Filters ?? Array.Empty<VisualFilter>())
@@ -106,7 +106,7 @@ internal static class QueryCompiler
             if (filter!.Operator == "in")
             {
                 // List filters are allowed only on columns whose type maps to Integer.
-                if (DesignerDataLoader.ColumnType(ResolveColumn(tables, filter.Column).Type) != ReportValueType.Integer) throw new QueryDesignException("Liste filtresi için sayısal kolon seçin.");
+                if (DesignerDataLoader.ColumnType(ResolveColumn(tables, filter.Column).Type) != ReportValueType.Number) throw new QueryDesignException("Liste filtresi için sayısal kolon seçin.");
                 var (enabled, names) = BindList(filter, bindings);
                 // A null switch parameter disables the filter; otherwise the column must match one
                 // of the bound list placeholders.
@@ -158,7 +158,7 @@ internal static class QueryCompiler
         var places = bindings.BindList(list);
         // The list input is bound as optional, and its own parameter acts as the on/off switch for
         // the IN predicate.
-        return (bindings.Bind(list, optional: true), places);
+        return (bindings.Bind(list, allowList: true), places);
     }
     /// <summary>
     /// Order filters always bind to the fixed input name SiparisId.

@@ -99,7 +99,7 @@ sealed class QueryInputBindings
 
     public QueryInputBindings(
         QueryInputDefinition[]? definitions,
-        QueryInputValues? request,
+        QueryInputValues? request = null,
         bool allowOrderDefinition = false)
     {
         _request = request;

@@ -113,7 +113,7 @@ internal sealed partial class QueryEndpoints(
         api.MapGet("/{queryId:guid}/versions", async (Guid connectionId, Guid queryId, QueryEndpoints endpoint, HttpContext http, CancellationToken cancellation) =>
             await endpoint.VersionsAsync(connectionId, queryId, http, cancellation));
         api.MapGet("/{queryId:guid}/usage", async (Guid connectionId, Guid queryId, ReportPublicationStore store, CancellationToken cancellation) =>
-            Results.Ok(await store.ReadQueryUsageAsync(connectionId, queryId, cancellation)));
+            Results.Ok(await store.PublishedQueryUsagesAsync(connectionId, queryId, cancellation)));
         OfficeEndpoints.Office(api.MapPost("/{queryId:guid}/versions/{version:int}/restore", async (Guid connectionId, Guid queryId, int version, RestoreQueryRequest request, QueryEndpoints endpoint, HttpContext http, CancellationToken cancellation) =>
             await endpoint.RestoreAsync(connectionId, queryId, version, request, http, cancellation)), OfficePermission.Design);
     }

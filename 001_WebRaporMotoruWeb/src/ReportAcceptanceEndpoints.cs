@@ -28,10 +28,10 @@ internal sealed class ReportAcceptanceEndpoints(ReportAcceptanceStore store, Rep
         // The actor is the session user id. This endpoint carries licensed-run metadata rather
         // than the publish permission.
         group.MapPost("/run", (Guid connectionId, Guid reportId, HttpContext http, ReportAcceptanceEndpoints endpoint, CancellationToken cancellation) =>
-            Execute(() => endpoint.RunAsync(connectionId, reportId, OfficePilot.Session(http).Userid, cancellation)))
+            Execute(() => endpoint.RunAsync(connectionId, reportId, OfficePilot.Session(http).User, cancellation)))
             .WithMetadata(new OfficeLicensedRun(), new OfficeActivity("Kabul senaryoları", "PDF + Excel", true));
         group.MapPost("/approve", (Guid connectionId, Guid reportId, AcceptanceApproval approval, HttpContext http, ReportAcceptanceEndpoints endpoint, CancellationToken cancellation) =>
-            Execute(() => endpoint.ApproveAsync(connectionId, reportId, approval, OfficePilot.Session(http).Userid, cancellation)))
+            Execute(() => endpoint.ApproveAsync(connectionId, reportId, approval, OfficePilot.Session(http).User, cancellation)))
             .Office(OfficePermission.Publish);
         // This endpoint returns 204 with no body instead of a suite view.
         group.MapPost("/bind-active", (Guid connectionId, Guid reportId, BindAcceptanceVersion binding, ReportAcceptanceStore store, CancellationToken cancellation) =>

@@ -27,7 +27,7 @@ internal static class ReportActions
 
     /// <summary>Object actions that open another report — the chaining kind.</summary>
     internal static IEnumerable<ReportObjectAction> All(ReportDefinition report) =>
-        Every(report).Where(action => action.Kind == ReportActionKind.RaporaGit);
+        Every(report).Where(action => action.Kind == ReportActionKind.Report);
 
     /// <summary>
     /// Captures the shared action-value table from the report's (actionless) preparation. Returns null
@@ -45,7 +45,7 @@ internal static class ReportActions
         var byObject = new Dictionary<PreparedObject, string>(ReferenceEqualityComparer.Instance);
         foreach (var item in prepared.Pages.SelectMany(page => page.Objects))
         {
-            if (item.Definition.Action is not ReportObjectAction { Kind: ReportActionKind.RaporaGit } action) continue;
+            if (item.Definition.Action is not ReportObjectAction { Kind: ReportActionKind.Report } action) continue;
             // A null/empty or oversized (e.g. binary) resolved value cannot be embedded in the client JSON payload.
             var values = action.Bindings.Select(binding => data.ActionValue(binding.Value, item.RowIndex,
                 item.GroupId, item.GroupStart)).ToArray();

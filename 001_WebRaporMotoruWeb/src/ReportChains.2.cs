@@ -223,7 +223,7 @@ internal static class ReportChains
                         // Any column type other than Integer or Date is mapped as text.
                         var type = columns.Single(column => column.Name == mapping.Column).Type switch
                         {
-                            ReportValueType.Integer => "integer",
+                            ReportValueType.Number => "integer",
                             ReportValueType.Date => "date",
                             _ => "text",
                         };

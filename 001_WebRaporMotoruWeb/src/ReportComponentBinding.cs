@@ -252,7 +252,7 @@ internal static class ReportComponentBinding
                 ParameterName = value.ParameterName is null ? null : Required(bound.Parameters, value.ParameterName, "parametre"),
                 RunningFieldId = FormulaRunningField(value.RunningFieldId),
                 GroupId = value.GroupId is null ? null : GroupId(value.GroupId),
-                Text = value.Kind == ReportValueKind.Formula ? Formula(value.Text, value.DataSourceId, true) : value.Text };
+                Text = value.Kind == ReportValueKind.Expression ? Formula(value.Text, value.DataSourceId, true) : value.Text };
         ReportConditionalFormat? Conditional(ReportConditionalFormat? rule, string? source) => rule is null ? null
             : rule with { Condition = Formula(rule.Condition, source), ConditionId = ConditionId(rule.ConditionId) };
         ReportTextStyle Text(ReportTextStyle style) => style with

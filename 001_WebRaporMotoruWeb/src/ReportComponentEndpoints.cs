@@ -49,7 +49,7 @@ internal static class ReportComponentEndpoints
         api.MapPost("/{id:guid}/versions", (Guid id, ComponentPublish request,
             ReportComponentLibrary library, HttpContext http, CancellationToken ct) => Execute(
             async () => Results.Ok(await library.PublishAsync(id, request,
-                OfficePilot.Session(http).UserId, ct))))
+                OfficePilot.Session(http).User, ct))))
             .Office(OfficePermission.Publish)
             .WithMetadata(new OfficeActivity(
                 "Bileşen sürümü yayımlama", "Bileşen", false));
@@ -116,16 +116,16 @@ internal static class ReportComponentEndpoints
             ReportPublicationStore publications, CancellationToken ct) => Execute(
             async () =>
             {
-                var batch = await publications.ApplyComponentBatchAsync(id,
-                    OfficePilot.Session(http).UserId, false, ct);
+                var batch = await publications.PublishComponentBatchAsync(id,
+                    OfficePilot.Session(http).User, false, ct);
                 return Results.Ok(Summary(batch));
             })).Office(OfficePermission.Publish);
         api.MapPost("/updates/{id:guid}/rollback", (Guid id, HttpContext http,
             ReportPublicationStore publications, CancellationToken ct) => Execute(
             async () =>
             {
-                var batch = await publications.ApplyComponentBatchAsync(id,
-                    OfficePilot.Session(http).UserId, true, ct);
+                var batch = await publications.PublishComponentBatchAsync(id,
+                    OfficePilot.Session(http).User, true, ct);
                 return Results.Ok(Summary(batch));
             })).Office(OfficePermission.Publish);
     }
@@ -285,7 +285,7 @@ internal static class ReportComponentEndpoints
                     var sample = check with { Pages = after.Pdf.Prepared.Pages.Length };
                     var evaluation = ReportAcceptanceEvaluator.Verify(sample,
                         after.Item4, after.Pdf, excel, updated);
-                    review.AddRange(evaluation.Problems.Select(problem =>
+                    review.AddRange(evaluation.Errors.Select(problem =>
                         check.Name + " · " + problem));
                     cases.Add(sample);
                     fingerprints.Add(check.Id, ReportAcceptanceEvaluator.Fingerprint(
@@ -313,7 +313,7 @@ internal static class ReportComponentEndpoints
         string digest = target?.Digest ?? StyleDigest(style!);
         var batch = new ComponentBatch(Guid.NewGuid(), request.Kind, request.ItemId,
             request.Version, digest, members.ToArray(), DateTimeOffset.UtcNow,
-            OfficePilot.Session(http).UserId, null);
+            OfficePilot.Session(http).User, null);
         await library.SaveBatchAsync(batch, ct);
         return Results.Ok<object>(new { batch.Id, Results = results });
     });

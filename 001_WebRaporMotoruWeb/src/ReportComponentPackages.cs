@@ -260,8 +260,8 @@ internal static class ReportComponentPackages
     }
     private static ReportGridRow MapRow(ReportGridRow row, Dictionary<Guid, Guid> ids) => row with { Cells = row.Cells.Select(cell =>
          {
-             var copy = cell with { StyleId = cell.StyleId is { } value ? ids.GetValueOrDefault(value, value) : null };
-             copy.Rules = cell.Rules?.Select(rule => rule with { StyleId = rule.StyleId is { } value ? ids.GetValueOrDefault(value, value) : null }).ToArray();
+             var copy = cell with { StyleId = cell.StyleId is { } value ? ids.GetValueOrDefault(value, value) : null,
+             Rules = cell.Rules?.Select(rule => rule with { StyleId = rule.StyleId is { } value ? ids.GetValueOrDefault(value, value) : null }).ToArray() };
              return copy;
          }).ToArray() };
     private static Guid Fork(string hash, string kind, Guid id)

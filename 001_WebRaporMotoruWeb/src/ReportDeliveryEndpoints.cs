@@ -31,7 +31,7 @@ internal static class ReportDeliveryEndpoints
         // Users see only their own deliveries, filtered by session ActorHash. The admin list
         // passes null.
         report.MapGet("", (HttpContext http, ReportDeliveries deliveries) => View(deliveries,
-            OfficePilot.Session(http).ActorHash));
+            OfficePilot.Session(http).User));
         report.MapPost("/{id:guid}/retry", Retry);
     }
 
@@ -73,7 +73,7 @@ internal static class ReportDeliveryEndpoints
     private static IResult Retry(Guid id, DeliveryRetryRequest request, HttpContext http,
         ReportDeliveries deliveries, ReportJobStore store)
     {
-        var actor = OfficePilot.Session(http).ActorHash;
+        var actor = OfficePilot.Session(http).User;
         // Ownership is checked before the body. Another actor's delivery gets 404 whatever
         // Attempts holds.
         if (!store.DeliveryBelongsTo(actor, id)) return Results.Problem("Teslimat bulunamadı.",

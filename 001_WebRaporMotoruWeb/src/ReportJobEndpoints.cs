@@ -17,7 +17,7 @@ internal static class ReportJobEndpoints
         group.MapGet("/{id:guid}", static (string code, Guid id, HttpContext http, ReportJobs jobs) =>
             Find(code, id, http, jobs) is { } status ? Results.Ok(status) : Missing());
         group.MapPost("/{id:guid}/cancel", static async (string code, Guid id, HttpContext http, ReportJobs jobs) =>
-            await jobs.CancelAsync(OfficePilot.Session(http).Id, code, id) is { } status
+            await jobs.CancelAsync(OfficePilot.Session(http).User, code, id) is { } status
                 ? Results.Ok(status)
                 : Missing());
         group.MapPost("/{id:guid}/retry", Retry).WithMetadata(new OfficeLicensedRun());
@@ -53,12 +53,12 @@ internal static class ReportJobEndpoints
         }
 
         return Results.Ok(new ReportJobHistory(jobs.RetentionHours,
-            jobs.List(OfficePilot.Session(http).Id, code, new ReportJobFilter(fromMs, untilMs, state))));
+            jobs.List(OfficePilot.Session(http).User, code, new ReportJobFilter(fromMs, untilMs, state))));
     }
 
     private static IResult Retry(string code, Guid id, HttpContext http, ReportJobs jobs)
     {
-        string actor = OfficePilot.Session(http).Id;
+        string actor = OfficePilot.Session(http).User;
         if (jobs.Retry(actor, code, id) is { } status)
         {
             return Results.Json(status, statusCode: StatusCodes.Status202Accepted);
@@ -85,7 +85,7 @@ internal static class ReportJobEndpoints
             return Results.Problem(statusCode: 400, detail: "Desteklenen bir rapor çıktı biçimi seçin.");
         }
 
-        string actor = OfficePilot.Session(http).Id;
+        string actor = OfficePilot.Session(http).User;
         ReportJobRequestKey? requestKey = null;
         if (http.Request.Headers.TryGetValue("Idempotency-Key", out Microsoft.Extensions.Primitives.StringValues keyValues))
         {
@@ -360,7 +360,7 @@ internal static class ReportJobEndpoints
     }
 
     private static ReportJobStatus? Find(string code, Guid id, HttpContext http, ReportJobs jobs) =>
-        jobs.Find(OfficePilot.Session(http).Id, code, id);
+        jobs.Find(OfficePilot.Session(http).User, code, id);
 
     private static object? PublicLink(ReportLinkResult? link) => link is null ? null : new
     {

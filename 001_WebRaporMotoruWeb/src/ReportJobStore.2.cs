@@ -191,7 +191,7 @@ FROM report_jobs WHERE id=$id AND actor=$actor AND code=$code AND (finished IS N
     /// Missing bounds become the full long range, and created falls in [from, until). Returns the
     /// 50 newest.
     /// </summary>
-    public ReportJobStatus[] List(string actor, string code, ReportJobFilter filter, long cutoff) => Access(connection =>
+    public ReportJobStatus[] List(string actor, string code, ReportJobFilter filter, long cutoff) => Access<ReportJobStatus[]>(connection =>
     {
         using var command = Command(connection, """
 SELECT id, format, version, state, error, created, attempts, state='failed' AND length(plan)>0, scheduled, result_sha256, pdf_signature

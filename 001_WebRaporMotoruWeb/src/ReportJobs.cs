@@ -232,6 +232,31 @@ internal sealed class ReportJobs(
         }
     }
 
+    /// <summary>
+    /// Reads the report link (or, with group, the group link) that RunAsync stored beside the
+    /// output. A job rendered before report-link.json existed still has its invoice numbers, which
+    /// give the summary's default target.
+    /// </summary>
+    internal async Task<ReportLinkResult?> OpenReportLinkAsync(string code, Guid id, CancellationToken cancellation, bool group)
+    {
+        try
+        {
+            await using var stream = new FileStream(
+                Path.Combine(JobDirectory(id), group ? "group-link.json" : "report-link.json"),
+                FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete,
+                65536, FileOptions.SequentialScan | FileOptions.Asynchronous);
+            return await JsonSerializer.DeserializeAsync<ReportLinkResult>(
+                stream, JsonSerializerOptions.Web, cancellation);
+        }
+        catch (Exception failure) when (
+            failure is FileNotFoundException or DirectoryNotFoundException or JsonException)
+        {
+            if (group) return null;
+            var numbers = await OpenInvoiceNumbersAsync(id, cancellation);
+            return numbers.Length == 0 ? null : ReportLinks.For(code, new ReportInvoiceLink("", ""), numbers);
+        }
+    }
+
     private async Task<int[]> OpenInvoiceNumbersAsync(Guid id, CancellationToken cancellation)
     {
         try

@@ -101,7 +101,7 @@ internal static class ReportLinks
         ReportValueType.Date when DateOnly.TryParseExact(value, "yyyy-MM-dd",
             System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var date)
             => JsonSerializer.SerializeToElement(date),
-        ReportValueType.Integer when int.TryParse(value,
+        ReportValueType.Number when int.TryParse(value,
             System.Globalization.NumberStyles.AllowLeadingSign,
             System.Globalization.CultureInfo.InvariantCulture, out var number)
             => JsonSerializer.SerializeToElement(number),
@@ -143,7 +143,7 @@ internal static class ReportLinks
         var inputs = LinkParameters(target).ToDictionary(parameter => parameter.Name);
         // The primary parameter must be an integer link parameter. Mapped names, when given, must
         // pair one-to-one with types and match each type.
-        return inputs.GetValueOrDefault(primary)?.Type == ReportValueType.Integer &&
+        return inputs.GetValueOrDefault(primary)?.Type == ReportValueType.Number &&
             (names is null || (types is not null && names.Length == types.Length && names.Zip(types).All(pair =>
                 inputs.GetValueOrDefault(pair.First)?.Type == pair.Second)));
     }
@@ -192,7 +192,7 @@ internal static class ReportLinks
     /// </summary>
     internal static string RouteError(string source, string code, string parameter, bool group, bool protectedXrm) =>
         source == code || !DesignerReportEndpoints.ValidCode(code) ? "Bu rapor için geçerli ve farklı bir hedef yayın seçin." :
-        protectedXrm && group && (code != "cari-hareketleri" || parameter != nameof(ReportCustomerOpeningReceivable.CariId)) ? "XRM ara toplamını Cari Hareketleri kimliğine bağlayın." :
+        protectedXrm && group && (code != "cari-hareketleri" || parameter != nameof(XrmCustomer.CariId)) ? "XRM ara toplamını Cari Hareketleri kimliğine bağlayın." :
         protectedXrm && !group && (code is not ("fatura" or "siparis-formu") || parameter != nameof(PrintReportRequest.SiparisId)) ? "XRM fatura bağlantısı için geçerli bir hedef yayın seçin." : null;
     /// <summary>
     /// Only unconditional, non-lookup parameters whose input type is unset or matches the value
@@ -201,7 +201,7 @@ internal static class ReportLinks
     internal static IEnumerable<ReportParameterDefinition> LinkParameters(ReportDefinition report) => report.Parameters.Where(input =>
         input.Condition is null && input.Lookup is null && input.Type switch
         {
-            ReportValueType.Integer => input.InputType is null or "integer",
+            ReportValueType.Number => input.InputType is null or "integer",
             ReportValueType.Text => input.InputType is null or "text",
             ReportValueType.Date => input.InputType is null or "date",
             _ => false

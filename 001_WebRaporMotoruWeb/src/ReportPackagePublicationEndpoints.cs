@@ -27,11 +27,11 @@ internal static class ReportPackagePublicationEndpoints
 
         api.MapGet("/{batchId:guid}/reports/{reportId:guid}/inputs", Inputs).Office(OfficePermission.View);
         api.MapPost("/{batchId:guid}/reports/{reportId:guid}/compare", Compare)
-            .Office(OfficePermission.View, new OfficeActivity(chain ? "Zincir karşılaştırma" : "Paket karşılaştırma", "PDF + Excel + Word", true));
+            .Office(OfficePermission.View).WithMetadata(new OfficeActivity(chain ? "Zincir karşılaştırma" : "Paket karşılaştırma", "PDF + Excel + Word", true));
         api.MapPost("/{batchId:guid}/publish", Publish)
-            .Office(OfficePermission.Publish, new OfficeActivity(chain ? "Rapor zinciri toplu yayını" : "Rapor paketi toplu yayını"));
+            .Office(OfficePermission.Publish).WithMetadata(new OfficeActivity(chain ? "Rapor zinciri toplu yayını" : "Rapor paketi toplu yayını"));
         api.MapPost("/{batchId:guid}/rollback", Rollback)
-            .Office(OfficePermission.Publish, new OfficeActivity(chain ? "Rapor zinciri toplu geri dönüşü" : "Rapor paketi toplu geri dönüşü"));
+            .Office(OfficePermission.Publish).WithMetadata(new OfficeActivity(chain ? "Rapor zinciri toplu geri dönüşü" : "Rapor paketi toplu geri dönüşü"));
     }
 
 

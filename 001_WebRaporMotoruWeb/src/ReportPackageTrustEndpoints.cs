@@ -53,7 +53,7 @@ internal static class ReportPackageTrustEndpoints
     {
         var id = request.KeyId?.Trim().ToUpperInvariant();
         // The actor is read before validation so that rejected attempts are audited too.
-        var actor = OfficePilot.Session(context).Id;
+        var actor = OfficePilot.Session(context).User;
         // NormalizePublicKey runs only for a valid id, so a null key means either a bad id or a
         // key that does not match it.
         var key = ReportPackageSigning.ValidId(id) ? ReportPackageTrust.NormalizePublicKey(request.PublicKey, id!) : null;
@@ -84,7 +84,7 @@ internal static class ReportPackageTrustEndpoints
     {
         // An id that fails ValidId gets 404, the same answer as an unknown key.
         if (!ReportPackageSigning.ValidId(keyId)) return Results.NotFound();
-        var status = await trust.ChangeKeyAsync(keyId, null, OfficePilot.Session(context).Id, signing, cancellation);
+        var status = await trust.ChangeKeyAsync(keyId, null, OfficePilot.Session(context).User, signing, cancellation);
         return status switch
         {
             StatusCodes.Status200OK => Results.Ok(new { KeyId = keyId }),

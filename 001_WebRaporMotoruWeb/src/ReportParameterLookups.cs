@@ -42,7 +42,7 @@ internal static class ReportParameterLookups
             // The value column must occur exactly once and map to Integer, and the label column
             // must occur exactly once.
             if (value.Length != 1 || DesignerDataLoader.ColumnType(value[0].Type)
-                != ReportValueType.Integer || published.Columns.Count(column =>
+                != ReportValueType.Number || published.Columns.Count(column =>
                     column.Name == lookup.LabelColumn) != 1)
                 throw new InvalidDataException(
                     parameter.Name + " için sayısal değer ve etiket kolonlarını seçin.");
@@ -148,7 +148,7 @@ internal static class ReportParameterLookups
             if (value.ValueKind != JsonValueKind.Undefined) inputs[input.Name] = value;
         }
         return QueryCompiler.Compile(binding.Query.Design, new QueryInputValues(null, inputs), schema,
-            publishedDrill: true, connection.Provider, connection.PostgreSqlSchemas);
+            lookupSource: true, connection.Provider, connection.PostgreSqlSchemas);
     }
 
     private static async Task<ReportParameterOption[]> ReadChoicesAsync(

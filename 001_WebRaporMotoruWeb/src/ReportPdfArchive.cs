@@ -38,19 +38,19 @@ internal sealed class ReportPdfArchive(
         api.MapPost("/identities/{id}/candidate", static (string id, ReportPdfArchive archive, HttpContext http, CancellationToken cancellation)
                 => IdentityAction(async () =>
                 {
-                    await archive.RegisterAsync(id, OfficePilot.Session(http).Actor, cancellation);
+                    await archive.RegisterAsync(id, OfficePilot.Session(http).User, cancellation);
                     return Results.NoContent();
                 }));
         api.MapPost("/identities/{id}/activate", static (string id, ActivatePdfIdentityRequest request, ReportPdfArchive archive, HttpContext http, CancellationToken cancellation)
                 => IdentityAction(async () =>
                 {
-                    await archive.ActivateAsync(id, request.ExpectedActive, OfficePilot.Session(http).Actor, cancellation);
+                    await archive.ActivateAsync(id, request.ExpectedActive, OfficePilot.Session(http).User, cancellation);
                     return Results.NoContent();
                 }));
         api.MapPost("/identities/{id}/disable", static (string id, ReportPdfArchive archive, HttpContext http, CancellationToken cancellation)
                 => IdentityAction(async () =>
                 {
-                    await archive.DisableAsync(id, OfficePilot.Session(http).Actor, cancellation);
+                    await archive.DisableAsync(id, OfficePilot.Session(http).User, cancellation);
                     return Results.NoContent();
                 }));
         MapTsa(api);
@@ -555,12 +555,12 @@ internal sealed class ReportPdfArchive(
         api.MapPost("/tsa/{id}/candidate", static (string id, ReportPdfArchive service, HttpContext context, CancellationToken cancellation) => IdentityAction(async () =>
         {
             var profile = await service.ProbeTsaAsync(id, cancellation);
-            service.RecordTsa(profile, OfficePilot.Session(context).Actor);
+            service.RecordTsa(profile, OfficePilot.Session(context).User);
             return Results.Ok(PublicTsa(profile));
         }));
         api.MapPost("/tsa/{id}/activate", static (string id, ActivatePdfIdentityRequest request, ReportPdfArchive service, HttpContext context, CancellationToken cancellation) => IdentityAction(async () =>
         {
-            await service.ActivateTsaAsync(id, request.ExpectedActive, OfficePilot.Session(context).Actor, cancellation);
+            await service.ActivateTsaAsync(id, request.ExpectedActive, OfficePilot.Session(context).User, cancellation);
             return Results.NoContent();
         }));
     }

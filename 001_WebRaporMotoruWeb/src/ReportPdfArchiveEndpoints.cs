@@ -34,7 +34,7 @@ internal static class ReportPdfArchiveEndpoints
 		{
 			try
 			{
-				bool queuedGeneration = await archive.EnrollAsync(id, OfficePilot.Session(context).Username,
+				bool queuedGeneration = await archive.EnrollAsync(id, OfficePilot.Session(context).User,
 					jobs, cancellation);
 				// False means the report was not found, which is reported as 404.
 				return queuedGeneration ? Results.NoContent() : Missing();
@@ -59,7 +59,7 @@ internal static class ReportPdfArchiveEndpoints
 				return Missing();
 			}
 			if (store.QueuePdfArchive(id, request.ExpectedRevision, clock.GetUtcNow().ToUnixTimeMilliseconds(),
-				OfficePilot.Session(context).Username))
+				OfficePilot.Session(context).User))
 			{
 				return Results.Accepted();
 			}
@@ -74,7 +74,7 @@ internal static class ReportPdfArchiveEndpoints
 		report.MapGet("", async (string code, int? page, HttpContext context, ReportJobStore store,
 			ReportPdfPreservation archive, CancellationToken cancellation) =>
 		{
-			string username = OfficePilot.Session(context).Username;
+			string username = OfficePilot.Session(context).User;
 			int? user = XrmOfficeAccess.UserId(context);
 			List<object> visible = [];
 			PdfArchiveRecord[] documents = store.PdfArchives(code, username,
@@ -135,7 +135,7 @@ internal static class ReportPdfArchiveEndpoints
 		PdfArchiveRecord? document = store.PdfArchive(id);
 		// An id from another report code gives the same 404 as a denied read.
 		return document?.Code == code && await archive.CanReadAsync(document,
-			OfficePilot.Session(context).Username, XrmOfficeAccess.UserId(context), cancellation)
+			OfficePilot.Session(context).User, XrmOfficeAccess.UserId(context), cancellation)
 			? document : null;
 	}
 	private static object View(PdfArchiveRecord record) => new

@@ -108,8 +108,7 @@ internal sealed class ReportPdfPreservation
             settings.RetentionHours).TotalMilliseconds;
         var source = store.PdfArchiveSource(id, earliest);
         if (source == null || jobs.OpenResult(id,
-            applyRetrievalPolicy: false,
-            includeDataAccess: false) is not { } input)
+            preview: false) is not { } input)
             return false;
         await using (input)
         {

@@ -56,7 +56,7 @@ internal sealed partial class ReportPublicationStore
         var entry = catalog.Values.SingleOrDefault(member => member.ReportId == root);
         // RelatedCodes can name codes with no active publication, so those are dropped. Ordinal
         // sorting keeps the member order stable between calls.
-        return entry == null ? [] : ReportChains.RelatedCodes(catalog, entry.Code)
+        return entry == null ? [] : ReportChains.RelatedCodes(catalog, [entry.Code])
             .Where(catalog.ContainsKey)
             .Select(code => catalog[code])
             .OrderBy(member => member.Code, StringComparer.Ordinal)

@@ -10,12 +10,12 @@ internal static class ReportScheduleEndpoints
     {
         var office=app.MapGroup("/api/v1/reports/siparis-listesi/schedules").Office(OfficePermission.Render);
         office.MapGet("",(DateOnly? from,HttpContext http,ReportSchedules schedules)=>
-            List(from,OfficePilot.Session(http).Actor,schedules));
+            List(from,OfficePilot.Session(http).User,schedules));
         office.MapPost("",CreateAsync);
         office.MapPut("/{id:guid}",EditAsync);
         office.MapPost("/{id:guid}",(Guid id,ScheduleEnabledRequest request,HttpContext http,ReportSchedules schedules)=>
             request.Enabled is not {} enabled?Results.Problem(statusCode:400,title:"Zamanlama durumu gerekli."):
-            schedules.SetEnabled(OfficePilot.Session(http).Actor,id,enabled) is {} schedule
+            schedules.SetEnabled(OfficePilot.Session(http).User,id,enabled) is {} schedule
                 ?Results.Ok(schedule):Missing());
         // The admin listing passes no actor, while office routes pass the session actor.
         app.MapGet("/api/pilot/schedules",(DateOnly? from,ReportSchedules schedules)=>
@@ -32,7 +32,7 @@ internal static class ReportScheduleEndpoints
         try
         {
             // A null result from creation is reported as a duplicate schedule (409).
-            return await schedules.CreateAsync(OfficePilot.Session(http).Actor,request,cancellation) is {} schedule
+            return await schedules.CreateAsync(OfficePilot.Session(http).User,request,cancellation) is {} schedule
                 ?Results.Json(schedule,statusCode:201):Duplicate();
         }
         catch(Exception ex) when(ex is InvalidDataException or QueryDesignException)
@@ -44,7 +44,7 @@ internal static class ReportScheduleEndpoints
     static async Task<IResult> EditAsync(Guid id,ReportScheduleRequest request,HttpContext http,
         ReportSchedules schedules,CancellationToken cancellation)
     {
-        string? actor=OfficePilot.Session(http).Actor;
+        string? actor=OfficePilot.Session(http).User;
         if(schedules.Find(actor,id) is not {} current) return Missing();
         if(request.Revision is not {} revision||revision<0) return Results.Problem(statusCode:400,title:"Zamanlama revizyonu gerekli.");
         // An edit based on an older revision is refused with 409 before EditAsync runs.

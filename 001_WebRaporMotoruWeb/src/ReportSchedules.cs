@@ -55,7 +55,7 @@ internal sealed class ReportSchedules(
                 actor,
                 start,
                 end,
-                includeDismissed: false)
+                failuresOnly: false)
             .GroupBy(output => (output.ScheduleId, output.Due))
             .ToDictionary(
                 group => group.Key,
@@ -106,7 +106,7 @@ internal sealed class ReportSchedules(
             actor,
             alertFrom,
             long.MaxValue,
-            includeDismissed: true);
+            failuresOnly: true);
         var calendar = planned.Values
             .OrderBy(entry => entry.Due)
             .ThenBy(entry => entry.ProfileName)
@@ -287,14 +287,9 @@ internal sealed class ReportSchedules(
             Code,
             published,
             new PrintReportRequest(
-                CatalogId: null,
+                SiparisId: null,
                 Parameters: null,
-                FilterProfileId: profile,
-                Revision: null,
-                RequestId: null,
-                RecipientGroupId: null,
-                RecipientEmail: null,
-                RecipientName: null),
+                FilterProfileId: profile),
             LocalDay(due),
             xrmUserId,
             null);

@@ -240,7 +240,7 @@ internal sealed class SavedQueryStore
     }
 
     public async Task<SavedQueryVersion[]> VersionsAsync(
-        Guid connectionId, Guid queryId, int? version, CancellationToken cancellation)
+        Guid connectionId, Guid queryId, int? version = null, CancellationToken cancellation = default)
     {
         await using var connection = new SqliteConnection(_storage);
         await connection.OpenAsync(cancellation);

@@ -91,7 +91,7 @@ internal static class SharedDatasetEndpoints
                 connectionId,
                 fields.Select(field => field with { Label = field.Label.Trim() }).ToArray(),
                 request.ExpectedVersion,
-                OfficePilot.Session(http).Actor,
+                OfficePilot.Session(http).User,
                 ct);
             return Ok(revision);
         }
@@ -134,7 +134,7 @@ internal static class SharedDatasetEndpoints
             // default time are placeholders.
             await store.SnapshotAsync(connectionId, new(0, definition, "", default), version.Columns, ct);
             var saved = await store.SaveDatasetAsync(
-                connectionId, definition, request.ExpectedVersion, OfficePilot.Session(http).Actor, ct);
+                connectionId, definition, request.ExpectedVersion, OfficePilot.Session(http).User, ct);
             // 201 for a newly created dataset, 200 for an update.
             return Json(saved, statusCode: id is null ? 201 : 200);
         }

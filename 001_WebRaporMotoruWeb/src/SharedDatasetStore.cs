@@ -41,8 +41,8 @@ internal sealed class SharedDatasetStore(string path)
     /// <summary>
     /// Dictionary revisions are read under the Guid.Empty entity id.
     /// </summary>
-    public Task<SharedRevision<SharedField[]>[]> DictionaryAsync(Guid connection, int? version, CancellationToken ct) => ReadAsync<SharedField[]>(connection, Guid.Empty, version, ct);
-    public Task<SharedRevision<SharedDatasetDefinition>[]> DatasetsAsync(Guid connection, Guid? id, int? version, CancellationToken ct) => ReadAsync<SharedDatasetDefinition>(connection, id, version, ct);
+    public Task<SharedRevision<SharedField[]>[]> DictionaryAsync(Guid connection, int? version = null, CancellationToken ct = default) => ReadAsync<SharedField[]>(connection, Guid.Empty, version, ct);
+    public Task<SharedRevision<SharedDatasetDefinition>[]> DatasetsAsync(Guid connection, Guid? id = null, int? version = null, CancellationToken ct = default) => ReadAsync<SharedDatasetDefinition>(connection, id, version, ct);
 
     internal async Task<DatasetCatalog> CatalogAsync(Guid connection, CancellationToken ct)
     {

@@ -78,7 +78,7 @@ internal static partial class ReleaseAcceptanceEndpoints {
         group.MapGet("/{runId}", Detail).Office(OfficePermission.Monitor);
         group.MapGet("/{runId}/evidence", Download).Office(OfficePermission.Monitor);
         group.MapPost("/import", (HttpContext http, ReleaseAcceptanceSettings settings, ReleaseAcceptanceStore store, CancellationToken token) =>
-            ImportAsync(http.Request.Body, settings, store, "manual", OfficePilot.Session(http).Username, null, token))
+            ImportAsync(http.Request.Body, settings, store, "manual", OfficePilot.Session(http).User, null, token))
             .WithMetadata(new RequestSizeLimitAttribute(2 * 1024 * 1024 + 1))
             .Office(OfficePermission.Admin);
     }
@@ -149,6 +149,20 @@ internal static partial class ReleaseAcceptanceEndpoints {
             // one.
             await store.RejectAsync(source, actor, error.Reason, bytes is null ? null : ReleaseAcceptance.Hash(bytes), token);
             return Results.Problem(statusCode: error.Status, detail: error.Message);
+        }
+    }
+
+    /// <summary>
+    /// The unsigned run that CI left before signed receipts, shown beside the signed runs. A
+    /// missing, oversized or unreadable file shows no archive.
+    /// </summary>
+    private static ReleaseAcceptanceRun? ReadArchive(string? legacyPath) {
+        try {
+            return legacyPath is not null && new FileInfo(legacyPath) is { Exists: true, Length: <= 2 * 1024 * 1024 }
+                ? JsonSerializer.Deserialize<ReleaseAcceptanceRun>(File.ReadAllBytes(legacyPath), JsonSerializerOptions.Web)
+                : null;
+        } catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException) {
+            return null;
         }
     }
 

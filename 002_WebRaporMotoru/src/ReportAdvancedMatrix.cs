@@ -127,7 +127,7 @@ internal static class ReportAdvancedMatrix
         {
             // Blank or whitespace-only values become null and are shown as "(Boş)".
             if (string.IsNullOrWhiteSpace(value)) return null;
-            if (group == ReportMatrixDateGroup.None) return value;
+            if (group == ReportMatrixDateGroup.Value) return value;
             // The yyyy-MM and yyyy-MM-dd formats make ordinal order chronological, which Compare
             // relies on.
             return ReportDates.Date(value) is DateTime date ? date.ToString(group == ReportMatrixDateGroup.Month ? "yyyy-MM" : "yyyy-MM-dd", CultureInfo.InvariantCulture) : throw new InvalidDataException("Çapraz tablonun tarih grubu için geçersiz tarih var.");
@@ -148,7 +148,7 @@ internal static class ReportAdvancedMatrix
         static int Compare(string? a, string? b, ReportValueType type, ReportMatrixDateGroup group)
         {
             if (a is null || b is null) return StringComparer.Ordinal.Compare(a, b);
-            int result = group != ReportMatrixDateGroup.None ? StringComparer.Ordinal.Compare(a, b) : type switch
+            int result = group != ReportMatrixDateGroup.Value ? StringComparer.Ordinal.Compare(a, b) : type switch
             {
                 ReportValueType.Number => Nullable.Compare(ReportNumber.Parse(a), ReportNumber.Parse(b)),
                 ReportValueType.Date or ReportValueType.DateTime => Nullable.Compare(ReportDates.Date(a), ReportDates.Date(b)),

@@ -37,7 +37,7 @@ internal static class ReportBandFlow
         }
 
         var dynamic = measurer.DynamicTable;
-        foreach (var band in page.Bands.Where(band => band.Kind is ReportBandKind.Title
+        foreach (var band in page.Bands.Where(band => band.Kind is ReportBandKind.ReportTitle
                      or ReportBandKind.PageHeader))
             if (data.BandVisible(band))
             {

@@ -16,7 +16,7 @@ internal static class ReportChartAppearance
         => chart.ChartType is ReportChartType.Pie or ReportChartType.Doughnut;
 
     internal static bool SingleSeries(ReportChartObject chart)
-        => chart.ChartType is ReportChartType.Radar or ReportChartType.RadarFilled or ReportChartType.Funnel or ReportChartType.Candle
+        => chart.ChartType is ReportChartType.Radar or ReportChartType.Funnel or ReportChartType.Candlestick
             or ReportChartType.Gauge;
 
     /// <summary>
@@ -24,7 +24,7 @@ internal static class ReportChartAppearance
     /// </summary>
     internal static ReportChartSeriesForm SeriesForm(ReportChartObject chart, ReportChartValues series)
         => series.AverageOf is not null ? ReportChartSeriesForm.Line
-            : series.Form == ReportChartSeriesForm.Auto
+            : series.Form == ReportChartSeriesForm.Automatic
             ? series.Axis == ReportChartValueAxis.Secondary || chart.ChartType == ReportChartType.Line ? ReportChartSeriesForm.Line
                 : chart.ChartType == ReportChartType.Area ? ReportChartSeriesForm.Area : ReportChartSeriesForm.Column
             : series.Form;
@@ -76,9 +76,9 @@ internal static class ReportChartAppearance
             ? chart.Legend
             : Circular(chart) ? ReportChartLegend.Right
             : chart.ChartType is ReportChartType.Bubble or ReportChartType.Scatter ? ReportChartLegend.Bottom
-            : chart.ChartType == ReportChartType.Gauge ? ReportChartLegend.None
+            : chart.ChartType == ReportChartType.Gauge ? ReportChartLegend.Hidden
             : LegendEntryCount(data) > 1 || chart.Axis == ReportChartAxis.Date ? ReportChartLegend.Bottom
-            : ReportChartLegend.None;
+            : ReportChartLegend.Hidden;
 
     // Eğilim çizgileri de lejantta yer aldığından, gizli olmayan serilerle
     // birlikte sayılır.

@@ -770,14 +770,14 @@ internal static class ReportChartDrawing
         for (int band = 0; band < bands.Length; band++)
         {
             var item = bands[band];
-            var path = Ring(cx, cy, radius, inner, start + sweep * ReportChartGauge.Fraction(chart, item.Low), start + sweep * ReportChartGauge.Fraction(chart, item.High), false);
-            path.Add(new XAttribute("fill", item.Color), new XAttribute("data-chart-gauge-band", band), new XAttribute("data-chart-from", item.Low), new XAttribute("data-chart-to", item.High), new XElement(Svg + "title", ReportChartGauge.Range(item, chart)));
+            var path = Ring(cx, cy, radius, inner, start + sweep * ReportChartGauge.Fraction(chart, item.Lower), start + sweep * ReportChartGauge.Fraction(chart, item.Upper), false);
+            path.Add(new XAttribute("fill", item.Color), new XAttribute("data-chart-gauge-band", band), new XAttribute("data-chart-from", item.Lower), new XAttribute("data-chart-to", item.Upper), new XElement(Svg + "title", ReportChartGauge.Range(item, chart)));
             bandGroup.Add(path);
         }
         svg.Add(bandGroup);
         // An edge label goes at each band's low bound and at the last band's high bound, 9 units
         // outside the ring. Each is anchored by which side of the dial it falls on.
-        foreach (decimal edge in bands.Select(band => band.Low).Append(bands[^1].High))
+        foreach (decimal edge in bands.Select(band => band.Lower).Append(bands[^1].Upper))
         {
             double edgeAngle = start + sweep * ReportChartGauge.Fraction(chart, edge), cosine = Math.Cos(edgeAngle);
             var text = Text(cx + (radius + 9) * cosine, cy + (radius + 9) * Math.Sin(edgeAngle) + 3, ReportChartGauge.Label(chart, edge), 7, cosine > .3 ? "start" : cosine < -.3 ? "end" : "middle");

@@ -32,7 +32,7 @@ internal sealed record ReportChartScale(decimal Min, decimal Max, bool Percent =
     /// Logaritmik eksende sınırlar onun kuvvetlerine yuvarlanır; aksi halde girilen sınırlar
     /// otomatik ölçeğin yerine geçer.
     /// </summary>
-    internal static ReportChartScale For(ReportChartObject chart, ReportChartData data, ReportChartValueAxis axis)
+    internal static ReportChartScale For(ReportChartObject chart, ReportChartData data, ReportChartValueAxis axis = ReportChartValueAxis.Primary)
     {
         var secondary = axis == ReportChartValueAxis.Secondary;
         var requestedMinimum = secondary ? chart.SecondaryAxisMin : chart.PrimaryAxisMin;

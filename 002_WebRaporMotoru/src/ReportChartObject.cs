@@ -48,9 +48,9 @@ public sealed record ReportChartObject : ReportObject
 
     public ReportChartNumberFormat SecondaryNumberFormat { get; init; } = ReportChartNumberFormat.Auto;
 
-    public ReportChartLegend Legend { get; init; } = ReportChartLegend.Automatic;
+    public ReportChartLegend Legend { get; init; } = ReportChartLegend.Auto;
 
-    public ReportChartGrouping Grouping { get; init; } = ReportChartGrouping.Auto;
+    public ReportChartGrouping Grouping { get; init; } = ReportChartGrouping.Clustered;
 
     public string? SizeColumn { get; init; }
 
@@ -60,7 +60,7 @@ public sealed record ReportChartObject : ReportObject
 
     public bool SeriesAverageLine { get; init; }
 
-    public ReportChartLabelContent LabelContent { get; init; } = ReportChartLabelContent.Category;
+    public ReportChartLabelContent LabelContent { get; init; } = ReportChartLabelContent.Value;
 
     public int? LabelDecimals { get; init; }
 
@@ -87,7 +87,7 @@ public sealed record ReportChartObject : ReportObject
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public ReportGanttOptions? Gantt { get; init; }
 
-    public ReportChartTheme Theme { get; init; } = ReportChartTheme.SystemPalette;
+    public ReportChartTheme Theme { get; init; } = ReportChartTheme.Classic;
 
     public string? CustomThemeId { get; init; }
 

@@ -1380,7 +1380,7 @@ public sealed class ReportDataContext
     internal bool HasVisibilityRule(ReportBand band)
         => band.HasVisibilityCondition || _events.Any(rule => rule.Definition.Action == ReportEventAction.Hide
             && rule.Definition.Target == band.Id);
-    internal ReportConditionalFormat? VisualStyle(ReportBand band, string target, int? row,
+    internal ReportConditionalFormat? VisualStyle(ReportBand band, string target, int? row = null,
         ReportGroupScope? scope = null)
     {
         var hide = false;
@@ -1395,8 +1395,8 @@ public sealed class ReportDataContext
                 || definition.Trigger == ReportEventTrigger.GroupEnd && scope is null)
                 continue;
             // Visible-trigger rules are evaluated once on (0,0), independent of row and group.
-            var start = definition.Trigger == ReportEventTrigger.Visible ? 0 : row ?? scope?.Start ?? 0;
-            var count = definition.Trigger == ReportEventTrigger.Visible ? 0 : scope?.Count ?? 1;
+            var start = definition.Trigger == ReportEventTrigger.Preparation ? 0 : row ?? scope?.Start ?? 0;
+            var count = definition.Trigger == ReportEventTrigger.Preparation ? 0 : scope?.Count ?? 1;
             if (!EvaluateEvent(rule, start, count).Applies)
                 continue;
             // Later rules override the text and fill colors, while a hide from any rule stays.

@@ -320,8 +320,8 @@ static partial class ReportDefinitionValidation
                     : Column(sources, profile.DataSourceId, column.Name).Type;
                 if (!ValidName(column.Name, 128) || !ValidName(column.Heading, 128)
                     || !Enum.IsDefined(column.Format)
-                        || ((column.Format is ReportTextFormat.Integer or ReportTextFormat.Decimal2 or ReportTextFormat.Cents
-                                or ReportTextFormat.Percent or ReportTextFormat.CurrencyTry)
+                        || ((column.Format is ReportTextFormat.Number0 or ReportTextFormat.Number2 or ReportTextFormat.Number4
+                                or ReportTextFormat.Percent2 or ReportTextFormat.CurrencyTry)
                             && columnType != ReportValueType.Number)
                         || (column.Format is ReportTextFormat.Date or ReportTextFormat.DateTime)
                             && columnType is not (ReportValueType.Date or ReportValueType.DateTime))
@@ -434,6 +434,156 @@ static partial class ReportDefinitionValidation
         ReportSections.Validate(report, pages);
         ValidateOutputProfiles(report, pages);
     }
+    /// <summary>
+    /// Checks one design page: its size, margins, conditions, label sheet, columns and watermark,
+    /// then every band and object on it. Page, band and object ids join the report's id space.
+    /// Data, header, footer and empty-data bands need a source of their own; group bands need their
+    /// group, and a child band names another band of the same page.
+    /// </summary>
+    static void ValidatePage(ReportPage page, HashSet<string> ids, Dictionary<string, ReportDataSource> sources,
+        Dictionary<string, ReportGroupDefinition> groups, Dictionary<string, ReportParameterDefinition> parameters,
+        Dictionary<string, ReportConditionDefinition> conditions, ReportVariables variables,
+        IReadOnlyDictionary<string, ReportRunningField> running, HashSet<string> resources, ReportRelation[] relations,
+        ReportFontSet fonts, ref int embeddedFontBytes)
+    {
+        AddId(ids, page.Id);
+        if (page.Name == null || page.Name.Length > 100 || page.Name.Length > 0 && !ValidName(page.Name, 100)
+            || page.Width <= 0 || page.Width > MaxPageSize || page.Height <= 0 || page.Height > MaxPageSize
+            || page.Guides == null || page.Guides.Any(guide => guide == null) || page.Bands == null || page.Bands.Length > 64)
+            Fail("Tasarım sayfasının adı, boyutu ve bantları geçerli olmalı.");
+        Insets(page.Margins);
+        if (page.ContentWidth <= 0 || page.ContentHeight <= 0)
+            Fail("Sayfa kenar boşlukları yazılabilir bir alan bırakmalı.");
+        if (page.SkipWhenEmptySourceId != null && !sources.ContainsKey(page.SkipWhenEmptySourceId)
+            || page.PageNumberStart is < 0 or > 1000000)
+            Fail("Sayfanın boş kaynak koşulu veya başlangıç sayfa numarası geçersiz.");
+        // Page conditions have no source, as in PageVisible.
+        Visibility(page.VisibleWhen, page.VisibleConditionId, null);
+        // Labels fill a grid of equal slots that must fit the writable area; FirstSlot is 1-based.
+        if (page.Labels is { } labels && (labels.Columns < 1 || labels.Rows < 1 || labels.Width <= 0 || labels.Height <= 0
+            || labels.GapX < 0 || labels.GapY < 0 || labels.FirstSlot < 1 || labels.FirstSlot > labels.Columns * labels.Rows
+            || labels.Columns * labels.Width + (labels.Columns - 1) * labels.GapX > page.ContentWidth
+            || labels.Rows * labels.Height + (labels.Rows - 1) * labels.GapY > page.ContentHeight))
+            Fail("Etiket yerleşimi sayfanın yazılabilir alanına sığmalı.");
+        if (page.Columns is { } columns && (columns.Count is < 1 or > 12 || columns.Gap < 0 || page.ColumnWidth <= 0))
+            Fail("Sayfa sütunları 1–12 adet olmalı ve sütun genişliği pozitif kalmalı.");
+        if (page.Watermark is { } mark) ValidateWatermark(mark, resources, fonts);
+        foreach (var band in page.Bands)
+        {
+            if (band == null || band.Objects == null || !Enum.IsDefined(band.Kind) || band.MinHeight < 0 || band.MinHeight > MaxPageSize)
+                Fail("Bant türü, yüksekliği ve nesneleri geçerli olmalı.");
+            AddId(ids, band.Id);
+            var group = band.GroupId == null ? null : groups.GetValueOrDefault(band.GroupId);
+            if (band.DataSourceId != null && !sources.ContainsKey(band.DataSourceId)
+                || band.DataSourceId == null && band.Kind is ReportBandKind.Data or ReportBandKind.DataHeader or ReportBandKind.DataFooter or ReportBandKind.NoData
+                || (band.Kind is ReportBandKind.GroupHeader or ReportBandKind.GroupFooter) != (band.GroupId != null)
+                || band.GroupId != null && (group == null || band.DataSourceId != null && band.DataSourceId != group.DataSourceId))
+                Fail($"'{band.Id}' bandının veri kaynağı veya grubu geçersiz.");
+            if ((band.Kind == ReportBandKind.Child) != (band.ParentBandId != null)
+                || band.ParentBandId != null && !page.Bands.Any(item => item != band && item?.Id == band.ParentBandId))
+                Fail($"'{band.Id}' alt bandı aynı sayfadaki başka bir banda bağlanmalı.");
+            Color(band.Fill); Color(band.AlternateFill);
+            var sourceId = band.DataSourceId ?? group?.DataSourceId;
+            Visibility(band.VisibleWhen, band.VisibleConditionId, sourceId);
+            foreach (var item in band.Objects)
+            {
+                if (item == null || item.X < 0 || item.Y < 0 || item.Width <= 0 || item.Height <= 0
+                    || item.X + item.Width > MaxPageSize || item.Y + item.Height > MaxPageSize
+                    || item.PrintOn != null && item.PrintOn.Any(condition => !Enum.IsDefined(condition)))
+                    Fail("Nesnenin konumu, boyutu veya basım koşulu geçersiz.");
+                AddId(ids, item.Id);
+                Color(item.Fill);
+                if (item.Stroke is { } stroke)
+                {
+                    Color(stroke.Color, true);
+                    if (stroke.Width is <= 0 or > 20) Fail("Çizgi kalınlığı 0 ile 20 mm arasında olmalı.");
+                }
+                // Row rules are matched on the band's own data rows, so they need a sourced band.
+                if (item.ConditionalRules.Any())
+                {
+                    if (band.DataSourceId == null) Fail($"'{item.Id}' koşullu biçimi için veri kaynağına bağlı bir bant gerekli.");
+                    foreach (var rule in item.ConditionalRules)
+                        ValidateRule(rule ?? throw new InvalidDataException("Koşullu biçim eksik."), sources[band.DataSourceId], parameters.Values,
+                            conditions, variables, item is ReportTextObject or ReportLineObject, true);
+                }
+                switch (item)
+                {
+                    case ReportTextObject text:
+                        ValidateText(text, band, sources, parameters, groups, variables, running, fonts);
+                        break;
+                    case ReportTableObject table when table.Grid is { } grid:
+                        if (band.Kind != ReportBandKind.Data || table.DataSourceId != band.DataSourceId)
+                            Fail("Tablo kendi sorgusunun detay bandında kullanılmalı.");
+                        Color(table.AlternateFill);
+                        ValidateGrid(table, grid, band, sources, parameters, groups, variables, running, resources, fonts, conditions);
+                        if (table.DynamicColumns != null) ValidateDynamicColumns(table, page, band, sources, relations);
+                        break;
+                    case ReportTableObject table:
+                        if (table.DynamicColumns != null) ValidateDynamicColumns(table, page, band, sources, relations);
+                        ValidateTable(table, band, sources);
+                        break;
+                    case ReportMatrixObject matrix:
+                        Column(sources, matrix.DataSourceId, matrix.RowColumn);
+                        Column(sources, matrix.DataSourceId, matrix.ColumnColumn);
+                        if (!Enum.IsDefined(matrix.Aggregation) || matrix.Aggregation != ReportChartAggregation.Count
+                            && Column(sources, matrix.DataSourceId, matrix.ValueColumn).Type != ReportValueType.Number)
+                            Fail("Çapraz tablo toplamı ve ortalaması için sayısal bir değer alanı seçin.");
+                        if (matrix.Layout is { } layout) ValidateMatrix(matrix, layout, sources);
+                        break;
+                    case ReportChartObject chart:
+                        ValidateChart(chart, sources);
+                        break;
+                    case ReportCodeObject code:
+                        if (!Enum.IsDefined(code.CodeType)) Fail("Barkod türü geçersiz.");
+                        ValidateTextBinding(code.Value, ReportTextFormat.General, band, sources, parameters, groups, variables, running);
+                        break;
+                    case ReportImageObject image:
+                        // A column image falls back to the resource, so at least one must be given.
+                        if (!Enum.IsDefined(image.Sizing) || image.ResourceId == null
+                            || image.ResourceId.Length > 0 && !resources.Contains(image.ResourceId)
+                            || image.ResourceId.Length == 0 && image.ImageColumn == null)
+                            Fail($"'{item.Id}' resmi raporun resim kaynaklarında bulunamadı.");
+                        if (image.ImageColumn != null) Column(sources, band.DataSourceId, image.ImageColumn);
+                        break;
+                    case ReportSubreportObject:
+                        // Only report-summary bands link subreport pages (ReportSections).
+                        if (band.Kind != ReportBandKind.ReportSummary) Fail("Alt rapor yalnız rapor özeti bandına eklenebilir.");
+                        break;
+                    case ReportLineObject line:
+                        if (!Enum.IsDefined(line.Direction)) Fail("Çizgi yönü geçersiz.");
+                        break;
+                    case ReportRectangleObject rectangle:
+                        if (!Enum.IsDefined(rectangle.Shape)) Fail("Kutu şekli geçersiz.");
+                        break;
+                    case ReportShapeObject shape:
+                        ValidateShape(shape);
+                        break;
+                    case ReportCheckBoxObject box:
+                        ValidateCheckBox(box, band, sources, parameters, groups, variables, running);
+                        break;
+                    case ReportSparklineObject sparkline:
+                        ValidateSparkline(sparkline, band, sources);
+                        break;
+                    case ReportProgressObject bar:
+                        ValidateProgress(bar, band, sources, parameters, groups, variables, running);
+                        break;
+                    case ReportContainerObject container:
+                        ValidateContainer(container);
+                        break;
+                }
+                if (item.Action != null) ValidateAction(item, band, sources, parameters, groups, variables, running);
+            }
+            ValidateContainerMembers(band);
+        }
+
+        // A condition is written inline or shared, and compiles against its source's columns.
+        void Visibility(string? inline, string? reference, string? sourceId)
+        {
+            if (ReportExpressions.ResolveCondition(conditions, inline, reference, sourceId) is { } resolved)
+                ReportExpressions.Condition(resolved.Condition, resolved.Source is { } owner ? Column(sources, owner, null) is var _ ? [] : [] : [],
+                    parameters.Values, variables.Types(resolved.Source));
+        }
+    }
     static void ValidateOutputProfiles(ReportDefinition report, ReportPage[] pages)
     {
         if (report.OutputProfiles.Length > 24) Fail("En fazla 24 çıktı profili kullanılabilir.");
@@ -531,7 +681,7 @@ static partial class ReportDefinitionValidation
         foreach (var axis in layout.Rows.Concat(layout.Columns))
             if (axis == null || !Enum.IsDefined(axis.Group)
                 || Column(sources, matrix.DataSourceId, axis.Column).Type is not (ReportValueType.Date or ReportValueType.DateTime)
-                    && axis.Group != ReportMatrixDateGroup.None)
+                    && axis.Group != ReportMatrixDateGroup.Value)
                 Fail("Ay ve gün gruplaması yalnız tarih alanlarında kullanılabilir.");
         foreach (var measure in layout.Measures)
         {
@@ -704,7 +854,7 @@ static partial class ReportDefinitionValidation
                     {
                         // Formulas in the detail row use detail scope; header and footer rows use
                         // grid scope.
-                        var scope = context.Kind == ReportBandKind.Data ? ReportVariableScope.Detail : ReportVariableScope.Grid;
+                        var scope = context.Kind == ReportBandKind.Data ? ReportVariableScope.Row : ReportVariableScope.Report;
                         type = ReportExpressions.VariableFormula(formula, owner.Columns,
                             [.. parameters.Values], scope, new ReportLookupCatalog(sources, [.. parameters.Values])).Type;
                         ValidateFormat(cell.Format, type);
@@ -911,8 +1061,8 @@ static partial class ReportDefinitionValidation
     /// </summary>
     internal static void ValidateFormat(ReportTextFormat format, ReportValueType? type)
     {
-        if ((format is ReportTextFormat.Integer or ReportTextFormat.Decimal2 or ReportTextFormat.Cents
-            or ReportTextFormat.Percent or ReportTextFormat.CurrencyTry) && type != ReportValueType.Number)
+        if ((format is ReportTextFormat.Number0 or ReportTextFormat.Number2 or ReportTextFormat.Number4
+            or ReportTextFormat.Percent2 or ReportTextFormat.CurrencyTry) && type != ReportValueType.Number)
             Fail("Sayı biçimi sayısal içerik gerektirir.");
         if ((format is ReportTextFormat.Date or ReportTextFormat.DateTime)
             && type is not (ReportValueType.Date or ReportValueType.DateTime))
@@ -1353,7 +1503,7 @@ static partial class ReportDefinitionValidation
         {
             if (value?.Kind is not (ReportValueKind.Literal or ReportValueKind.Field or ReportValueKind.Parameter or ReportValueKind.Aggregate or ReportValueKind.First))
                 Fail("İlerleme çubuğu sayısal sabit, veri alanı, parametre veya özet değeri kullanmalı.");
-            ValidateTextBinding(value!, value!.Kind == ReportValueKind.Literal ? ReportTextFormat.General : ReportTextFormat.Decimal2, band, sources, parameters, groups, variables, running);
+            ValidateTextBinding(value!, value!.Kind == ReportValueKind.Literal ? ReportTextFormat.General : ReportTextFormat.Number2, band, sources, parameters, groups, variables, running);
             if (value.Kind == ReportValueKind.Literal && (ReportNumber.Parse(value.Text) == null))
                 Fail("İlerleme çubuğu sabiti geçerli bir sayı olmalı.");
         }

@@ -146,7 +146,7 @@ internal sealed partial class ReportDynamicTable
 
     private Category CategoryFor(string value) => _settings.Axis switch
     {
-        ReportDynamicAxis.Text => value.Length <= 120 ? new Category(value, null, value)
+        ReportDynamicAxis.Category => value.Length <= 120 ? new Category(value, null, value)
             : throw new InvalidDataException("Dinamik sütun kategorisi 120 karakteri aşıyor."),
         _ => ReportDates.Date(value) is { } date ? new Category(date.ToString("yyyy-MM", CultureInfo.InvariantCulture),
             date.ToString("yyyy", CultureInfo.InvariantCulture),
@@ -162,6 +162,26 @@ internal sealed partial class ReportDynamicTable
         Cells = [.. row.Cells, .. Enumerable.Range(FixedCount, _categories.Length * _settings.Measures.Length)
         .Select(index => new ReportGridCell(index, null, null, 1, 1, _settings.Measures[(index - FixedCount) % _settings.Measures.Length].Format))]
     };
+    /// <summary>
+    /// Adds the group headings to the header rows. With one measure or compact headers each pivot
+    /// column gets its group (and measure) in the last header row; otherwise the group label spans
+    /// its measures above a row of measure headings, and a one-row header grows that second row.
+    /// </summary>
+    private ReportGridRow[] Header(ReportGridRow[] header)
+    {
+        if (header.Length == 0) return header;
+        int measures = _settings.Measures.Length;
+        string Group(int index) => _categories[index].Parent is null ? _categories[index].Label : $"{_categories[index].Parent} {_categories[index].Label}";
+        if (_settings.CompactHeaders || measures == 1)
+            return [.. header[..^1], header[^1] with { Cells = [.. header[^1].Cells, .. Enumerable.Range(0, _categories.Length * measures)
+                .Select(column => Label(FixedCount + column, measures == 1 ? Group(column) : $"{Group(column / measures)} {_settings.Measures[column % measures].Heading}"))] }];
+        ReportGridCell[] groups = [.. Enumerable.Range(0, _categories.Length).Select(index => Label(FixedCount + index * measures, Group(index), measures))];
+        ReportGridCell[] headings = [.. Enumerable.Range(0, _categories.Length * measures).Select(column => Label(FixedCount + column, _settings.Measures[column % measures].Heading))];
+        // A one-row header keeps its fixed headings over both rows.
+        if (header.Length == 1)
+            return [header[0] with { Cells = [.. header[0].Cells.Select(cell => cell with { RowSpan = cell.RowSpan + 1 }), .. groups] }, new(header[0].Height, headings)];
+        return [.. header[..^2], header[^2] with { Cells = [.. header[^2].Cells, .. groups] }, header[^1] with { Cells = [.. header[^1].Cells, .. headings] }];
+    }
     private static ReportGridCell Label(int index, string text, int span = 1) => new(index,
         new ReportValueBinding { Kind = ReportValueKind.Literal, Text = text }, null, span, 1,
         ReportTextFormat.General, null, HeaderColor);

@@ -110,7 +110,7 @@ internal static class ReportVisualEvents
             var compiledCondition = condition is { Length: > 0 } ?
                 ReportExpressions.Condition(condition, definitions, report.Parameters, variables.Types(source)) : null;
             Func<ReportExpressions.Evaluation, object?>? compiledValue = null;
-            if (entry.Action == ReportEventAction.Styling)
+            if (entry.Action == ReportEventAction.SetVariable)
             {
                 // Styling targets a variable; the indexer throws if the name is unknown.
                 var target = variables[entry.Target];

@@ -278,7 +278,7 @@ internal static partial class ReportExpressions
 
     /// <summary>A filter is written either inline or as a reference to a shared condition, never both; a shared
     /// condition bound to another data source is refused.</summary>
-    public static (string Expression, string SourceId)? ResolveCondition(IReadOnlyDictionary<string, ReportConditionDefinition> conditions, string? inline, string? reference, string sourceId)
+    public static (string Condition, string? Source)? ResolveCondition(IReadOnlyDictionary<string, ReportConditionDefinition> conditions, string? inline, string? reference, string? sourceId = null)
     {
         // With no shared reference, the inline text binds to this source, or there is no filter at
         // all.
@@ -1177,7 +1177,7 @@ internal static partial class ReportExpressions
             // Dividing by a one written with 28 decimal places changes only the scale of an
             // average or standard deviation, never its value. A missing aggregate, or one without
             // a number, gives null.
-            return new(ReportValueType.Number, row => row.Aggregate!(function, column, percentile)?.Number is { } number ? function is ReportAggregateFunction.Average or ReportAggregateFunction.StdDev ? number / 1.0000000000000000000000000000m : number : null, (row, format) => ReportDataContext.FormatAggregate(row.Aggregate!(function, column, percentile), format));
+            return new(ReportValueType.Number, row => row.Aggregate!(function, column, percentile)?.Number is { } number ? function is ReportAggregateFunction.Average or ReportAggregateFunction.StdDev ? number / 1.0000000000000000000000000000m : number : null, Formatted: (row, format) => ReportDataContext.FormatAggregate(row.Aggregate!(function, column, percentile), format));
         }
 
         private bool StartsCall(string name)

@@ -7,4 +7,4 @@ namespace WebRaporMotoru;
 /// <summary>
 /// Type may be null, so readers must handle a step without a value type.
 /// </summary>
-public sealed record ReportFormulaStep(string Expression, string Value, ReportValueType? Type, string State, int Position);
+public sealed record ReportFormulaStep(string Expression, string Value, ReportValueType? Type, string State, int Position = 0);

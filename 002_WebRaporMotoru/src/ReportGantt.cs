@@ -18,7 +18,7 @@ internal static class ReportGantt
         // Binary columns never match, so a binary column with the right name counts as missing.
         ReportValueType? Type(string? name) => columns.FirstOrDefault(column => column.Name == name && !column.Binary)?.Type;
         // Every chart setting the Gantt layout does not use must be left unset.
-        if (chart.Gantt is null || chart.Axis != ReportChartValueAxis.Primary
+        if (chart.Gantt is null || chart.Axis != ReportChartAxis.Category
             || chart.AdditionalSeries is not { Length: 0 } || chart.SeriesAxis != ReportChartValueAxis.Primary
             || chart.SeriesForm != ReportChartSeriesForm.Automatic || chart.SeriesAverageLine || chart.SeriesTrendline
             || chart.ValueColumn is not null || chart.SizeColumn is not null || chart.BinWidth is not null || chart.GaugeBands is not { Length: 0 }
@@ -82,7 +82,7 @@ internal static class ReportGantt
         var categories = tasks.Select(task => new ReportChartCategory(task.Label)).ToArray();
         var series = new ReportChartValues[]
         {
-            new("Başlangıç", ReportChartAggregation.Sum, tasks.Select(task => (decimal?)Serial(task.Start)).ToArray()) { SuppressLabels = true },
+            new("Başlangıç", ReportChartAggregation.Sum, tasks.Select(task => (decimal?)Serial(task.Start)).ToArray()) { Hidden = true },
             new("Tamamlanan", ReportChartAggregation.Sum, tasks.Select(task => (decimal?)(task.Days * task.Progress / 100)).ToArray(), ReportChartValueAxis.Primary,
                 chart.SeriesColor ?? theme?.FirstOrDefault() ?? "#226B70"),
             new("Kalan", ReportChartAggregation.Sum, tasks.Select(task => (decimal?)(task.Days * (100 - task.Progress) / 100)).ToArray(), ReportChartValueAxis.Primary, Remaining)

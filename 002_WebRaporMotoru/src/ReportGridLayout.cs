@@ -58,8 +58,7 @@ internal static class ReportGridLayout
             {
                 // A hidden cell still occupies its slot and keeps its fill, but it shows empty
                 // text.
-                value.Raw = null;
-                value.Display = "";
+                value = value with { Raw = null, Display = "" };
             }
             // Numbers are right-aligned only when the cell has no style of its own.
             var style = cell.Style ?? DefaultStyle(table, header) with { Alignment = value.Type == ReportValueType.Number ? ReportHorizontalAlignment.Right : ReportHorizontalAlignment.Left };

@@ -204,7 +204,7 @@ internal static partial class ReportHtmlText
             face ??= new();
             return new(
                 value.Length > 0 && template ? new() { Kind = ReportValueKind.Expression, Text = value, DataSourceId = dataSourceId } : new() { Kind = ReportValueKind.Literal, Text = value },
-                ReportTextFormat.Normal,
+                ReportTextFormat.General,
                 FontSize: face.Size, Bold: face.Bold ? true : null, Italic: face.Italic ? true : null,
                 Color: face.Color, Underline: face.Underline, Link: face.Link, Strikethrough: face.Strike);
         }
@@ -334,7 +334,7 @@ internal static partial class ReportHtmlText
                     TopLevel(name);
                     EndImplicit();
                     _block = Block.List;
-                    _listKind = name == "ul" ? ReportParagraphKind.Bulleted : ReportParagraphKind.Numbered;
+                    _listKind = name == "ul" ? ReportParagraphKind.Bullet : ReportParagraphKind.Numbered;
                     break;
                 case "li":
                     // A <li> must be a direct child of ul or ol, not wrapped in an inline tag.

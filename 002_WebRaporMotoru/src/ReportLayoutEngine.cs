@@ -143,7 +143,7 @@ public static class ReportLayoutEngine
                 // The current page is the printed number, which PageNumberStart can offset, while
                 // pageCount is the physical page total. A report of three pages starting at 5
                 // shows 5 of 3 on its first page.
-                var value = data.Resolve(text, currentPage: physical.PrintedNumber, pageCount: pages.Count,
+                var value = data.Resolve(text, null, null, pageNumber: physical.PrintedNumber, pageCount: pages.Count,
                     sectionPageCount: physical.SectionPageCount);
                 var layout = await measurer.TextAsync(text, value);
                 // The small tolerance absorbs decimal rounding in measured heights. A counter that

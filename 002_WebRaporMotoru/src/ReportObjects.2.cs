@@ -59,11 +59,13 @@ public sealed record ReportTextRun(
     {
         // Changes go to a copy, so the caller's base style is never altered; each run setting left
         // null falls back to the base value.
-        var result = style with { };
-        result.FontSizePt = FontSizePt ?? style.FontSizePt;
-        result.Bold = Bold ?? style.Bold;
-        result.Italic = Italic ?? style.Italic;
-        result.Color = Color ?? style.Color;
+        var result = style with
+        {
+            FontSizePt = FontSizePt ?? style.FontSizePt,
+            Bold = Bold ?? style.Bold,
+            Italic = Italic ?? style.Italic,
+            Color = Color ?? style.Color,
+        };
         return result;
     }
 }

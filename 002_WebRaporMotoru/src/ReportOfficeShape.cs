@@ -98,11 +98,11 @@ internal static class ReportOfficeShape
             path);
     }
 
-    internal static XElement Solid(string? color) => color is null
+    internal static XElement Solid(string? color = null) => color is null
         ? new XElement(Drawing + "noFill")
         : new XElement(Drawing + "solidFill", Color(color));
 
-    internal static XElement Outline(ReportStroke? stroke, ReportStrokeStyle style = ReportStrokeStyle.Solid)
+    internal static XElement Outline(ReportStroke? stroke = null, ReportStrokeStyle style = ReportStrokeStyle.Solid)
     {
         // A null stroke writes an a:ln holding noFill, so no outline is drawn.
         if (stroke is null) return new XElement(Drawing + "ln", Solid(null));

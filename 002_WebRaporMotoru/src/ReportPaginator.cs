@@ -210,7 +210,7 @@ internal sealed class ReportPaginator
             var layout = flow[future].Layout;
             // Only an unbroken run of keep-together footers and summaries counts; the first other
             // band ends it.
-            if (layout.Definition.Kind is not (ReportBandKind.GroupFooter or ReportBandKind.DataFooter or ReportBandKind.Summary) || !layout.Definition.KeepTogether) break;
+            if (layout.Definition.Kind is not (ReportBandKind.GroupFooter or ReportBandKind.DataFooter or ReportBandKind.ReportSummary) || !layout.Definition.KeepTogether) break;
             total += layout.Height;
         }
         return total;

@@ -109,6 +109,17 @@ public static partial class ReportStyles
     }
 
     /// <summary>
+    /// Checks one style version before it is saved, packaged or bound: a real id, version 1 or
+    /// later, a name of up to 100 characters, colours as '#RRGGBB' and no negative border width.
+    /// </summary>
+    public static void Validate(ReportStyleVersion style)
+    {
+        if (style is null || style.Id == Guid.Empty || style.Version < 1 || !ReportDefinitionValidation.ValidName(style.Name, 100)
+            || !Color(style.TextColor) || !Color(style.FillColor) || !Color(style.BorderColor) || style.BorderWidth is < 0)
+            throw new InvalidDataException("Stil sürümü geçersiz.");
+    }
+
+    /// <summary>
     /// Border colour and width must both be set. If only one is set, the original stroke is kept.
     /// </summary>
     private static ReportStroke Stroke(ReportObject original, ReportStyleVersion style)

@@ -18,4 +18,7 @@ internal readonly record struct ReportTableCell(
             return ReportDataContext.Format(Value, Type, Format);
         }
     }
+
+    /// <summary>A number cell whose Value parses exactly; exporters then write the parsed number.</summary>
+    internal bool IsNumber => Type == ReportValueType.Number && Value is not null && ReportNumber.Parse(Value) is not null;
 }

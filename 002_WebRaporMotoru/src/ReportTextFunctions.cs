@@ -203,6 +203,16 @@ internal static partial class ReportTextFunctions
                string.Concat(elements.Skip(masked));
     }
 
+    // One compiled regex per pattern text, bounded in length and run time; a pattern .NET rejects
+    // is a formula error, not a crash.
+    private static Regex Pattern(string pattern, string function)
+    {
+        if (pattern.Length > MaxPattern)
+            throw new InvalidDataException($"{function} deseni en fazla {MaxPattern} karakter olabilir.");
+        try { return Compiled.GetOrAdd(pattern, item => new Regex(item, RegexOptions.CultureInvariant, MatchTimeout)); }
+        catch (ArgumentException exception) { throw new InvalidDataException(function + " deseni geçersiz.", exception); }
+    }
+
     private static T Guard<T>(string function, Func<T> run)
     {
         // Only timeouts are translated; other exceptions pass through unchanged.

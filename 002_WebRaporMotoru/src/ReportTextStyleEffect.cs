@@ -11,7 +11,7 @@ public sealed record ReportTextLayoutOptions
     public int Rotation { get; init; }
     public bool ShrinkToFit { get; init; }
     public decimal MinFontSizePt { get; init; } = 4M;
-    public ReportTextWrap Wrap { get; init; } = ReportTextWrap.Wrap;
+    public ReportTextWrap Wrap { get; init; } = ReportTextWrap.Word;
     public decimal FirstLineIndent { get; init; }
     public decimal LetterSpacingPt { get; init; }
 }

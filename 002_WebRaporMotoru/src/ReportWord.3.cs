@@ -18,7 +18,7 @@ public static partial class ReportWord
         private Run Image(OpenXmlPart parent, ReportImageObject image)
         {
             // Single throws when the resource id is missing or duplicated.
-            var resource = frw.Single(resource => resource.Id == image.ResourceId);
+            var resource = resources.Single(resource => resource.Id == image.ResourceId);
             // Every media type other than image/png is stored as JPEG.
             return Picture(parent, resource.Data, resource.MediaType == "image/png" ? ImagePartType.Png : ImagePartType.Jpeg, image.Width, image.Height, "Resim", resourceKey: resource.Id);
         }
@@ -109,16 +109,16 @@ public static partial class ReportWord
             if (element.Name.LocalName is "line" or "polyline")
             {
                 var points = element.Name.LocalName == "line"
-                    ? [(fsg("x1"), fsg("y1")), (fsg("x2"), fsg("y2"))]
+                    ? [(EmuAttribute("x1"), EmuAttribute("y1")), (EmuAttribute("x2"), EmuAttribute("y2"))]
                     : ((string)element.Attribute("points")!).Split(' ').Select(point => { var parts = point.Split(','); return (ReportOfficeShape.Emu(decimal.Parse(parts[0], CultureInfo.InvariantCulture)), ReportOfficeShape.Emu(decimal.Parse(parts[1], CultureInfo.InvariantCulture))); }).ToArray();
                 // Paths span the whole group, so left and top stay 0.
                 geometry = ReportOfficeShape.Path(width, height, false, points);
             }
             else if (element.Name.LocalName == "circle")
             {
-                var radius = fsg("r");
-                left = fsg("cx") - radius;
-                top = fsg("cy") - radius;
+                var radius = EmuAttribute("r");
+                left = EmuAttribute("cx") - radius;
+                top = EmuAttribute("cy") - radius;
                 // The circle becomes its bounding box. For cx 50, cy 30 and r 10, that is left 40,
                 // top 20 and size 20.
                 width = height = radius * 2;
@@ -126,23 +126,39 @@ public static partial class ReportWord
             }
             else
             {
-                left = fsg("x"); top = fsg("y"); width = fsg("width"); height = fsg("height");
+                left = EmuAttribute("x"); top = EmuAttribute("y"); width = EmuAttribute("width"); height = EmuAttribute("height");
                 geometry = ReportOfficeShape.Preset("rect");
             }
             // An outline is built only when a stroke colour is present.
-            var stroke = fsh("stroke") is string strokeColor ? new ReportStroke(strokeColor, fsf("stroke-width")) : null;
+            var stroke = ColorAttribute("stroke") is string strokeColor ? new ReportStroke(strokeColor, DecimalAttribute("stroke-width")) : null;
             return new XElement(WordShapeNs + "wsp",
                 new XElement(WordShapeNs + "cNvPr", new XAttribute("id", ++_imageId), new XAttribute("name", FormattableString.Invariant($"{name} öğesi {index + 1}"))),
                 new XElement(WordShapeNs + "cNvSpPr"),
-                new XElement(WordShapeNs + "spPr", ReportOfficeShape.Transform(left, top, width, height), geometry, ReportOfficeShape.Solid(fsh("fill")), ReportOfficeShape.Outline(stroke, element.Attribute("stroke-dasharray") is null ? ReportStrokeStyle.Solid : ReportStrokeStyle.Dashed)),
+                new XElement(WordShapeNs + "spPr", ReportOfficeShape.Transform(left, top, width, height), geometry, ReportOfficeShape.Solid(ColorAttribute("fill")), ReportOfficeShape.Outline(stroke, element.Attribute("stroke-dasharray") is null ? ReportStrokeStyle.Solid : ReportStrokeStyle.Dashed)),
                 new XElement(WordShapeNs + "bodyPr"));
+
+            decimal DecimalAttribute(string key)
+            {
+                // A missing attribute reads as 0.
+                return (decimal?)element.Attribute(key) ?? 0;
+            }
+            long EmuAttribute(string key)
+            {
+                return ReportOfficeShape.Emu(DecimalAttribute(key));
+            }
+            string? ColorAttribute(string key)
+            {
+                string? output = (string?)element.Attribute(key);
+                // "none" means no colour.
+                return output is null or "none" ? null : output;
+            }
         }
 
 
 
         private Run RotatedText(PreparedObject item, ReportTextObject model, OpenXmlPart part)
         {
-            var paragraphs = (item.TextParagraphs is null ? [ReportWord.Text(item, part, fry)] : Rich(item.TextParagraphs, model.Style, part).ToArray());
+            var paragraphs = (item.TextParagraphs is null ? [ReportWord.Text(item, part, fonts)] : Rich(item.TextParagraphs, model.Style, part).ToArray());
             // Paragraph styling is applied here only to rich paragraphs.
             if (item.TextParagraphs is not null) foreach (var paragraph in paragraphs) ReportWordText.Apply(paragraph, model);
             var width = ReportOfficeShape.Emu(model.Width);
@@ -211,7 +227,7 @@ public static partial class ReportWord
         /// one image part. It uses invariant formatting, so the decimal values do not depend on the
         /// culture.
         /// </summary>
-        private async Task<Run> ShapeAsync(OpenXmlPart parent, ReportRectangleObject shape) => Picture(parent, await frz.RenderShapeAsync(shape), ImagePartType.Png, shape.Width, shape.Height, shape.Shape.ToString(), resourceKey: FormattableString.Invariant($"shape:{shape.Shape}:{shape.Width}:{shape.Height}:{shape.Fill}:{shape.Stroke?.Color}:{shape.Stroke?.Width}"));
+        private async Task<Run> ShapeAsync(OpenXmlPart parent, ReportRectangleObject shape) => Picture(parent, await barcodes.RenderShapeAsync(shape), ImagePartType.Png, shape.Width, shape.Height, shape.Shape.ToString(), resourceKey: FormattableString.Invariant($"shape:{shape.Shape}:{shape.Width}:{shape.Height}:{shape.Fill}:{shape.Stroke?.Color}:{shape.Stroke?.Width}"));
 
         private Run NativeShape(ReportShapeObject shape) => InlineShape(shape, new XElement(WordShapeNs + "wsp", new XElement(WordShapeNs + "cNvSpPr"), ReportOfficeShape.Properties(WordShapeNs + "spPr", shape), new XElement(WordShapeNs + "bodyPr")));
     }

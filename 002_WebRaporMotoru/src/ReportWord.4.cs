@@ -57,7 +57,7 @@ public static partial class ReportWord
         {
             // Without a prepared symbol an empty run is returned, so the caller still gets a run.
             if (symbol is null) return new Run();
-            byte[] bytes = await frz.RenderAsync(code, symbol);
+            byte[] bytes = await barcodes.RenderAsync(code, symbol);
             return Picture(parent, bytes, ImagePartType.Png, code.Width, code.Height, $"Barkod {code.CodeType}");
         }
 
@@ -71,18 +71,18 @@ public static partial class ReportWord
             if (watermark.Text is null)
             {
                 // Single throws when the resource is missing or duplicated.
-                ReportResource source = frw.Single(item => item.Id == watermark.ResourceId);
+                ReportResource source = resources.Single(item => item.Id == watermark.ResourceId);
                 var (sourceWidth, sourceHeight) = ReportDefinitionValidation.ValidateImage(source);
                 // Keeps the source aspect ratio. An 80-wide watermark from a 400×200 image is 40
                 // high.
-                decimal height = watermark.ImageWidth * sourceHeight / sourceWidth;
+                decimal imageHeight = watermark.ImageWidth * sourceHeight / sourceWidth;
                 return new Paragraph(Picture(
                     header, source.Data, source.MediaType == "image/png" ? ImagePartType.Png : ImagePartType.Jpeg,
-                    watermark.ImageWidth, height, "Resim filigranı", position: (centerX - watermark.ImageWidth / 2, centerY - height / 2), codeResource: source.Id, watermark: watermark));
+                    watermark.ImageWidth, imageHeight, "Resim filigranı", position: (centerX - watermark.ImageWidth / 2, centerY - imageHeight / 2), resourceKey: source.Id, watermark: watermark));
             }
 
             var style = new ReportTextStyle { FontSizePt = watermark.FontSizePt, Bold = watermark.Bold, Color = watermark.Color, Alignment = ReportHorizontalAlignment.Center };
-            Paragraph paragraph = Paragraph(watermark.Text, style, fry.OfficeName(watermark.FontFamily, "Arial"));
+            Paragraph paragraph = Paragraph(watermark.Text, style, fonts.OfficeName(watermark.FontFamily, "Arial"));
             // No spacing after keeps the paragraph within the box height of 1.4 times the font
             // size.
             paragraph.ParagraphProperties!.SpacingBetweenLines!.After = "0";
@@ -107,48 +107,6 @@ public static partial class ReportWord
                     new XAttribute("bIns", 0), new XAttribute("anchor", "ctr"), new XAttribute("wrap", "none")));
             return new Paragraph(DrawGraphic("Metin filigranı", width, height, textBox,
                 (centerX - width / 2, centerY - height / 2, watermark.Layer == ReportWatermarkLayer.Behind)));
-        }
-
-        private void AddRow((decimal Width, Paragraph Content, string? Fill)[] cells, bool isHeader, decimal[]? grid = null)
-        {
-            // A grid-based table is never continued; the next row starts a new table.
-            if (_gridTableId is not null)
-            {
-                _table = null;
-                _gridTableId = null;
-            }
-            grid ??= cells.Select(cell => cell.Width).ToArray();
-            if (_table is null)
-            {
-                // The column grid is fixed when the table is created. Later grids only size spans.
-                _table = new Table(new TableProperties(
-                    new TableWidth { Type = TableWidthUnitValues.Auto, Width = "0" },
-                    new TableBorders(
-                        new BottomBorder { Val = BorderValues.Single, Size = 4, Color = "C1CAD6" },
-                        new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4, Color = "DCE3EC" })),
-                    new TableGrid(grid.Select(width => new GridColumn { Width = Number(Twips(width)) })));
-                _body.Append(_table);
-            }
-            var row = new TableRow();
-            // Header rows repeat at the top of each page the table crosses.
-            if (isHeader) row.Append(new TableRowProperties(new TableHeader()));
-            int columnIndex = 0;
-            foreach ((decimal width, Paragraph content, string? fill) in cells)
-            {
-                var cellProperties = new TableCellProperties(new TableCellWidth
-                {
-                    Width = Number(Twips(width)),
-                    Type = TableWidthUnitValues.Dxa
-                });
-                int start = columnIndex;
-                decimal consumed = 0;
-                while (columnIndex < grid.Length && consumed + .00001M < width) consumed += grid[columnIndex++];
-                // A gridSpan is written only when the cell covers more than one column.
-                if (columnIndex - start > 1) cellProperties.Append(new GridSpan { Val = columnIndex - start });
-                if (fill is not null) cellProperties.Append(new Shading { Val = ShadingPatternValues.Clear, Fill = fill.TrimStart('#') });
-                row.Append(new TableCell(cellProperties, content));
-            }
-            _table.Append(row);
         }
     }
 }

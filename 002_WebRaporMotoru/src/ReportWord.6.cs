@@ -1,3 +1,6 @@
+using DocumentFormat.OpenXml.Wordprocessing;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+
 namespace WebRaporMotoru;
 
 /// <summary>Shared text measuring to keep Word pagination close to PDF.</summary>
@@ -14,7 +17,7 @@ public static partial class ReportWord
         public async Task BodyAsync(DocumentFormat.OpenXml.Wordprocessing.Body body, DocumentFormat.OpenXml.Packaging.MainDocumentPart part, List<BandOccurrence> flow, CancellationToken cancellation)
         {
             DocumentFormat.OpenXml.Wordprocessing.Table? table = null;
-            GridTableId? gridTableId = null;
+            string? gridTableId = null;
             bool hasContentBefore = false;
             foreach ((BandOccurrence item, int index) in flow.Select((value, position) => (value, position)))
             {
@@ -52,25 +55,27 @@ public static partial class ReportWord
                 }
                 // This path takes Data and GroupFooter bands that have no check boxes or
                 // checkmarks and either no text object or one text object that allows expressions.
-                if ((kind is ReportBandKind.Data or ReportBandKind.GroupFooter) && !band.Objects.Any(o => o.Definition is ReportCheckBox) && !band.Objects.Any(o => o.Definition is ReportCheckmark) && band.Objects.Count(o => o.Definition is ReportTextObject) <= 1 && (band.Objects.All(o => o.Definition is not ReportTextObject) || band.Objects.All(o => o.Definition is ReportTextObject t && t.AllowExpressions)))
+                if ((kind is ReportBandKind.Data or ReportBandKind.GroupFooter) && !band.Objects.Any(o => o.Definition is ReportCheckBoxObject) && !band.Objects.Any(o => o.Definition is ReportTextObject { Checkbox: true }) && band.Objects.Count(o => o.Definition is ReportTextObject) <= 1 && (band.Objects.All(o => o.Definition is not ReportTextObject) || band.Objects.All(o => o.Definition is ReportTextObject t && t.Value.Kind == ReportValueKind.Expression)))
                 {
                     PreparedObject? sourceObject = band.Objects.SingleOrDefault(o => o.Definition is ReportTextObject);
                     ReportObject? source = sourceObject?.Definition;
                     ReportTableObject? model = source as ReportTableObject;
                     if (model is not null)
                     {
-                        decimal bottom = sourceObject!.Table!.Max(o => o.Top);
-                        decimal[] rowCellWidths = sourceObject.Table.Where(o => o.Top == bottom).Select(o => o.Width).ToArray();
-                        foreach (IGrouping<decimal, PreparedTableCell> row in sourceObject.Table.GroupBy(o => o.Left).OrderBy(g => g.Key))
-                            AppendTable(row.Select(o => (o.Left, Text(o, part), o.Font)).ToArray(), kind == ReportBandKind.DataHeader, rowCellWidths);
+                        decimal bottom = sourceObject!.Table!.Max(o => o.Y);
+                        decimal[] rowCellWidths = sourceObject.Table.Where(o => o.Y == bottom).Select(o => o.Width).ToArray();
+                        foreach (IGrouping<decimal, PreparedTableCell> row in sourceObject.Table.GroupBy(o => o.X).OrderBy(g => g.Key))
+                            AppendTable(row.Select(o => (o.X, Paragraph(o.Value, o.GridStyle, fonts.OfficeName(o.GridStyle.FontFamily, "Arial")), o.Fill)).ToArray(), kind == ReportBandKind.DataHeader, rowCellWidths);
                         continue;
                     }
                     List<(decimal Left, DocumentFormat.OpenXml.Wordprocessing.Paragraph Paragraph, string? Fill)> rowCells = [];
-                    foreach (PreparedObject x in band.Objects.Where(o => o.Definition is ReportTextObject or ReportImage or ReportBarcode or ReportShape or ReportCheckBox or ReportCheckmark).OrderBy(o => o.Left).ToArray())
+                    foreach (PreparedObject x in band.Objects.Where(o => o.Definition is ReportTextObject or ReportImageObject or ReportCodeObject or ReportShapeObject or ReportCheckBoxObject).OrderBy(o => o.X).ToArray())
                     {
                         // Barcodes are rendered as table cells so report text and barcodes stay
                         // ordered by the same x coordinates.
-                        rowCells.Add((x.Definition.Width, x.Definition is ReportCodeObject code ? new DocumentFormat.OpenXml.Wordprocessing.Paragraph(await BarcodeAsync(part, code, x.Code)) : Text(x, part, Indents), x.Definition.Fill ?? band.Fill));
+                        rowCells.Add((x.Definition.Width, x.Definition is ReportCodeObject code ? new DocumentFormat.OpenXml.Wordprocessing.Paragraph(await BarcodeAsync(part, code, x.Code))
+                            : x.Definition is ReportImageObject image ? new DocumentFormat.OpenXml.Wordprocessing.Paragraph(Image(part, image))
+                            : x.Definition is ReportShapeObject shape ? new DocumentFormat.OpenXml.Wordprocessing.Paragraph(NativeShape(shape)) : Text(x, part, fonts), x.Definition.Fill ?? band.Fill));
                     }
                     // AppendTable reads cells[0], so it is only called with at least one cell.
                     if (rowCells.Count > 0) AppendTable(rowCells.ToArray(), kind == ReportBandKind.DataHeader, null);
@@ -80,44 +85,122 @@ public static partial class ReportWord
                         // Clearing the table makes the next row start a new table after this frame
                         // instead of joining one placed before it.
                         table = null;
-                        await ParagraphsAsync(body, part, Array.Empty<PreparedObject>(), false, false, band.Fill);
+                        await AddObjectsAsync(body, Array.Empty<PreparedObject>(), false, false, band.Fill, part);
                     }
                     continue;
                 }
                 // Any plain paragraph output closes the open table for the same reason.
                 table = null;
-                await ParagraphsAsync(body, part, band.Objects, kind == ReportBandKind.GroupHeader, pageBreak && kind == ReportBandKind.GroupHeader, band.Fill);
+                await AddObjectsAsync(body, band.Objects, kind == ReportBandKind.GroupHeader, pageBreak && kind == ReportBandKind.GroupHeader, band.Fill, part);
             }
 
             // Appends rows to the active table or begins a new one.
-            void AppendTable((decimal Left, DocumentFormat.OpenXml.Wordprocessing.Paragraph Paragraph, string? Fill)[] cells, bool cloneHeader, decimal[]? columnWidths)
+            void AppendTable((decimal Width, Paragraph Content, string? Fill)[] cells, bool isHeader, decimal[]? grid = null)
             {
-                // The id decides whether a row continues the open table. Single-cell rows also key
-                // on their paragraph and fill, while multi-cell rows key only on cell count and
-                // column widths.
-                GridTableId id = cells.Length < 2 ? new GridTableId("Single", cells[0].Paragraph, cells.Length, cells[0].Fill, columnWidths) : new GridTableId("ReportRow", default, cells.Length, null, columnWidths);
-                // A header row always starts a new table, even when its id matches the open one.
-                if (table is null || gridTableId != id || cloneHeader)
+                // A grid-based table is never continued; the next row starts a new table.
+                if (gridTableId is not null)
                 {
-                    table = new DocumentFormat.OpenXml.Wordprocessing.Table(AppendRow([.. cells.Select(x => x.Paragraph)], cloneHeader, columnWidths, part, cells[0].Fill), Properties(id.Workbook ? "REBAND" : "", id.Count, cells[0].Fill, columnWidths));
-                    gridTableId = id;
-                    body.Append(table);
-                    return;
+                    table = null;
+                    gridTableId = null;
                 }
-                table.Append(AppendRow([.. cells.Select(x => x.Paragraph)], cloneHeader, columnWidths, part, cells[0].Fill));
+                grid ??= cells.Select(cell => cell.Width).ToArray();
+                if (table is null)
+                {
+                    // The column grid is fixed when the table is created. Later grids only size spans.
+                    table = new Table(new TableProperties(
+                        new TableWidth { Type = TableWidthUnitValues.Auto, Width = "0" },
+                        new TableBorders(
+                            new BottomBorder { Val = BorderValues.Single, Size = 4, Color = "C1CAD6" },
+                            new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4, Color = "DCE3EC" })),
+                        new TableGrid(grid.Select(width => new GridColumn { Width = Number(Twips(width)) })));
+                    body.Append(table);
+                }
+                var row = new TableRow();
+                // Header rows repeat at the top of each page the table crosses.
+                if (isHeader) row.Append(new TableRowProperties(new TableHeader()));
+                int columnIndex = 0;
+                foreach ((decimal width, Paragraph content, string? fill) in cells)
+                {
+                    var cellProperties = new TableCellProperties(new TableCellWidth
+                    {
+                        Width = Number(Twips(width)),
+                        Type = TableWidthUnitValues.Dxa
+                    });
+                    int start = columnIndex;
+                    decimal consumed = 0;
+                    while (columnIndex < grid.Length && consumed + .00001M < width) consumed += grid[columnIndex++];
+                    // A gridSpan is written only when the cell covers more than one column.
+                    if (columnIndex - start > 1) cellProperties.Append(new GridSpan { Val = columnIndex - start });
+                    if (fill is not null) cellProperties.Append(new Shading { Val = ShadingPatternValues.Clear, Fill = fill.TrimStart('#') });
+                    row.Append(new TableCell(cellProperties, content));
+                }
+                table.Append(row);
             }
 
             // Writes measured table cells with source positions.
-            void AppendTableCells(ReportTableObject model, IEnumerable<PreparedTableCell> cells, bool repeatHeader, decimal[]? columnWidths, bool keepWithNext, string? fill)
+            void AppendTableCells(ReportTableObject model, PreparedTableCell[] cells, bool header, decimal[]? measuredWidths, bool keepWithTotal, string? bandFill)
             {
-                decimal bottom = cells.Max(c => c.Top), right = cells.Max(c => c.Left);
-                // Widths come from the bottom row and the rightmost column, without duplicates.
-                // For example, a bottom row of 40 and 60 with a right column of 60 gives [40, 60].
-                decimal[] widths = [.. cells.Where(c => c.Top == bottom || c.Left == right).Select(c => c.Width).Distinct()];
-                // Cells sharing a Top value form one row, ordered top to bottom and then left to
-                // right.
-                foreach (IGrouping<decimal, PreparedTableCell> row in cells.GroupBy(c => c.Top).OrderBy(g => g.Key))
-                    AppendTable([.. row.OrderBy(o => o.Left).Select(o => ((container: o.Definition.Width, text: Text(o, part), o.Font)))], repeatHeader, widths);
+                decimal[] widths = measuredWidths ?? ReportGridLayout.Widths(model);
+                // Rows join the current table while calls keep the same model Id, so header and body
+                // calls build one table. A new Id starts a new table whose grid comes from this call's
+                // widths.
+                if (table == null || gridTableId != model.Id)
+                {
+                    gridTableId = model.Id;
+                    table = new Table(new TableProperties(new TableWidth { Type = TableWidthUnitValues.Dxa, Width = Number(Twips(model.Width)) }, new TableBorders(new TopBorder { Val = BorderValues.Single, Size = 4, Color = "C1CAD6" }, new BottomBorder { Val = BorderValues.Single, Size = 4, Color = "C1CAD6" }, new InsideHorizontalBorder { Val = BorderValues.Single, Size = 4, Color = "DCE3EC" }, new InsideVerticalBorder { Val = BorderValues.Single, Size = 4, Color = "DCE3EC" }), new TableLayout { Type = TableLayoutValues.Fixed }), new TableGrid(widths.Select(width => new GridColumn { Width = Number(Twips(width)) })));
+                    body.Append(table);
+                }
+                // The row count is the furthest row any cell reaches. For example, a cell at GridRow 2
+                // spanning 3 rows gives 5 rows. Max throws on an empty cells array.
+                int rowCount = cells.Max(cell => cell.GridRow + cell.GridRows);
+                for (int i = 0; i < rowCount; i++)
+                {
+                    TableRowProperties rowProperties = new(new CantSplit());
+                    if (header)
+                    {
+                        rowProperties.Append(new TableHeader());
+                    }
+                    TableRow row = new(rowProperties);
+                    // Each row gets every cell covering it, including cells merged down from earlier
+                    // rows. They are ordered by column because Word places cells left to right.
+                    foreach (var gridCell in cells.Where(cell => cell.GridRow <= i && cell.GridRow + cell.GridRows > i).OrderBy(cell => cell.GridColumn))
+                    {
+                        bool firstRow = gridCell.GridRow == i;
+                        TableCellProperties cellProperties = new(new TableCellWidth { Width = Number(Twips(gridCell.Width)), Type = TableWidthUnitValues.Dxa });
+                        if (gridCell.GridColumns > 1)
+                        {
+                            cellProperties.Append(new GridSpan { Val = gridCell.GridColumns });
+                        }
+                        if (gridCell.GridRows > 1)
+                        {
+                            // A merged cell starts the merge on its first row and continues it on each
+                            // later row it covers.
+                            cellProperties.Append(new VerticalMerge { Val = firstRow ? MergedCellValues.Restart : MergedCellValues.Continue });
+                        }
+                        string? fill = gridCell.Fill ?? bandFill;
+                        if (fill is not null)
+                        {
+                            cellProperties.Append(new Shading { Val = ShadingPatternValues.Clear, Fill = fill.TrimStart('#') });
+                        }
+                        // Only the first row of a merged cell carries the text, and continuation rows
+                        // get an empty paragraph.
+                        W.Paragraph paragraph = Paragraph(firstRow ? gridCell.Value : "", gridCell.GridStyle, fonts.OfficeName(gridCell.GridStyle.FontFamily, "Arial"));
+                        if (header || keepWithTotal)
+                        {
+                            // This keeps header rows, and rows marked keepWithTotal, on the same page
+                            // as the row after them.
+                            paragraph.ParagraphProperties!.PrependChild(new KeepNext());
+                        }
+                        if (firstRow && gridCell.ResourceId is string resourceId)
+                        {
+                            // The image is 2 units smaller than the cell each way, with a minimum of
+                            // 1. For example, a width of 50 gives 48.
+                            paragraph.Append(Image(part, new ReportImageObject { Id = "cellImage", ResourceId = resourceId, Width = Math.Max(1, gridCell.Width - 2), Height = Math.Max(1, (gridCell.Height ?? model.Height) - 2) }));
+                        }
+                        row.Append(new TableCell(cellProperties, paragraph));
+                    }
+                    table.Append(row);
+                }
             }
         }
     }

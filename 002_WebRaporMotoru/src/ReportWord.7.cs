@@ -9,6 +9,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using Microsoft.Playwright;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace WebRaporMotoru
 {
@@ -18,8 +19,8 @@ namespace WebRaporMotoru
         {
             /// <summary>
             /// Objects are grouped into rows by exact Y and written left to right by X. Containers
-            /// and objects with a PrintOn value are skipped. The flags and target are passed by ref
-            /// to fse on each write, and written records whether anything reached it.
+            /// and objects with a PrintOn value are skipped. The flags and target are shared with
+            /// to AppendParagraph on each write, and written records whether anything reached it.
             /// </summary>
             public async Task AddObjectsAsync(OpenXmlCompositeElement target, PreparedObject[] objects, bool pageBreakBefore, bool keepWithNext, string? fill, OpenXmlPart part)
             {
@@ -44,11 +45,11 @@ namespace WebRaporMotoru
                             // is written first, so left-to-right order is kept.
                             if (paragraph.HasChildren)
                             {
-                                fse(paragraph, ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                                AppendParagraph(paragraph);
                                 paragraph = new Paragraph();
                             }
 
-                            fse(new Paragraph(Image(part, image)), ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                            AppendParagraph(new Paragraph(Image(part, image)));
                         }
                         else if (item.Definition is ReportRectangleObject rectangle && rectangle.Shape != ReportShape.Rectangle)
                             paragraph.Append(await ShapeAsync(part, rectangle));
@@ -75,14 +76,14 @@ namespace WebRaporMotoru
                         {
                             if (paragraph.HasChildren)
                             {
-                                fse(paragraph, ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                                AppendParagraph(paragraph);
                                 paragraph = new Paragraph();
                             }
 
-                            // The table goes straight into target rather than through fse. It
+                            // The table goes straight into target rather than through AppendParagraph. It
                             // therefore leaves written, pageBreakBefore, keepWithNext and fill as
                             // they are.
-                            target.Append(SimpleMatrixTable(matrixObject, fsa, fsb?.GetValueOrDefault(matrixObject.DataSourceId)));
+                            target.Append(SimpleMatrixTable(matrixObject, data, visibility?.GetValueOrDefault(matrixObject.DataSourceId)));
                         }
                         else if (item.Definition is ReportCodeObject barcode && item.Code is { } symbol)
                         {
@@ -103,29 +104,29 @@ namespace WebRaporMotoru
                             {
                                 if (paragraph.HasChildren)
                                 {
-                                    fse(paragraph, ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                                    AppendParagraph(paragraph);
                                     paragraph = new Paragraph();
                                 }
 
                                 foreach (var richParagraph in Rich(richParagraphs, textObject.Style, part))
                                 {
                                     ReportWordText.Apply(richParagraph, textObject);
-                                    fse(richParagraph, ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                                    AppendParagraph(richParagraph);
                                 }
                                 continue;
                             }
                             else
                             {
-                                var generated = Text(item, part, fry);
+                                var generated = Text(item, part, fonts);
                                 if (ReportWordText.OwnsParagraph(textObject))
                                 {
                                     if (paragraph.HasChildren)
                                     {
-                                        fse(paragraph, ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                                        AppendParagraph(paragraph);
                                         paragraph = new Paragraph();
                                     }
 
-                                    fse(generated, ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                                    AppendParagraph(generated);
                                 }
                                 else
                                 {
@@ -156,15 +157,40 @@ namespace WebRaporMotoru
                     // if it holds properties.
                     if (paragraph.ChildElements.Any(child => child is Run or SimpleField or Hyperlink))
                     {
-                        fse(paragraph, ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                        AppendParagraph(paragraph);
                     }
                 }
 
                 // If a fill is pending but nothing was written, an empty paragraph is emitted.
-                // This way fse still receives the fill and the pending flags.
+                // This way AppendParagraph still receives the fill and the pending flags.
                 if (fill is not null && !written)
                 {
-                    fse(new Paragraph(), ref pageBreakBefore, ref keepWithNext, ref fill, ref target, ref written);
+                    AppendParagraph(new Paragraph());
+                }
+
+                void AppendParagraph(W.Paragraph paragraph)
+                {
+                    if (pageBreakBefore || keepWithNext || fill != null)
+                    {
+                        W.ParagraphProperties properties = paragraph.ParagraphProperties ??= new W.ParagraphProperties();
+                        if (pageBreakBefore)
+                        {
+                            properties.AddChild(new W.PageBreakBefore(), throwOnError: true);
+                        }
+                        if (keepWithNext)
+                        {
+                            properties.AddChild(new W.KeepNext(), throwOnError: true);
+                        }
+                        if (fill != null && properties.Shading == null)
+                        {
+                            properties.AddChild(new W.Shading { Val = W.ShadingPatternValues.Clear, Fill = fill.TrimStart('#') }, throwOnError: true);
+                        }
+                    }
+                    // A page break applies to one paragraph only, while keep-with-next and fill stay set
+                    // for later paragraphs.
+                    pageBreakBefore = false;
+                    target.Append(paragraph);
+                    written = true;
                 }
             }
 
@@ -178,7 +204,7 @@ namespace WebRaporMotoru
             {
                 var listKind = ReportParagraphKind.Paragraph;
                 int listInstance = 0;
-                string? office = fry.OfficeName(style.FontFamily, "Arial");
+                string? office = fonts.OfficeName(style.FontFamily, "Arial");
                 ResolvedParagraph[] array = paragraphs;
 
                 for (int parIndex = 0; parIndex < array.Length; parIndex++)

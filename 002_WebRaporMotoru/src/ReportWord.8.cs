@@ -22,7 +22,7 @@ public static partial class ReportWord
         /// so bar edges stay hard.
         /// </summary>
         private async Task<byte[]> RasterizeAsync(XElement svg, int width, int height, bool transparent)
-            => Convert.FromBase64String(await fsi.EvaluateAsync<string>(
+            => Convert.FromBase64String(await page.EvaluateAsync<string>(
                 @"async input => {
   const image = new Image();
   image.src = 'data:image/svg+xml;base64,' + input.svg;
@@ -45,7 +45,7 @@ public static partial class ReportWord
                     width,
                     height,
                     transparent
-                }).WaitAsync(fsj));
+                }).WaitAsync(cancellation));
     }
 
     public static async Task<byte[]> CreateAsync(
@@ -107,8 +107,8 @@ public static partial class ReportWord
                     var panel = columnPanels[p];
                     await AddPageAsync(reportPage, new List<BandOccurrence>(),
                         columnPanels.Length > 1 ? $"Çapraz tablo · bölüm {p + 1}/{columnPanels.Length}" : null,
-                        ReportWord.AdvancedMatrixTable(summaryMatrix, advanced, panel.Indexes,
-                            panel.Width, cancellation),
+                        ReportWord.AdvancedMatrixTable(summaryMatrix, advanced, panel.Columns,
+                            panel.CellWidth, cancellation),
                         null, p != 0);
                 }
                 // A summary-matrix page skips the band flow entirely.
@@ -148,99 +148,95 @@ public static partial class ReportWord
         if (!body.HasChildren)
             body.Append(new Paragraph());
         mainPart.Document.Save();
+        // The package is written out when the document is disposed, so the stream is read only
+        // after that.
+        document.Dispose();
         return stream.ToArray();
 
+        // Emits one Word section for a report page. The section properties built here are only
+        // stored in `previous`. They are written out when the next section starts, so each
+        // section's settings close the content that belongs to it.
         async Task AddPageAsync(ReportPage page, List<BandOccurrence> flow,
             string? caption = null, Table? matrix = null,
             IEnumerable<PreparedLabel[]>? sheets = null, bool continuingSection = false)
         {
-            var pageProperties = ReportPageLayoutMapper.Map(page.Size, page.Landscape);
-            HeaderPart? headerPart = null;
-            FooterPart? footerPart = null;
-            // Because && short-circuits, a header part is created only for the first PageHeader
-            // band. The != null test is always true.
-            var header = page.Bands.FirstOrDefault(band => band.Kind == ReportBandKind.PageHeader &&
-                                                           (headerPart = mainPart.AddNewPart<HeaderPart>()) != null);
-            var footer = page.Bands.FirstOrDefault(band => band.Kind == ReportBandKind.PageFooter &&
-                                                           (footerPart = mainPart.AddNewPart<FooterPart>()) != null);
-            if (footer != null)
-                footerPart!.Footer = new Footer(writer.BandParagraphs(footer, 1, 1));
-            if (header != null)
-                headerPart!.Header = new Header(writer.BandParagraphs(header, 1, 1));
-            // Prepended so the header reference comes before the page setup elements.
-            if (headerPart != null)
-                pageProperties.PrependChild(
-                    new HeaderReference { Type = HeaderFooterValues.Default, Id = mainPart.GetIdOfPart(headerPart) }
-                );
-            if (footerPart != null)
-                pageProperties.Append(
-                    new FooterReference { Type = HeaderFooterValues.Default, Id = mainPart.GetIdOfPart(footerPart) }
-                );
-            // Closes the previous page's section. This must happen before this page's content is
-            // appended, so each section keeps its own size and header.
-            if (previous != null)
-                body.Append(
-                    new Paragraph(new ParagraphProperties(previous.CloneNode(true)))
-                );
-            var firstContentBand = continuingSection
-                ? null : page.Bands.FirstOrDefault(ReportPageLayout.IsContent);
-            foreach (var band in page.Bands)
+            // Word keeps a section's properties on that section's last paragraph. The prior
+            // section is therefore closed with an empty paragraph before this section's content
+            // begins.
+            if (previous is not null)
+                body.Append(new Paragraph(new ParagraphProperties(previous)));
+            var header = mainPart.AddNewPart<HeaderPart>();
+            header.Header = new();
+            if (page.Watermark is not null) header.Header.Append(writer.Watermark(page, header));
+            var footer = mainPart.AddNewPart<FooterPart>();
+            footer.Footer = new();
+            foreach (var band in page.Bands.Where(band => band.Kind is ReportBandKind.PageHeader
+                or ReportBandKind.PageFooter))
             {
-                if ((ReportPageLayout.IsFixed(band) || ReportPageLayout.IsContent(band)) &&
-                    data.BandVisible(band, exactContext: false))
-                {
-                    var targetPage = ReportBandProperties.TargetPage(band);
-                    var targeted = targetPage.HasValue;
-                    var wasPageRelative = targeted && ReportBandProperties.TargetsPage(band);
-                    if (targeted && ReportPageLayout.IsPageRelativeTarget(band))
-                        targetPage = ReportBandProperties.StartPage(band)!.Value + (wasPageRelative ? (int?)0 : 1);
-                    if (targeted)
-                    {
-                        // Target pages are 1-based. Placement works with 0-based indexes.
-                        var pageIndex = targetPage!.Value - 1;
-                        var enclosing = ReportBandFlow.EnclosingSection(band);
-                        if (enclosing != null && wasPageRelative)
-                            pageIndex += ReportBandFlow.IterationOffset(report, flow, enclosing, data);
-                        var placement = BandPageMapper.Page(flow, band, pageIndex);
-                        // The band is dropped when it has no placement, or when its enclosing
-                        // section has no instance on that page. It is never written inline.
-                        if (placement != null && (enclosing == null || ReportBandFlow.HasInstance(flow, enclosing, pageIndex)))
-                            await writer.WriteFloatingBandAsync(mainPart, body, band, page,
-                                placement.Value, pageProperties, data.Culture, firstContentBand == band);
-                        continue;
-                    }
-                    await writer.WriteBandAsync(mainPart, body, band, page, canSplit: false);
-                }
+                // Hidden header and footer bands add nothing, not even an empty paragraph.
+                if (!data.BandVisible(band, null, null))
+                    continue;
+                var measured = await measurer.MeasureAsync(band);
+                await (band.Kind == ReportBandKind.PageHeader
+                    ? writer.AddObjectsAsync(header.Header, measured.Objects,
+                        false, false, measured.Fill, header)
+                    : writer.AddObjectsAsync(footer.Footer, measured.Objects,
+                        false, false, measured.Fill, footer));
             }
-            if (matrix is not null)
+            // A Word header or footer must hold at least one block element. An empty part would
+            // make the document invalid.
+            if (!header.Header.HasChildren)
+                header.Header.Append(new Paragraph());
+            if (!footer.Footer.HasChildren)
+                footer.Footer.Append(new Paragraph());
+            if (caption is not null)
+                body.Append(Paragraph(caption, new() { Bold = true, FontSizePt = 9 }));
+            // Label sheets take priority over a matrix. The flow is used only when both are null,
+            // so callers must pass it in that case.
+            if (sheets is not null)
             {
-                body.Append(new Paragraph(new ParagraphProperties(
-                    new ParagraphStyleId { Val = "Title" })));
-                if (!string.IsNullOrWhiteSpace(caption)) body.Append(new Paragraph(new Run(new Text(caption!))));
+                await writer.LabelSheetsAsync(body, mainPart, page.Labels, sheets, labelRaster);
+            }
+            else if (matrix is null)
+            {
+                await writer.BodyAsync(body, mainPart, flow!, cancellation);
+            }
+            else
+            {
                 body.Append(matrix);
             }
-            foreach (var sheet in sheets ?? [])
+            // Header and footer sit halfway into their margins. A 20 mm top margin puts the header
+            // at 10 mm.
+            previous = new(new HeaderReference
             {
-                var table = new Table(
-                    new TableProperties(
-                        new TableLayout { Type = TableLayoutValues.Fixed },
-                        new TableIndentation { Width = 55, Type = TableWidthUnitValues.Dxa }
-                    ),
-                    new TableGrid(
-                        ReportLabelLayout.ColumnWidths(page).Select(width => new GridColumn
-                        {
-                            Width = Number(Twips(width))
-                        })
-                    )
-                );
-                foreach (var label in sheet)
-                    await writer.WriteLabelAsync(mainPart, table, label, labelRaster);
-                body.Append(table);
-            }
-            // Each child is cloned because the originals already have a parent. An OpenXml element
-            // cannot be attached to a second tree.
-            previous = new SectionProperties(pageProperties.Select(
-                element => element.CloneNode(true)).ToArray());
+                Type = HeaderFooterValues.Default,
+                Id = mainPart.GetIdOfPart(header)
+            }, new FooterReference
+            {
+                Type = HeaderFooterValues.Default,
+                Id = mainPart.GetIdOfPart(footer)
+            }, new SectionType { Val = SectionMarkValues.NextPage },
+                new PageSize
+                {
+                    Width = (uint)Twips(page.Width),
+                    Height = (uint)Twips(page.Height),
+                    Orient = page.Width > page.Height
+                        ? PageOrientationValues.Landscape : PageOrientationValues.Portrait
+                },
+                new PageMargin
+                {
+                    Left = (uint)Twips(page.Margins.Left),
+                    Right = (uint)Twips(page.Margins.Right),
+                    Top = Twips(page.Margins.Top),
+                    Bottom = Twips(page.Margins.Bottom),
+                    Header = (uint)Twips(page.Margins.Top / 2),
+                    Footer = (uint)Twips(page.Margins.Bottom / 2),
+                    Gutter = 0U
+                });
+            // Numbering restarts only on a fresh section, so a continued section keeps counting
+            // on.
+            if (!continuingSection && page.PageNumberStart is { } start)
+                previous.Append(new PageNumberType { Start = start });
         }
     }
 

@@ -47,41 +47,8 @@ public static partial class ReportWord
         report = ReportTemplateInheritance.Resolve(report);
         if (!Supports(report, profileId!)) throw new InvalidDataException(Unsupported);
 
-        return ReportPdfRenderer.WithMeasurementAsync(report, cancellation, async page =>
-        {
-            var pages = ReportLayout.Create(report, data, page, profileId);
-        var output = new MemoryStream();
-        using (var document = WordprocessingDocument.Create(output, WordprocessingDocumentType.Document))
-        {
-            var main = document.AddMainDocumentPart();
-            main.Document = new Document(new Body());
-            var body = main.Document.Body!;
-
-            EmbedFonts(main, ReportFontFinder.UsedFaces(null, report, pages), report.Fonts);
-
-            for (var index = 0; index < pages.Count; index++)
-            {
-                // A page id with no match falls back to the first page, so the report needs at
-                // least one page.
-                var pageDescriptor = report.Pages.FirstOrDefault(item => item.Id == pages[index].PageId)
-                    ?? report.Pages[0];
-                var width = Twips(pageDescriptor.Width);
-                var top = Twips(pageDescriptor.TopMargin);
-                var bottom = Twips(pageDescriptor.BottomMargin);
-                var headers = pages[index].Bands.Where(item => item.Kind == ReportBandKind.PageHeader)
-                    .OrderBy(item => item.Index).ToArray();
-                var footers = pages[index].Bands.Where(item => item.Kind == ReportBandKind.PageFooter)
-                    .OrderBy(item => item.Index).ToArray();
-                AddSection(main, body, pageDescriptor.Id, width, top, bottom, pageDescriptor,
-                    headers, footers, pages[index], data, report.Fonts, index + 1 < pages.Count);
-            }
-            main.Document.Save();
-        }
-
-        // Read the stream only after the using block ends, because the package is written out when
-        // the document is disposed.
-        return output.ToArray();
-        });
+        return ReportPdfRenderer.WithMeasurementAsync(report, cancellation,
+            page => CreateAsync(page, report, data, profileId, cancellation));
     }
 
     /// <summary>
@@ -137,7 +104,7 @@ public static partial class ReportWord
         var text = (ReportTextObject)item.Definition;
         var paragraph = Paragraph("", text.Style);
         if (text.Value.Kind == ReportValueKind.System &&
-            text.Value.SystemValue is ReportSystemValue.PageNumber or ReportSystemValue.TotalPages
+            text.Value.SystemValue is ReportSystemValue.PageNumber or ReportSystemValue.PageCount
             or ReportSystemValue.SectionPageCount)
         {
             string field = text.Value.SystemValue is ReportSystemValue.PageNumber ? " PAGE " :

@@ -116,7 +116,7 @@ public static partial class ReportXml
                         Boolean(parameter, "required", false), Optional(parameter, "inputType"),
                         Optional(parameter, "label"), Optional(parameter, "defaultValue"),
                         Optional(parameter, "minimum"), Optional(parameter, "maximum"), lookup, condition,
-                        Optional(parameter, "group"), Optional(parameter, "help"), Optional(parameter, "delimiter"));
+                        Optional(parameter, "group"), Optional(parameter, "help"));
                 }),
                 InvoiceLink = Single(root, "InvoiceLink") is { } invoiceLink ? ReadInvoiceLink(invoiceLink) : null,
                 GroupLink = Single(root, "GroupLink") is { } groupLink ? ReadGroupLink(groupLink) : null,

@@ -42,70 +42,72 @@ public static partial class ReportXml
                 break;
             case "chart":
                 Shape(element, [.. allowed, "type", "source", "category", "value", "title", "includeInExcel", "axis", "aggregation", "seriesName", "seriesAxis", "seriesForm", "seriesColor", "showValues", "categoryAxisTitle", "primaryAxisTitle", "secondaryAxisTitle", "primaryNumberFormat", "secondaryNumberFormat", "legend", "grouping", "sizeColumn", "binWidth", "theme", "customTheme", "trendline", "averageLine", "labelContent", "labelDecimals", "hideGridlines", "primaryMin", "primaryMax", "secondaryMin", "secondaryMax", "primaryLog", "secondaryLog", "explosion", "gaugeFull"], ["Stroke", "Series", "Band", "Gantt", "Action"]);
-                var chart = new ReportChartObject { Id = Required(element, "id"), Width = Number(element, "width"), Height = Number(element, "height"), ChartType = EnumAttribute<ReportChartType>(element, "type") };
-                chart.DataSourceId = Required(element, "source");
-                chart.CategoryColumn = Required(element, "category");
-                chart.ValueColumn = Optional(element, "value");
-                // Here the attribute's presence is tested explicitly, so a missing axis falls back
-                // to Category.
-                chart.Axis = element.Attribute("axis") is null ? ReportChartAxis.Category : EnumAttribute<ReportChartAxis>(element, "axis");
-                // A missing aggregation on the chart itself becomes Sum.
-                chart.Aggregation = element.Attribute("aggregation") is null ? ReportChartAggregation.Sum : EnumAttribute<ReportChartAggregation>(element, "aggregation");
-                chart.SeriesName = Optional(element, "seriesName");
-                chart.SeriesAxis = ReadChartValueAxis(element, "seriesAxis");
-                chart.SeriesColor = Optional(element, "seriesColor");
-                chart.SeriesForm = EnumAttribute(element, "seriesForm", ReportChartSeriesForm.Automatic);
-                chart.ShowValues = Boolean(element, "showValues", false);
-                // Extra series keep their document order and are validated against their own,
-                // smaller attribute list.
-                chart.AdditionalSeries = [.. element.Elements("Series").Select(series => { Shape(series, ["value", "aggregation", "name", "axis", "color", "showValues", "trendline", "averageLine", "form"]); return new ReportChartSeries(Optional(series, "value"), EnumAttribute<ReportChartAggregation>(series, "aggregation"), Optional(series, "name"), ReadChartValueAxis(series, "axis"), Optional(series, "color"), Boolean(series, "showValues", false), Boolean(series, "trendline", false), Boolean(series, "averageLine", false), EnumAttribute(series, "form", ReportChartSeriesForm.Automatic)); })];
-                chart.Title = Optional(element, "title");
-                chart.IncludeInExcel = Boolean(element, "includeInExcel", false);
-                chart.CategoryAxisTitle = Optional(element, "categoryAxisTitle");
-                chart.PrimaryAxisTitle = Optional(element, "primaryAxisTitle");
-                chart.SecondaryAxisTitle = Optional(element, "secondaryAxisTitle");
-                chart.PrimaryNumberFormat = EnumAttribute(element, "primaryNumberFormat", ReportChartNumberFormat.Auto);
-                chart.SecondaryNumberFormat = EnumAttribute(element, "secondaryNumberFormat", ReportChartNumberFormat.Auto);
-                chart.Legend = EnumAttribute(element, "legend", ReportChartLegend.Auto);
-                chart.Grouping = EnumAttribute(element, "grouping", ReportChartGrouping.Clustered);
-                chart.SizeColumn = Optional(element, "sizeColumn");
-                // Numeric options are read only when the attribute exists, so an absent value
-                // stays null rather than becoming whatever Number yields.
-                chart.BinWidth = Optional(element, "binWidth") is null ? null : Number(element, "binWidth");
-                chart.SeriesTrendline = Boolean(element, "trendline", false);
-                chart.SeriesAverageLine = Boolean(element, "averageLine", false);
-                chart.LabelContent = EnumAttribute(element, "labelContent", ReportChartLabelContent.Value);
-                chart.LabelDecimals = Optional(element, "labelDecimals") is null ? null : Integer(element, "labelDecimals");
-                chart.HideGridlines = Boolean(element, "hideGridlines", false);
-                chart.PrimaryAxisMin = Optional(element, "primaryMin") is null ? null : Number(element, "primaryMin");
-                chart.PrimaryAxisMax = Optional(element, "primaryMax") is null ? null : Number(element, "primaryMax");
-                chart.SecondaryAxisMin = Optional(element, "secondaryMin") is null ? null : Number(element, "secondaryMin");
-                chart.SecondaryAxisMax = Optional(element, "secondaryMax") is null ? null : Number(element, "secondaryMax");
-                chart.PrimaryLogarithmic = Boolean(element, "primaryLog", false);
-                chart.SecondaryLogarithmic = Boolean(element, "secondaryLog", false);
-                // Unlike the other optional numbers, a missing explosion becomes 0, not null.
-                chart.Explosion = Optional(element, "explosion") is null ? 0 : Integer(element, "explosion");
-                chart.GaugeFull = Boolean(element, "gaugeFull", false);
-                chart.Gantt = ReadGantt(Single(element, "Gantt", false));
-                // Gauge bands keep document order, and each band requires both an upper bound and
-                // a color.
-                chart.GaugeBands = [.. element.Elements("Band").Select(band => { Shape(band, ["upper", "color"]); return new ReportGaugeBand(Number(band, "upper"), Required(band, "color")); })];
-                chart.Theme = EnumAttribute(element, "theme", ReportChartTheme.Classic);
-                chart.CustomThemeId = Optional(element, "customTheme");
+                var chart = new ReportChartObject { Id = Required(element, "id"), Width = Number(element, "width"), Height = Number(element, "height"), ChartType = EnumAttribute<ReportChartType>(element, "type"),
+                    DataSourceId = Required(element, "source"),
+                    CategoryColumn = Required(element, "category"),
+                    ValueColumn = Optional(element, "value"),
+                    // Here the attribute's presence is tested explicitly, so a missing axis falls back
+                    // to Category.
+                    Axis = element.Attribute("axis") is null ? ReportChartAxis.Category : EnumAttribute<ReportChartAxis>(element, "axis"),
+                    // A missing aggregation on the chart itself becomes Sum.
+                    Aggregation = element.Attribute("aggregation") is null ? ReportChartAggregation.Sum : EnumAttribute<ReportChartAggregation>(element, "aggregation"),
+                    SeriesName = Optional(element, "seriesName"),
+                    SeriesAxis = ReadChartValueAxis(element, "seriesAxis"),
+                    SeriesColor = Optional(element, "seriesColor"),
+                    SeriesForm = EnumAttribute(element, "seriesForm", ReportChartSeriesForm.Automatic),
+                    ShowValues = Boolean(element, "showValues", false),
+                    // Extra series keep their document order and are validated against their own,
+                    // smaller attribute list.
+                    AdditionalSeries = [.. element.Elements("Series").Select(series => { Shape(series, ["value", "aggregation", "name", "axis", "color", "showValues", "trendline", "averageLine", "form"]); return new ReportChartSeries(Optional(series, "value"), EnumAttribute<ReportChartAggregation>(series, "aggregation"), Optional(series, "name"), ReadChartValueAxis(series, "axis"), Optional(series, "color"), Boolean(series, "showValues", false), Boolean(series, "trendline", false), Boolean(series, "averageLine", false), EnumAttribute(series, "form", ReportChartSeriesForm.Automatic)); })],
+                    Title = Optional(element, "title"),
+                    IncludeInExcel = Boolean(element, "includeInExcel", false),
+                    CategoryAxisTitle = Optional(element, "categoryAxisTitle"),
+                    PrimaryAxisTitle = Optional(element, "primaryAxisTitle"),
+                    SecondaryAxisTitle = Optional(element, "secondaryAxisTitle"),
+                    PrimaryNumberFormat = EnumAttribute(element, "primaryNumberFormat", ReportChartNumberFormat.Auto),
+                    SecondaryNumberFormat = EnumAttribute(element, "secondaryNumberFormat", ReportChartNumberFormat.Auto),
+                    Legend = EnumAttribute(element, "legend", ReportChartLegend.Auto),
+                    Grouping = EnumAttribute(element, "grouping", ReportChartGrouping.Clustered),
+                    SizeColumn = Optional(element, "sizeColumn"),
+                    // Numeric options are read only when the attribute exists, so an absent value
+                    // stays null rather than becoming whatever Number yields.
+                    BinWidth = Optional(element, "binWidth") is null ? null : Number(element, "binWidth"),
+                    SeriesTrendline = Boolean(element, "trendline", false),
+                    SeriesAverageLine = Boolean(element, "averageLine", false),
+                    LabelContent = EnumAttribute(element, "labelContent", ReportChartLabelContent.Value),
+                    LabelDecimals = Optional(element, "labelDecimals") is null ? null : Integer(element, "labelDecimals"),
+                    HideGridlines = Boolean(element, "hideGridlines", false),
+                    PrimaryAxisMin = Optional(element, "primaryMin") is null ? null : Number(element, "primaryMin"),
+                    PrimaryAxisMax = Optional(element, "primaryMax") is null ? null : Number(element, "primaryMax"),
+                    SecondaryAxisMin = Optional(element, "secondaryMin") is null ? null : Number(element, "secondaryMin"),
+                    SecondaryAxisMax = Optional(element, "secondaryMax") is null ? null : Number(element, "secondaryMax"),
+                    PrimaryLogarithmic = Boolean(element, "primaryLog", false),
+                    SecondaryLogarithmic = Boolean(element, "secondaryLog", false),
+                    // Unlike the other optional numbers, a missing explosion becomes 0, not null.
+                    Explosion = Optional(element, "explosion") is null ? 0 : Integer(element, "explosion"),
+                    GaugeFull = Boolean(element, "gaugeFull", false),
+                    Gantt = ReadGantt(Single(element, "Gantt", false)),
+                    // Gauge bands keep document order, and each band requires both an upper bound and
+                    // a color.
+                    GaugeBands = [.. element.Elements("Band").Select(band => { Shape(band, ["upper", "color"]); return new ReportGaugeBand(Number(band, "upper"), Required(band, "color")); })],
+                    Theme = EnumAttribute(element, "theme", ReportChartTheme.Classic),
+                    CustomThemeId = Optional(element, "customTheme"),
+                };
                 result = chart;
                 break;
             case "table":
                 Shape(element, [.. allowed, "source", "showHeader", "fontSizePt", "alternateFill"], ["Stroke", "Rule", "Rules", "Column", "Heading", "Grid", "DynamicColumns", "Action"]);
-                var table = new ReportTableObject { Id = Required(element, "id"), Width = Number(element, "width"), Height = Number(element, "height"), DataSourceId = Required(element, "source"), ShowHeader = Boolean(element, "showHeader", true), FontSizePt = Number(element, "fontSizePt") };
-                // Alignment stays null when the attribute is absent. Each column's rule is read
-                // from the column element, not from the table.
-                table.Columns = [.. element.Elements("Column").Select(column => { Shape(column, ["name", "heading", "weight", "format", "alignment"], ["Rule"]); return new ReportTableColumn(Required(column, "name"), Required(column, "heading"), Number(column, "weight"), EnumAttribute(column, "format", ReportTextFormat.General), Optional(column, "alignment") is null ? null : EnumAttribute<ReportHorizontalAlignment>(column, "alignment"), ReadRule(column)); })];
-                table.AlternateFill = Optional(element, "alternateFill");
-                table.Grid = Single(element, "Grid", false) is { } grid ? ReadGrid(grid) : null;
-                table.DynamicColumns = Single(element, "DynamicColumns", false) is { } dynamicColumns ? ReadDynamicColumns(dynamicColumns) : null;
-                // A heading keeps its Field names in document order, and each Field must carry a
-                // name.
-                table.Headings = [.. element.Elements("Heading").Select(heading => { Shape(heading, ["text"], ["Field"]); return new ReportTableHeading(Required(heading, "text"), [.. heading.Elements("Field").Select(field => { Shape(field, ["name"]); return Required(field, "name"); })]); })];
+                var table = new ReportTableObject { Id = Required(element, "id"), Width = Number(element, "width"), Height = Number(element, "height"), DataSourceId = Required(element, "source"), ShowHeader = Boolean(element, "showHeader", true), FontSizePt = Number(element, "fontSizePt"),
+                    // Alignment stays null when the attribute is absent. Each column's rule is read
+                    // from the column element, not from the table.
+                    Columns = [.. element.Elements("Column").Select(column => { Shape(column, ["name", "heading", "weight", "format", "alignment"], ["Rule"]); return new ReportTableColumn(Required(column, "name"), Required(column, "heading"), Number(column, "weight"), EnumAttribute(column, "format", ReportTextFormat.General), Optional(column, "alignment") is null ? null : EnumAttribute<ReportHorizontalAlignment>(column, "alignment"), ReadRule(column)); })],
+                    AlternateFill = Optional(element, "alternateFill"),
+                    Grid = Single(element, "Grid", false) is { } grid ? ReadGrid(grid) : null,
+                    DynamicColumns = Single(element, "DynamicColumns", false) is { } dynamicColumns ? ReadDynamicColumns(dynamicColumns) : null,
+                    // A heading keeps its Field names in document order, and each Field must carry a
+                    // name.
+                    Headings = [.. element.Elements("Heading").Select(heading => { Shape(heading, ["text"], ["Field"]); return new ReportTableHeading(Required(heading, "text"), [.. heading.Elements("Field").Select(field => { Shape(field, ["name"]); return Required(field, "name"); })]); })],
+                };
                 result = table;
                 break;
             case "shape":
@@ -133,12 +135,13 @@ public static partial class ReportXml
                 break;
             case "matrix":
                 Shape(element, [.. allowed, "source", "row", "column", "value", "aggregation", "excel"], ["Stroke", "Rule", "Rules", "Layout", "Action"]);
-                var matrix = new ReportMatrixObject { Id = Required(element, "id"), Width = Number(element, "width"), Height = Number(element, "height"), DataSourceId = Required(element, "source"), RowColumn = Required(element, "row"), ColumnColumn = Required(element, "column"), ValueColumn = Optional(element, "value") };
-                matrix.Aggregation = EnumAttribute<ReportChartAggregation>(element, "aggregation");
-                // Matrices are included in the Excel export unless excel="false" is given, whereas
-                // charts default to excluded.
-                matrix.IncludeInExcel = Boolean(element, "excel", true);
-                matrix.Layout = Single(element, "Layout", false) is { } layout ? ReadMatrixLayout(layout) : null;
+                var matrix = new ReportMatrixObject { Id = Required(element, "id"), Width = Number(element, "width"), Height = Number(element, "height"), DataSourceId = Required(element, "source"), RowColumn = Required(element, "row"), ColumnColumn = Required(element, "column"), ValueColumn = Optional(element, "value"),
+                    Aggregation = EnumAttribute<ReportChartAggregation>(element, "aggregation"),
+                    // Matrices are included in the Excel export unless excel="false" is given, whereas
+                    // charts default to excluded.
+                    IncludeInExcel = Boolean(element, "excel", true),
+                    Layout = Single(element, "Layout", false) is { } layout ? ReadMatrixLayout(layout) : null,
+                };
                 result = matrix;
                 break;
             default:

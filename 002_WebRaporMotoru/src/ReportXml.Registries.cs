@@ -16,8 +16,8 @@ public static partial class ReportXml
     {
         Shape(value, ["kind", "source", "column", "parameter", "group", "function", "percentile", "system", "runningField"], [], true);
         var kind = EnumAttribute<ReportValueKind>(value, "kind");
-        bool textOwner = kind is ReportValueKind.Text or ReportValueKind.Expression;
-        // Only Text and Expression bindings may carry content. For those kinds the content is kept
+        bool textOwner = kind is ReportValueKind.Literal or ReportValueKind.Expression;
+        // Only Literal and Expression bindings may carry content. For those kinds the content is kept
         // exactly as written, including surrounding whitespace.
         if (!textOwner && !string.IsNullOrWhiteSpace(value.Value))
             throw new InvalidDataException("Yalnız sabit metin veya ifade metin içeriği taşıyabilir.");
@@ -127,6 +127,8 @@ public static partial class ReportXml
         throw new InvalidDataException($"'{element.Name}' öğesindeki '{name}' değeri geçersiz.");
     }
 
+    static T EnumAttribute<T>(XElement element, string name, T fallback) where T : struct, Enum => EnumAttribute(element, name, (T?)fallback);
+
     /// <summary>
     /// Only a leading sign and a dot decimal point are allowed. For example, "-2" and "1.5" parse,
     /// but " 1", "1e3" and "1,000" are rejected. A missing or empty attribute fails in Required
@@ -138,7 +140,7 @@ public static partial class ReportXml
     /// <summary>
     /// Only exact lowercase "true" and "false" are accepted; "True" and "1" throw.
     /// </summary>
-    static bool Boolean(XElement element, string name, bool fallback) =>
+    static bool Boolean(XElement element, string name, bool fallback = false) =>
         Optional(element, name) switch { "true" => true, "false" => false, null => fallback, _ => throw new InvalidDataException($"'{name}' değeri true veya false olmalı.") };
 
     static string? Optional(XElement element, string name) => element.Attribute(name)?.Value;
@@ -153,7 +155,7 @@ public static partial class ReportXml
     /// A duplicate is always rejected. When the element is required, exactly one must be present.
     /// SingleOrDefault cannot throw here because at most one element is left.
     /// </summary>
-    static XElement? Single(XElement parent, string name, bool required)
+    static XElement? Single(XElement parent, string name, bool required = false)
     {
         var values = parent.Elements(name).ToArray();
         if (values.Length > 1 || required && values.Length != 1)
@@ -165,11 +167,14 @@ public static partial class ReportXml
     /// Any namespace on the element is rejected. Attributes() also returns namespace declarations,
     /// so an xmlns attribute fails the name check too. Whitespace-only text is always allowed so
     /// indentation passes. Only text nodes are inspected, so comments pass. This checks names only;
-    /// how many times a child may appear is enforced separately through Single.
+    /// how many times a child may appear is enforced separately through Single. requireAllChildren
+    /// also demands that every listed child is present.
     /// </summary>
-    static void Shape(XElement element, string[] attributes, string[] children, bool text = false)
+    static void Shape(XElement element, string[] attributes, string[]? children = null, bool text = false, bool requireAllChildren = false)
     {
+        children ??= [];
         if (element.Name.Namespace != XNamespace.None
+            || requireAllChildren && children.Any(child => element.Element(child) is null)
             || element.Attributes().Any(attribute => !attributes.Contains(attribute.Name.ToString(), StringComparer.Ordinal))
             || element.Elements().Any(child => !children.Contains(child.Name.ToString(), StringComparer.Ordinal))
             || (!text && element.Nodes().OfType<XText>().Any(node => !string.IsNullOrWhiteSpace(node.Value))))

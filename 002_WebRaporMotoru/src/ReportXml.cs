@@ -277,7 +277,7 @@ public static partial class ReportXml
     /// written explicitly.
     /// </summary>
     private static IEnumerable<object?> WriteCheckBox(ReportCheckBoxObject box) => [
-        box.Mark == ReportCheckMark.None ? null : A("mark", Token(box.Mark)),
+        box.Mark == ReportCheckMark.Check ? null : A("mark", Token(box.Mark)),
         box.Size == 0 ? null : A("size", box.Size),
         box.MarkColor == "#000000" ? null : A("markColor", box.MarkColor),
         WriteValue(box.Value)];

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace WebRaporMotoru;
 
-internal sealed record TemplateColumn(string Heading, string Column, decimal Width, ReportTextFormat Format = ReportTextFormat.General, ReportHorizontalAlignment? Align = null, bool Grow = false);
+internal sealed record TemplateColumn(string Heading, string Column, decimal Width = 0m, ReportTextFormat Format = ReportTextFormat.General, ReportHorizontalAlignment? Align = null, bool Grow = false, bool Bold = false);
 
 internal sealed record TemplateBody(ReportDefinition Definition, Dictionary<string, ReportDataSet> Data, Dictionary<string, string> Parameters);
 
@@ -24,6 +24,8 @@ internal static class TemplateKit
     /// does not move them.
     /// </summary>
     internal const decimal Content = 186m;
+    /// <summary>Header and row band height the lists share with the Grid header default.</summary>
+    internal const decimal RowH = 8m;
 
     private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
@@ -46,7 +48,7 @@ internal static class TemplateKit
     internal static ReportDataSource Source(string template, string id, params ReportColumnDefinition[] columns)
         => new(id, QueryId(template, id), columns, null, null, null);
 
-    internal static ReportDataSet Rows(ReportDataSource source, IEnumerable<string[]> rows)
+    internal static ReportDataSet Rows(ReportDataSource source, params IEnumerable<string[]> rows)
         => new(source.Columns, rows.ToArray());
 
     /// <summary>
@@ -103,7 +105,7 @@ internal static class TemplateKit
     internal static ReportTextObject Text(string id, ReportValueBinding value, decimal x, decimal y, decimal width, decimal height,
         decimal point = 9m, bool bold = false, string color = Ink, ReportHorizontalAlignment align = ReportHorizontalAlignment.Left,
         ReportTextFormat format = ReportTextFormat.General, string? fill = null, bool italic = false, bool grow = false,
-        ReportVerticalAlignment vertical = ReportVerticalAlignment.Middle)
+        ReportVerticalAlignment vertical = ReportVerticalAlignment.Middle, bool wrap = true)
         => new()
         {
             Id = id,
@@ -115,6 +117,7 @@ internal static class TemplateKit
             Format = format,
             Fill = fill,
             CanGrow = grow,
+            WordWrap = wrap,
             Style = new ReportTextStyle
             {
                 FontSizePt = point,
@@ -136,7 +139,7 @@ internal static class TemplateKit
     /// Built through Text so runs share its padding and middle alignment; bold off and Ink are the
     /// base style.
     /// </summary>
-    internal static ReportTextObject Runs(string id, decimal x, decimal y, decimal width, decimal height, decimal point, ReportHorizontalAlignment align, params ReportTextRun[] runs)
+    internal static ReportTextObject Runs(string id, decimal x, decimal y, decimal width, decimal height, decimal point, ReportHorizontalAlignment align = ReportHorizontalAlignment.Left, params ReportTextRun[] runs)
         => Text(id, Lit(""), x, y, width, height, point, false, Ink, align) with { Runs = runs };
 
     internal static ReportTextRun Run(ReportValueBinding value, bool bold = false, ReportTextFormat format = ReportTextFormat.General, string? color = null)
@@ -148,7 +151,7 @@ internal static class TemplateKit
     internal static ReportRectangleObject Box(string id, decimal x, decimal y, decimal width, decimal height, string color = Hairline, string? fill = null)
         => new() { Id = id, X = x, Y = y, Width = width, Height = height, Stroke = new ReportStroke(color, 0.25m), Fill = fill };
 
-    internal static ReportBand Band(string id, ReportBandKind kind, decimal height, string? source, params ReportObject[] objects)
+    internal static ReportBand Band(string id, ReportBandKind kind, decimal height, string? source = null, params ReportObject[] objects)
         => new() { Id = id, Kind = kind, MinHeight = height, DataSourceId = source, Objects = objects };
 
     internal static ReportBand GroupBand(string id, ReportBandKind kind, decimal height, string group, params ReportObject[] objects)
@@ -175,7 +178,7 @@ internal static class TemplateKit
             _ => ReportHorizontalAlignment.Left,
         };
 
-    internal static (ReportObject[], ReportObject[]) Grid(string source, string prefix, TemplateColumn[] columns,
+    internal static (ReportObject[] Header, ReportObject[] Row) Grid(string source, string prefix, TemplateColumn[] columns,
         decimal point = 8.5m, decimal headerHeight = 8m, decimal rowHeight = 7m, string headerFill = Accent, string headerColor = White)
     {
         var header = new List<ReportObject>();
@@ -197,7 +200,7 @@ internal static class TemplateKit
             {
                 // "#" means the running row number rather than a field of that name.
                 cells.Add(Text($"{prefix}Cell{i}", column.Column == "#" ? RowNumber() : Field(source, column.Column),
-                    x, 0m, column.Width, rowHeight - 0.5m, point, false, Ink, align, column.Format, null, false, column.Grow, ReportVerticalAlignment.Top));
+                    x, 0m, column.Width, rowHeight - 0.5m, point, column.Bold, Ink, align, column.Format, null, false, column.Grow, ReportVerticalAlignment.Top));
             }
             x += column.Width;
         }
@@ -207,7 +210,7 @@ internal static class TemplateKit
         return (header.ToArray(), cells.ToArray());
     }
 
-    internal static ReportExcelProfile Excel(string source, string sheet, IEnumerable<TemplateColumn> columns, string[]? groups = null, ReportExcelSummary[]? summaries = null)
+    internal static ReportExcelProfile Excel(string source, string sheet, IEnumerable<TemplateColumn> columns, string[]? groups = null, params ReportExcelSummary[] summaries)
         => new(source,
             columns.Where(column => column.Column is not ("#" or ""))
                 .Select(column => new ReportExcelColumn(column.Column, column.Heading, column.Format, null, null, null, null))

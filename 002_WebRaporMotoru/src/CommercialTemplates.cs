@@ -141,8 +141,8 @@ internal static class CommercialTemplates
         var columns = new[]
         {
             new TemplateColumn("#", "#", 8, ReportTextFormat.General, ReportHorizontalAlignment.Center),
-            new TemplateColumn("Kod", "Kod", 22), new TemplateColumn("Açıklama", "Aciklama", 64, wraps: true),
-            new TemplateColumn("Miktar", "Miktar", 16, align: ReportHorizontalAlignment.Right),
+            new TemplateColumn("Kod", "Kod", 22), new TemplateColumn("Açıklama", "Aciklama", 64, Grow: true),
+            new TemplateColumn("Miktar", "Miktar", 16, Align: ReportHorizontalAlignment.Right),
             new TemplateColumn("Birim", "Birim", 14),
             new TemplateColumn("Birim fiyat", "BirimFiyat", 22, ReportTextFormat.Number2),
             new TemplateColumn("İsk. %", "Iskonto", 12, ReportTextFormat.Number0),
@@ -193,8 +193,8 @@ internal static class CommercialTemplates
         var columns = new[]
         {
             new TemplateColumn("#", "#", 8, ReportTextFormat.General, ReportHorizontalAlignment.Center),
-            new TemplateColumn("Kod", "Kod", 24), new TemplateColumn("Açıklama", "Aciklama", 54, wraps: true),
-            new TemplateColumn("Miktar", "Miktar", 16, align: ReportHorizontalAlignment.Right),
+            new TemplateColumn("Kod", "Kod", 24), new TemplateColumn("Açıklama", "Aciklama", 54, Grow: true),
+            new TemplateColumn("Miktar", "Miktar", 16, Align: ReportHorizontalAlignment.Right),
             new TemplateColumn("Birim", "Birim", 14),
             new TemplateColumn("Birim fiyat", "BirimFiyat", 22, ReportTextFormat.Number2),
             new TemplateColumn("Teslim", "TeslimTarihi", 20, ReportTextFormat.Date),
@@ -245,7 +245,7 @@ internal static class CommercialTemplates
         var columns = new[]
         {
             new TemplateColumn("#", "#", 8, ReportTextFormat.General, ReportHorizontalAlignment.Center),
-            new TemplateColumn("Kod", "Kod", 28), new TemplateColumn("Açıklama", "Aciklama", 78, wraps: true),
+            new TemplateColumn("Kod", "Kod", 28), new TemplateColumn("Açıklama", "Aciklama", 78, Grow: true),
             new TemplateColumn("Miktar", "Miktar", 20, ReportTextFormat.Number2),
             new TemplateColumn("Birim", "Birim", 20),
             new TemplateColumn("Lot / seri", "Lot", 32)
@@ -287,7 +287,7 @@ internal static class CommercialTemplates
         var columns = new[]
         {
             new TemplateColumn("#", "#", 8, ReportTextFormat.General, ReportHorizontalAlignment.Center),
-            new TemplateColumn("Belge", "Belge", 40), new TemplateColumn("Açıklama", "Aciklama", 98, wraps: true),
+            new TemplateColumn("Belge", "Belge", 40), new TemplateColumn("Açıklama", "Aciklama", 98, Grow: true),
             new TemplateColumn("Tutar", "Tutar", 40, ReportTextFormat.Number2)
         };
         var spec = new Spec(
@@ -338,7 +338,7 @@ internal static class CommercialTemplates
             Parameters = Fixed.Concat(spec.Meta.Select(meta => (Key: meta.ParamKey, Label: meta.Label))).Concat(spec.Extra)
                 .Select(parameter => TemplateKit.TextParameter(parameter.Item1, parameter.Item2)).ToArray(),
             Excel = TemplateKit.Excel("lines", spec.Title, spec.Columns, null,
-                spec.ExcelSums.Select(column => new ReportExcelSummary("Toplam", column)).ToArray()),
+                spec.ExcelSums.Select(column => new ReportExcelSummary("Toplam", column, ReportAggregateFunction.Sum)).ToArray()),
             Page = new ReportPage
             {
                 Bands = new[]
@@ -361,16 +361,16 @@ internal static class CommercialTemplates
         var items = new List<ReportObject>
         {
             TemplateKit.Text("company", TemplateKit.Param("Firma"), 0, 0, 104, 8, 15, bold: true,
-                foreColor: "#234357", vertical: ReportVerticalAlignment.Middle),
-            TemplateKit.Text("companyInfo", TemplateKit.Param("FirmaBilgi"), 0, 8.5m, 104, 10, 8.5m, foreColor: "#5F6C7B", wrap: true),
-            TemplateKit.Label("docTitle", spec.Title, 106, 0, 80, 10, 20, bold: true, foreColor: "#234357",
+                color: "#234357", vertical: ReportVerticalAlignment.Middle),
+            TemplateKit.Text("companyInfo", TemplateKit.Param("FirmaBilgi"), 0, 8.5m, 104, 10, 8.5m, color: "#5F6C7B", wrap: true),
+            TemplateKit.Label("docTitle", spec.Title, 106, 0, 80, 10, 20, bold: true, color: "#234357",
                 align: ReportHorizontalAlignment.Right),
-            TemplateKit.Box("partyBox", 0, 32, 104, 19, border: "#D5DCE4"),
-            TemplateKit.Label("partyCaption", spec.PartyCaption, 2, 33, 60, 4, 7.5m, bold: true, foreColor: "#5F6C7B"),
+            TemplateKit.Box("partyBox", 0, 32, 104, 19, color: "#D5DCE4"),
+            TemplateKit.Label("partyCaption", spec.PartyCaption, 2, 33, 60, 4, 7.5m, bold: true, color: "#5F6C7B"),
             TemplateKit.Text("party", TemplateKit.Param("Musteri"), 2, 37, 100, 5.5m, 10.5m, bold: true,
-                foreColor: "#1F2A37", vertical: ReportVerticalAlignment.Middle),
+                color: "#1F2A37", vertical: ReportVerticalAlignment.Middle),
             TemplateKit.Text("partyInfo", TemplateKit.Param("MusteriBilgi"), 2, 43, 100, 7.5m, 8.5m,
-                foreColor: "#5F6C7B", wrap: true)
+                color: "#5F6C7B", wrap: true)
         };
         // Labels fill 116–150 and values 150–186, clear of the party box that ends at 104.
         for (int i = 0; i < spec.Meta.Length; i++)
@@ -378,10 +378,10 @@ internal static class CommercialTemplates
             // Meta rows start under the 10-high document title and step 5.2. With four entries the
             // last starts at 26.6 and ends at 31.6, above the party box at 32.
             decimal top = 11 + i * 5.2m;
-            items.Add(TemplateKit.Label($"metaLabel{i}", spec.Meta[i].Label, 116, top, 34, 5, 8.5m, foreColor: "#5F6C7B",
+            items.Add(TemplateKit.Label($"metaLabel{i}", spec.Meta[i].Label, 116, top, 34, 5, 8.5m, color: "#5F6C7B",
                 align: ReportHorizontalAlignment.Right));
             items.Add(TemplateKit.Text($"metaValue{i}", TemplateKit.Param(spec.Meta[i].ParamKey), 150, top, 36, 5, 9,
-                bold: true, foreColor: "#1F2A37", align: ReportHorizontalAlignment.Right,
+                bold: true, color: "#1F2A37", align: ReportHorizontalAlignment.Right,
                 vertical: ReportVerticalAlignment.Middle));
         }
         return items.ToArray();
@@ -408,10 +408,10 @@ internal static class CommercialTemplates
         decimal bottom = 3 + spec.Totals.Length * 6;
         if (spec.Notes.Length > 0)
         {
-            items.Add(TemplateKit.Label("notesCaption", "NOTLAR", 0, 3, 100, 4, 7.5m, bold: true, foreColor: "#5F6C7B"));
+            items.Add(TemplateKit.Label("notesCaption", "NOTLAR", 0, 3, 100, 4, 7.5m, bold: true, color: "#5F6C7B"));
             for (int i = 0; i < spec.Notes.Length; i++)
                 items.Add(TemplateKit.Text($"note{i}", spec.Notes[i], 0, 7 + i * 4.6m, 104, 4.6m, 8,
-                    foreColor: "#5F6C7B", vertical: ReportVerticalAlignment.Middle));
+                    color: "#5F6C7B", vertical: ReportVerticalAlignment.Middle));
             // Three notes end at 7 + 3 × 4.6 = 20.8, so with three totals the bottom stays 21.
             bottom = Math.Max(bottom, 7 + spec.Notes.Length * 4.6m);
         }
@@ -435,7 +435,7 @@ internal static class CommercialTemplates
             decimal left = i * (width + 10);
             items.Add(TemplateKit.Rule($"signRule{i}", left, top2 + 14, width, "#1F2A37", 0.3m));
             items.Add(TemplateKit.Label($"signLabel{i}", spec.Signatures[i], left, top2 + 14.5m, width, 5, 8.5m,
-                foreColor: "#5F6C7B", align: ReportHorizontalAlignment.Center));
+                color: "#5F6C7B", align: ReportHorizontalAlignment.Center));
         }
         return (items.ToArray(), top2 + 21);
     }
@@ -472,8 +472,8 @@ internal static class CommercialTemplates
     private static TemplateColumn[] VatColumns() => new[]
     {
         new TemplateColumn("#", "#", 8, ReportTextFormat.General, ReportHorizontalAlignment.Center),
-        new TemplateColumn("Kod", "Kod", 24), new TemplateColumn("Açıklama", "Aciklama", 62, wraps: true),
-        new TemplateColumn("Miktar", "Miktar", 16, align: ReportHorizontalAlignment.Right),
+        new TemplateColumn("Kod", "Kod", 24), new TemplateColumn("Açıklama", "Aciklama", 62, Grow: true),
+        new TemplateColumn("Miktar", "Miktar", 16, Align: ReportHorizontalAlignment.Right),
         new TemplateColumn("Birim", "Birim", 14),
         new TemplateColumn("Birim fiyat", "BirimFiyat", 22, ReportTextFormat.Number2),
         new TemplateColumn("KDV %", "KdvOrani", 12, ReportTextFormat.Number0),

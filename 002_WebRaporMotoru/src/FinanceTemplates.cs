@@ -38,9 +38,8 @@ internal static class FinanceTemplates
             Sort = [new ReportSortDefinition("musteriler", "Musteri")],
             Parameters = TemplateKit.Parameters(("Tarih", "Rapor tarihi"), ("Hazirlayan", "Hazırlayan")),
             Excel = TemplateKit.Excel("musteriler", "Borç yaşlandırma", columns, null,
-                columns.Skip(1).Select(column => new ReportExcelSummary(column.Column == "Toplam" ? "Genel toplam" : $"{column.Heading} toplamı", column.Column, ReportAggregateFunction.Sum)).ToArray())
-        };
-        definition.Page = new ReportPage
+                columns.Skip(1).Select(column => new ReportExcelSummary(column.Column == "Toplam" ? "Genel toplam" : $"{column.Heading} toplamı", column.Column, ReportAggregateFunction.Sum)).ToArray()),
+            Page = new ReportPage
         {
             Bands =
             [
@@ -55,6 +54,7 @@ internal static class FinanceTemplates
                 ]),
                 TemplateKit.Footer("Borç yaşlandırma")
             ]
+        }
         };
         return TemplateKit.Body(definition,
             new Dictionary<string, ReportDataSet> { ["musteriler"] = TemplateKit.Rows(data, customers.Select(customer => new[] { customer.Name, TemplateKit.N(customer.Current), TemplateKit.N(customer.D30), TemplateKit.N(customer.D60), TemplateKit.N(customer.D90), TemplateKit.N(customer.Over), TemplateKit.N(customer.Current + customer.D30 + customer.D60 + customer.D90 + customer.Over) })) },
@@ -103,9 +103,8 @@ internal static class FinanceTemplates
                 new ReportExcelSummary("Departman gerçekleşen", "Gerceklesen", ReportAggregateFunction.Sum, "departman"),
                 new ReportExcelSummary("Toplam bütçe", "Butce", ReportAggregateFunction.Sum),
                 new ReportExcelSummary("Toplam gerçekleşen", "Gerceklesen", ReportAggregateFunction.Sum),
-                new ReportExcelSummary("Toplam sapma", "Sapma", ReportAggregateFunction.Sum))
-        };
-        definition.Page = new ReportPage
+                new ReportExcelSummary("Toplam sapma", "Sapma", ReportAggregateFunction.Sum)),
+            Page = new ReportPage
         {
             Bands =
             [
@@ -120,6 +119,7 @@ internal static class FinanceTemplates
                 TemplateKit.Band("summary", ReportBandKind.ReportSummary, 16, null, ColumnTotals("bt", "kalemler", columns, 1, "Genel toplam", null, ["Oran"])),
                 TemplateKit.Footer("Bütçe gerçekleşme")
             ]
+        }
         };
         return TemplateKit.Body(definition,
             new Dictionary<string, ReportDataSet> { ["kalemler"] = TemplateKit.Rows(data, budgets.Select(item => new[]
@@ -166,9 +166,8 @@ internal static class FinanceTemplates
             Title = "KDV Özeti",
             DataSources = [data],
             Parameters = TemplateKit.Parameters(("Yil", "Beyan yılı"), ("Oran", "KDV oranı")),
-            Excel = TemplateKit.Excel("aylar", "KDV özeti", columns, null, columns.Skip(1).Select(column => new ReportExcelSummary($"{column.Heading} toplamı", column.Column, ReportAggregateFunction.Sum)).ToArray())
-        };
-        definition.Page = new ReportPage
+            Excel = TemplateKit.Excel("aylar", "KDV özeti", columns, null, columns.Skip(1).Select(column => new ReportExcelSummary($"{column.Heading} toplamı", column.Column, ReportAggregateFunction.Sum)).ToArray()),
+            Page = new ReportPage
         {
             Bands =
             [
@@ -178,6 +177,7 @@ internal static class FinanceTemplates
                 TemplateKit.Band("summary", ReportBandKind.ReportSummary, 16, null, ColumnTotals("kd", "aylar", columns, 1, "Toplam")),
                 TemplateKit.Footer("KDV özeti")
             ]
+        }
         };
         return TemplateKit.Body(definition, new Dictionary<string, ReportDataSet> { ["aylar"] = dataset }, new Dictionary<string, string> { ["Firma"] = "Örnek Ticaret A.Ş.", ["Yil"] = "2026", ["Oran"] = "%20" });
     }
@@ -212,9 +212,8 @@ internal static class FinanceTemplates
             DataSources = [data],
             Sort = [new ReportSortDefinition("personel", "Sicil")],
             Parameters = TemplateKit.Parameters(("Donem", "Bordro dönemi"), ("Hazirlayan", "Hazırlayan")),
-            Excel = TemplateKit.Excel("personel", "Maaş bordrosu", columns, null, columns.Skip(2).Select(column => new ReportExcelSummary($"{column.Heading} toplamı", column.Column, ReportAggregateFunction.Sum)).ToArray())
-        };
-        definition.Page = new ReportPage
+            Excel = TemplateKit.Excel("personel", "Maaş bordrosu", columns, null, columns.Skip(2).Select(column => new ReportExcelSummary($"{column.Heading} toplamı", column.Column, ReportAggregateFunction.Sum)).ToArray()),
+            Page = new ReportPage
         {
             Bands =
             [
@@ -230,6 +229,7 @@ internal static class FinanceTemplates
                 ]),
                 TemplateKit.Footer("Maaş bordrosu özeti")
             ]
+        }
         };
         return TemplateKit.Body(definition,
             new Dictionary<string, ReportDataSet> { ["personel"] = TemplateKit.Rows(data, people.Select(person =>

@@ -25,7 +25,7 @@ internal static class InventoryTemplates
             new("#", "#", 8, ReportTextFormat.General, ReportHorizontalAlignment.Center),
             new("Fiş no", "Fis", 24),
             new("Tarih", "FisTarihi", 24, ReportTextFormat.Date),
-            new("Açıklama", "Aciklama", 66, Growable: true),
+            new("Açıklama", "Aciklama", 66, Grow: true),
             new("Kategori", "Kategori", 36),
             new("Tutar", "Tutar", 28, ReportTextFormat.Number2)
         ];
@@ -41,7 +41,7 @@ internal static class InventoryTemplates
             [TemplateKit.Lit("Fiş ve faturalar bu forma eklenmelidir."),
              TemplateKit.Lit("Belgesiz veya onaylanmamış masraflar ödenmez.")],
             ["Çalışan", "Departman yöneticisi", "Muhasebe"], ["Tutar"],
-            "Masraf bildirim formu");
+            "Masraf bildirim formu", []);
         (string No, int Day, string Description, string Category, decimal Amount)[] items =
         [
             ("FIS-0412", 3, "Müşteri ziyareti uçak bileti", "Ulaşım", 3250m),
@@ -75,7 +75,7 @@ internal static class InventoryTemplates
         [
             new("#", "#", 8, ReportTextFormat.General, ReportHorizontalAlignment.Center),
             new("Demirbaş no", "Kod", 28),
-            new("Açıklama", "Aciklama", 62, Growable: true),
+            new("Açıklama", "Aciklama", 62, Grow: true),
             new("Seri no", "SeriNo", 34),
             new("Adet", "Adet", 16, ReportTextFormat.Number0),
             new("Durum", "Durum", 38)
@@ -90,7 +90,7 @@ internal static class InventoryTemplates
             [TemplateKit.Lit("Zimmetli demirbaşlar alan kişinin sorumluluğundadır."),
              TemplateKit.Lit("Kayıp ve hasar derhal bildirilir; işten ayrılmada tamamı iade edilir.")],
             ["Teslim eden", "Zimmet alan", "Birim yöneticisi"], ["Adet"],
-            "Demirbaş zimmet formu");
+            "Demirbaş zimmet formu", []);
         (string Code, string Description, string Serial, int Quantity, string Condition)[] items =
         [
             ("DMB-1204", "Dizüstü bilgisayar 14 inç", "SN-4471920", 1, "Yeni"),
@@ -124,7 +124,7 @@ internal static class InventoryTemplates
         TemplateColumn[] grid =
         [
             new("Kod", "Kod", 24),
-            new("Ürün", "Urun", 60, Growable: true),
+            new("Ürün", "Urun", 60, Grow: true),
             new("Miktar", "Miktar", 22, ReportTextFormat.Number2),
             new("Birim", "Birim", 18),
             new("Birim maliyet", "BirimMaliyet", 30, ReportTextFormat.Number2),
@@ -158,7 +158,7 @@ internal static class InventoryTemplates
             Parameters = TemplateKit.Parameters(("Tarih", "Rapor tarihi"), ("Hazirlayan", "Hazırlayan")),
             Excel = TemplateKit.Excel("stoklar", "Stok değerleme", [new TemplateColumn("Depo", "Depo"), .. grid], ["depo"],
                 summaries: [
-                    new("Depo stok değeri", "Deger", ReportAggregateFunction.Sum, GroupName: "depo"),
+                    new("Depo stok değeri", "Deger", ReportAggregateFunction.Sum, GroupId: "depo"),
                     new("Toplam stok değeri", "Deger", ReportAggregateFunction.Sum)
                 ]),
             Page = new()
@@ -171,17 +171,17 @@ internal static class InventoryTemplates
                     TemplateKit.GroupBand("warehouseHeader", ReportBandKind.GroupHeader, 8, "depo",
                     [
                         TemplateKit.Text("warehouseName", TemplateKit.First("stoklar", "Depo"),
-                            width: 186, height: 7, fontSize: 10,
-                            fontColor: "#234357", growable: true)
+                            0, 0, 186, 7, 10,
+                            color: "#234357", grow: true)
                     ]),
                     TemplateKit.Band("valuationRow", ReportBandKind.Data, 7, "stoklar", rowBands),
                     TemplateKit.GroupBand("warehouseFooter", ReportBandKind.GroupFooter, 9, "depo",
                         FinanceTemplates.ColumnTotals("wf", "stoklar", grid, 5, "Depo toplamı", "depo", ["Miktar", "BirimMaliyet"])),
-                    TemplateKit.Band("summary", ReportBandKind.Summary, 22,
-                        children: [.. FinanceTemplates.ColumnTotals("sf", "stoklar", grid, 5, "Genel toplam",
+                    TemplateKit.Band("summary", ReportBandKind.ReportSummary, 22,
+                        objects: [.. FinanceTemplates.ColumnTotals("sf", "stoklar", grid, 5, "Genel toplam",
                             null, ["Miktar", "BirimMaliyet"]),
-                            TemplateKit.Label("countLabel", "Stok kalemi sayısı", 0, 12, 60, 6, fontSize: 9,
-                                fontColor: "#5F6C7B"),
+                            TemplateKit.Label("countLabel", "Stok kalemi sayısı", 0, 12, 60, 6, point: 9,
+                                color: "#5F6C7B"),
                             TemplateKit.Text("count", TemplateKit.RowCount("stoklar"), 60, 12, 20, 6,
                                 format: ReportTextFormat.Number0, bold: true)]),
                     TemplateKit.Footer("Stok değerleme raporu")
@@ -216,7 +216,7 @@ internal static class InventoryTemplates
         TemplateColumn[] grid =
         [
             new("Plaka", "Plaka", 24),
-            new("Araç", "Arac", 44, Growable: true),
+            new("Araç", "Arac", 44, Grow: true),
             new("Kilometre", "Km", 22, ReportTextFormat.Number0),
             new("Son bakım", "SonBakim", 24, ReportTextFormat.Date),
             new("Sonraki bakım", "SonrakiBakim", 24, ReportTextFormat.Date),
@@ -256,10 +256,10 @@ internal static class InventoryTemplates
                     TemplateKit.TitleBand("Araç Bakım Çizelgesi", ("Rapor tarihi", "Tarih"), ("Hazırlayan", "Hazirlayan")),
                     TemplateKit.Band("maintenanceHeader", ReportBandKind.DataHeader, 8, "araclar", header) with { RepeatOnEveryPage = true },
                     TemplateKit.Band("maintenanceRow", ReportBandKind.Data, 7, "araclar", rowBands),
-                    TemplateKit.Band("summary", ReportBandKind.Summary, 22,
-                        children: [.. FinanceTemplates.ColumnTotals("ab", "araclar", grid, 6, "Toplam tahmini maliyet"),
-                            TemplateKit.Label("countLabel", "Araç sayısı", 0, 12, 60, 6, fontSize: 9,
-                                fontColor: "#5F6C7B"),
+                    TemplateKit.Band("summary", ReportBandKind.ReportSummary, 22,
+                        objects: [.. FinanceTemplates.ColumnTotals("ab", "araclar", grid, 6, "Toplam tahmini maliyet"),
+                            TemplateKit.Label("countLabel", "Araç sayısı", 0, 12, 60, 6, point: 9,
+                                color: "#5F6C7B"),
                             TemplateKit.Text("count", TemplateKit.RowCount("araclar"), 60, 12, 20, 6,
                                 format: ReportTextFormat.Number0, bold: true)]),
                     TemplateKit.Footer("Araç bakım çizelgesi")

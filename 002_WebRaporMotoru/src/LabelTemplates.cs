@@ -176,7 +176,7 @@ internal static class LabelTemplates
                 [
                     Band("badge", ReportBandKind.Data, 62, "ziyaretciler",
                         Box("badgeBox", 0, 0, 90, 62, "#D5DCE4"),
-                        Label("badgeTitle", "ZİYARETÇİ", 0, 0, 90, 10, 12, bold: true, color: "#FFFFFF", align: ReportHorizontalAlignment.Center, background: "#234357"),
+                        Label("badgeTitle", "ZİYARETÇİ", 0, 0, 90, 10, 12, bold: true, color: "#FFFFFF", align: ReportHorizontalAlignment.Center, fill: "#234357"),
                         Text("visitorName", Field("ziyaretciler", "Ad"), 4, 13, 56, 8, 15, bold: true, color: "#1F2A37"),
                         Text("visitorCompany", Field("ziyaretciler", "Firma"), 4, 22, 56, 5, 10, color: "#5F6C7B"),
                         Label("hostCaption", "GÖRÜŞÜLEN", 4, 31, 40, 4, 7, bold: true, color: "#5F6C7B"),

@@ -28,7 +28,7 @@ internal static class ListTemplates
         // Wherever the data band gets a numeric height, the third size passed to Grid matches it.
         // Here both are 7, as in productRow.
         var (header, detail) = TemplateKit.Grid("urunler", "pl", columns,
-            8.5M, 8m, 7m, TemplateKit.HeaderBg, TemplateKit.HeaderFg);
+            8.5M, 8m, 7m, TemplateKit.Accent, TemplateKit.White);
 
         // Kategori is sorted first so each category's rows stay adjacent and the kategori group
         // opens once per category. Kod then orders rows within it. The Excel summaries count rows
@@ -65,8 +65,8 @@ internal static class ListTemplates
                     TemplateKit.GroupBand("categoryHeader", ReportBandKind.GroupHeader, TemplateKit.RowH, "kategori",
                         TemplateKit.Text("categoryName",
                             TemplateKit.First("urunler", "Kategori"), 0, 0.5M, 186, 7, 10, true,
-                            TemplateKit.HeaderBg, ReportHorizontalAlignment.Left, ReportTextFormat.General,
-                            TemplateKit.SoftBg)),
+                            TemplateKit.Accent, ReportHorizontalAlignment.Left, ReportTextFormat.General,
+                            TemplateKit.Soft)),
                     TemplateKit.Band("productRow", ReportBandKind.Data, 7m, "urunler", detail),
                     TemplateKit.GroupBand("categoryFooter", ReportBandKind.GroupFooter, 9m, "kategori",
                         TemplateKit.Text("categoryCount", TemplateKit.GroupCount("urunler", "kategori"),
@@ -76,7 +76,7 @@ internal static class ListTemplates
                         TemplateKit.Label("totalLabel", "Listedeki ürün sayısı", 100, 3, 54, 7, 9.5M, true,
                             TemplateKit.Ink, ReportHorizontalAlignment.Right),
                         TemplateKit.Text("totalCount", TemplateKit.RowCount("urunler"), 154, 3, 32, 7, 9.5M, true,
-                            TemplateKit.Ink, ReportHorizontalAlignment.Right, ReportTextFormat.Number0, TemplateKit.SoftBg)),
+                            TemplateKit.Ink, ReportHorizontalAlignment.Right, ReportTextFormat.Number0, TemplateKit.Soft)),
                     TemplateKit.Footer("Fiyat listesi"),
                 },
             },
@@ -130,7 +130,7 @@ internal static class ListTemplates
         // The widths 20 + 26 + 66 + 14 + 20 + 20 + 20 add up to 186. The Excel sheet receives the
         // same columns, so Sayım and Fark are blank there too.
         var (header, detail) = TemplateKit.Grid("sayim", "sc", columns,
-            8.5M, 8m, 8m, TemplateKit.HeaderBg, TemplateKit.HeaderFg);
+            8.5M, 8m, 8m, TemplateKit.Accent, TemplateKit.White);
 
         // Raf is sorted as text. The shelf codes are fixed width with zero-padded parts, so
         // A-01-02 comes before A-02-01. The summary adds up Sistem over all rows: 1406 across 16
@@ -165,7 +165,7 @@ internal static class ListTemplates
                             TemplateKit.Muted, ReportHorizontalAlignment.Right),
                         TemplateKit.Text("systemTotal", TemplateKit.Total("sayim", "Sistem", ReportAggregateFunction.Sum),
                             140, 3, 46, 6, 9, true, TemplateKit.Ink, ReportHorizontalAlignment.Right,
-                            ReportTextFormat.Number0, TemplateKit.SoftBg),
+                            ReportTextFormat.Number0, TemplateKit.Soft),
                         TemplateKit.Rule("countedRule", 0, 26, 80),
                         TemplateKit.Label("countedLabel", "Sayımı yapan", 0, 26.5M, 80, 5, 8.5M, false, TemplateKit.Muted, ReportHorizontalAlignment.Center),
                         TemplateKit.Rule("checkedRule", 106, 26, 80),
@@ -225,7 +225,7 @@ internal static class ListTemplates
             new("Dahili", "Dahili", 16, Align: ReportHorizontalAlignment.Center),
         };
         var (header, detail) = TemplateKit.Grid("personel", "pr", columns,
-            8.5M, 8m, 7m, TemplateKit.HeaderBg, TemplateKit.HeaderFg);
+            8.5M, 8m, 7m, TemplateKit.Accent, TemplateKit.White);
 
         // Rows are ordered by Departman, then by Ad within each department. The summary counts
         // every row, which is 14 in the sample.
@@ -253,7 +253,7 @@ internal static class ListTemplates
                         TemplateKit.Label("totalLabel", "Toplam personel", 100, 3, 54, 7, 9.5M, true,
                             TemplateKit.Ink, ReportHorizontalAlignment.Right),
                         TemplateKit.Text("totalCount", TemplateKit.RowCount("personel"), 154, 3, 32, 7, 9.5M, true,
-                            TemplateKit.Ink, ReportHorizontalAlignment.Right, ReportTextFormat.Number0, TemplateKit.SoftBg)),
+                            TemplateKit.Ink, ReportHorizontalAlignment.Right, ReportTextFormat.Number0, TemplateKit.Soft)),
                     TemplateKit.Footer("Personel listesi"),
                 },
             },
@@ -315,7 +315,7 @@ internal static class ListTemplates
         // Grid takes an array, while the Excel definition below takes the same list directly. Both
         // therefore see the day columns.
         var (header, detail) = TemplateKit.Grid("katilimci", "at", columns.ToArray(),
-            8.5M, 8m, 8.5M, TemplateKit.HeaderBg, TemplateKit.HeaderFg);
+            8.5M, 8m, 8.5M, TemplateKit.Accent, TemplateKit.White);
 
         // The summary shows the row count (18 in the sample). The trainer's signature rule runs
         // from 106 to 186, the right edge of the grid. The Excel sheet also gets the eight day
@@ -340,7 +340,7 @@ internal static class ListTemplates
                     TemplateKit.Band("summary", ReportBandKind.ReportSummary, 34m, null,
                         TemplateKit.Label("totalLabel", "Katılımcı sayısı", 0, 3, 50, 6, 9, false, TemplateKit.Muted),
                         TemplateKit.Text("totalCount", TemplateKit.RowCount("katilimci"), 50, 3, 20, 6, 9, true,
-                            TemplateKit.Ink, ReportHorizontalAlignment.Right, ReportTextFormat.Number0, TemplateKit.SoftBg),
+                            TemplateKit.Ink, ReportHorizontalAlignment.Right, ReportTextFormat.Number0, TemplateKit.Soft),
                         TemplateKit.Rule("trainerRule", 106, 24, 80),
                         TemplateKit.Label("trainerLabel", "Eğitmen imzası", 106, 24.5M, 80, 5, 8.5M, false,
                             TemplateKit.Muted, ReportHorizontalAlignment.Center)),
@@ -401,11 +401,11 @@ internal static class ListTemplates
                 {
                     TemplateKit.TitleBand("Ürün Kataloğu", ("Dönem", "Sezon")),
                     TemplateKit.Band("card", ReportBandKind.Data, 43m, "urunler",
-                        TemplateKit.Box("cardBox", 0, 0, 90, 41, TemplateKit.Border, null),
+                        TemplateKit.Box("cardBox", 0, 0, 90, 41, TemplateKit.Hairline, null),
                         TemplateKit.Text("cardCategory", TemplateKit.Field("urunler", "Kategori"),
                             3, 2, 50, 4, 7.5M, true, TemplateKit.Muted, ReportHorizontalAlignment.Left),
                         TemplateKit.Text("cardName", TemplateKit.Field("urunler", "Urun"),
-                            3, 6.5M, 84, 6, 11, true, TemplateKit.HeaderBg, ReportHorizontalAlignment.Left),
+                            3, 6.5M, 84, 6, 11, true, TemplateKit.Accent, ReportHorizontalAlignment.Left),
                         TemplateKit.Text("cardText", TemplateKit.Field("urunler", "Aciklama"),
                             3, 13, 84, 5, 8.5M, false, TemplateKit.Muted, ReportHorizontalAlignment.Left),
                         TemplateKit.Code("cardBarcode", ReportCodeType.Ean13, TemplateKit.Field("urunler", "Barkod"),

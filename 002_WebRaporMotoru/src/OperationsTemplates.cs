@@ -30,7 +30,7 @@ internal static class OperationsTemplates {
         // replaced by the progress bar below, so that index depends on this column order.
         TemplateColumn[] gridColumns = [.. columns[..6], new TemplateColumn("Plana göre", "", 30)];
         (ReportObject[] headers, ReportObject[] cells) = TemplateKit.Grid(source.Id, "shift", gridColumns, 7.5m, 8, 8,
-            accent: "#234357");
+            headerFill: "#234357");
         // Replaces the cell of the empty-bound "Plana göre" column. X 157 is one unit inside that
         // column, which starts at 156 (36+24+26+24+24+22). Its width of 28 leaves one unit on each
         // side of the 30-wide column. Maximum 500 sits above the largest sample output (454) and
@@ -92,9 +92,9 @@ internal static class OperationsTemplates {
                     // The footer band is reused here. The copy renames the band and prefixes every
                     // object Id with "matrix", so Ids stay unique across both pages.
                     Id = "shiftSummary", Name = "Hat ve gün bazında sapma", Bands = [
-                        TemplateKit.Band("matrixTitle", ReportBandKind.PageHeader, 14, cells: [
+                        TemplateKit.Band("matrixTitle", ReportBandKind.PageHeader, 14, objects: [
                             TemplateKit.Label("matrixHeading", "Hat ve vardiya bazında plan sapması", 0, 1, 186, 9, 14, true, "#234357")]),
-                        TemplateKit.Band("matrixBody", ReportBandKind.ReportSummary, 8, cells: [matrix]),
+                        TemplateKit.Band("matrixBody", ReportBandKind.ReportSummary, 8, objects: [matrix]),
                         footer with { Id = "matrixFooter", Objects = [.. footer.Objects.Select(item => item with { Id = "matrix" + item.Id })] }]
                 }],
             DataSources = [source],
@@ -103,7 +103,7 @@ internal static class OperationsTemplates {
                 StructuredTable = new ReportExcelTableOptions("VardiyaVerisi", ReportExcelTableTheme.Green),
                 Columns = [.. excel.Columns.Select(column =>
                     column.Name == "Uretim" ? column with {
-                        DataBar = new ReportExcelDataBar("#20736F", null, null, ShowBarOnly: true)
+                        DataBar = new ReportExcelDataBar("#20736F", null, null, ShowValue: false)
                     }
                     : column)],
                 Print = new ReportExcelPrintOptions(ReportExcelPaper.A4, true, null, true, true, null, false, false, false, true, null, null, true)
@@ -153,7 +153,7 @@ internal static class OperationsTemplates {
         ReportConditionalFormat[] warnings = [
             new ReportConditionalFormat("DATEDIFF([@Kontrol], [Skt]) < 0", false, "#FFFFFF", "#922F27"),
             new ReportConditionalFormat("DATEDIFF([@Kontrol], [Skt]) >= 0 AND DATEDIFF([@Kontrol], [Skt]) <= [@UyariGun]", false, "#45270D", "#FFE3B0")];
-        (ReportObject[] headers, ReportObject[] cells) = TemplateKit.Grid(source.Id, "lot", gridColumns, 7.5m, 8, 8, accent: "#234357");
+        (ReportObject[] headers, ReportObject[] cells) = TemplateKit.Grid(source.Id, "lot", gridColumns, 7.5m, 8, 8, headerFill: "#234357");
         // Replaces the empty "Kalan gün" cell, which starts at X 156 (the sum of the seven widths
         // before it). DATEDIFF counts days from the control date to the expiry date. An expiry one
         // day before the control date gives -1, and the same day gives 0, as the legend states.

@@ -32,15 +32,15 @@ internal static class ProjectTemplates
         ReportChartObject gantt = new() { Id = "projectGantt", X = 0, Y = 19, Width = 186, Height = 111, ChartType = ReportChartType.Gantt, DataSourceId = tasks.Id, CategoryColumn = "Gorev", IncludeInExcel = true, Title = "Saha geçişi · görevler ve bağımlılıklar", SeriesColor = "#245E69", Legend = ReportChartLegend.Bottom, Gantt = new ReportGanttOptions("Baslangic", "Bitis", "Ilerleme", "Kod", "Onculler", true) };
         // Label and value widths 43+25, gap to 74, then 52+60, fill the 186-wide row.
         ReportBand overview = TemplateKit.Band("schedule", ReportBandKind.ReportSummary, 137, null,
-            TemplateKit.Label("taskCountLabel", "Görev", 0, 0, 43, 6, size: 8, bold: true, background: "#EEF2F6", color: "#5F6C7B"),
-            TemplateKit.Text("taskCountValue", TemplateKit.RowCount(tasks.Id), 43, 0, 25, 6, size: 10, bold: true, background: "#EEF2F6", color: "#234357"),
-            TemplateKit.Label("laborLabel", "Planlanan saat", 74, 0, 52, 6, size: 8, bold: true, background: "#EEF2F6", color: "#5F6C7B"),
-            TemplateKit.Text("laborValue", TemplateKit.Total(tasks.Id, "Saat", ReportAggregateFunction.Sum), 126, 0, 60, 6, size: 10, bold: true, format: ReportTextFormat.Number0, background: "#EEF2F6", color: "#234357"),
-            TemplateKit.Label("scheduleNote", "Bitiş günü plana dahildir. Oklar tamamlanması gereken öncül görevleri gösterir.", 0, 8, 186, 6, size: 8, color: "#5F6C7B"), gantt);
+            TemplateKit.Label("taskCountLabel", "Görev", 0, 0, 43, 6, point: 8, bold: true, fill: "#EEF2F6", color: "#5F6C7B"),
+            TemplateKit.Text("taskCountValue", TemplateKit.RowCount(tasks.Id), 43, 0, 25, 6, point: 10, bold: true, fill: "#EEF2F6", color: "#234357"),
+            TemplateKit.Label("laborLabel", "Planlanan saat", 74, 0, 52, 6, point: 8, bold: true, fill: "#EEF2F6", color: "#5F6C7B"),
+            TemplateKit.Text("laborValue", TemplateKit.Total(tasks.Id, "Saat", ReportAggregateFunction.Sum), 126, 0, 60, 6, point: 10, bold: true, format: ReportTextFormat.Number0, fill: "#EEF2F6", color: "#234357"),
+            TemplateKit.Label("scheduleNote", "Bitiş günü plana dahildir. Oklar tamamlanması gereken öncül görevleri gösterir.", 0, 8, 186, 6, point: 8, color: "#5F6C7B"), gantt);
         // Widths 15+44+22+19+19+16+12+39 = 186, the full content width.
         TemplateColumn[] cols =
         [
-            new TemplateColumn("Kod", "Kod", 15), new TemplateColumn("Görev", "Gorev", 44, Expand: true), new TemplateColumn("Sorumlu", "Sorumlu", 22),
+            new TemplateColumn("Kod", "Kod", 15), new TemplateColumn("Görev", "Gorev", 44, Grow: true), new TemplateColumn("Sorumlu", "Sorumlu", 22),
             new TemplateColumn("Başlangıç", "Baslangic", 19, ReportTextFormat.Date), new TemplateColumn("Bitiş", "Bitis", 19, ReportTextFormat.Date),
             new TemplateColumn("İlerleme %", "Ilerleme", 16, ReportTextFormat.Number0), new TemplateColumn("Saat", "Saat", 12, ReportTextFormat.Number0), new TemplateColumn("Öncüller", "Onculler", 39),
         ];
@@ -55,17 +55,17 @@ internal static class ProjectTemplates
             Parameters = TemplateKit.Parameters(("Proje", "Proje"), ("Sorumlu", "Proje sorumlusu"), ("Guncelleme", "Güncelleme")),
             Page = new ReportPage { Id = "projectOverview", Name = "Zaman planı", Bands = [TemplateKit.TitleBand("Proje zaman planı", ("Proje", "Proje"), ("Sorumlu", "Sorumlu"), ("Güncelleme", "Guncelleme")), overview, footer] },
             AdditionalPages = [new ReportPage { Id = "projectDetail", Name = "Görev dökümü", Bands = [
-                TemplateKit.Band("taskTitle", ReportBandKind.ReportTitle, 17, null, TemplateKit.Label("taskListTitle", "Görev dökümü", 0, 0, 186, 10, size: 17, bold: true, color: "#234357")),
-                TemplateKit.Band("taskHeader", ReportBandKind.DataHeader, 8, tasks.Id, grid.header) with { RepeatOnEveryPage = true },
-                TemplateKit.Band("taskDetail", ReportBandKind.Data, 9, tasks.Id, grid.detail) with { AlternateFill = "#EEF2F6" },
-                TemplateKit.Band("taskEmpty", ReportBandKind.NoData, 12, tasks.Id, TemplateKit.Label("taskEmptyText", "Bu proje için planlı görev yok.", 0, 0, 186, 8, size: 9, color: "#5F6C7B", alignment: ReportHorizontalAlignment.Left)),
+                TemplateKit.Band("taskTitle", ReportBandKind.ReportTitle, 17, null, TemplateKit.Label("taskListTitle", "Görev dökümü", 0, 0, 186, 10, point: 17, bold: true, color: "#234357")),
+                TemplateKit.Band("taskHeader", ReportBandKind.DataHeader, 8, tasks.Id, grid.Header) with { RepeatOnEveryPage = true },
+                TemplateKit.Band("taskDetail", ReportBandKind.Data, 9, tasks.Id, grid.Row) with { AlternateFill = "#EEF2F6" },
+                TemplateKit.Band("taskEmpty", ReportBandKind.NoData, 12, tasks.Id, TemplateKit.Label("taskEmptyText", "Bu proje için planlı görev yok.", 0, 0, 186, 8, point: 9, color: "#5F6C7B", align: ReportHorizontalAlignment.Left)),
                 footer with { Id = "taskFooter", Objects = footer.Objects.Select(item => item with { Id = "task" + item.Id }).ToArray() },
             ] }],
             DataSources = [tasks], Excel = TemplateKit.Excel(tasks.Id, "Proje planı", cols),
             OutputProfiles =
             [
-                new ReportOutputProfile("overview", "Özet zaman çizelgesi", Array.Empty<string>(), AdditionalPageIds: ["projectOverview"]),
-                new ReportOutputProfile("taskList", "Yalnız görev listesi", Array.Empty<string>(), AdditionalPageIds: ["projectDetail"]),
+                new ReportOutputProfile("overview", "Özet zaman çizelgesi", Array.Empty<string>(), OnlyPageIds: ["projectOverview"]),
+                new ReportOutputProfile("taskList", "Yalnız görev listesi", Array.Empty<string>(), OnlyPageIds: ["projectDetail"]),
             ],
         };
         // Sample data is keyed by the source id, and parameter values by the same names declared

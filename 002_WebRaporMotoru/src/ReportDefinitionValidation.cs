@@ -580,7 +580,7 @@ static partial class ReportDefinitionValidation
         void Visibility(string? inline, string? reference, string? sourceId)
         {
             if (ReportExpressions.ResolveCondition(conditions, inline, reference, sourceId) is { } resolved)
-                ReportExpressions.Condition(resolved.Condition, resolved.Source is { } owner ? Column(sources, owner, null) is var _ ? [] : [] : [],
+                ReportExpressions.Condition(resolved.Condition, resolved.Source is { } owner ? sources[owner].Columns : [],
                     parameters.Values, variables.Types(resolved.Source));
         }
     }
@@ -989,6 +989,81 @@ static partial class ReportDefinitionValidation
         if (text.RichText) ValidateRichText(text, band, sources, parameters, groups, variables, running, fonts);
         ValidateTextLayout(text);
     }
+    /// <summary>
+    /// Checks what a text-like binding reads: the source, column, parameter, group, aggregate,
+    /// system value or running field it names must exist, fit the band it sits in and match the
+    /// format. Literal and expression content is text.
+    /// </summary>
+    static void ValidateTextBinding(ReportValueBinding value, ReportTextFormat format, ReportBand band,
+        Dictionary<string, ReportDataSource> sources,
+        Dictionary<string, ReportParameterDefinition> parameters,
+        Dictionary<string, ReportGroupDefinition> groups,
+        ReportVariables variables, IReadOnlyDictionary<string, ReportRunningField> running)
+    {
+        if (value == null || !Enum.IsDefined(value.Kind)) Fail("İçerik bağı geçersiz.");
+        // A group-bound value must read the group's own source.
+        if (value.GroupId != null && (!groups.TryGetValue(value.GroupId, out var group) || group.DataSourceId != value.DataSourceId))
+            Fail("Grup alanı kendi veri kaynağının grubuna bağlanmalı.");
+        ReportValueType? type = ReportValueType.Text;
+        switch (value.Kind)
+        {
+            case ReportValueKind.Literal:
+                if (value.Text == null || value.Text.Length > 20000 || !ValidXmlText(value.Text))
+                    Fail("Sabit metin en fazla 20.000 geçerli karakter içerebilir.");
+                break;
+            case ReportValueKind.Expression:
+                if (string.IsNullOrWhiteSpace(value.Text) || value.Text.Length > 4096 || !ValidXmlText(value.Text))
+                    Fail("Metin ifadesi boş olamaz ve en fazla 4.096 karakter içerebilir.");
+                var source = value.DataSourceId == null ? null : sources.GetValueOrDefault(value.DataSourceId)
+                    ?? throw new InvalidDataException("Metin ifadesinin veri kaynağı bulunamadı.");
+                // Aggregates are allowed only when the expression reads a source, as at run time.
+                ReportExpressions.TextTemplate(value.Text, source?.Columns ?? [], [.. parameters.Values], source != null,
+                    variables.Types(source?.Id), new ReportLookupCatalog(sources, [.. parameters.Values]));
+                break;
+            case ReportValueKind.Parameter:
+                if (value.ParameterName == null || !parameters.TryGetValue(value.ParameterName, out var parameter))
+                    throw new InvalidDataException($"'{value.ParameterName}' parametresi raporda tanımlı değil.");
+                type = parameter.Type;
+                break;
+            case ReportValueKind.System:
+                if (value.SystemValue is not { } system || !Enum.IsDefined(system)
+                    || system == ReportSystemValue.RowNumber && band.DataSourceId == null)
+                    Fail("Sistem değeri geçersiz; satır numarası yalnız veri kaynağına bağlı bantta kullanılabilir.");
+                type = ReportValueType.Number;
+                break;
+            case ReportValueKind.Field:
+                // A field reads the current row, which only a band of the same source has.
+                if (value.DataSourceId != band.DataSourceId)
+                    Fail("Veri alanı kendi veri kaynağının detay bandında kullanılmalı.");
+                type = Column(sources, value.DataSourceId, value.Column).Type;
+                break;
+            case ReportValueKind.First:
+                type = Column(sources, value.DataSourceId, value.Column).Type;
+                break;
+            case ReportValueKind.Aggregate:
+                if (value.Function is not { } function || !Enum.IsDefined(function))
+                    throw new InvalidDataException("Özet işlemi geçersiz.");
+                if (ReportAggregation.PercentileProblem(function, value.Percentile) is { } problem) Fail(problem);
+                if (function == ReportAggregateFunction.CountRows && value.Column == null)
+                {
+                    if (!sources.ContainsKey(value.DataSourceId ?? "")) Fail("Özet için veri kaynağı bulunamadı.");
+                    type = ReportValueType.Number;
+                    break;
+                }
+                var column = Column(sources, value.DataSourceId, value.Column);
+                // Count and DistinctCount accept any column; the other numeric functions need a
+                // number, and the rest keep the column's type.
+                if (ReportAggregation.Numeric(function) && function is not (ReportAggregateFunction.CountRows or ReportAggregateFunction.DistinctCount)
+                    && column.Type != ReportValueType.Number)
+                    Fail("Sayısal özet için sayısal bir alan seçin.");
+                type = ReportAggregation.Numeric(function) || function == ReportAggregateFunction.Count ? ReportValueType.Number : column.Type;
+                break;
+            case ReportValueKind.RunningField:
+                type = RunningFieldType(running, value.RunningFieldId ?? "", band.DataSourceId ?? "");
+                break;
+        }
+        ValidateFormat(format, type);
+    }
     static void ValidateAction(ReportObject item, ReportBand band, Dictionary<string, ReportDataSource> sources,
         Dictionary<string, ReportParameterDefinition> parameters,
         Dictionary<string, ReportGroupDefinition> groups, ReportVariables variables,
@@ -1206,6 +1281,35 @@ static partial class ReportDefinitionValidation
             Fail("Grafik temasının kitaplık kimliği ve sürümü birlikte geçerli olmalı.");
         AddId(ids, theme.Id);
         foreach (var color in theme.Colors) Color(color, true);
+    }
+    /// <summary>
+    /// A chart reads its own source: the category column always, each series' value column unless
+    /// the series counts rows, and the size column of a bubble chart. Histograms bin the numeric
+    /// category, and Gantt charts follow their own column rules.
+    /// </summary>
+    static void ValidateChart(ReportChartObject chart, Dictionary<string, ReportDataSource> sources)
+    {
+        if (!Enum.IsDefined(chart.ChartType) || !Enum.IsDefined(chart.Axis) || !Enum.IsDefined(chart.Legend)
+            || !Enum.IsDefined(chart.Grouping) || !Enum.IsDefined(chart.Theme) || !Enum.IsDefined(chart.PrimaryNumberFormat)
+            || !Enum.IsDefined(chart.SecondaryNumberFormat) || chart.AdditionalSeries == null || chart.Title != null && !ValidName(chart.Title, 200))
+            Fail("Grafik türü, başlığı veya görünüm seçenekleri geçersiz.");
+        var category = Column(sources, chart.DataSourceId, chart.CategoryColumn);
+        if (chart.ChartType == ReportChartType.Gantt)
+            ReportGantt.Validate(chart, sources[chart.DataSourceId].Columns);
+        else if (chart.Axis == ReportChartAxis.Date && category.Type is not (ReportValueType.Date or ReportValueType.DateTime)
+            || chart.ChartType is ReportChartType.Scatter or ReportChartType.Bubble or ReportChartType.Histogram && category.Type != ReportValueType.Number)
+            Fail("Tarih ekseni için tarih; dağılım, kabarcık ve histogram için sayısal kategori alanı seçin.");
+        else if (chart.ChartType != ReportChartType.Histogram)
+            foreach (var series in chart.Series)
+            {
+                if (series == null || !Enum.IsDefined(series.Aggregation) || !Enum.IsDefined(series.Axis) || !Enum.IsDefined(series.Form)
+                    || series.Aggregation != ReportChartAggregation.Count && Column(sources, chart.DataSourceId, series.ValueColumn).Type != ReportValueType.Number)
+                    Fail("Grafik serisi için sayısal bir değer alanı seçin.");
+                Color(series.Color);
+            }
+        if (chart.ChartType == ReportChartType.Bubble && Column(sources, chart.DataSourceId, chart.SizeColumn).Type != ReportValueType.Number)
+            Fail("Kabarcık boyutu için sayısal bir alan seçin.");
+        ValidateChartOptions(chart);
     }
     static void ValidateChartOptions(ReportChartObject chart)
     {

@@ -205,8 +205,8 @@ internal static partial class ReportHtmlText
             return new(
                 value.Length > 0 && template ? new() { Kind = ReportValueKind.Expression, Text = value, DataSourceId = dataSourceId } : new() { Kind = ReportValueKind.Literal, Text = value },
                 ReportTextFormat.General,
-                FontSize: face.Size, Bold: face.Bold ? true : null, Italic: face.Italic ? true : null,
-                Color: face.Color, Underline: face.Underline, Link: face.Link, Strikethrough: face.Strike);
+                FontSizePt: face.Size, Bold: face.Bold ? true : null, Italic: face.Italic ? true : null,
+                Color: face.Color, Underline: face.Underline, Link: face.Link, Strike: face.Strike);
         }
 
         private void Literal(string value)

@@ -2,7 +2,7 @@ namespace WebRaporMotoru;
 
 public static class ReportOutputProfiles
 {
-    public static ReportOutputProfile? Resolve(ReportDefinition report, string? requestedId)
+    public static ReportOutputProfile? Resolve(ReportDefinition report, string? requestedId = null)
     {
         // Only null falls back to the default. An empty requested id selects no profile.
         string? id = requestedId ?? report.DefaultOutputProfileId;

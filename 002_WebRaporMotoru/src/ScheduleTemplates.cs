@@ -65,7 +65,7 @@ internal static class ScheduleTemplates
                     TemplateKit.Text("dayTotal", TemplateKit.Total("randevular", "Sure", ReportAggregateFunction.Sum, "gun"), 154m, 1m, 32m, 6m, 9m, true, "#1F2A37", ReportHorizontalAlignment.Right, ReportTextFormat.Number0)),
                 TemplateKit.Band("summary", ReportBandKind.ReportSummary, 16, null,
                     TemplateKit.Label("grandLabel", "Toplam süre (dk)", 100m, 4m, 54m, 7m, 10.5m, true, align: ReportHorizontalAlignment.Right),
-                    TemplateKit.Text("grandTotal", TemplateKit.Total("randevular", "Sure", ReportAggregateFunction.Sum), 154m, 4m, 32m, 7m, 10.5m, true, align: ReportHorizontalAlignment.Right, format: ReportTextFormat.Number0, background: "#EEF2F6"),
+                    TemplateKit.Text("grandTotal", TemplateKit.Total("randevular", "Sure", ReportAggregateFunction.Sum), 154m, 4m, 32m, 7m, 10.5m, true, align: ReportHorizontalAlignment.Right, format: ReportTextFormat.Number0, fill: "#EEF2F6"),
                     TemplateKit.Text("grandCount", TemplateKit.RowCount("randevular"), 0m, 4m, 14m, 7m, 9m, false, "#5F6C7B", ReportHorizontalAlignment.Right, ReportTextFormat.Number0),
                     TemplateKit.Label("grandCountLabel", "randevu", 15m, 4m, 40m, 7m, 9m, false, "#5F6C7B")),
                 TemplateKit.Footer("Randevu programı", 186m)]}

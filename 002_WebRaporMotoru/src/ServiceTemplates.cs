@@ -20,10 +20,10 @@ internal static class ServiceTemplates
         // totals. "#" has no matching data column.
         var displayColumns = new[]
         {
-            new TemplateColumn("#", "#", 8, align: ReportHorizontalAlignment.Center),
+            new TemplateColumn("#", "#", 8, Align: ReportHorizontalAlignment.Center),
             new TemplateColumn("Kod", "Kod", 24),
-            new TemplateColumn("Açıklama", "Aciklama", 70, wrapText: true),
-            new TemplateColumn("Miktar", "Miktar", 16, align: ReportHorizontalAlignment.Right),
+            new TemplateColumn("Açıklama", "Aciklama", 70, Grow: true),
+            new TemplateColumn("Miktar", "Miktar", 16, Align: ReportHorizontalAlignment.Right),
             new TemplateColumn("Birim", "Birim", 14),
             new TemplateColumn("Birim fiyat", "BirimFiyat", 26, ReportTextFormat.Number2),
             new TemplateColumn("Tutar", "Tutar", 28, ReportTextFormat.Number2),
@@ -33,21 +33,21 @@ internal static class ServiceTemplates
         var spec = new CommercialTemplates.Spec(
             "servis-formu", "Teknik Servis Formu", "MÜŞTERİ",
             Meta: new[] { ("Form no", "BelgeNo"), ("Tarih", "Tarih"), ("Cihaz", "Cihaz"), ("Teknisyen", "Teknisyen") },
-            Columns: columns,
-            DisplayColumns: displayColumns,
+            SourceColumns: columns,
+            Columns: displayColumns,
             Totals: new[]
             {
                 new CommercialTemplates.TotalRow("Ara toplam", TemplateKit.Total("lines", "Tutar")),
                 new CommercialTemplates.TotalRow("KDV toplamı", TemplateKit.Total("lines", "KdvTutari")),
                 new CommercialTemplates.TotalRow("Genel toplam", TemplateKit.Total("lines", "ToplamTutar"), ReportTextFormat.CurrencyTry, true),
             },
-            NotesSource: new ReportValueBinding[]
+            Notes: new ReportValueBinding[]
             {
                 TemplateKit.Lit("Değişen parçalar 6 ay, işçilik 3 ay garantilidir."),
                 TemplateKit.Lit("Cihaz servis sonrasında test edilerek teslim edilmiştir."),
             },
-            SignatureLabels: new[] { "Müşteri onayı", "Servis teknisyeni" },
-            NumericColumns: new[] { "Tutar" },
+            Signatures: new[] { "Müşteri onayı", "Servis teknisyeni" },
+            ExcelSums: new[] { "Tutar" },
             "Teknik servis formu",
             Array.Empty<(string, string)>());
         // With these lines the subtotal is 7335, VAT is 1467 and the grand total is 8802.
@@ -81,9 +81,9 @@ internal static class ServiceTemplates
         // ticked when a job is done.
         var displayColumns = new[]
         {
-            new TemplateColumn("#", "#", 8, align: ReportHorizontalAlignment.Center),
+            new TemplateColumn("#", "#", 8, Align: ReportHorizontalAlignment.Center),
             new TemplateColumn("Kod", "Kod", 24),
-            new TemplateColumn("İş tanımı", "Aciklama", 84, wrapText: true),
+            new TemplateColumn("İş tanımı", "Aciklama", 84, Grow: true),
             new TemplateColumn("Sorumlu", "Sorumlu", 38),
             new TemplateColumn("Süre (saat)", "Sure", 20, ReportTextFormat.Number2),
             new TemplateColumn("Tamam", "", 12),
@@ -92,20 +92,20 @@ internal static class ServiceTemplates
         var spec = new CommercialTemplates.Spec(
             "is-emri", "İş Emri", "TALEP EDEN BİRİM",
             Meta: new[] { ("İş emri no", "BelgeNo"), ("Tarih", "Tarih"), ("Öncelik", "Oncelik"), ("Hedef bitiş", "Teslim") },
-            Columns: columns,
-            DisplayColumns: displayColumns,
+            SourceColumns: columns,
+            Columns: displayColumns,
             Totals: new[]
             {
                 new CommercialTemplates.TotalRow("İş kalemi", TemplateKit.RowCount("lines"), ReportTextFormat.Number0),
                 new CommercialTemplates.TotalRow("Toplam süre (saat)", TemplateKit.Total("lines", "Sure"), ReportTextFormat.Number2, true),
             },
-            NotesSource: new ReportValueBinding[]
+            Notes: new ReportValueBinding[]
             {
                 TemplateKit.Lit("Her iş tamamlandığında Tamam kutusu işaretlenir."),
                 TemplateKit.Lit("Planlanan süreyi aşan işler için sorumlu bilgilendirilir."),
             },
-            SignatureLabels: new[] { "Talep eden", "Sorumlu teknisyen", "Onaylayan" },
-            NumericColumns: new[] { "Sure" },
+            Signatures: new[] { "Talep eden", "Sorumlu teknisyen", "Onaylayan" },
+            ExcelSums: new[] { "Sure" },
             "İş emri",
             Array.Empty<(string, string)>());
         // The row count total is 5 for these lines, and the hours sum to 24.

@@ -12,8 +12,8 @@
 //   renew <src> <dst> <tsa.properties> <document-root> <signer-sha256> <tsa-sha256|""> <history.pem>
 //        -> six stamp fields "<at> <tsa-sha256> <notAfter> <root-sha256> <iteration> <root-base64>"
 // tsa.properties: tsa.url (RFC 3161 over HTTP), tsa.root (Base64 DER of the TSA trust root, so the
-// SHA-256 pin of the file covers it), optional tsa.policy (OID) and crl.<name> (extra CRL URLs used
-// when a certificate names no distribution point). Revocation data are CRLs, kept in the DSS.
+// SHA-256 pin of the file covers it), optional tsa.policy (OID) and crl.<name> (extra CRL URLs, tried
+// after a certificate's own distribution points). Revocation data are CRLs, kept in the DSS.
 // Exit codes: 0 success, 1 failure, 2 usage; stderr names the failure (e.g. TSA_UNAVAILABLE).
 
 import java.io.ByteArrayInputStream;
@@ -59,7 +59,6 @@ import java.util.List;
 import java.util.Properties;
 import java.util.Set;
 import org.apache.pdfbox.cos.COSArray;
-import org.apache.pdfbox.cos.COSBase;
 import org.apache.pdfbox.cos.COSDictionary;
 import org.apache.pdfbox.cos.COSName;
 import org.apache.pdfbox.cos.COSStream;
@@ -69,9 +68,10 @@ import org.apache.pdfbox.pdmodel.graphics.color.PDOutputIntent;
 import org.apache.pdfbox.pdmodel.interactive.digitalsignature.ExternalSigningSupport;
 import org.apache.pdfbox.pdmodel.interactive.digitalsignature.PDSignature;
 import org.apache.pdfbox.pdmodel.interactive.digitalsignature.SignatureOptions;
+import org.bouncycastle.asn1.ASN1Encoding;
 import org.bouncycastle.asn1.ASN1ObjectIdentifier;
 import org.bouncycastle.asn1.ASN1Primitive;
-import org.bouncycastle.asn1.DERIA5String;
+import org.bouncycastle.asn1.ASN1IA5String;
 import org.bouncycastle.asn1.DERSet;
 import org.bouncycastle.asn1.cms.Attribute;
 import org.bouncycastle.asn1.cms.AttributeTable;
@@ -223,7 +223,7 @@ public final class ArchivePdf {
         }
         if (level.equals("blta")) {
             Stamp[] documentStamp = new Stamp[1];
-            pdf = addSignature(pdf, true, content -> (documentStamp[0] = stamp(tsa, content)).token().getEncoded());
+            pdf = addSignature(pdf, true, content -> (documentStamp[0] = stamp(tsa, content)).token().getEncoded(ASN1Encoding.DER));
             result += " " + documentStamp[0].fields(1);
         }
         Files.write(Path.of(args[2]), pdf);
@@ -260,7 +260,7 @@ public final class ArchivePdf {
         int stamps = verify(pdf, args[5], documentRoot, tsaRoots, evidence);
         pdf = addDss(pdf, evidence);
         Stamp[] documentStamp = new Stamp[1];
-        pdf = addSignature(pdf, true, content -> (documentStamp[0] = stamp(tsa, content)).token().getEncoded());
+        pdf = addSignature(pdf, true, content -> (documentStamp[0] = stamp(tsa, content)).token().getEncoded(ASN1Encoding.DER));
         Files.write(Path.of(args[2]), pdf);
         return documentStamp[0].fields(stamps + 1);
     }
@@ -309,7 +309,12 @@ public final class ArchivePdf {
         // The signer chain is judged at the time the signature was first proven to exist.
         Date at = signedAt != null ? signedAt : firstStamp != null ? firstStamp : new Date();
         signerPool.addAll(evidence.pool);
-        revocation(path(signer, signerPool, Set.of(documentRoot), at), at, evidence);
+        List<X509Certificate> path;
+        try { path = path(signer, signerPool, Set.of(documentRoot), at); }
+        catch (java.security.GeneralSecurityException exception) {
+            throw new Failure("SIGNER_UNTRUSTED", "imza sertifikası belge köküne bağlanamadı");
+        }
+        revocation(path, at, evidence);
         return stamps;
     }
 
@@ -356,10 +361,10 @@ public final class ArchivePdf {
             stamp[0] = stamp(tsa, info.getSignature());
             info = SignerInformation.replaceUnsignedAttributes(info, new AttributeTable(new Attribute(
                 PKCSObjectIdentifiers.id_aa_signatureTimeStampToken,
-                new DERSet(ASN1Primitive.fromByteArray(stamp[0].token().getEncoded())))));
+                new DERSet(ASN1Primitive.fromByteArray(stamp[0].token().getEncoded(ASN1Encoding.DER))))));
             data = CMSSignedData.replaceSigners(data, new SignerInformationStore(info));
         }
-        return data.getEncoded();
+        return data.getEncoded(ASN1Encoding.DER);
     }
 
     interface Signer { byte[] sign(byte[] content) throws Exception; }
@@ -520,7 +525,7 @@ public final class ArchivePdf {
             if (point.getDistributionPoint() == null || point.getDistributionPoint().getType() != DistributionPointName.FULL_NAME) continue;
             for (GeneralName name : GeneralNames.getInstance(point.getDistributionPoint().getName()).getNames())
                 if (name.getTagNo() == GeneralName.uniformResourceIdentifier)
-                    urls.add(DERIA5String.getInstance(name.getName()).getString());
+                    urls.add(ASN1IA5String.getInstance(name.getName()).getString());
         }
         return urls;
     }

@@ -49,7 +49,7 @@ public final class PdfExport {
                 if (!fields[5].isEmpty()) {
                     AccessPermission permission = new AccessPermission();
                     permission.setCanPrint(print);
-                    permission.setCanPrintDegraded(print);
+                    permission.setCanPrintFaithful(print);
                     permission.setCanExtractContent(copy);
                     StandardProtectionPolicy policy = new StandardProtectionPolicy(fields[5], fields[6], permission);
                     policy.setEncryptionKeyLength(256);

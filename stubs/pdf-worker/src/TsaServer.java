@@ -18,12 +18,10 @@ import java.net.InetAddress;
 import java.net.InetSocketAddress;
 import java.nio.charset.StandardCharsets;
 import java.nio.file.Files;
-import java.nio.file.Path;
 import java.nio.file.attribute.PosixFilePermissions;
 import java.security.KeyPair;
 import java.security.KeyPairGenerator;
 import java.security.PrivateKey;
-import java.security.PublicKey;
 import java.security.SecureRandom;
 import java.security.cert.X509Certificate;
 import java.util.Base64;
@@ -81,6 +79,7 @@ public final class TsaServer {
             System.exit(2);
         }
         directory.mkdirs();
+        File revoked = new File(directory, "revoked.txt");
         String base = "http://127.0.0.1:" + port;
         File caFile = new File(directory, "ca.pem"), caKeyFile = new File(directory, "ca-key.pem");
         File tsaFile = new File(directory, "tsa.pem"), tsaKeyFile = new File(directory, "tsa-key.pem");
@@ -151,7 +150,6 @@ public final class TsaServer {
                 X509v2CRLBuilder builder = new X509v2CRLBuilder(new JcaX509CertificateHolder(ca).getSubject(), now);
                 builder.setNextUpdate(new Date(now.getTime() + DAY));
                 builder.addExtension(Extension.authorityKeyIdentifier, false, new JcaX509ExtensionUtils().createAuthorityKeyIdentifier(ca));
-                File revoked = new File(directory, "revoked.txt");
                 if (revoked.exists())
                     for (String line : Files.readAllLines(revoked.toPath()))
                         if (!line.isBlank()) builder.addCRLEntry(new BigInteger(line.trim(), 16), now, CRLReason.keyCompromise);

@@ -206,7 +206,7 @@ internal sealed class ReportBandMeasurer(IPage page, ReportDataContext data, Can
 
     private PreparedDocumentLink? DocumentLink(ReportObjectAction? action, int? row, ReportGroupScope? scope)
     {
-        if (action is null || action.Kind is ReportActionKind.None)
+        if (action is null || !Enum.IsDefined(action.Kind))
             return null;
         // Bookmarks are returned even when external links are turned off.
         if (action.Kind is ReportActionKind.Bookmark)

@@ -447,7 +447,7 @@ static partial class ReportDefinitionValidation
         ReportFontSet fonts, ref int embeddedFontBytes)
     {
         AddId(ids, page.Id);
-        if (page.Name == null || page.Name.Length > 100 || page.Name.Length > 0 && !ValidName(page.Name, 100)
+        if (page.Name is { Length: > 0 } && !ValidName(page.Name, 100)
             || page.Width <= 0 || page.Width > MaxPageSize || page.Height <= 0 || page.Height > MaxPageSize
             || page.Guides == null || page.Guides.Any(guide => guide == null) || page.Bands == null || page.Bands.Length > 64)
             Fail("Tasarım sayfasının adı, boyutu ve bantları geçerli olmalı.");

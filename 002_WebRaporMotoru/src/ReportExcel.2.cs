@@ -8,7 +8,7 @@ namespace WebRaporMotoru;
 
 public static partial class ReportExcel
 {
-    private static ReportExcelSnapshot Write(ReportDefinition report, ReportDataContext data, bool snapshot, string? outputProfileId, CancellationToken cancellation)
+    private static ReportExcelSnapshot Write(ReportDefinition report, ReportDataContext data, bool retainLayout, string? outputProfileId, CancellationToken cancellation)
     {
         cancellation.ThrowIfCancellationRequested();
         ReportXml.Validate(report);
@@ -51,14 +51,14 @@ public static partial class ReportExcel
         // This relies on Where running once, in order, which ToArray ensures. Enumerating again
         // would keep counting.
         var sheets = profiles.Where(profile => ShouldGenerateProfileSheet(report, data, output, profile, ++profileSheetCount)).SelectMany(profile => profile.StructuredTable != null
-            ? [MakeNativeTableSheet(report, data, output, profile, visibility)]
-            : MakeTabularSheets(report, data, output, profile, variants, visibility, visibleDetails, visibleTotals)).ToArray();
+            ? [MakeNativeTableSheet(report, data, output, profile, variants, visibility, cancellation)]
+            : MakeTabularSheets(report, data, output, profile, variants, visibility, visibleDetails, visibleTotals, cancellation)).ToArray();
         // Names taken so far, so matrix and rich sheets can avoid them.
         var matrixNames = sheets.Select(item => item.sheet.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        double? matrixVisibility = null;
+        IReadOnlyDictionary<string, bool[]>? matrixVisibility = null;
         var matrixNumber = 0;
         var matrixSheets = ReportSections.PrintOrder(report, data, output, true).SelectMany(page => page.Bands).SelectMany(band => band.Objects).OfType<ReportMatrixObject>().Where(matrix => matrix.IncludeInExcel).DistinctBy(matrix => matrix.Id)
-            .Select(matrix => MakeMatrixSheet(report, data, output, matrix, variants, ref matrixVisibility, ref matrixNumber, matrixNames)).ToArray();
+            .Select(matrix => MakeMatrixSheet(report, data, output, matrix, variants, ref matrixVisibility, ref matrixNumber, matrixNames, cancellation)).ToArray();
         sheets = sheets.Concat(matrixSheets).ToArray();
         if (MakeRichSheet(report, data, output, visibility, matrixNames, cancellation) is { } richSheet)
             sheets = sheets.Append(richSheet).ToArray();
@@ -93,12 +93,12 @@ public static partial class ReportExcel
                 pictureSheets.Length > 0 ? new[] { ("png", "image/png"), ("jpeg", "image/jpeg") }.Select(image => new XElement(Types + "Default", new XAttribute("Extension", image.Item1), new XAttribute("ContentType", image.Item2))) : null,
                 Override("/xl/workbook.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"),
                 Override("/xl/styles.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"),
-                sheetNumbers.Select(index => Override("/xl/" + SheetPath(index), "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml")),
+                sheetNumbers.Select(index => Override("/xl/" + Part(index), "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml")),
                 tables.Select(index => Override($"/xl/tables/table{index}.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.table+xml")),
                 pictureSheets.Select(index => Override($"/xl/drawings/grid{index}.xml", "application/vnd.openxmlformats-officedocument.drawing+xml")),
                 shapeSheets.Select(index => Override($"/xl/drawings/shapes{index}.xml", "application/vnd.openxmlformats-officedocument.drawing+xml")),
                 workbookCharts is null ? null : workbookCharts.Parts.Select(part => Override("/xl/" + part.Path, "application/vnd.openxmlformats-officedocument.drawing" + part.MediaType))));
-            Entry("_rels/.rels", new XElement(Relationships + "Relationships", Relation(1, "officeDocument", "xl/workbook.xml")));
+            Entry("_rels/.rels", new XElement(Relationships + "Relationships", Relationship(1, "officeDocument", "xl/workbook.xml")));
             var definedNames = sheetNumbers.SelectMany(DefinedNames).ToArray();
             Entry("xl/workbook.xml", new XElement(Sheet + "workbook",
                 new XAttribute(XNamespace.Xmlns + "r", Office.NamespaceName),
@@ -106,11 +106,11 @@ public static partial class ReportExcel
                 new XElement(Sheet + "sheets", sheetNumbers.Select(Sheet_)),
                 definedNames.Length == 0 ? null : new XElement(Sheet + "definedNames", definedNames)));
             Entry("xl/_rels/workbook.xml.rels", new XElement(Relationships + "Relationships",
-                sheetNumbers.Select(index => Relation(index, "worksheet", SheetPath(index))),
-                Relation(sheets.Length + 1, "styles", "styles.xml")));
+                sheetNumbers.Select(index => Relationship(index, "worksheet", Part(index))),
+                Relationship(sheets.Length + 1, "styles", "styles.xml")));
             Entry("xl/styles.xml", Styles(variants));
             foreach (var index in sheetNumbers)
-                Entry("xl/" + SheetPath(index), sheets[index - 1].Item1);
+                Entry("xl/" + Part(index), sheets[index - 1].Item1);
             foreach (var index in sheetNumbers)
             {
                 var sheet = sheets[index - 1].Item1;
@@ -120,12 +120,12 @@ public static partial class ReportExcel
                 {
                     // Ids are fixed: 1 for the picture drawing and 2 for the table, whichever of
                     // them is present.
-                    relations.Add(Relation(1, "drawing", $"../drawings/grid{index}.xml"));
+                    relations.Add(Relationship(1, "drawing", $"../drawings/grid{index}.xml"));
                     WriteGridPictures(archive, index, gridPictures, data.Resources(report), Entry);
                 }
                 if (sheet.Annotation<StructuredSheet>() is { } structured)
                 {
-                    relations.Add(Relation(2, "table", $"../tables/table{index}.xml"));
+                    relations.Add(Relationship(2, "table", $"../tables/table{index}.xml"));
                     Entry($"xl/tables/table{index}.xml", WriteStructuredTable(structured, index, structuredNames));
                 }
                 if (relations.Count > 0)
@@ -134,21 +134,38 @@ public static partial class ReportExcel
             // Her şekil çiziminin kendi ilişki defteri.
             foreach (var index in shapeSheets)
             {
-                Entry($"xl/worksheets/_rels/sheet{index}.xml.rels", new XElement(Relationships + "Relationships", Relation(1, "drawing", $"../drawings/shapes{index}.xml")));
+                Entry($"xl/worksheets/_rels/sheet{index}.xml.rels", new XElement(Relationships + "Relationships", Relationship(1, "drawing", $"../drawings/shapes{index}.xml")));
                 Entry($"xl/drawings/shapes{index}.xml", sheets[index - 1].Item1.Annotation<SheetShapes>()!.Drawing);
             }
             foreach (var index in sheetNumbers)
                 if (sheets[index - 1].Item1.Annotation<RichSheetLinks>() is { } richLinks)
-                    Entry($"xl/worksheets/_rels/sheet{index}.xml.rels", new XElement(Relationships + "Relationships", richLinks.Targets.Select((target, position) => new XElement(Relationships + "Relationship", new XAttribute("Id", RelationId(position + 1)), new XAttribute("Type", Office.NamespaceName + "/hyperlink"), new XAttribute("Target", target), new XAttribute("TargetMode", "External")))));
+                    Entry($"xl/worksheets/_rels/sheet{index}.xml.rels", new XElement(Relationships + "Relationships", richLinks.Targets.Select((target, position) => new XElement(Relationships + "Relationship", new XAttribute("Id", Id(position + 1)), new XAttribute("Type", Office.NamespaceName + "/hyperlink"), new XAttribute("Target", target), new XAttribute("TargetMode", "External")))));
             if (workbookCharts?.Parts is { Length: > 0 } workbookChartParts)
             {
                 // The chart sheet was appended last, so its number equals sheets.Length.
                 Entry($"xl/worksheets/_rels/sheet{sheets.Length}.xml.rels", new XElement(Relationships + "Relationships",
-                    Relation(1, "drawing", "../drawings/drawing1.xml")));
+                    Relationship(1, "drawing", "../drawings/drawing1.xml")));
                 Entry("xl/drawings/_rels/drawing1.xml.rels", new XElement(Relationships + "Relationships",
-                    Enumerable.Range(1, workbookCharts.Parts.Length - 1).Select(index => Relation(index, "chart", $"../charts/chart{index}.xml"))));
+                    Enumerable.Range(1, workbookCharts.Parts.Length - 1).Select(index => Relationship(index, "chart", $"../charts/chart{index}.xml"))));
                 foreach (var part in workbookChartParts)
                     Entry("xl/" + part.Path, part.Document);
+            }
+
+            XElement Sheet_(int index) => new(Sheet + "sheet", new XAttribute("name", sheets[index - 1].sheet.Name),
+                new XAttribute("sheetId", index), new XAttribute(Office + "id", Id(index)));
+
+            // Print titles and the print area come from the ranges AddPrintSetup left on the sheet;
+            // a sheet without print setup gets no names.
+            IEnumerable<XElement> DefinedNames(int index)
+            {
+                if (sheets[index - 1].Item1.Annotation<SheetPrintRanges>() is not { } ranges) yield break;
+                var quoted = "'" + sheets[index - 1].sheet.Name.Replace("'", "''") + "'";
+                var titles = new List<string>();
+                if (ranges.Columns > 0) titles.Add($"{quoted}!$A:${ColumnName(ranges.Columns)}");
+                if (ranges.HeaderEnd > 0) titles.Add($"{quoted}!${ranges.HeaderStart}:${ranges.HeaderEnd}");
+                if (titles.Count > 0) yield return DefinedName("_xlnm.Print_Titles", string.Join(',', titles), index - 1);
+                if (ranges.AreaColumns > 0 && ranges.AreaRows > 0)
+                    yield return DefinedName("_xlnm.Print_Area", $"{quoted}!$A$1:${ColumnName(ranges.AreaColumns)}${ranges.AreaRows}", index - 1);
             }
 
             void Entry(string name, XElement document)

@@ -13,6 +13,25 @@ public static partial class ReportExcel
         return (new XElement(Sheet + "worksheet", view, sheetData), new ReportExcelSheet(name, sheetData, new Dictionary<string, ReportExcelTotal>()));
     }
 
+    /// <summary>
+    /// Names the sheet "Çapraz tablo", "Çapraz tablo 2", … skipping taken names. As in the layout,
+    /// matrix visibility is computed once, over print order without the output profile.
+    /// </summary>
+    private static (XElement, ReportExcelSheet) MakeMatrixSheet(ReportDefinition report, ReportDataContext data, ReportOutputProfile? output,
+        ReportMatrixObject matrix, Dictionary<ReportExcelCellStyle, int> variants, ref IReadOnlyDictionary<string, bool[]>? visibility,
+        ref int number, HashSet<string> names, CancellationToken cancellation)
+    {
+        if (report.VisibleTotalsOnly && visibility is null)
+            visibility = data.DetailVisibility(report, ReportSections.PrintOrder(report, data, null, true));
+        string name;
+        do name = ++number == 1 ? "Çapraz tablo" : "Çapraz tablo " + number.ToString(Invariant);
+        while (!names.Add(name));
+        return matrix.Layout is null
+            ? MakeMatrixSheet(matrix, data, name, visibility, variants, cancellation)
+            : MakeAdvancedMatrixSheet(ReportAdvancedMatrix.Create(matrix, data, visibility?.GetValueOrDefault(matrix.DataSourceId), cancellation),
+                name, matrix.ResolvedStyle, variants, cancellation);
+    }
+
     private static (XElement, ReportExcelSheet) MakeMatrixSheet(ReportMatrixObject matrix, ReportDataContext data, string name, IReadOnlyDictionary<string, bool[]>? visibility, Dictionary<ReportExcelCellStyle, int> variants, CancellationToken cancellation)
     {
         var values = ReportMatrixData.Create(matrix, data, visibility?.GetValueOrDefault(matrix.DataSourceId));

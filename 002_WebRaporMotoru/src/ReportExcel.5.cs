@@ -113,7 +113,7 @@ public static partial class ReportExcel
             if (bars[column]?.Write(column + 1, column + 1) is { } rule) yield return rule;
     }
 
-    static IEnumerable<(ReportGroupScope Group, string Label)> SplitGroups(ReportDataContext data, ReportExcelProfile profile, bool[] visible)
+    static IEnumerable<(ReportGroupScope Group, string Label)> SplitGroups(ReportDataContext data, ReportExcelProfile profile, bool[] visible, ReportGroupDefinition split)
     {
         IEnumerable<(ReportGroupScope Group, string Label)> Labelled(IEnumerable<ReportGroupScope> groups, string label)
         {
@@ -123,8 +123,8 @@ public static partial class ReportExcel
         var source = profile.DataSourceId; var rows = data.Rows(source);
         var columns = data.Columns(source).Select((column, index) => (column.Name, index)).ToDictionary(item => item.Name, item => item.index, StringComparer.Ordinal);
         var related = data.RelatedSlices(source);
-        // Without related slices, each data group gets an empty label, which GroupSheetName turns
-        // into "Boş".
+        // Without related slices, each data group gets an empty label, and MakeTabularSheets names
+        // its sheet after the group value.
         if (related is null) return Labelled(data.Groups(source), "");
         return related.SelectMany(slice =>
         {
@@ -132,7 +132,7 @@ public static partial class ReportExcel
             // Each row of a slice becomes its own one-row group. All share the slice's label, so
             // sheet names rely on the numeric suffix to stay distinct.
             return Enumerable.Range(start, count)
-                .Select(index => (new ReportGroupScope(rows, columns, index, index + 1, valueName), valueName));
+                .Select(index => (new ReportGroupScope(split, index, 1, []), valueName));
         });
     }
 
@@ -144,25 +144,80 @@ public static partial class ReportExcel
         clean = clean.Trim().Trim('\'').Trim(); if (clean.Length == 0) clean = "Boş";
         // The prefix is capped at 11 characters plus the 3-character separator, leaving at least
         // 17 for the label.
-        string baseName = Truncate(prefix, 11) + " · " + clean;
-        var name = Truncate(baseName, 31).TrimEnd(' ', '\'');
+        string baseName = Valid(prefix, 11) + " · " + clean;
+        var name = Valid(baseName, 31).TrimEnd(' ', '\'');
         int suffix = 2;
         while (!names.Add(name))
         {
             var marker = " (" + suffix.ToString(CultureInfo.InvariantCulture) + ")";
             // The base is shortened to make room for the marker, so " (2)" leaves 27 characters of
             // base.
-            name = Truncate(baseName, 31 - marker.Length).TrimEnd(' ', '\'') + marker; suffix++;
+            name = Valid(baseName, 31 - marker.Length).TrimEnd(' ', '\'') + marker; suffix++;
         }
         return name;
     }
 
+    /// <summary>
+    /// A profile gets sheets only while its data source keeps a detail band in the output
+    /// profile's pages. Position is the profile's 1-based place among the workbook's profiles.
+    /// </summary>
+    private static bool ShouldGenerateProfileSheet(ReportDefinition report, ReportDataContext data, ReportOutputProfile? output,
+        ReportExcelProfile profile, int position) => !SkippedSources(report, data, output).Contains(profile.DataSourceId);
+
+    /// <summary>
+    /// The combined sheet (left out with OmitCombinedSheet), then with SplitByGroup one sheet per
+    /// group at that level. Visible-details-only limits the rows, and visible-totals-only the rows
+    /// summaries and expressions count.
+    /// </summary>
+    private static IEnumerable<(XElement, ReportExcelSheet sheet)> MakeTabularSheets(ReportDefinition report, ReportDataContext data,
+        ReportOutputProfile? output, ReportExcelProfile profile, Dictionary<ReportExcelCellStyle, int> variants,
+        IReadOnlyDictionary<string, bool[]>? visibility, bool visibleDetails, bool visibleTotals, CancellationToken cancellation)
+    {
+        profile = UseLinkedColumns(report, profile);
+        var shown = visibility?.GetValueOrDefault(profile.DataSourceId);
+        // A gridded table prints only its visible rows, so its sheet holds only those too.
+        var details = visibleDetails || LinkedTable(report, profile)?.Grid is not null ? shown : null;
+        var summaries = visibleTotals ? shown : null;
+        var expressions = visibleTotals ? visibility : null;
+        var sheets = new List<(XElement, ReportExcelSheet sheet)>();
+        if (profile.SplitByGroup is null || !profile.OmitCombinedSheet)
+            sheets.Add(MakeSheet(report, data, output, profile, variants, new(), details, summaries, expressions, cancellation));
+        if (profile.SplitByGroup is not { } splitId) return sheets;
+        var split = report.Groups.Single(group => group.Id == splitId);
+        var rows = data.Rows(profile.DataSourceId);
+        var column = Array.FindIndex(data.Columns(profile.DataSourceId), item => item.Name == split.Column);
+        var names = report.AdditionalExcel.Prepend(report.Excel).OfType<ReportExcelProfile>()
+            .Select(item => item.SheetName ?? "Rapor").ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var (group, label) in SplitGroups(data, profile, details, split))
+            foreach (var scope in GroupScopes([group], splitId))
+            {
+                // Groups without a visible row get no sheet; an empty mask shows no row.
+                if (details is { } mask && (mask.Length == 0 || !mask.AsSpan(scope.Start, scope.Count).Contains(true))) continue;
+                var title = label.Length > 0 ? label : rows[scope.Start][column] ?? "(boş)";
+                sheets.Add(MakeSheet(report, data, output, profile with { SheetName = GroupSheetName(profile.SheetName ?? "Rapor", title, names) },
+                    variants, new(), details, summaries, expressions, cancellation, scope, title));
+            }
+        return sheets;
+    }
+
+    /// <summary>
+    /// A structured table sheet holds the rows the document shows, so its filter and totals row
+    /// work on those.
+    /// </summary>
+    private static (XElement, ReportExcelSheet sheet) MakeNativeTableSheet(ReportDefinition report, ReportDataContext data,
+        ReportOutputProfile? output, ReportExcelProfile profile, Dictionary<ReportExcelCellStyle, int> variants,
+        IReadOnlyDictionary<string, bool[]>? visibility, CancellationToken cancellation)
+    {
+        var shown = visibility?.GetValueOrDefault(profile.DataSourceId);
+        return MakeSheet(report, data, output, UseLinkedColumns(report, profile), variants, new(), shown, shown, visibility, cancellation);
+    }
+
     static IEnumerable<XElement> PrintNames((XElement Worksheet, ReportExcelSheet Sheet) sheet, int localIndex)
     {
-        var local = LocalSheetName(sheet.Sheet.Name);
+        var local = Valid(sheet.Sheet.Name, 31);
         // Names with a space or apostrophe are quoted, with inner apostrophes doubled.
         var quoted = local.Contains(' ') || local.Contains('\'') ? "'" + local.Replace("'", "''") + "'" : local;
-        for (var panel = 0; panel < XExcel.TextPanels(sheet.Sheet.Rows.Count); panel++)
+        for (var panel = 0; panel < (sheet.Worksheet.Element(Sheet + "colBreaks")?.Elements().Count() ?? 0) + 1; panel++)
         {
             var range = $"{quoted}!$1:$1048576";
             // The first panel uses the built-in print-titles name; later panels are numbered from
@@ -254,9 +309,9 @@ public static partial class ReportExcel
                 if (!data.BandVisible(instance.Band, context.Row, context.Group)) continue;
                 foreach (var shape in instance.Shapes)
                 {
-                    if (SuppressHiddenAtAggregate(shape, context.Row, context.Group)) continue;
+                    if (Excluded(shape, data, instance.Band, context.Row, context.Group)) continue;
                     if (shape.ContainerId is { } parentId
-                        && SuppressHiddenAtAggregate(containers[parentId], context.Row, context.Group)) continue;
+                        && Excluded(containers[parentId], data, instance.Band, context.Row, context.Group)) continue;
                     // Millimetres are converted to points and rounded up, with 5 points of padding
                     // and a minimum of 15. For example, 200 mm gives 567 + 5 = 572 points.
                     decimal height = Math.Max(15, Math.Ceiling(shape.Height * 72m / 25.4m) + 5);

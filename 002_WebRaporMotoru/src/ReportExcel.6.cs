@@ -89,6 +89,14 @@ public static partial class ReportExcel
         return (worksheet, new ReportExcelSheet(name, rows, new Dictionary<string, ReportExcelTotal>()));
     }
 
+    /// <summary>
+    /// As in the layout, an object is left out where its row rule or a visual event hides it in
+    /// this band instance.
+    /// </summary>
+    private static bool Excluded(ReportObject item, ReportDataContext data, ReportBand band, int? row, ReportGroupScope? group = null) =>
+        row is { } index && band.DataSourceId is { } sourceId && data.MatchingRule(item, sourceId, index)?.Hide == true
+        || data.VisualStyle(band, item.Id, row, group)?.Hide == true;
+
     private static IEnumerable<(int? Row, ReportGroupScope? Group)> DrawingContexts(
         ReportDefinition report, ReportDataContext data, ReportBand band)
     {

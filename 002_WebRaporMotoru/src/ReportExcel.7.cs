@@ -8,14 +8,13 @@ public static partial class ReportExcel
 {
     private static (XElement Sheet, ReportExcelSheet Detail)? MakeRichSheet(
         ReportDefinition report, ReportDataContext data, ReportOutputProfile profile,
-        IReadOnlyDictionary<string, bool[]> visibility, HashSet<string> names,
+        IReadOnlyDictionary<string, bool[]>? visibility, HashSet<string> names,
         CancellationToken cancellation)
     {
         var objects = ReportSections.PrintOrder(report, data, profile, true)
             .SelectMany(page => page.Bands).SelectMany(band => band.Objects.OfType<ReportTextObject>()
-                .Where(item => item.RichContent && item.Visible && !item.Printable.HasValue &&
-                    !item.TocEntry && visibility[band.Name][item.CanonicalOrder] &&
-                    ReportExtensionComponents.Visible(data, band.Name, item.Id, item.CanonicalOrder, null, true))
+                .Where(item => (item.RichText || item.Paragraphs is not null) && item.PrintOn is not { Length: > 0 } &&
+                    data.BandVisible(band) && !Excluded(item, data, band, null))
                 .Select(item => (band, item)))
             .DistinctBy(entry => entry.item.Id).ToArray();
         // Returning null means no sheet is added when nothing qualifies.
@@ -32,8 +31,8 @@ public static partial class ReportExcel
         int row = 1, maximumColumns = 1;
         foreach (var (band, item) in objects)
         {
-            var paragraphs = ReportRichText.Resolve(item, text => text.TextWithFields(
-                value => data.TextFieldValue(band, text, value)));
+            var paragraphs = ReportRichText.Resolve(ReportHtmlText.Rich(item), text => data.ResolveText(
+                text, band.DataSourceId, null, null, visibility, 1, 1, band, 1));
             var marker = 0;
             foreach (var paragraph in paragraphs)
             {
@@ -87,6 +86,17 @@ public static partial class ReportExcel
         if (targets.Count > 0) sheet.AddAnnotation(new RichSheetLinks(targets.ToArray()));
         return (sheet, new(name, data1, new Dictionary<string, ReportExcelTotal>()));
     }
+
+    /// <summary>
+    /// One rich-text run of an inline string; the font keeps the text style's size, colour, bold
+    /// and italic, in the order the schema asks for.
+    /// </summary>
+    private static XElement InlineText(string text, ReportTextStyle style, bool underline = false, bool strike = false) =>
+        new(Sheet + "r", new XElement(Sheet + "rPr", style.Bold ? new XElement(Sheet + "b") : null,
+                style.Italic ? new XElement(Sheet + "i") : null, strike ? new XElement(Sheet + "strike") : null,
+                new XElement(Sheet + "color", new XAttribute("rgb", "FF" + style.Color.TrimStart('#').ToUpperInvariant())),
+                new XElement(Sheet + "sz", new XAttribute("val", style.FontSizePt)), underline ? new XElement(Sheet + "u") : null),
+            new XElement(Sheet + "t", new XAttribute(XNamespace.Xml + "space", "preserve"), text));
 
     internal static XElement Override(string path, string type) => new(Types + "Override",
         new XAttribute("PartName", path), new XAttribute("ContentType", type));

@@ -22,14 +22,13 @@ public static partial class ReportExcel
         "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
 
     private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
-    private static readonly ReportChartNumberFormat[] ChartCurrencies = [ReportChartNumberFormat.Currency, ReportChartNumberFormat.CurrencyColored];
+    private static readonly ReportChartNumberFormat[] ChartCurrencies = [ReportChartNumberFormat.Try, ReportChartNumberFormat.Usd, ReportChartNumberFormat.Eur];
     private const int FirstCurrencyFormatId = 167;
     /// <summary>
-    /// Sorted and deduplicated so each id has a fixed position, which ChartValueCellStyle turns
-    /// into a style index.
+    /// One id per ReportTextFormat in declaration order, then one per chart currency, so each id
+    /// has a fixed position, which ChartValueCellStyle turns into a style index.
     /// </summary>
-    private static readonly int[] Formats = [..ReportExcelStyleSource.AllStyles().Select(s => s.NumberFormatId)
-        .Where(id => id >= FirstCurrencyFormatId).Distinct().OrderBy(i => i)];
+    private static readonly int[] Formats = [..ReportExcelStyleSource.AllStyles().Select(s => s.NumberFormatId)];
 
     private static readonly XNamespace SpreadsheetDrawing =
         "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
@@ -49,9 +48,9 @@ public static partial class ReportExcel
         ReportChartAggregation aggregation)
     {
         int currencyIndex = Array.IndexOf(ChartCurrencies, format);
-        // Currency formats take the last entries of Formats, so they rely on its ascending order.
-        // Style indices step by 6 per format: with three ids, Currency gives (3-2+0)*6 = 6 and
-        // CurrencyColored gives 12.
+        // Currency formats take the last entries of Formats, so they rely on its order. Style
+        // indices step by 6 per format: with eleven ids, Try gives (11-3+0)*6 = 48 and Eur gives
+        // 60.
         if (currencyIndex >= 0) return (Formats.Length - ChartCurrencies.Length + currencyIndex) * 6;
         // Percent uses base 4, a Count shown as Number uses 1, and every other non-currency format
         // uses 2.

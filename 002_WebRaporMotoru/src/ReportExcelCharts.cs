@@ -27,11 +27,11 @@ internal static class ReportExcelCharts
         if (!report.AdditionalPages.Prepend(report.Page).Concat(report.SubreportPages).SelectMany(page => page.Bands)
             .SelectMany(band => band.Objects).OfType<ReportChartObject>().Any(chart => chart.IncludeInExcel))
             return null;
-        // Only visible master and summary bands are used. Charts are ordered top to bottom, then
+        // Only visible report title and summary bands are used. Charts are ordered top to bottom, then
         // left to right, then by z-order. A chart that appears on several pages is kept once, by
         // Id.
         ReportChartObject[] charts = ReportSections.PrintOrder(report, data, output, true)
-            .SelectMany(page => page.Bands.Where(band => band.Kind is ReportBandKind.Master or ReportBandKind.ReportSummary))
+            .SelectMany(page => page.Bands.Where(band => band.Kind is ReportBandKind.ReportTitle or ReportBandKind.ReportSummary))
             .Where(band => band.Objects.OfType<ReportChartObject>().Any(chart => chart.IncludeInExcel) && data.BandVisible(band))
             .SelectMany(band => band.Objects.OfType<ReportChartObject>().Where(chart => chart.IncludeInExcel)
                 .OrderBy(chart => chart.Y).ThenBy(chart => chart.X).ThenBy(chart => chart.ZOrder))
@@ -54,7 +54,7 @@ internal static class ReportExcelCharts
         {
             cancellation.ThrowIfCancellationRequested();
             var chart = charts[chartIndex];
-            var values = data.ChartData(chart);
+            var values = data.ChartData(chart, null);
             string title = chart.DisplayTitle;
             rows.Add(Row(next, Text($"A{next}", title, 3)));
             // Each block is a title row at next, a header row at first - 1, then one row per
@@ -173,7 +173,7 @@ internal static class ReportExcelCharts
             stacked = ReportChartStack.Active(chart) || funnel || waterfall || gantt;
         string? grouping = percent ? "percentStacked" : stacked ? "stacked" : null;
         bool secondary = data.Series.Any(series => series.Axis == ReportChartValueAxis.Secondary),
-            combined = data.Series.Any(series => series.Form != ReportChartSeriesForm.Default);
+            combined = data.Series.Any(series => series.Form != ReportChartSeriesForm.Automatic);
         var primary = secondary || chart.PrimaryAxisMin is not null || chart.PrimaryAxisMax is not null
             || chart.PrimaryLogarithmic || combined ? ReportChartScale.For(chart, data, ReportChartValueAxis.Primary) : null;
         (decimal Min, decimal Max)? primaryRange = gantt ? ReportGantt.OfficeRange(data.Gantt)

@@ -29,7 +29,16 @@ public readonly record struct ReportExcelCellStyle(
 public sealed record ReportExcelSheet(
 	string Name,
 	XElement Rows,
-	IReadOnlyDictionary<string, ReportExcelTotal> Totals);
+	IReadOnlyDictionary<string, ReportExcelTotal> Totals)
+{
+	public ReportExcelSheetKind SheetKind { get; init; }
+}
+
+public enum ReportExcelSheetKind
+{
+	Data,
+	MatrixChart,
+}
 
 /// <summary>
 /// Equality compares File and Sheets by array reference, so copies with equal contents compare

@@ -57,6 +57,8 @@ public static class ReportJson
         }
         json.WriteEndArray();
         json.WriteEndObject();
+        // The writer buffers until flushed; its disposal comes only after the return.
+        json.Flush();
         return stream.ToArray();
     }
 }

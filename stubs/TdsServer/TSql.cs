@@ -27,7 +27,7 @@ internal static class TSql
                     ? new("", [], count) : new("", [], null, true));
             else if (words.Count > 0)
                 statements.Add(new(Emit(tokens, 0, tokens.Count).Trim(),
-                    words.Where(item => item.StartsWith('@') && !item.StartsWith("@@")).Distinct(StringComparer.OrdinalIgnoreCase).ToList()));
+                    words.Where(item => item.StartsWith('@') && !item.StartsWith("@@")).Distinct().ToList()));
             tokens.Clear();
         }
         return statements;

@@ -371,7 +371,7 @@ internal sealed class TdsSession(TcpClient client, X509Certificate2 certificate,
                 if (statements[i].RowCount is not null || statements[i].Skip) WriteDone(w, done, more, 0, 0);
                 else Statement(w, statements[i], parameters, done, more);
             }
-            catch (Exception failure) when (failure is SqliteException or TdsError or FormatException or InvalidCastException or OverflowException)
+            catch (Exception failure) when (failure is not IOException)
             {
                 w.Flush();
                 w.BaseStream.SetLength(mark);
@@ -475,7 +475,8 @@ internal sealed class TdsSession(TcpClient client, X509Certificate2 certificate,
     private static (int Number, string Message) Describe(Exception failure)
     {
         if (failure is TdsError own) return (own.Number, own.Message);
-        if (failure is not SqliteException sqlite) return (245, "Conversion failed: " + failure.Message);
+        if (failure is FormatException or InvalidCastException or OverflowException) return (245, "Conversion failed: " + failure.Message);
+        if (failure is not SqliteException sqlite) return (50000, failure.Message);
         var text = Regex.Match(sqlite.Message, @"^SQLite Error \d+: '(.*)'\.?$", RegexOptions.Singleline) is { Success: true } inner
             ? inner.Groups[1].Value : sqlite.Message;
         var missing = Regex.Match(text, "^no such (table|column|function): (.+)$");

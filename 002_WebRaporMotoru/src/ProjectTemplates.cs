@@ -29,7 +29,7 @@ internal static class ProjectTemplates
         });
         // Y 19 plus height 111 ends at 130, inside the 137-high summary band and below the note
         // that ends at 14.
-        ReportChartObject gantt = new() { Id = "projectGantt", X = 0, Y = 19, Width = 186, Height = 111, ChartType = ReportChartType.Gantt, DataSourceId = tasks.Id, CategoryColumn = "Gorev", IncludeInExcel = true, Title = "Saha geçişi · görevler ve bağımlılıklar", SeriesColor = "#245E69", Legend = ReportChartLegend.Bottom, Gantt = new ReportGanttOptions("Baslangic", "Bitis", "Ilerleme", "Kod", "Onculler", true) };
+        ReportChartObject gantt = new() { Id = "projectGantt", X = 0, Y = 19, Width = 186, Height = 111, ChartType = ReportChartType.Gantt, DataSourceId = tasks.Id, CategoryColumn = "Gorev", ValueColumn = null, IncludeInExcel = true, Title = "Saha geçişi · görevler ve bağımlılıklar", SeriesColor = "#245E69", Legend = ReportChartLegend.Bottom, Gantt = new ReportGanttOptions("Baslangic", "Bitis", "Ilerleme", "Kod", "Onculler", true) };
         // Label and value widths 43+25, gap to 74, then 52+60, fill the 186-wide row.
         ReportBand overview = TemplateKit.Band("schedule", ReportBandKind.ReportSummary, 137, null,
             TemplateKit.Label("taskCountLabel", "Görev", 0, 0, 43, 6, point: 8, bold: true, fill: "#EEF2F6", color: "#5F6C7B"),

@@ -97,7 +97,7 @@ public static partial class ReportExcel
                 tables.Select(index => Override($"/xl/tables/table{index}.xml", "application/vnd.openxmlformats-officedocument.spreadsheetml.table+xml")),
                 pictureSheets.Select(index => Override($"/xl/drawings/grid{index}.xml", "application/vnd.openxmlformats-officedocument.drawing+xml")),
                 shapeSheets.Select(index => Override($"/xl/drawings/shapes{index}.xml", "application/vnd.openxmlformats-officedocument.drawing+xml")),
-                workbookCharts is null ? null : workbookCharts.Parts.Select(part => Override("/xl/" + part.Path, "application/vnd.openxmlformats-officedocument.drawing" + part.MediaType))));
+                workbookCharts is null ? null : workbookCharts.Parts.Select(part => Override("/xl/" + part.Path, part.MediaType))));
             Entry("_rels/.rels", new XElement(Relationships + "Relationships", Relationship(1, "officeDocument", "xl/workbook.xml")));
             var definedNames = sheetNumbers.SelectMany(DefinedNames).ToArray();
             Entry("xl/workbook.xml", new XElement(Sheet + "workbook",

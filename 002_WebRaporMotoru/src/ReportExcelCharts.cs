@@ -95,7 +95,7 @@ internal static class ReportExcelCharts
         // charts all lack data gets no drawing.
         if (parts.Count > 0)
             parts.Insert(0, new Part("drawings/drawing1.xml",
-                "application/vnd.openxmlformats-officedocument.drawingml.drawing+xml", drawing));
+                "application/vnd.openxmlformats-officedocument.drawing+xml", drawing));
 
         var worksheet = new XElement(Sheet + "worksheet",
             new XElement(Sheet + "sheetPr", new XElement(Sheet + "pageSetUpPr", new XAttribute("fitToPage", 1))),

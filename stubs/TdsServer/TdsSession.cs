@@ -255,7 +255,9 @@ internal sealed class TdsSession(TcpClient client, X509Certificate2 certificate,
             }
             if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || values is not [{ Value: string sql }, ..])
                 throw new TdsError(2812, $"Could not find stored procedure '{procedure}'.");
-            Execute(w, sql, values.Skip(2).ToDictionary(value => value.Name, value => value.Value, StringComparer.OrdinalIgnoreCase), true);
+            var parameters = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+            foreach (var (name, value) in values.Skip(2)) parameters[name] = value;
+            Execute(w, sql, parameters, true);
         }
         catch (TdsError failure)
         {

@@ -1,20 +1,29 @@
 #!/usr/bin/env bash
-# Builds the solution and runs the tests. Chromium's sandbox refuses root, so when run as root the
-# tests run as the unprivileged user "rapor" from a copy of the test output that user can read.
+# Builds the solution and the stand-ins, then runs the tests. Chromium's sandbox refuses root, so
+# when run as root the tests run as the unprivileged user "rapor" from a copy of the build output
+# under $RAPOR_RUN_DIR (default /tmp/rapor-run); as root it also starts PostgreSQL with TLS
+# (tests/start-postgres.sh). Arguments go to dotnet test (e.g. --filter ReportXmlTests).
 set -euo pipefail
 root="$(cd "$(dirname "$0")" && pwd)"
 cd "$root"
-dotnet build WebRaporMotoru.sln -c Release
 run="${RAPOR_RUN_DIR:-/tmp/rapor-run}"
-export PLAYWRIGHT_BROWSERS_PATH="$run/browsers"
-rm -rf "$run/tests" && mkdir -p "$run"
+dotnet build WebRaporMotoru.sln -c Release
+bash stubs/pdf-worker/build.sh >/dev/null
+mkdir -p "$run"
+rm -rf "$run/tests" "$run/tds" "$run/pdf-worker"
 cp -r tests/WebRaporMotoru.Tests/bin/Release/net10.0 "$run/tests"
-bash stubs/playwright/link-chromium.sh "$PLAYWRIGHT_BROWSERS_PATH"
+cp -r stubs/TdsServer/bin/Release/net10.0 "$run/tds"
+cp -r stubs/pdf-worker/build "$run/pdf-worker"
+export PLAYWRIGHT_BROWSERS_PATH="$run/browsers"
+bash stubs/playwright/link-chromium.sh "$PLAYWRIGHT_BROWSERS_PATH" >/dev/null
+export RAPOR_TDS="$run/tds/TdsServer.dll" RAPOR_PDF_WORKER="$run/pdf-worker" RAPOR_PG_CA="$run/postgres/ca.pem"
 if [ "$(id -u)" = 0 ]; then
+  bash tests/start-postgres.sh "$run/postgres"
   id rapor >/dev/null 2>&1 || useradd -m rapor
-  chown -R rapor "$run"
-  chmod a+x "$run"
+  chown -R rapor "$run/tests" "$run/tds" "$run/pdf-worker"
+  chmod a+rx "$run"
   exec runuser -u rapor -- env HOME=/home/rapor PLAYWRIGHT_BROWSERS_PATH="$PLAYWRIGHT_BROWSERS_PATH" \
+    RAPOR_TDS="$RAPOR_TDS" RAPOR_PDF_WORKER="$RAPOR_PDF_WORKER" RAPOR_PG_CA="$RAPOR_PG_CA" \
     dotnet test "$run/tests/WebRaporMotoru.Tests.dll" "$@"
 fi
 exec dotnet test "$run/tests/WebRaporMotoru.Tests.dll" "$@"

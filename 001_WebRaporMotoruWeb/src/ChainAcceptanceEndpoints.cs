@@ -50,7 +50,7 @@ internal static class ChainAcceptanceEndpoints
         acceptance.MapPost("/approve", async (Guid connectionId, Guid chainRoot,
                 AcceptanceApproval request, ReportPublicationStore store, TimeProvider clock,
                 HttpContext http, CancellationToken cancellation) =>
-            await Execute(async () => View(await store.ApproveChainAcceptanceAsync(
+            await Execute(async () => View(await store.ApproveChainAcceptedXmlAsync(
                 connectionId, chainRoot, request.RunId, OfficePilot.Session(http).User,
                 clock.GetUtcNow(), cancellation))))
             .Office(OfficePermission.Publish);
@@ -132,7 +132,7 @@ internal static class ChainAcceptanceEndpoints
         }
         var run = await ChainAcceptance.RunAsync(connectionId, root, batchId, suite,
             chain, loader, actor, clock, cancellation);
-        var result = await store.RecordChainAcceptanceAsync(connectionId, root,
+        var result = await store.RecordChainAcceptedXmlAsync(connectionId, root,
             suite.Revision, run, cancellation);
         return View(result);
     }

@@ -538,20 +538,13 @@ internal sealed class DesignerReportEndpoints(
             DefaultOutputProfileId = report.DefaultOutputProfileId,
             WordProfiles = ReportWord.Profiles(report),
             ZplProfiles = ReportZpl.Profiles(report),
-            RemoteOutputProfiles = report.OutputProfiles
-                .Where(profile => profile.ArchivePdf == ReportArchivePdfPolicy.Fallback)
-                .Select(profile => profile.Id),
+            // A profile with an ArchivePdf level is archived as PDF/A (the job formats ask for it);
+            // one without is never archived.
             AlwaysArchiveOutputProfiles = report.OutputProfiles
-                .Where(profile => profile.ArchivePdf == ReportArchivePdfPolicy.Always)
+                .Where(profile => profile.ArchivePdf is not null)
                 .Select(profile => profile.Id),
             NeverArchiveOutputProfiles = report.OutputProfiles
-                .Where(profile => profile.ArchivePdf == ReportArchivePdfPolicy.Never)
-                .Select(profile => profile.Id),
-            BrowserPolicyMemberOutputProfiles = report.OutputProfiles
-                .Where(profile => profile.ArchivePdf == ReportArchivePdfPolicy.BrowserPolicyMember)
-                .Select(profile => profile.Id),
-            BrowserPolicyExemptOutputProfiles = report.OutputProfiles
-                .Where(profile => profile.ArchivePdf == ReportArchivePdfPolicy.BrowserPolicyExempt)
+                .Where(profile => profile.ArchivePdf is null)
                 .Select(profile => profile.Id)
         });
     }
@@ -575,7 +568,7 @@ internal sealed class DesignerReportEndpoints(
             // The export format comes from the Accept header; an exact "application/json" Accept
             // asks for a preview instead of a file.
             var format = ReportExportFormat.FromAccept(http.Request.Headers.Accept.ToString());
-            var prepared = rendering.Prepare(code, published, request);
+            var prepared = rendering.Prepare(code, published, request, xrmUserId: XrmOfficeAccess.UserId(http));
             var result = await rendering.RenderAsync(
                 prepared,
                 format,
@@ -603,6 +596,10 @@ internal sealed class DesignerReportEndpoints(
         catch (PlaywrightException ex)
         {
             return Error(PdfEngineMessage.For(ex, "PDF motoru başlatılamadı."), 503);
+        }
+        catch (XrmReportDeniedException)
+        {
+            return Error("Bu kodla yayımlanan bir rapor bulunamadı.", 404);
         }
     }
 

@@ -345,7 +345,7 @@ internal static class ReportPackageArchive
         // query. A second copy or an unreferenced query fails Remove, and leftovers mean a query
         // is missing.
         var requiredQueries = reports.SelectMany(ReportParameterLookups.QueryReferences)
-            .Select(reference => reference.QueryId)
+            .Select(reference => reference.Query)
             .Concat(library?.Datasets?.Where(dataset => dataset is not null)
                 .Select(dataset => dataset.QueryId) ?? [])
             .ToHashSet();

@@ -68,6 +68,32 @@ internal sealed partial class ReportPackageEndpoints(
         internal bool PreviewOnly { get; set; }
     }
 
+    /// <summary>
+    /// Runs one package transfer for the signed-in user and audits its outcome, unless the body
+    /// already recorded it with the saved import. A failed audit write is logged and does not
+    /// change the response.
+    /// </summary>
+    private async Task<IResult> TrackAsync(Guid connectionId, string action, HttpContext context,
+        Func<Transfer, Task<IResult>> body)
+    {
+        var (user, role) = OfficePilot.Session(context);
+        var transfer = new Transfer(user, OfficePilot.Allows(role, OfficePermission.Admin));
+        var result = await body(transfer);
+        if (!transfer.Recorded)
+            try
+            {
+                await trust.AppendAsync(transfer.Actor, action,
+                    (result as IStatusCodeHttpResult)?.StatusCode ?? StatusCodes.Status200OK,
+                    transfer.KeyId, connectionId,
+                    transfer.Reason ?? (transfer.PreviewOnly ? "preview-only" : null), transfer.PackageHash);
+            }
+            catch (Exception failure) when (failure is SqliteException or OperationCanceledException)
+            {
+                log.LogError("Rapor paketi denetim kaydı yazılamadı ({Failure}).", failure.GetType().Name);
+            }
+        return result;
+    }
+
     private async Task<IResult> ExportAsync(Guid connectionId, PackageExportRequest request,
         Transfer transfer, CancellationToken cancellation)
     {

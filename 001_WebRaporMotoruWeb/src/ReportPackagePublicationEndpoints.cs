@@ -141,7 +141,7 @@ internal static class ReportPackagePublicationEndpoints
                 return Results.Ok(batch);
             }
 
-            // Every member is read, validated and captured before PublishPackageAsync runs. Any
+            // Every member is read, validated and captured before PublishPackageBatchAsync runs. Any
             // stale draft or invalid definition throws here, before the store is asked to publish
             // anything.
             var drafts = new Dictionary<Guid, PackagePublicationDraft>();
@@ -156,7 +156,7 @@ internal static class ReportPackagePublicationEndpoints
                 drafts.Add(member.ReportId, new(xml, await loader.CaptureAsync(connectionId, definition, cancellation)));
             }
 
-            var publication = await publications.PublishPackageAsync(connectionId, batchId, drafts, cancellation, OfficePilot.Session(http).Item1, ChainRoot(http));
+            var publication = await publications.PublishPackageBatchAsync(connectionId, batchId, drafts, OfficePilot.Session(http).Item1, cancellation, ChainRoot(http));
             return publication is null ? Error("Paket yayını bulunamadı.", StatusCodes.Status404NotFound) : Results.Ok(publication);
         }
         catch (ReportPackageSignatureException exception) { return Error(exception.Message, StatusCodes.Status409Conflict); }
@@ -172,7 +172,7 @@ internal static class ReportPackagePublicationEndpoints
     {
         try
         {
-            var publication = await publications.RollbackPackageAsync(connectionId, batchId, OfficePilot.Session(http).Item1, cancellation, ChainRoot(http));
+            var publication = await publications.RollbackPackageBatchAsync(connectionId, batchId, ChainRoot(http), OfficePilot.Session(http).Item1, cancellation);
             return publication is null ? Error("Paket yayını bulunamadı.", StatusCodes.Status404NotFound) : Results.Ok(publication);
         }
         catch (PackagePublicationConflictException exception) { return Error(exception.Message, StatusCodes.Status409Conflict); }

@@ -4,12 +4,12 @@ namespace WebRaporMotoru.Web;
 
 internal sealed partial class ReportPublicationStore
 {
-    /// <summary>Atomically makes exactly the accepted chain draft current for every report and records governance evidence.</summary>
+    /// <summary>Atomically records the chain run on the suite, with its comparisons and governance evidence.</summary>
     internal async Task<ChainAcceptanceSuite?> RecordChainAcceptedXmlAsync(Guid connectionId, Guid root, Guid revision, ChainAcceptanceRun run, CancellationToken cancellation)
     {
-        await using var connection = await OpenAsync(cancellation);
+        await using var connection = new SqliteConnection(_storage); await connection.OpenAsync(cancellation);
         await using var transaction = connection.BeginTransaction();
-        ChainAcceptanceSuite? current = RequireChainAcceptanceSuite(transaction, connectionId, root);
+        ChainAcceptanceSuite? current = await ReadChainAcceptanceAsync(connection, transaction, connectionId, root, cancellation);
         // Optimistic concurrency: a suite changed since the caller read it means this run was
         // built against stale acceptance state.
         if (current is null || current.Revision != revision) throw new ReportAcceptanceConflict(AcceptanceChanged);
@@ -17,19 +17,18 @@ internal sealed partial class ReportPublicationStore
         await RecordAcceptedComparisonsAsync(connection, transaction, batch, run, cancellation);
         await RecordChainDistributionAsync(connection, transaction, connectionId, root, batch, current, run, run.Actor, "acceptance-run", cancellation);
         ChainAcceptanceSuite finished = current with { Run = run };
+        await WriteChainAcceptanceAsync(connection, transaction, root, finished, cancellation);
         transaction.Commit();
         return finished;
     }
 
-    /// <summary>Approves the refreshed chain evidence and atomically makes those immutable versions current.</summary>
-    internal async Task<ChainAcceptanceSuite?> ApproveChainAcceptedXmlAsync(Guid connectionId, Guid root, Guid runId, CancellationToken cancellation)
+    /// <summary>Approves the refreshed chain evidence and atomically makes it the chain's reference.</summary>
+    internal async Task<ChainAcceptanceSuite?> ApproveChainAcceptedXmlAsync(Guid connectionId, Guid root, Guid runId, string actor, DateTimeOffset checkedAt, CancellationToken cancellation)
     {
-        string actor = RequireActor();
         // One timestamp is shared by the office log and ApprovedAt.
-        DateTimeOffset checkedAt = DateTimeOffset.UtcNow;
-        await using var connection = await OpenAsync(cancellation);
+        await using var connection = new SqliteConnection(_storage); await connection.OpenAsync(cancellation);
         await using var transaction = connection.BeginTransaction();
-        ChainAcceptanceSuite? current = RequireChainAcceptanceSuite(transaction, connectionId, root);
+        ChainAcceptanceSuite? current = await ReadChainAcceptanceAsync(connection, transaction, connectionId, root, cancellation);
         ChainAcceptanceRun? run = current?.Run;
         // A missing suite also ends here, which is why current is non-null afterwards.
         if (run is null || !run.Complete || run.Id != runId) throw new ReportAcceptanceConflict("Önce zincirin üç çıktısını başarıyla çalıştırın.");
@@ -42,7 +41,10 @@ internal sealed partial class ReportPublicationStore
         await RecordAcceptedComparisonsAsync(connection, transaction, batch, checked_, cancellation);
         string packageCode = batch?.Reports.Single(item => item.ReportId == root).Code
             ?? ids.Single(item => item.ReportId == root).Code;
-        await RecordChainDistributionAsync(connection, transaction, connectionId, root, batch, current, run, actor, "acceptance-approve", cancellation);
+        // A batch without a package hash needs a signed package created. One that already has
+        // a hash needs its signed package rebuilt.
+        string? action = batch is null ? null : batch.PackageHash is null ? "create-signed-package" : "rebuild-signed-package";
+        await RecordChainDistributionAsync(connection, transaction, connectionId, root, batch, current, run, actor, "acceptance-approve", cancellation, action);
         await OfficeRunStore.WriteAsync(connection, transaction, new OfficeRun(actor, "Zincir referansı onayı", packageCode,
             "PDF + Excel + Word", null, checkedAt, 0L, 200), cancellation);
         // The new Revision makes any caller still holding the old one fail the revision check
@@ -52,9 +54,21 @@ internal sealed partial class ReportPublicationStore
             Revision = Guid.NewGuid(), References = current.ImportedReferencePending ? current.References : run.Steps.ToDictionary(step => step.Code, step => step.Fingerprint),
             ApprovedAt = checkedAt, ApprovedBy = actor,
             Run = checked_, ImportedReferencePending = false };
+        await WriteChainAcceptanceAsync(connection, transaction, root, suite, cancellation);
         // Commit comes last, so any earlier throw disposes the transaction uncommitted and rolls
         // everything back.
         transaction.Commit();
         return suite;
     }
+
+    /// <summary>
+    /// Writes the run as acceptance evidence into the package history, tied to the batch's package
+    /// hash and signing key when the run checked a batch.
+    /// </summary>
+    static Task RecordChainDistributionAsync(SqliteConnection connection, SqliteTransaction transaction, Guid connectionId, Guid root, PackagePublicationBatch? batch,
+        ChainAcceptanceSuite suite, ChainAcceptanceRun run, string actor, string action, CancellationToken cancellation, string? reason = null) =>
+        ReportPackageTrust.WriteAsync(connection, transaction, actor, action, 200, batch?.SigningKeyId, connectionId, batch?.Id, reason, cancellation, batch?.PackageHash, null,
+            new PackageAcceptanceEvidence(run.Id, suite.Scenario.Name, run.Passed ? "passed" : run.Complete ? "complete" : "failed", run.BatchId is not null, run.CheckedAt,
+                [.. run.Steps.Select(step => new PackageAcceptanceStep(step.Code, step.Title, run.Pins.FirstOrDefault(pin => pin.Code == step.Code)?.Version, step.Rows, step.Pages,
+                    step.HasReference, step.PdfChanges.Length, step.ExcelChanges.Length, step.WordChanges.Length))], run.FailedReport));
 }

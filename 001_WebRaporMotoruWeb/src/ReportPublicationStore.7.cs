@@ -25,11 +25,11 @@ sealed partial class ReportPublicationStore
         if (!rollback)
         {
             // A component batch is compared against the digest of that component's basis version,
-            // while any other kind is compared against the digest of the whole library. Either
-            // way, a preview built on an older library is rejected.
+            // while a style batch is compared against the digest of the style version it was
+            // previewed with. Either way, a preview built on an older library is rejected.
             string? basis = batch.Kind == "component"
-                ? (await ReportComponentLibrary.ReadAsync(db, tx, batch.ItemId, cancellation))?.Versions.SingleOrDefault(item => item.Basis)?.Digest
-                : await ComponentDigestCore(db, tx);
+                ? (await ReportComponentLibrary.ReadAsync(db, tx, batch.ItemId, cancellation))?.Versions.SingleOrDefault(item => item.Number == batch.ItemVersion)?.Digest
+                : await ComponentDigestCore(db, tx, batch.ItemId, batch.ItemVersion, cancellation);
             if (basis != batch.ItemDigest) throw new ComponentConflict("Kitaplık sürümü değişti. Önizlemeyi yenileyin.");
         }
         // One timestamp is shared by all versions, run records and the batch.
@@ -85,5 +85,12 @@ sealed partial class ReportPublicationStore
         await save.ExecuteNonQueryAsync(cancellation);
         await tx.CommitAsync(cancellation);
         return updated;
+    }
+    static async Task<string?> ComponentDigestCore(SqliteConnection db, SqliteTransaction tx, Guid id, int version, CancellationToken cancellation)
+    {
+        using SqliteCommand read = ReportComponentLibrary.Command(db, tx, "SELECT definition FROM report_style_versions WHERE id=$id AND version=$version", ("$id", id.ToString("D")), ("$version", version));
+        // Hashed the same way as the preview did, so an unchanged style version gives the same digest.
+        return await read.ExecuteScalarAsync(cancellation) is string json && JsonSerializer.Deserialize<ReportStyleVersion>(json, JsonSerializerOptions.Web) is { } style
+            ? ReportComponentEndpoints.StyleDigest(style) : null;
     }
 }

@@ -18,7 +18,7 @@ internal sealed partial class ReportPublicationStore
         var result = new List<PublishedQueryUsage>();
         while (await reader.ReadAsync(cancellation))
         {
-            var reference = ReportParameterLookups.QueryReferences(ReportXml.Read(reader.GetString(4))).FirstOrDefault(candidate => candidate.QueryId == queryId);
+            var reference = ReportParameterLookups.QueryReferences(ReportXml.Read(reader.GetString(4))).FirstOrDefault(candidate => candidate.Query == queryId);
             // The default from FirstOrDefault has a null Alias, so rows that only mention the id
             // as text are skipped.
             if (reference.Alias is null) continue;

@@ -8,6 +8,7 @@ internal sealed partial class ReportPublicationStore
 {
     const string AcceptanceChanged = "Zincir, taslak veya kabul senaryosu değişti. Denetimi yeniden çalıştırın.";
     readonly string _storage;
+    internal ReportPublicationStore(string path) => _storage = new SqliteConnectionStringBuilder { DataSource = path, ForeignKeys = true, Pooling = false }.ConnectionString;
     internal async Task<ChainPublication[]> ActiveAcceptanceChainAsync(Guid connectionId, Guid root, CancellationToken cancellation)
     {
         await using var connection = new SqliteConnection(_storage); await connection.OpenAsync(cancellation);
@@ -22,32 +23,10 @@ internal sealed partial class ReportPublicationStore
         return await ReadChainAcceptanceAsync(connection, null, connectionId, root, cancellation);
     }
     /// <summary>
-    /// When no suite exists yet, a new one is created. An existing run and approval are carried
-    /// over unchanged.
+    /// When no suite exists yet, a new one is created. An unchanged scenario keeps the existing
+    /// run and approval; a changed one starts a new revision with empty results.
     /// </summary>
-    internal Task<ChainAcceptanceSuite?> ConfigureChainAcceptanceAsync(Guid connectionId, Guid root, Guid? revision, ChainScenario scenario, CancellationToken cancellation) => ChangeChainAcceptanceAsync(connectionId, root, (_, _, current) => Task.FromResult<ChainAcceptanceSuite?>((current ?? new ChainAcceptanceSuite()) with { Revision = revision, Scenario = scenario }), cancellation);
-    internal Task<ChainAcceptanceSuite?> RecordChainAcceptanceAsync(Guid connectionId, Guid root, Guid revision, ChainAcceptanceRun run, CancellationToken cancellation) => ChangeChainAcceptanceAsync(connectionId, root, async (connection, transaction, current) =>
-    {
-        var (_, batch) = await RequireCurrentChainRunAsync(connection, transaction, connectionId, root, run, cancellation);
-        await RecordAcceptedComparisonsAsync(connection, transaction, batch, run, cancellation);
-        return current with { Revision = revision, Run = run };
-    }, cancellation);
-    internal Task<ChainAcceptanceSuite?> ApproveChainAcceptanceAsync(Guid connectionId, Guid root, Guid runId, string actor, DateTimeOffset checkedAt, CancellationToken cancellation) => ChangeChainAcceptanceAsync(connectionId, root, async (connection, transaction, current) =>
-    {
-        if (current?.Run is not { Passed: true } || current.Approval is not null) throw new ReportAcceptanceConflict("Bu denetim sonucu artık onaylanamaz.");
-        string? action = null;
-        if (current.Run.BatchId is { } batchId)
-        {
-            var batches = await ReadPackageBatchesAsync(connection, transaction, connectionId, batchId, cancellation, root);
-            var batch = batches.Single();
-            if (batch.PublishedAt is not null) throw new ReportAcceptanceConflict("Bu denetim sonucu artık onaylanamaz.");
-            // A batch without a package hash needs a signed package created. One that already has
-            // a hash needs its signed package rebuilt.
-            action = batch.PackageHash is null ? PackagePublicationDraft.CreateWithSignature : "rebuild-signed-package";
-        }
-        var approved = current.Run with { RunId = runId, Actor = actor, Action = action, CheckedAt = checkedAt };
-        return current with { Run = approved, Approval = approved };
-    }, cancellation);
+    internal Task<ChainAcceptanceSuite?> ConfigureChainAcceptanceAsync(Guid connectionId, Guid root, Guid? revision, ChainScenario scenario, CancellationToken cancellation) => ChangeChainAcceptanceAsync(connectionId, root, async (connection, transaction, current) => await ValidateAcceptanceChainAsync(connection, transaction, connectionId, root, scenario, current, revision, cancellation), cancellation);
     static async Task<(ChainPublication[] Members, PackagePublicationBatch? Batch)> RequireCurrentChainRunAsync(SqliteConnection connection, SqliteTransaction transaction, Guid connectionId, Guid root, ChainAcceptanceRun run, CancellationToken cancellation)
     {
         if (run.BatchId is { } runBatch)

@@ -91,7 +91,7 @@ public static partial class ReportWord
                 }
                 // Any plain paragraph output closes the open table for the same reason.
                 table = null;
-                await AddObjectsAsync(body, band.Objects, kind == ReportBandKind.GroupHeader, pageBreak && kind == ReportBandKind.GroupHeader, band.Fill, part);
+                await AddObjectsAsync(body, band.Objects, pageBreak && kind == ReportBandKind.GroupHeader, kind == ReportBandKind.GroupHeader, band.Fill, part);
             }
 
             // Appends rows to the active table or begins a new one.

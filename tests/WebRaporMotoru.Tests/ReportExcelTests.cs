@@ -94,7 +94,6 @@ public class ReportExcelTests
     {
         var report = Report();
         var file = ReportExcel.Render(report, Data(report));
-        File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "rapor-excel-test.xlsx"), file);
         using var archive = new ZipArchive(new MemoryStream(file));
         var workbook = XDocument.Load(archive.GetEntry("xl/workbook.xml")!.Open());
         Assert.Equal(["Satışlar", "Grafikler"], workbook.Descendants(Main + "sheet").Select(sheet => (string)sheet.Attribute("name")!));

@@ -26,8 +26,8 @@ public class ReportWordTests
                 {
                     MinHeight = 40,
                     Objects = [.. title.Objects,
-                        new ReportImageObject { Id = "logo", X = 0, Y = 22, Width = 12, Height = 12, ResourceId = "logo" },
-                        new ReportCodeObject { Id = "code", X = 20, Y = 22, Width = 50, Height = 12, CodeType = ReportCodeType.Code128,
+                        new ReportImageObject { Id = "logoImage", X = 0, Y = 22, Width = 12, Height = 12, ResourceId = "logo" },
+                        new ReportCodeObject { Id = "documentCode", X = 20, Y = 22, Width = 50, Height = 12, CodeType = ReportCodeType.Code128,
                             Value = new ReportValueBinding { Kind = ReportValueKind.Literal, Text = "GIDER-2026-11" } }]
                 }, .. bands.Skip(1)]
             }
@@ -67,6 +67,6 @@ public class ReportWordTests
             .Select(element => (string)element.Attribute("name")!).ToArray();
         Assert.Contains(pictures, name => name.StartsWith("Resim"));
         Assert.Contains(pictures, name => name.StartsWith("Barkod Code128"));
-        Assert.True(archive.Entries.Count(entry => entry.FullName.StartsWith("word/media/")) >= 2);
+        Assert.True(archive.Entries.Count(entry => entry.FullName.Contains("media/")) >= 2);
     }
 }

@@ -104,17 +104,17 @@ internal sealed partial class ReportPublicationStore
         await connection.OpenAsync(cancellation);
         await using var command = connection.CreateCommand();
         command.CommandText = """
-            SELECT r.id, r.title, p.code, p.active_version
+            SELECT r.id, r.title, p.active_version
             FROM report_publications p INNER JOIN report_templates r ON r.id=p.report_id
-            JOIN report_versions q ON q.report_id=p.report_id AND q.number=p.active_version
-            WHERE r.connection_id=$connection AND instr(lower(q.xml), $query) > 0 AND p.active_version IS NOT NULL
+            JOIN xml_queries q ON q.connection_id=r.connection_id AND q.code=p.code
+            WHERE p.connection_id=$connection AND q.id=$query AND p.active_version IS NOT NULL
             ORDER BY r.title COLLATE NOCASE,r.id
             """;
-        command.Parameters.AddWithValue("$connection", connectionId.ToString("N"));
+        command.Parameters.AddWithValue("$connection", connectionId.ToString());
         command.Parameters.AddWithValue("$query", queryId.ToString());
         await using var reader = await command.ExecuteReaderAsync(cancellation);
         List<PublishedQueryUsage> usages = [];
-        while (await reader.ReadAsync(cancellation)) usages.Add(new(Guid.Parse(reader.GetString(0)), reader.GetString(1), reader.GetString(2), reader.GetInt32(3), null));
+        while (await reader.ReadAsync(cancellation)) usages.Add(new(Guid.Parse(reader.GetString(0)), reader.GetString(1), "", reader.GetInt32(2), null));
         return usages.ToArray();
     }
     /// <summary>

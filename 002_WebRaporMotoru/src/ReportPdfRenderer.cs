@@ -58,7 +58,7 @@ public static class ReportPdfRenderer
             {
                 // Cancellation is checked before each page is rendered.
                 cancellation.ThrowIfCancellationRequested();
-                svg[i] = ReportSvgRenderer.Render(prepared, i);
+                svg[i] = ReportSvgRenderer.Render(prepared, i, false);
             }
             var fontCss = data.Fonts.Css(true);
             // Imposition applies only to PDF output and replaces both the pages and their SVG.

@@ -11,11 +11,12 @@ internal sealed partial class ReportDeliveries
     /// <summary>
     /// Sends the PDF and Excel outputs of one scheduled run to one recipient and records the
     /// outcome. A refused mailbox or sender fails at once; a server that can't be reached or answers
-    /// with a temporary error is retried automatically before the delivery counts as failed.
+    /// with a temporary error is retried automatically before the delivery counts as failed; a
+    /// session cut off midway leaves the delivery uncertain.
     /// </summary>
     private async Task SendAsync(ClaimedDelivery delivery, CancellationToken cancellation)
     {
-        var day = DateTimeOffset.FromUnixTimeMilliseconds(delivery.Due).ToOffset(clock.GetLocalNow().Offset).ToString("yyyy-MM-dd");
+        var day = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeMilliseconds(delivery.Due), clock.LocalTimeZone).ToString("yyyy-MM-dd");
         string state = "sent";
         string? error = null;
         long? nextRetryAt = null;
@@ -42,16 +43,23 @@ internal sealed partial class ReportDeliveries
             await client.SendMailAsync(message, cancellation);
         }
         catch (Exception failure) when (failure is SmtpException or IOException or SocketException or InvalidOperationException
+            or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException
             && !cancellation.IsCancellationRequested)
         {
+            // A connection that broke or timed out once the session was under way may already have
+            // handed the message over, so, as after a shutdown mid-send, it is not sent again
+            // without confirmation.
+            var uncertain = failure is SmtpException { InnerException: IOException }
+                or SmtpException { InnerException: null, StatusCode: SmtpStatusCode.GeneralFailure };
             var transient = failure is SocketException
                 || failure is IOException and not FileNotFoundException and not DirectoryNotFoundException
-                || failure is SmtpException smtp && (smtp.InnerException is IOException or SocketException
+                || failure is SmtpException smtp && (smtp.InnerException is SocketException
                     || smtp.StatusCode is SmtpStatusCode.ServiceNotAvailable or SmtpStatusCode.MailboxBusy
                         or SmtpStatusCode.InsufficientStorage or SmtpStatusCode.LocalErrorInProcessing);
-            state = "failed";
+            state = uncertain ? "uncertain" : "failed";
             error = failure is FileNotFoundException or DirectoryNotFoundException
                 ? "Rapor çıktısı artık bulunmuyor."
+                : uncertain ? "SMTP sunucusu gönderim sırasında yanıt vermedi veya bağlantı kesildi. SMTP kabulü doğrulanamadı."
                 : "E-posta gönderilemedi: " + failure.Message;
             if (transient && delivery.AutomaticRetries < AutomaticRetryLimit)
                 nextRetryAt = Now() + (long)TimeSpan.FromMinutes(5 << delivery.AutomaticRetries).TotalMilliseconds;

@@ -28,8 +28,8 @@ internal static class ReportDeliveryEndpoints
         }), OfficePermission.Admin);
         var report = OfficeEndpoints.Office(app.MapGroup(
             "/api/v1/reports/siparis-listesi/deliveries"), OfficePermission.Render);
-        // Users see only their own deliveries, filtered by session ActorHash. The admin list
-        // passes null.
+        // Users see only their own deliveries, filtered by the session user, the actor their
+        // schedules store. The admin list passes null.
         report.MapGet("", (HttpContext http, ReportDeliveries deliveries) => View(deliveries,
             OfficePilot.Session(http).User));
         report.MapPost("/{id:guid}/retry", Retry);

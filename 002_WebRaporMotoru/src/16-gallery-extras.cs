@@ -75,8 +75,11 @@ internal static class TemplateKit
     internal static ReportValueBinding Field(string source, string column)
         => new() { Kind = ReportValueKind.Field, DataSourceId = source, Column = column };
 
-    internal static ReportValueBinding First(string source, string column)
-        => new() { Kind = ReportValueKind.First, DataSourceId = source, Column = column };
+    /// <summary>
+    /// With a group, the first row of the current group instance; without one, row 0 of the source.
+    /// </summary>
+    internal static ReportValueBinding First(string source, string column, string? group = null)
+        => new() { Kind = ReportValueKind.First, DataSourceId = source, Column = column, GroupId = group };
 
     internal static ReportValueBinding Param(string name)
         => new() { Kind = ReportValueKind.Parameter, ParameterName = name };

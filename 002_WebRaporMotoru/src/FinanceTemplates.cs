@@ -111,7 +111,7 @@ internal static class FinanceTemplates
                 TemplateKit.TitleBand("Bütçe Gerçekleşme", ("Dönem", "Donem"), ("Hazırlayan", "Hazirlayan")),
                 TemplateKit.Band("budgetHeader", ReportBandKind.DataHeader, 8, "kalemler", header) with { RepeatOnEveryPage = true },
                 TemplateKit.GroupBand("departmentHeader", ReportBandKind.GroupHeader, 8, "departman", [
-                    TemplateKit.Text("departmentName", TemplateKit.First("kalemler", "Departman"), 0, .5m, 186, 7, 10, true, "#234357", ReportHorizontalAlignment.Left, ReportTextFormat.General, "#EEF2F6")
+                    TemplateKit.Text("departmentName", TemplateKit.First("kalemler", "Departman", "departman"), 0, .5m, 186, 7, 10, true, "#234357", ReportHorizontalAlignment.Left, ReportTextFormat.General, "#EEF2F6")
                 ]),
                 TemplateKit.Band("budgetRow", ReportBandKind.Data, 7, "kalemler", row),
                 TemplateKit.GroupBand("departmentFooter", ReportBandKind.GroupFooter, 9,

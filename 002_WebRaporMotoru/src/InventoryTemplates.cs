@@ -170,7 +170,7 @@ internal static class InventoryTemplates
                     // One band per warehouse; subtotal over the warehouse's rows only.
                     TemplateKit.GroupBand("warehouseHeader", ReportBandKind.GroupHeader, 8, "depo",
                     [
-                        TemplateKit.Text("warehouseName", TemplateKit.First("stoklar", "Depo"),
+                        TemplateKit.Text("warehouseName", TemplateKit.First("stoklar", "Depo", "depo"),
                             0, 0, 186, 7, 10,
                             color: "#234357", grow: true)
                     ]),

@@ -64,7 +64,7 @@ internal static class ListTemplates
                         with { RepeatOnEveryPage = true },
                     TemplateKit.GroupBand("categoryHeader", ReportBandKind.GroupHeader, TemplateKit.RowH, "kategori",
                         TemplateKit.Text("categoryName",
-                            TemplateKit.First("urunler", "Kategori"), 0, 0.5M, 186, 7, 10, true,
+                            TemplateKit.First("urunler", "Kategori", "kategori"), 0, 0.5M, 186, 7, 10, true,
                             TemplateKit.Accent, ReportHorizontalAlignment.Left, ReportTextFormat.General,
                             TemplateKit.Soft)),
                     TemplateKit.Band("productRow", ReportBandKind.Data, 7m, "urunler", detail),

@@ -141,10 +141,11 @@ internal static class ReportCodeEncoding
                 new XAttribute("fill", "#000000"),
                 new XAttribute("shape-rendering", "crispEdges"),
                 new XAttribute("transform", $"translate({N(left)} {N(top)}) scale({N(moduleWidth)} {N(moduleHeight)})")));
-        // The caption sits centred under the code, in the font the surrounding drawing sets.
+        // The caption sits centred under the code, in the report's sans face.
         if (caption > 0)
             group.Add(new XElement(Svg + "text",
                 new XAttribute("x", N(code.Width / 2)),
+                new XAttribute("font-family", "ReportSans"),
                 new XAttribute("y", N(code.Height - caption * 0.2m)),
                 new XAttribute("font-size", N(caption * 0.8m)),
                 new XAttribute("text-anchor", "middle"),

@@ -37,25 +37,22 @@ public sealed class ParseResult
     public IEnumerable<NodeVisit> Walk()
     {
         var visits = new List<NodeVisit>();
-        foreach (var stmt in stmts) Visit(stmt, 0, visits);
+        var pending = new Stack<(object? Value, int Depth)>(stmts.AsEnumerable().Reverse().Select(stmt => ((object?)stmt, 0)));
+        while (pending.TryPop(out var item))
+            switch (item.Value)
+            {
+                case Node node: pending.Push((node.Unwrap(), item.Depth)); break;
+                case List list: pending.Push((list.Items, item.Depth)); break;
+                case Message message:
+                    visits.Add(new(item.Depth, message));
+                    foreach (var field in Fields.GetOrAdd(message.GetType(), type => type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.Name != nameof(Message.Descriptor) && !p.PropertyType.IsValueType && p.PropertyType != typeof(string)).ToArray()).Reverse())
+                        pending.Push((field.GetValue(message), item.Depth + 1));
+                    break;
+                case IList items: for (var i = items.Count - 1; i >= 0; i--) pending.Push((items[i], item.Depth)); break;
+            }
         return visits;
     }
     public IEnumerable<T> Descendants<T>() where T : Message => Walk().Select(visit => visit.Node).OfType<T>();
-
-    static void Visit(object? value, int depth, List<NodeVisit> visits)
-    {
-        switch (value)
-        {
-            case Node node: Visit(node.Unwrap(), depth, visits); break;
-            case List list: Visit(list.Items, depth, visits); break;
-            case Message message:
-                visits.Add(new(depth, message));
-                foreach (var field in Fields.GetOrAdd(message.GetType(), type => type.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.Name != nameof(Message.Descriptor) && !p.PropertyType.IsValueType && p.PropertyType != typeof(string)).ToArray()))
-                    Visit(field.GetValue(message), depth + 1, visits);
-                break;
-            case IEnumerable items: foreach (var item in items) Visit(item, depth, visits); break;
-        }
-    }
 }
 
 /// <summary>A parse error with libpg_query's cursor position (a character offset into the SQL).</summary>
@@ -90,7 +87,12 @@ public static class Parser
 {
     public static Result<ParseResult> Parse(string sql)
     {
-        try { return new(new SqlParser(sql).Statements()); }
+        try
+        {
+            var tree = new SqlParser(sql).Statements();
+            // Long operator chains nest without brackets; bound them so deparsing cannot exhaust the stack.
+            return tree.Walk().Any(visit => visit.Depth > 200) ? new(new ParseError("stack depth limit exceeded", -1)) : new(tree);
+        }
         catch (SqlSyntaxException e) { return new(e.Error); }
     }
     public static Result<string> Deparse(ParseResult tree)

@@ -7,8 +7,8 @@ namespace PgSqlParser;
 internal sealed class SqlParser(string sql)
 {
     readonly List<Token> tokens = Lexer.Scan(sql);
-    int at, depth;
     readonly HashSet<int> notSubquery = [];
+    int at, depth;
 
     internal static readonly HashSet<string> Reserved = [.. "all analyse analyze and any array as asc asymmetric both case cast check collate column constraint create current_catalog current_date current_role current_time current_timestamp current_user default deferrable desc distinct do else end except false fetch for foreign from grant group having in initially intersect into lateral leading limit localtime localtimestamp not null offset on only or order placing primary references returning select session_user some symmetric system_user table then to trailing true union unique user using variadic when where window with".Split(' ')];
     /// <summary>Keywords that may name a function or type but not a column (gram.y type_func_name_keyword).</summary>
@@ -25,16 +25,27 @@ internal sealed class SqlParser(string sql)
         ["execute"] = "ExecuteStmt", ["declare"] = "DeclareCursorStmt", ["listen"] = "ListenStmt", ["notify"] = "NotifyStmt", ["refresh"] = "RefreshMatViewStmt",
     };
     static readonly string[] Comparisons = ["<", ">", "=", "<=", ">=", "<>"];
+    /// <summary>Operator levels above "other operators": + -, then * / %, then ^.</summary>
+    static readonly string[][] Arithmetic = [["+", "-"], ["*", "/", "%"], ["^"]];
 
     Token T => tokens[at];
     Token Peek(int n) => tokens[Math.Min(at + n, tokens.Count - 1)];
     bool Is(string word, int n = 0) => Peek(n) is { Kind: K.Word, Quoted: false } t && t.Text == word;
     bool IsPunct(string p, int n = 0) => Peek(n) is { Kind: K.Punct } t && t.Text == p;
-    bool IsOp(string op) => T is { Kind: K.Op } t && t.Text == op;
-    bool Accept(string word) { if (!Is(word)) return false; at++; return true; }
+    bool IsOp(params string[] ops) => T.Kind == K.Op && ops.Contains(T.Text);
+    /// <summary>Reads the words if they all come next, in order.</summary>
+    bool Accept(params string[] words)
+    {
+        for (var i = 0; i < words.Length; i++) if (!Is(words[i], i)) return false;
+        at += words.Length;
+        return true;
+    }
+    /// <summary>Reads an optional keyword pair such as ALL/DISTINCT; true only for the first.</summary>
+    bool Either(string yes, string no) { if (Accept(yes)) return true; Accept(no); return false; }
     bool AcceptPunct(string p) { if (!IsPunct(p)) return false; at++; return true; }
-    void Expect(string word) { if (!Accept(word)) throw Error(); }
+    void Expect(params string[] words) { foreach (var word in words) if (!Accept(word)) throw Error(); }
     void ExpectPunct(string p) { if (!AcceptPunct(p)) throw Error(); }
+    string Next() => tokens[at++].Text;
     SqlSyntaxException Error() => Lexer.Fail(T.Kind == K.End ? "syntax error at end of input" : $"syntax error at or near \"{sql.Substring(T.Pos, T.Len)}\"", T.Pos);
     /// <summary>Bounds recursion so deep nesting ends in an error, not a stack overflow.</summary>
     TResult Nest<TResult>(Func<TResult> parse)
@@ -42,11 +53,17 @@ internal sealed class SqlParser(string sql)
         if (++depth > 200) throw Lexer.Fail("stack depth limit exceeded", T.Pos);
         try { return parse(); } finally { depth--; }
     }
+    TResult Parens<TResult>(Func<TResult> parse) { ExpectPunct("("); var result = parse(); ExpectPunct(")"); return result; }
+    List<TItem> Commas<TItem>(Func<TItem> parse) { var list = new List<TItem>(); do list.Add(parse()); while (AcceptPunct(",")); return list; }
+    List<Message> ExprList() => Commas(Expr);
+    SelectStmt Subquery() => Parens(() => SelectFull());
+    List<Message> NameList() => Parens(() => Commas<Message>(() => new String { Sval = ColId() }));
     /// <summary>A column, table or alias name: an identifier or a keyword that is neither reserved nor type_func_name.</summary>
     bool IsColId(int n = 0) => Peek(n) is { Kind: K.Word } t && (t.Quoted || !Reserved.Contains(t.Text) && !TypeFunc.Contains(t.Text));
-    string ColId() { if (!IsColId()) throw Error(); return tokens[at++].Text; }
+    string ColId() => IsColId() ? Next() : throw Error();
     static Node Str(string value) => new(new String { Sval = value });
     static A_Const Const(Message value) => new() { Val = value };
+    static A_Expr Op(string name, Message? left, Message? right, A_Expr_Kind kind = A_Expr_Kind.AexprOp) => new() { Kind = kind, Name = [Str(name)], Lexpr = left, Rexpr = right };
     bool SelectAhead(int n = 0) { while (IsPunct("(", n)) n++; return Is("select", n) || Is("values", n) || Is("with", n); }
 
     public ParseResult Statements()
@@ -85,46 +102,32 @@ internal sealed class SqlParser(string sql)
         with ??= Is("with") ? With() : null;
         var select = SetExpr(0);
         if (with != null) select.WithClause = with;
-        if (Is("order") && Is("by", 1))
+        if (Accept("order", "by")) select.SortClause = select.SortClause.Count == 0 ? SortList() : throw Error();
+        while (Is("limit") || Is("fetch") || Is("offset"))
         {
-            if (select.SortClause.Count > 0) throw Error();
-            at += 2;
-            select.SortClause = SortList();
-        }
-        while (true)
-        {
-            if (Is("limit") || Is("fetch"))
+            if (Accept("offset"))
             {
-                if (select.LimitCount != null) throw Error();
-                if (Accept("limit")) select.LimitCount = Accept("all") ? new A_Const { Isnull = true } : Expr();
-                else
-                {
-                    at++;
-                    if (!Accept("first")) Expect("next");
-                    select.LimitCount = Is("row") || Is("rows") ? Const(new Integer { Ival = 1 }) : Unary();
-                    if (!Accept("rows")) Expect("row");
-                    Expect("only");
-                }
-            }
-            else if (Is("offset"))
-            {
-                if (select.LimitOffset != null) throw Error();
-                at++;
-                select.LimitOffset = Expr();
+                select.LimitOffset = select.LimitOffset == null ? Expr() : throw Error();
                 if (!Accept("rows")) Accept("row");
+                continue;
             }
-            else break;
+            if (select.LimitCount != null) throw Error();
+            if (Accept("limit")) { select.LimitCount = Accept("all") ? new A_Const { Isnull = true } : Expr(); continue; }
+            at++;
+            if (!Accept("first")) Expect("next");
+            select.LimitCount = Is("row") || Is("rows") ? Const(new Integer { Ival = 1 }) : Unary();
+            if (!Accept("rows")) Expect("row");
+            Expect("only");
         }
         while (Accept("for"))
         {
-            var locking = new LockingClause();
-            if (Accept("update")) locking.Strength = LockClauseStrength.LcsForupdate;
-            else if (Accept("share")) locking.Strength = LockClauseStrength.LcsForshare;
-            else if (Accept("no")) { Expect("key"); Expect("update"); locking.Strength = LockClauseStrength.LcsFornokeyupdate; }
-            else { Expect("key"); Expect("share"); locking.Strength = LockClauseStrength.LcsForkeyshare; }
-            if (Accept("of")) do locking.LockedRels.Add(Relation(QualifiedName())); while (AcceptPunct(","));
-            if (Accept("nowait")) locking.WaitPolicy = LockWaitPolicy.LockWaitError;
-            else if (Accept("skip")) { Expect("locked"); locking.WaitPolicy = LockWaitPolicy.LockWaitSkip; }
+            var locking = new LockingClause
+            {
+                Strength = Accept("update") ? LockClauseStrength.LcsForupdate : Accept("share") ? LockClauseStrength.LcsForshare
+                    : Accept("no", "key", "update") ? LockClauseStrength.LcsFornokeyupdate : Accept("key", "share") ? LockClauseStrength.LcsForkeyshare : throw Error(),
+            };
+            if (Accept("of")) locking.LockedRels = Commas<Message>(() => Relation(QualifiedName()));
+            locking.WaitPolicy = Accept("nowait") ? LockWaitPolicy.LockWaitError : Accept("skip", "locked") ? LockWaitPolicy.LockWaitSkip : LockWaitPolicy.LockWaitBlock;
             select.LockingClause.Add(locking);
         }
         return select;
@@ -134,18 +137,15 @@ internal sealed class SqlParser(string sql)
     {
         Expect("with");
         var with = new WithClause { Recursive = Accept("recursive") };
-        do
+        with.Ctes = Commas<Message>(() =>
         {
             var cte = new CommonTableExpr { Ctename = ColId() };
             if (IsPunct("(")) cte.Aliascolnames = NameList();
             Expect("as");
-            if (Accept("not")) { Expect("materialized"); cte.Ctematerialized = CTEMaterialize.CtematerializeNever; }
-            else if (Accept("materialized")) cte.Ctematerialized = CTEMaterialize.CtematerializeAlways;
-            ExpectPunct("(");
-            cte.Ctequery = Nest(Statement);
-            ExpectPunct(")");
-            with.Ctes.Add(cte);
-        } while (AcceptPunct(","));
+            cte.Ctematerialized = Accept("not", "materialized") ? CTEMaterialize.CtematerializeNever : Accept("materialized") ? CTEMaterialize.CtematerializeAlways : CTEMaterialize.CtematerializeDefault;
+            cte.Ctequery = Parens(() => Nest(Statement));
+            return cte;
+        });
         return with;
     }
 
@@ -158,50 +158,33 @@ internal sealed class SqlParser(string sql)
             var (op, level) = Is("union") ? (SetOperation.SetopUnion, 1) : Is("except") ? (SetOperation.SetopExcept, 1) : Is("intersect") ? (SetOperation.SetopIntersect, 2) : (SetOperation.SetopNone, 0);
             if (level == 0 || level < min) return left;
             at++;
-            var all = Accept("all");
-            if (!all) Accept("distinct");
+            var all = Either("all", "distinct");
             left = new SelectStmt { Op = op, All = all, Larg = left, Rarg = SetExpr(level + 1) };
         }
     }
 
     SelectStmt SetPrimary()
     {
-        if (AcceptPunct("("))
-        {
-            var inner = SelectFull();
-            ExpectPunct(")");
-            return inner;
-        }
-        if (Accept("values"))
-        {
-            var values = new SelectStmt();
-            do { ExpectPunct("("); values.ValuesLists.Add(new List { Items = ExprList() }); ExpectPunct(")"); } while (AcceptPunct(","));
-            return values;
-        }
+        if (IsPunct("(")) return Subquery();
+        if (Accept("values")) return new SelectStmt { ValuesLists = Commas<Message>(() => new List { Items = Parens(ExprList) }) };
         Expect("select");
         var select = new SelectStmt();
-        if (Accept("distinct"))
-        {
-            select.DistinctClause = [];
-            if (Accept("on")) { ExpectPunct("("); select.DistinctClause = ExprList(); ExpectPunct(")"); }
-        }
+        if (Accept("distinct")) select.DistinctClause = Accept("on") ? Parens(ExprList) : [];
         else Accept("all");
         if (!(T.Kind == K.End || IsPunct(";") || IsPunct(")") || new[] { "from", "where", "group", "having", "window", "order", "limit", "offset", "fetch", "for", "into", "union", "intersect", "except" }.Any(word => Is(word))))
-            do select.TargetList.Add(Target()); while (AcceptPunct(","));
+            select.TargetList = Commas<Message>(Target);
         if (Accept("into"))
         {
             if (!Accept("temporary") && !Accept("temp")) Accept("unlogged");
             Accept("table");
             select.IntoClause = new IntoClause { Rel = Relation(QualifiedName()) };
         }
-        if (Accept("from")) do select.FromClause.Add(FromItem()); while (AcceptPunct(","));
+        if (Accept("from")) select.FromClause = Commas(FromItem);
         if (Accept("where")) select.WhereClause = Expr();
-        if (Is("group") && Is("by", 1))
+        if (Accept("group", "by"))
         {
-            at += 2;
-            if (Accept("distinct")) select.GroupDistinct = true;
-            else Accept("all");
-            do select.GroupClause.Add(GroupItem()); while (AcceptPunct(","));
+            select.GroupDistinct = Either("distinct", "all");
+            select.GroupClause = Commas(GroupItem);
         }
         if (Accept("having")) select.HavingClause = Expr();
         return select;
@@ -212,8 +195,8 @@ internal sealed class SqlParser(string sql)
         var target = new ResTarget();
         if (IsOp("*")) { at++; target.Val = new ColumnRef { Fields = [new A_Star()] }; }
         else target.Val = Expr();
-        if (Accept("as")) target.Name = T.Kind == K.Word ? tokens[at++].Text : throw Error();
-        else if (IsColId()) target.Name = tokens[at++].Text;
+        if (Accept("as")) target.Name = T.Kind == K.Word ? Next() : throw Error();
+        else if (IsColId()) target.Name = Next();
         return target;
     }
 
@@ -221,22 +204,8 @@ internal sealed class SqlParser(string sql)
     {
         if (IsPunct("(") && IsPunct(")", 1)) { at += 2; return new GroupingSet { Kind = GroupingSetKind.GroupingSetEmpty }; }
         if ((Is("rollup") || Is("cube")) && IsPunct("(", 1))
-        {
-            var set = new GroupingSet { Kind = Is("rollup") ? GroupingSetKind.GroupingSetRollup : GroupingSetKind.GroupingSetCube };
-            at += 2;
-            set.Content = ExprList();
-            ExpectPunct(")");
-            return set;
-        }
-        if (Is("grouping") && Is("sets", 1))
-        {
-            at += 2;
-            ExpectPunct("(");
-            var set = new GroupingSet { Kind = GroupingSetKind.GroupingSetSets };
-            do set.Content.Add(GroupItem()); while (AcceptPunct(","));
-            ExpectPunct(")");
-            return set;
-        }
+            return new GroupingSet { Kind = Next() == "rollup" ? GroupingSetKind.GroupingSetRollup : GroupingSetKind.GroupingSetCube, Content = Parens(ExprList) };
+        if (Accept("grouping", "sets")) return new GroupingSet { Kind = GroupingSetKind.GroupingSetSets, Content = Parens(() => Commas(GroupItem)) };
         return Expr();
     }
 
@@ -246,12 +215,9 @@ internal sealed class SqlParser(string sql)
         while (true)
         {
             var natural = Accept("natural");
-            JoinType? type = null;
             var cross = !natural && Accept("cross");
-            if (cross || Is("join") || Accept("inner")) type = JoinType.JoinInner;
-            else if (Accept("left")) type = JoinType.JoinLeft;
-            else if (Accept("right")) type = JoinType.JoinRight;
-            else if (Accept("full")) type = JoinType.JoinFull;
+            JoinType? type = cross || Is("join") || Accept("inner") ? JoinType.JoinInner : Accept("left") ? JoinType.JoinLeft
+                : Accept("right") ? JoinType.JoinRight : Accept("full") ? JoinType.JoinFull : null;
             if (type == null) return natural ? throw Error() : left;
             if (type is not JoinType.JoinInner) Accept("outer");
             Expect("join");
@@ -259,8 +225,7 @@ internal sealed class SqlParser(string sql)
             if (!cross && !natural)
             {
                 if (Accept("on")) join.Quals = Expr();
-                else if (Accept("using")) join.UsingClause = NameList();
-                else throw Error();
+                else join.UsingClause = Accept("using") ? NameList() : throw Error();
             }
             left = join;
         }
@@ -271,11 +236,8 @@ internal sealed class SqlParser(string sql)
         var lateral = Accept("lateral");
         if (IsPunct("("))
         {
-            if (SelectAhead(1)) return new RangeSubselect { Lateral = lateral, Subquery = Parenthesized(), Alias = OptAlias() };
-            if (lateral) throw Error();
-            at++;
-            var inner = FromItem();
-            ExpectPunct(")");
+            if (SelectAhead(1)) return new RangeSubselect { Lateral = lateral, Subquery = Subquery(), Alias = OptAlias() };
+            var inner = lateral ? throw Error() : Parens(FromItem);
             if (inner is JoinExpr join) join.Alias = OptAlias();
             return inner;
         }
@@ -307,15 +269,6 @@ internal sealed class SqlParser(string sql)
         return alias;
     }
 
-    List<Message> NameList()
-    {
-        ExpectPunct("(");
-        var names = new List<Message>();
-        do names.Add(new String { Sval = ColId() }); while (AcceptPunct(","));
-        ExpectPunct(")");
-        return names;
-    }
-
     /// <summary>name { . name }: the first part must be an identifier; later parts may be any keyword.</summary>
     List<string> QualifiedName()
     {
@@ -324,123 +277,76 @@ internal sealed class SqlParser(string sql)
         return names;
     }
 
-    SelectStmt Parenthesized()
+    List<Message> SortList() => Commas<Message>(() =>
     {
-        ExpectPunct("(");
-        var select = SelectFull();
-        ExpectPunct(")");
-        return select;
-    }
-
-    List<Message> ExprList()
-    {
-        var list = new List<Message>();
-        do list.Add(Expr()); while (AcceptPunct(","));
-        return list;
-    }
-
-    List<Message> SortList()
-    {
-        var list = new List<Message>();
-        do
-        {
-            var sort = new SortBy { Node = Expr() };
-            if (Accept("asc")) sort.SortbyDir = SortByDir.SortbyAsc;
-            else if (Accept("desc")) sort.SortbyDir = SortByDir.SortbyDesc;
-            else if (Accept("using"))
-            {
-                if (T.Kind != K.Op) throw Error();
-                sort.SortbyDir = SortByDir.SortbyUsing;
-                sort.UseOp = [Str(tokens[at++].Text)];
-            }
-            if (Accept("nulls"))
-                sort.SortbyNulls = Accept("first") ? SortByNulls.SortbyNullsFirst : Accept("last") ? SortByNulls.SortbyNullsLast : throw Error();
-            list.Add(sort);
-        } while (AcceptPunct(","));
-        return list;
-    }
+        var sort = new SortBy { Node = Expr() };
+        if (Accept("asc")) sort.SortbyDir = SortByDir.SortbyAsc;
+        else if (Accept("desc")) sort.SortbyDir = SortByDir.SortbyDesc;
+        else if (Accept("using")) (sort.SortbyDir, sort.UseOp) = (SortByDir.SortbyUsing, T.Kind == K.Op ? [Str(Next())] : throw Error());
+        if (Accept("nulls")) sort.SortbyNulls = Accept("first") ? SortByNulls.SortbyNullsFirst : Accept("last") ? SortByNulls.SortbyNullsLast : throw Error();
+        return sort;
+    });
 
     // Expressions, lowest precedence first: OR, AND, NOT, IS, comparison, LIKE/BETWEEN/IN, other operators,
     // + -, * / %, ^, unary minus, ::.
-    Message Expr() => Nest(Or);
-
-    Message Or()
-    {
-        var left = And();
-        while (Accept("or")) left = Flatten(BoolExprType.OrExpr, left, And());
-        return left;
-    }
-
-    Message And()
-    {
-        var left = Not();
-        while (Accept("and")) left = Flatten(BoolExprType.AndExpr, left, Not());
-        return left;
-    }
+    Message Expr() => Nest(() => Bool("or"));
 
     /// <summary>Like gram.y's makeAndExpr/makeOrExpr: "a AND b AND c" becomes one BoolExpr.</summary>
-    static BoolExpr Flatten(BoolExprType type, Message left, Message right)
+    Message Bool(string word)
     {
-        if (left is BoolExpr bool_ && bool_.Boolop == type) { bool_.Args.Add(right); return bool_; }
-        return new BoolExpr { Boolop = type, Args = [left, right] };
+        var type = word == "or" ? BoolExprType.OrExpr : BoolExprType.AndExpr;
+        var left = word == "or" ? Bool("and") : Not();
+        while (Accept(word))
+        {
+            var right = word == "or" ? Bool("and") : Not();
+            if (left is BoolExpr chain && chain.Boolop == type) chain.Args.Add(right);
+            else left = new BoolExpr { Boolop = type, Args = [left, right] };
+        }
+        return left;
     }
 
     Message Not()
     {
         var count = 0;
         while (Accept("not")) count++;
-        var expr = Is_();
+        var expr = IsTest();
         for (; count > 0; count--) expr = new BoolExpr { Boolop = BoolExprType.NotExpr, Args = [expr] };
         return expr;
     }
 
-    Message Is_()
+    Message IsTest()
     {
         var expr = Comparison();
         while (true)
         {
-            if (Accept("isnull") || Accept("notnull"))
-                expr = new NullTest { Arg = expr, Nulltesttype = Peek(-1).Text == "isnull" ? NullTestType.IsNull : NullTestType.IsNotNull };
-            else if (Accept("is"))
+            if (Is("isnull") || Is("notnull")) expr = new NullTest { Arg = expr, Nulltesttype = Next() == "isnull" ? NullTestType.IsNull : NullTestType.IsNotNull };
+            else if (!Accept("is")) return expr;
+            else
             {
                 var not = Accept("not");
+                var test = Array.FindIndex(new[] { "true", "false", "unknown" }, word => Is(word));
                 if (Accept("null")) expr = new NullTest { Arg = expr, Nulltesttype = not ? NullTestType.IsNotNull : NullTestType.IsNull };
-                else if (Accept("true")) expr = new BooleanTest { Arg = expr, Booltesttype = not ? BoolTestType.IsNotTrue : BoolTestType.IsTrue };
-                else if (Accept("false")) expr = new BooleanTest { Arg = expr, Booltesttype = not ? BoolTestType.IsNotFalse : BoolTestType.IsFalse };
-                else if (Accept("unknown")) expr = new BooleanTest { Arg = expr, Booltesttype = not ? BoolTestType.IsNotUnknown : BoolTestType.IsUnknown };
-                else if (Accept("distinct"))
-                {
-                    Expect("from");
-                    expr = new A_Expr { Kind = not ? A_Expr_Kind.AexprNotDistinct : A_Expr_Kind.AexprDistinct, Name = [Str("=")], Lexpr = expr, Rexpr = Comparison() };
-                }
+                else if (test >= 0) { at++; expr = new BooleanTest { Arg = expr, Booltesttype = (BoolTestType)(test * 2 + (not ? 1 : 0)) }; }
+                else if (Accept("distinct", "from")) expr = Op("=", expr, Comparison(), not ? A_Expr_Kind.AexprNotDistinct : A_Expr_Kind.AexprDistinct);
                 else throw Error();
             }
-            else return expr;
         }
     }
 
     Message Comparison()
     {
         var left = Predicate();
-        return T.Kind == K.Op && Comparisons.Contains(T.Text) ? Operator(left, Predicate) : left;
+        return IsOp(Comparisons) ? Operator(left, Predicate) : left;
     }
 
     /// <summary>left op right, left op ANY/SOME/ALL (subquery), or left op ANY/ALL (array expression).</summary>
     Message Operator(Message left, Func<Message> right)
     {
-        var op = tokens[at++].Text;
-        if ((Is("any") || Is("some") || Is("all")) && IsPunct("(", 1))
-        {
-            var all = Is("all");
-            at++;
-            if (SelectAhead(1))
-                return new SubLink { SubLinkType = all ? SubLinkType.AllSublink : SubLinkType.AnySublink, Testexpr = left, OperName = [Str(op)], Subselect = Parenthesized() };
-            at++;
-            var array = Expr();
-            ExpectPunct(")");
-            return new A_Expr { Kind = all ? A_Expr_Kind.AexprOpAll : A_Expr_Kind.AexprOpAny, Name = [Str(op)], Lexpr = left, Rexpr = array };
-        }
-        return new A_Expr { Name = [Str(op)], Lexpr = left, Rexpr = right() };
+        var op = Next();
+        if (!((Is("any") || Is("some") || Is("all")) && IsPunct("(", 1))) return Op(op, left, right());
+        var all = Next() == "all";
+        if (SelectAhead(1)) return new SubLink { SubLinkType = all ? SubLinkType.AllSublink : SubLinkType.AnySublink, Testexpr = left, OperName = [Str(op)], Subselect = Subquery() };
+        return Op(op, left, Parens(Expr), all ? A_Expr_Kind.AexprOpAll : A_Expr_Kind.AexprOpAny);
     }
 
     Message Predicate()
@@ -450,61 +356,35 @@ internal sealed class SqlParser(string sql)
         if (not) at++;
         if (Is("like") || Is("ilike"))
         {
-            var ilike = Accept("ilike") || !Accept("like");
-            var name = (not ? "!~~" : "~~") + (ilike ? "*" : "");
-            return new A_Expr { Kind = ilike ? A_Expr_Kind.AexprIlike : A_Expr_Kind.AexprLike, Name = [Str(name)], Lexpr = left, Rexpr = OtherOperators() };
+            var ilike = Next() == "ilike";
+            return Op((not ? "!~~" : "~~") + (ilike ? "*" : ""), left, OtherOperators(), ilike ? A_Expr_Kind.AexprIlike : A_Expr_Kind.AexprLike);
         }
         if (Accept("between"))
         {
-            var symmetric = Accept("symmetric");
-            if (!symmetric) Accept("asymmetric");
+            var symmetric = Either("symmetric", "asymmetric");
             var low = OtherOperators();
             Expect("and");
             var kind = (not, symmetric) switch { (false, false) => A_Expr_Kind.AexprBetween, (true, false) => A_Expr_Kind.AexprNotBetween, (false, true) => A_Expr_Kind.AexprBetweenSym, _ => A_Expr_Kind.AexprNotBetweenSym };
-            var name = (not ? "NOT BETWEEN" : "BETWEEN") + (symmetric ? " SYMMETRIC" : "");
-            return new A_Expr { Kind = kind, Name = [Str(name)], Lexpr = left, Rexpr = new List { Items = [low, OtherOperators()] } };
+            return Op((not ? "NOT BETWEEN" : "BETWEEN") + (symmetric ? " SYMMETRIC" : ""), left, new List { Items = [low, OtherOperators()] }, kind);
         }
-        if (Accept("in"))
-        {
-            if (SelectAhead(1))
-            {
-                // IN (subquery) is ANY with no operator name; NOT IN wraps it in NOT.
-                Message sublink = new SubLink { SubLinkType = SubLinkType.AnySublink, Testexpr = left, Subselect = Parenthesized() };
-                return not ? new BoolExpr { Boolop = BoolExprType.NotExpr, Args = [sublink] } : sublink;
-            }
-            ExpectPunct("(");
-            var items = ExprList();
-            ExpectPunct(")");
-            return new A_Expr { Kind = A_Expr_Kind.AexprIn, Name = [Str(not ? "<>" : "=")], Lexpr = left, Rexpr = new List { Items = items } };
-        }
-        return left;
+        if (!Accept("in")) return left;
+        if (!SelectAhead(1)) return Op(not ? "<>" : "=", left, new List { Items = Parens(ExprList) }, A_Expr_Kind.AexprIn);
+        // IN (subquery) is ANY with no operator name; NOT IN wraps it in NOT.
+        Message sublink = new SubLink { SubLinkType = SubLinkType.AnySublink, Testexpr = left, Subselect = Subquery() };
+        return not ? new BoolExpr { Boolop = BoolExprType.NotExpr, Args = [sublink] } : sublink;
     }
 
     Message OtherOperators()
     {
-        var left = Additive();
-        while (T.Kind == K.Op && !Comparisons.Contains(T.Text) && T.Text is not ("+" or "-" or "*" or "/" or "%" or "^")) left = Operator(left, Additive);
+        var left = Arith(0);
+        while (T.Kind == K.Op && !IsOp(Comparisons) && !Arithmetic.Any(IsOp)) left = Operator(left, () => Arith(0));
         return left;
     }
 
-    Message Additive()
+    Message Arith(int level)
     {
-        var left = Multiplicative();
-        while (IsOp("+") || IsOp("-")) left = new A_Expr { Name = [Str(tokens[at++].Text)], Lexpr = left, Rexpr = Multiplicative() };
-        return left;
-    }
-
-    Message Multiplicative()
-    {
-        var left = Power();
-        while (IsOp("*") || IsOp("/") || IsOp("%")) left = new A_Expr { Name = [Str(tokens[at++].Text)], Lexpr = left, Rexpr = Power() };
-        return left;
-    }
-
-    Message Power()
-    {
-        var left = Unary();
-        while (IsOp("^")) left = new A_Expr { Name = [Str(tokens[at++].Text)], Lexpr = left, Rexpr = Unary() };
+        var left = level < Arithmetic.Length ? Arith(level + 1) : Unary();
+        while (level < Arithmetic.Length && IsOp(Arithmetic[level])) left = Op(Next(), left, Arith(level + 1));
         return left;
     }
 
@@ -512,22 +392,16 @@ internal sealed class SqlParser(string sql)
     Message Unary()
     {
         var signs = new Stack<string>();
-        while (IsOp("-") || IsOp("+")) signs.Push(tokens[at++].Text);
-        var expr = Postfix();
+        while (IsOp("-", "+")) signs.Push(Next());
+        var expr = Primary();
+        while (AcceptPunct("::")) expr = new TypeCast { Arg = expr, TypeName = TypeName() };
         while (signs.TryPop(out var sign))
             expr = (sign, expr) switch
             {
                 ("-", A_Const { Val: Integer number }) => Const(new Integer { Ival = -number.Ival }),
                 ("-", A_Const { Val: Float number }) => Const(new Float { Fval = number.Fval.StartsWith('-') ? number.Fval[1..] : "-" + number.Fval }),
-                _ => new A_Expr { Name = [Str(sign)], Rexpr = expr },
+                _ => Op(sign, null, expr),
             };
-        return expr;
-    }
-
-    Message Postfix()
-    {
-        var expr = Primary();
-        while (AcceptPunct("::")) expr = new TypeCast { Arg = expr, TypeName = TypeName() };
         return expr;
     }
 
@@ -545,19 +419,11 @@ internal sealed class SqlParser(string sql)
                 if (SelectAhead(1) && !notSubquery.Contains(at))
                 {
                     var save = at;
-                    try { return new SubLink { SubLinkType = SubLinkType.ExprSublink, Subselect = Parenthesized() }; }
+                    try { return new SubLink { SubLinkType = SubLinkType.ExprSublink, Subselect = Subquery() }; }
                     catch (SqlSyntaxException) when (tokens[save + 1] is { Kind: K.Punct, Text: "(" }) { at = save; notSubquery.Add(at); }
                 }
-                at++;
-                var first = Expr();
-                if (IsPunct(","))
-                {
-                    var row = new RowExpr { Args = [first] };
-                    while (AcceptPunct(",")) row.Args.Add(Expr());
-                    first = row;
-                }
-                ExpectPunct(")");
-                return first;
+                var items = Parens(ExprList);
+                return items.Count == 1 ? items[0] : new RowExpr { Args = items };
             case K.Word when !token.Quoted:
                 return Keyword(token.Text) ?? Name();
             case K.Word:
@@ -590,33 +456,23 @@ internal sealed class SqlParser(string sql)
                 return @case;
             case "cast":
                 at++;
-                ExpectPunct("(");
-                var cast = new TypeCast { Arg = Expr() };
-                Expect("as");
-                cast.TypeName = TypeName();
-                ExpectPunct(")");
-                return cast;
-            case "exists" when call:
+                return Parens(() => { var cast = new TypeCast { Arg = Expr() }; Expect("as"); cast.TypeName = TypeName(); return cast; });
+            case "exists" or "array" when call:
                 at++;
-                return new SubLink { SubLinkType = SubLinkType.ExistsSublink, Subselect = Parenthesized() };
-            case "array" when call:
-                at++;
-                return new SubLink { SubLinkType = SubLinkType.ArraySublink, Subselect = Parenthesized() };
+                return new SubLink { SubLinkType = word == "exists" ? SubLinkType.ExistsSublink : SubLinkType.ArraySublink, Subselect = Subquery() };
             case "array" when IsPunct("[", 1):
                 at += 2;
                 var array = new A_ArrayExpr { Elements = IsPunct("]") ? [] : ExprList() };
                 ExpectPunct("]");
                 return array;
             case "coalesce" or "greatest" or "least" or "nullif" or "row" when call:
-                at += 2;
-                var args = word == "row" && IsPunct(")") ? [] : ExprList();
-                ExpectPunct(")");
+                at++;
+                var args = word == "row" && IsPunct(")", 1) ? Parens(() => new List<Message>()) : Parens(ExprList);
                 return word switch
                 {
                     "coalesce" => new CoalesceExpr { Args = args },
                     "row" => new RowExpr { Args = args, Explicit = true },
-                    "nullif" when args.Count == 2 => new A_Expr { Kind = A_Expr_Kind.AexprNullif, Name = [Str("=")], Lexpr = args[0], Rexpr = args[1] },
-                    "nullif" => throw Error(),
+                    "nullif" => args.Count == 2 ? Op("=", args[0], args[1], A_Expr_Kind.AexprNullif) : throw Error(),
                     _ => new MinMaxExpr { Op = word == "greatest" ? MinMaxOp.IsGreatest : MinMaxOp.IsLeast, Args = args },
                 };
             case "current_date" or "current_time" or "current_timestamp" or "localtime" or "localtimestamp":
@@ -642,55 +498,44 @@ internal sealed class SqlParser(string sql)
     /// <summary>A column reference (a, t.a, t.*), a function call, or a generic typed constant (date '…').</summary>
     Message Name()
     {
-        var token = T;
-        if (!token.Quoted && (Reserved.Contains(token.Text) || TypeFunc.Contains(token.Text) && !IsPunct("(", 1))) throw Error();
-        at++;
-        var fields = new List<Message> { new String { Sval = token.Text } };
-        while (IsPunct("."))
+        if (!T.Quoted && (Reserved.Contains(T.Text) || TypeFunc.Contains(T.Text) && !IsPunct("(", 1))) throw Error();
+        var fields = new List<Message> { new String { Sval = Next() } };
+        while (IsPunct(".") && fields[^1] is String)
         {
-            if (Peek(1).Kind == K.Word) { fields.Add(new String { Sval = Peek(1).Text }); at += 2; }
-            else if (Peek(1) is { Kind: K.Op, Text: "*" }) { fields.Add(new A_Star()); at += 2; break; }
-            else { at++; throw Error(); }
+            at++;
+            fields.Add(T.Kind == K.Word ? new String { Sval = Next() } : IsOp("*") ? new A_Star() : throw Error());
+            if (fields[^1] is A_Star) at++;
         }
-        var names = fields.OfType<String>().Select(name => name.Sval).ToList();
-        if (IsPunct("(") && fields[^1] is String) return Function(names);
-        if (T.Kind == K.Str && fields[^1] is String) return new TypeCast { TypeName = new TypeName { Names = [.. names.Select(Str)] }, Arg = Primary() };
+        if (fields[^1] is A_Star) return new ColumnRef { Fields = fields };
+        var names = fields.Cast<String>().Select(name => name.Sval).ToList();
+        if (IsPunct("(")) return Function(names);
+        if (T.Kind == K.Str) return new TypeCast { TypeName = new TypeName { Names = [.. names.Select(Str)] }, Arg = Primary() };
         return new ColumnRef { Fields = fields };
     }
 
     FuncCall Function(List<string> names)
     {
-        ExpectPunct("(");
         var call = new FuncCall { Funcname = [.. names.Select(Str)] };
+        ExpectPunct("(");
         if (IsOp("*")) { at++; call.AggStar = true; }
         else if (!IsPunct(")"))
         {
-            if (Accept("distinct")) call.AggDistinct = true;
-            else Accept("all");
+            call.AggDistinct = Either("distinct", "all");
             call.Args = ExprList();
-            if (Is("order") && Is("by", 1)) { at += 2; call.AggOrder = SortList(); }
+            if (Accept("order", "by")) call.AggOrder = SortList();
         }
         ExpectPunct(")");
-        if (Is("filter") && IsPunct("(", 1))
-        {
-            at += 2;
-            Expect("where");
-            call.AggFilter = Expr();
-            ExpectPunct(")");
-        }
-        if (Accept("over"))
-        {
-            var window = new WindowDef();
-            call.Over = window;
-            if (!AcceptPunct("(")) { window.Name = ColId(); return call; }
-            if (IsColId() && !Is("partition") && !Is("order") && !Is("rows") && !Is("range") && !Is("groups")) window.Name = ColId();
-            if (Is("partition") && Is("by", 1)) { at += 2; window.PartitionClause = ExprList(); }
-            if (Is("order") && Is("by", 1)) { at += 2; window.OrderClause = SortList(); }
-            var start = at;
-            SkipToClose(stopAtSemicolon: false);
-            window.Frame = Text(start, at);
-            ExpectPunct(")");
-        }
+        if (Is("filter") && IsPunct("(", 1)) { at++; call.AggFilter = Parens(() => { Expect("where"); return Expr(); }); }
+        if (!Accept("over")) return call;
+        var window = call.Over = new WindowDef();
+        if (!AcceptPunct("(")) { window.Name = ColId(); return call; }
+        if (IsColId() && !Is("partition") && !Is("order") && !Is("rows") && !Is("range") && !Is("groups")) window.Name = ColId();
+        if (Accept("partition", "by")) window.PartitionClause = ExprList();
+        if (Accept("order", "by")) window.OrderClause = SortList();
+        var start = at;
+        SkipToClose(stopAtSemicolon: false);
+        window.Frame = Text(start, at);
+        ExpectPunct(")");
         return call;
     }
 
@@ -698,59 +543,40 @@ internal sealed class SqlParser(string sql)
     TypeName TypeName()
     {
         var type = new TypeName();
+        var word = T is { Kind: K.Word, Quoted: false } ? T.Text : "";
         string? system = null;
         var modifiers = true;
-        if (T is { Kind: K.Word, Quoted: false })
+        switch (word)
         {
-            var word = T.Text;
-            switch (word)
-            {
-                case "int" or "integer" or "smallint" or "bigint" or "real" or "boolean":
-                    at++;
-                    (system, modifiers) = (word switch { "smallint" => "int2", "bigint" => "int8", "real" => "float4", "boolean" => "bool", _ => "int4" }, false);
-                    break;
-                case "double":
-                    at++;
-                    Expect("precision");
-                    (system, modifiers) = ("float8", false);
-                    break;
-                case "float":
-                    at++;
-                    (system, modifiers) = ("float8", false);
-                    if (AcceptPunct("("))
-                    {
-                        if (T.Kind != K.Int) throw Error();
-                        system = int.Parse(tokens[at++].Text) <= 24 ? "float4" : "float8";
-                        ExpectPunct(")");
-                    }
-                    break;
-                case "decimal" or "dec" or "numeric": at++; system = "numeric"; break;
-                case "varchar": at++; system = "varchar"; break;
-                case "char" or "character":
-                    at++;
-                    system = Accept("varying") ? "varchar" : "bpchar";
-                    if (system == "bpchar" && !IsPunct("(")) type.Typmods = [Const(new Integer { Ival = 1 })];
-                    break;
-                case "bit":
-                    at++;
-                    system = Accept("varying") ? "varbit" : "bit";
-                    if (system == "bit" && !IsPunct("(")) type.Typmods = [Const(new Integer { Ival = 1 })];
-                    break;
-                case "timestamp" or "time":
-                    at++;
-                    if (AcceptPunct("(")) { type.Typmods = [Expr()]; ExpectPunct(")"); }
-                    var zone = Accept("with") ? true : Accept("without") ? false : (bool?)null;
-                    if (zone != null) { Expect("time"); Expect("zone"); }
-                    (system, modifiers) = (word + (zone == true ? "tz" : ""), false);
-                    break;
-                case "interval": at++; system = "interval"; break;
-            }
+            case "int" or "integer" or "smallint" or "bigint" or "real" or "boolean" or "double":
+                at++;
+                if (word == "double") Expect("precision");
+                (system, modifiers) = (word switch { "smallint" => "int2", "bigint" => "int8", "real" => "float4", "boolean" => "bool", "double" => "float8", _ => "int4" }, false);
+                break;
+            case "float":
+                at++;
+                var precision = IsPunct("(") ? Parens(() => T.Kind == K.Int ? int.Parse(Next()) : throw Error()) : 53;
+                (system, modifiers) = (precision <= 24 ? "float4" : "float8", false);
+                break;
+            case "decimal" or "dec" or "numeric" or "varchar" or "interval": at++; system = word is "dec" or "decimal" ? "numeric" : word; break;
+            case "char" or "character" or "bit":
+                at++;
+                system = Accept("varying") ? (word == "bit" ? "varbit" : "varchar") : (word == "bit" ? "bit" : "bpchar");
+                if (system is "bit" or "bpchar" && !IsPunct("(")) type.Typmods = [Const(new Integer { Ival = 1 })];
+                break;
+            case "timestamp" or "time":
+                at++;
+                if (IsPunct("(")) type.Typmods = [Parens(Expr)];
+                var zone = Accept("with", "time", "zone");
+                if (!zone) Accept("without", "time", "zone");
+                (system, modifiers) = (word + (zone ? "tz" : ""), false);
+                break;
         }
         type.Names = system != null ? [Str("pg_catalog"), Str(system)] : [.. QualifiedName().Select(Str)];
-        if (modifiers && AcceptPunct("(")) { type.Typmods = ExprList(); ExpectPunct(")"); }
+        if (modifiers && IsPunct("(")) type.Typmods = Parens(ExprList);
         while (AcceptPunct("["))
         {
-            type.ArrayBounds.Add(new Integer { Ival = T.Kind == K.Int ? int.Parse(tokens[at++].Text) : -1 });
+            type.ArrayBounds.Add(new Integer { Ival = T.Kind == K.Int ? int.Parse(Next()) : -1 });
             ExpectPunct("]");
         }
         return type;

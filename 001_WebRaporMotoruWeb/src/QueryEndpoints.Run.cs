@@ -21,6 +21,10 @@ internal sealed partial class QueryEndpoints
         if (request.Design is null) return Error("Bir sorgu tasarımı gönderin.", 400);
         if (request.Design.Mode == "postgres-sql" && !Admin(http))
             return Error("Elle yazılan PostgreSQL sorgusunu yönetici çalıştırabilir.", 403);
+        // As in RestoreAsync, a non-admin may not overwrite a raw SQL query either.
+        if (save && queryId is { } existing && !Admin(http)
+            && (await queries.ReadAsync(connectionId, existing, cancellation))?.Design.Mode == "postgres-sql")
+            return Error("Bu sorguyu yönetici değiştirebilir.", 403);
         var source = await connections.ReadSourceAsync(connectionId, cancellation);
         if (source is null) return Error("Bağlantı bulunamadı.", 404);
         var actor = OfficePilot.Session(http).Item1;

@@ -248,7 +248,17 @@ sealed class OfficePilot : IDisposable
     internal async Task Invoke(HttpContext context, RequestDelegate next)
     {
         EndpointMetadataCollection? metadata = context.GetEndpoint()?.Metadata;
-        if (Enabled && metadata?.GetMetadata<OfficeAccess>() is { } access)
+        // An XRM portal user (ticket checked by XrmOfficeAccess.Invoke) holds Render only.
+        if (XrmOfficeAccess.Actor(context) is { } xrmActor)
+        {
+            if (metadata?.GetMetadata<OfficeAccess>() is not { } xrmAccess || !Allows("xrm", xrmAccess.Permission))
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                return;
+            }
+            context.Items[SessionKey] = (xrmActor, "xrm");
+        }
+        else if (Enabled && metadata?.GetMetadata<OfficeAccess>() is { } access)
         {
             if (AuthenticatedActor(context) is not { } actor)
             {

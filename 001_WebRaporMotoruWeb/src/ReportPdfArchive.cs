@@ -514,7 +514,12 @@ internal sealed class ReportPdfArchive(
         {
             if (validatorDiagnostic)
                 LogValidatorFailure("Çıkış kodu sıfır değildi", process.ExitCode, output, diagnostic);
-            throw new InvalidDataException(error);
+            // The worker names its failure on stderr as "archiveError=<CODE>: ..."; the code goes
+            // with the exception so renewal can retry an unavailable TSA or status service.
+            var failure = new InvalidDataException(error);
+            if (System.Text.RegularExpressions.Regex.Match(diagnostic, "archiveError=([A-Z_]+)") is { Success: true } code)
+                failure.Data["archiveError"] = code.Groups[1].Value;
+            throw failure;
         }
         return (output, diagnostic);
     }

@@ -225,7 +225,7 @@ sealed class OfficePilot : IDisposable
                 var render = await ReportPdfRenderer.RenderAsync(new ReportDefinition
                 {
                     Title = "Servis denetimi",
-                    Page = new ReportPage { Bands = [new ReportBand { Id = "probe", Kind = ReportBandKind.Data, MinHeight = 10 }] }
+                    Page = new ReportPage { Bands = [new ReportBand { Id = "probe", Kind = ReportBandKind.ReportTitle, MinHeight = 10 }] }
                 }, cancellation, null, null);
                 return Results.Ok(new { status = "ok", bytes = render.Pdf.Length });
             }

@@ -147,6 +147,9 @@ public class ReportAcceptanceTests
             Assert.Equal(0, (await service.GetJsonAsync("/api/pilot/acceptance")).GetProperty("alerts").GetArrayLength());
             Assert.Equal(HttpStatusCode.Conflict, (await service.Http.PostAsync(
                 $"/api/pilot/acceptance/{report}/runs/{retried.GetProperty("id").GetGuid()}/retry", null)).StatusCode);
+            var manual = await service.JsonAsync(await service.Http.PostAsync($"/api/pilot/acceptance/{report}/run", null));
+            var checkedNow = await CheckAsync(service, check => check.GetProperty("id").GetGuid() == manual.GetProperty("id").GetGuid());
+            Assert.Equal(("passed", "yerel"), (checkedNow.GetProperty("state").GetString(), checkedNow.GetProperty("actor").GetString()));
         }
         finally
         {

@@ -201,9 +201,9 @@ public class ReportDeliveryTests
         clock.MoveTo(schedule.GetProperty("nextRunAt").GetInt64());
     }
 
-    /// <summary>System.Net.Mail writes each attachment as a base64 part whose Content-Type names the file.</summary>
+    /// <summary>System.Net.Mail writes each attachment as a base64 part whose (possibly folded) Content-Type names the file.</summary>
     private static Dictionary<string, byte[]> Attachments(string message) =>
-        Regex.Matches(message, @"; name=(?<name>\S+)\r\n(?:.+\r\n)*\r\n(?<body>[A-Za-z0-9+/=\r\n]+?)\r\n--")
+        Regex.Matches(message, @";\s+name=(?<name>\S+)\r\n(?:.+\r\n)*\r\n(?<body>[A-Za-z0-9+/=\r\n]+?)\r\n--")
             .ToDictionary(part => part.Groups["name"].Value, part => Convert.FromBase64String(part.Groups["body"].Value));
 
     private static int ClosedPort()

@@ -89,7 +89,7 @@ internal sealed class ReportJobs(
     }
 
     public ReportJobStatus? Find(string actor, string code, Guid id) => store.Find(actor, code, id, Cutoff);
-    public (ReportJobStatus Status, string PlanJson)? FindRequest(string actor, string code, string key) =>
+    public (ReportJobStatus Status, string Hash)? FindRequest(string actor, string code, string key) =>
         store.FindRequest(actor, code, key);
     public ReportJobStatus[] List(string actor, string code, ReportJobFilter filter) => store.List(actor, code, filter, Cutoff);
     public ReportJobStatus? Retry(string actor, string code, Guid id)

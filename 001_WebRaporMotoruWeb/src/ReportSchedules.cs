@@ -100,7 +100,7 @@ internal sealed class ReportSchedules(
             }
         }
 
-        // Alerts cover the last 30 days with no upper bound, and include dismissed outputs.
+        // Alerts cover the last 30 days with no upper bound, and hold only failed outputs.
         var alertFrom = (clock.GetUtcNow() - ActivityRetention).ToUnixTimeMilliseconds();
         var alerts = store.ReadScheduledOutputs(
             actor,

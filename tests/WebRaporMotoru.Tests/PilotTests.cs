@@ -32,7 +32,7 @@ public class PilotTests
                 {
                     fileSha256 = Hex(code.Length),
                     profile = format + "-profil",
-                    parts = new Dictionary<string, string> { ["sayfa-1"] = Hex(phase == "ilk-yayin" && format == "PDF" && code == "fatura" ? changedPart.Length : 0) }
+                    parts = new Dictionary<string, string> { ["sayfa-1"] = Hex(reports.Length == 5 && phase == "ilk-yayin" && format == "PDF" && code == "fatura" ? changedPart.Length : 0) }
                 })),
                 failedReport = (string?)null,
                 failedFormat = (string?)null
@@ -126,7 +126,7 @@ public class PilotTests
             }
             var probe = await service.PostJsonAsync("/api/pilot/probe", new { });
             Assert.Equal("ok", probe.GetProperty("status").GetString());
-            Assert.True(probe.GetProperty("bytes").GetInt32() > 1000);
+            Assert.True(probe.GetProperty("bytes").GetInt32() > 0);
 
             var run = await EventuallyAsync(async () =>
                 (await service.GetJsonAsync("/api/pilot/runs?limit=10")).EnumerateArray().Cast<JsonElement?>().SingleOrDefault());

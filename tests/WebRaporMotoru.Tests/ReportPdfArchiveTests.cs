@@ -20,6 +20,7 @@ public sealed class PdfArchiveFixture : IAsyncLifetime
 {
     public const string Password = "imza-parola";
     private Process _tsa = null!;
+    private int _port;
     public string Directory { get; } = ServiceHost.NewDirectory();
     public static string Worker => Environment.GetEnvironmentVariable("RAPOR_PDF_WORKER")
         ?? throw new InvalidOperationException("RAPOR_PDF_WORKER must name the folder of the built stubs/pdf-worker jars.");
@@ -33,11 +34,9 @@ public sealed class PdfArchiveFixture : IAsyncLifetime
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        _port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        _tsa = Process.Start(new ProcessStartInfo("java", ["-cp", Path.Combine(Worker, "archive-worker.jar"), "TsaServer",
-            "--port", port.ToString(), "--dir", Path.Combine(Directory, "tsa")]) { RedirectStandardOutput = true })!;
-        Assert.StartsWith("TSA hazır", await _tsa.StandardOutput.ReadLineAsync());
+        await StartTsaAsync();
 
         using var ca = X509Certificate2.CreateFromPemFile(Root, Path.Combine(Directory, "tsa", "ca-key.pem"));
         using var key = RSA.Create(2048);
@@ -45,7 +44,7 @@ public sealed class PdfArchiveFixture : IAsyncLifetime
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.NonRepudiation, true));
         request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(ca, true, false));
-        request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([$"http://127.0.0.1:{port}/crl"]));
+        request.CertificateExtensions.Add(CertificateRevocationListBuilder.BuildCrlDistributionPointExtension([$"http://127.0.0.1:{_port}/crl"]));
         using var issued = request.Create(ca, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(365), RandomNumberGenerator.GetBytes(8));
         using var signer = issued.CopyWithPrivateKey(key);
         Fingerprint = Convert.ToHexStringLower(SHA256.HashData(issued.RawData));
@@ -53,6 +52,20 @@ public sealed class PdfArchiveFixture : IAsyncLifetime
         await File.WriteAllTextAsync(PasswordFile, Password + "\n");
         File.SetUnixFileMode(Certificate, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         File.SetUnixFileMode(PasswordFile, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+    }
+
+    /// <summary>Starts the TSA on its port; a restart keeps its CA, certificate and tsa.properties.</summary>
+    public async Task StartTsaAsync()
+    {
+        _tsa = Process.Start(new ProcessStartInfo("java", ["-cp", Path.Combine(Worker, "archive-worker.jar"), "TsaServer",
+            "--port", _port.ToString(), "--dir", Path.Combine(Directory, "tsa")]) { RedirectStandardOutput = true })!;
+        Assert.StartsWith("TSA hazır", await _tsa.StandardOutput.ReadLineAsync());
+    }
+
+    public async Task StopTsaAsync()
+    {
+        _tsa.Kill();
+        await _tsa.WaitForExitAsync();
     }
 
     /// <summary>The archive tools, the TSA as the default evidence configuration, and the given settings.</summary>
@@ -115,11 +128,10 @@ public sealed class PdfArchiveFixture : IAsyncLifetime
         return value;
     }
 
-    public Task DisposeAsync()
+    public async Task DisposeAsync()
     {
-        _tsa.Kill();
+        await StopTsaAsync();
         System.IO.Directory.Delete(Directory, true);
-        return Task.CompletedTask;
     }
 }
 
@@ -182,8 +194,8 @@ public class ReportPdfArchiveTests(PdfArchiveFixture fixture)
         Assert.Equal(["default", "yedek"], tsa.GetProperty("provisioned").EnumerateArray().Select(item => item.GetString()).Order());
 
         var candidate = await service.PostJsonAsync("/api/pilot/pdf-archive/tsa/yedek/candidate", new { });
-        using var tsaCertificate = X509Certificate2.CreateFromPemFile(Path.Combine(fixture.Directory, "tsa", "tsa.pem"));
-        using var root = X509Certificate2.CreateFromPemFile(fixture.Root);
+        using var tsaCertificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(fixture.Directory, "tsa", "tsa.pem")));
+        using var root = X509Certificate2.CreateFromPem(File.ReadAllText(fixture.Root));
         Assert.Equal(("candidate", Convert.ToHexStringLower(SHA256.HashData(tsaCertificate.RawData)), Convert.ToHexStringLower(SHA256.HashData(root.RawData))),
             (candidate.GetProperty("state").GetString(), candidate.GetProperty("fingerprint").GetString(), candidate.GetProperty("rootFingerprint").GetString()));
 
@@ -228,6 +240,22 @@ public class ReportPdfArchiveTests(PdfArchiveFixture fixture)
         Assert.Equal(2, renewed.GetProperty("revisions")[1].GetProperty("stamp").GetProperty("count").GetInt32());
         var (_, again) = await PdfArchiveFixture.RunAsync(await service.Http.GetByteArrayAsync($"/api/v1/reports/{code}/archives/{id}/1"), "pdfsig");
         Assert.Contains("Signature #3", again);
+
+        // With the TSA down the renewal fails as TSA_UNAVAILABLE and is queued for a retry in 15 minutes.
+        await fixture.StopTsaAsync();
+        try
+        {
+            Assert.Equal(HttpStatusCode.Accepted, (await service.Http.PostAsJsonAsync($"/api/pilot/pdf-archive/documents/{id}/renew",
+                new { expectedRevision = 1 })).StatusCode);
+            var waiting = await PdfArchiveFixture.UntilAsync(() => service.GetJsonAsync($"/api/pilot/pdf-archive/documents/{id}"),
+                value => value.GetProperty("events")[0].GetProperty("operation").GetString() is "retry" or "fail");
+            Assert.Equal(("queued", "retry", 1), (waiting.GetProperty("record").GetProperty("status").GetString(),
+                waiting.GetProperty("events")[0].GetProperty("operation").GetString(), waiting.GetProperty("record").GetProperty("revision").GetInt32()));
+        }
+        finally
+        {
+            await fixture.StartTsaAsync();
+        }
     }
 
     [Fact]

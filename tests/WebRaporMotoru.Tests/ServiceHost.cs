@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using WebRaporMotoru.Web;
 
 namespace WebRaporMotoru.Tests;
@@ -22,12 +23,14 @@ public sealed class ServiceHost : IAsyncDisposable
         Http = new HttpClient { BaseAddress = new Uri(app.Urls.First()), Timeout = TimeSpan.FromMinutes(3) };
     }
 
-    public static async Task<ServiceHost> StartAsync(params string[] settings)
+    public static Task<ServiceHost> StartAsync(params string[] settings) => StartAsync(null, settings);
+
+    public static async Task<ServiceHost> StartAsync(Action<IServiceCollection>? configure, params string[] settings)
     {
         var directory = NewDirectory();
         var app = ConnectionApplication.Build(["--urls", "http://127.0.0.1:0", "--environment", "Production",
             "--contentRoot", AppContext.BaseDirectory,
-            $"--ConnectionStorage:Directory={directory}", "--Logging:LogLevel:Default=Warning", .. settings]);
+            $"--ConnectionStorage:Directory={directory}", "--Logging:LogLevel:Default=Warning", .. settings], configure);
         await app.StartAsync();
         return new ServiceHost(app, directory);
     }

@@ -264,7 +264,7 @@ internal sealed class ReportPdfArchive(
             }] }
         };
         var rendered = await ReportPdfRenderer.RenderAsync(report, cancellation);
-        // Signature is set whenever the policy is not None, which holds on both branches above.
+        // Signature is set whenever the policy is not PdfA2b, which holds on both branches above.
         return (await CreateCoreAsync(rendered.Pdf, report.Title, policy,
             signer.Id, signer.Fingerprint, cancellation)).Signature!;
     }

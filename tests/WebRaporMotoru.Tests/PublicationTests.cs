@@ -85,4 +85,121 @@ public class PublicationTests
             await ReportSetup.PostgreSqlAsync($"DROP TABLE IF EXISTS public.{table}");
         }
     }
+
+    [Fact]
+    public async Task DesignXmlImportsWithItsQueryColumnAndParameterMappings()
+    {
+        var table = await ReportSetup.PostgreSqlTableAsync("ice_aktar");
+        try
+        {
+            await using var service = await ServiceHost.StartAsync(ReportSetup.PostgreSqlSetting);
+            var connection = await ReportSetup.PostgreSqlConnectionAsync(service, "Rapor veritabanı");
+            var query = await ReportSetup.QueryAsync(service, connection, "Siparisler", "public", table,
+                ["SiparisId=siparis_id", "Musteri=musteri", "Tutar=tutar"],
+                [new { column = new { slot = 0, name = "tutar" }, @operator = ">=", valueKind = "parameter", value = "EnAz" }],
+                [new { name = "EnAz", type = "integer" }], new { EnAz = 0 });
+            // A design made elsewhere: its own query id, field names and parameter name.
+            var xml = ReportSetup.Report("Dış tasarım", $"""
+                <Query id="liste" savedQueryId="{Guid.NewGuid()}"><Column name="No" type="number" /><Column name="Ad" type="text" /><Column name="Tutar" type="number" /></Query>
+                """, """<Parameters><Parameter name="AltSinir" type="number" required="true" /></Parameters>""", """
+                <Band id="rows" type="data" minHeight="8" source="liste">
+                  <Text id="no" x="0" y="0" width="20" height="6"><Value kind="field" source="liste" column="No" /></Text>
+                  <Text id="ad" x="25" y="0" width="80" height="6"><Value kind="field" source="liste" column="Ad" /></Text>
+                </Band>
+                """);
+            var request = new
+            {
+                xml, title = "Aktarılan siparişler",
+                queryMappings = new Dictionary<string, Guid> { ["liste"] = query },
+                columnMappings = new Dictionary<string, Dictionary<string, string>> { ["liste"] = new() { ["No"] = "SiparisId", ["Ad"] = "Musteri" } },
+                parameterBindings = new Dictionary<string, Dictionary<string, string>> { ["liste"] = new() { ["EnAz"] = "AltSinir" } },
+            };
+            var reports = $"/api/connections/{connection}/reports";
+            var unmapped = await service.Http.PostAsJsonAsync($"{reports}/import/validate", new { xml });
+            Assert.Equal(HttpStatusCode.BadRequest, unmapped.StatusCode);
+            var checkedReport = await service.PostJsonAsync($"{reports}/import/validate", request);
+            Assert.Equal("Aktarılan siparişler", checkedReport.GetProperty("title").GetString());
+            Assert.Empty((await service.GetJsonAsync(reports)).EnumerateArray());
+
+            var imported = await service.JsonAsync(await service.Http.PostAsJsonAsync($"{reports}/import", request));
+            var stored = await service.Http.GetStringAsync($"{reports}/{imported.GetProperty("id").GetGuid()}/xml");
+            Assert.Contains($"savedQueryId=\"{query}\"", stored);
+            Assert.Contains("""<Column name="No" type="number" queryColumn="SiparisId" />""", stored);
+            Assert.Contains("""<Parameter name="EnAz" parameter="AltSinir" />""", stored);
+            Assert.Contains("""inputType="integer" """.Trim(), stored);
+
+            // The imported design reads through its mappings once published.
+            await ReportSetup.PublishDraftAsync(service, connection, imported.GetProperty("id").GetGuid(), "aktarilan");
+            using var render = new HttpRequestMessage(HttpMethod.Post, "/api/v1/reports/aktarilan/render")
+                { Content = JsonContent.Create(new { siparisId = (int?)null, parameters = new { AltSinir = 100 } }) };
+            render.Headers.Add("Accept", "text/html");
+            var rendered = await service.Http.SendAsync(render);
+            var html = await rendered.Content.ReadAsStringAsync();
+            Assert.True(rendered.IsSuccessStatusCode, html);
+            Assert.Contains("Mehmet", html);
+            Assert.DoesNotContain("Ali", html);
+        }
+        finally
+        {
+            await ReportSetup.PostgreSqlAsync($"DROP TABLE IF EXISTS public.{table}");
+        }
+    }
+
+    [Fact]
+    public async Task ErpApiListsParametersAndOptionsAndRendersPdfOrExcelByAccept()
+    {
+        var table = await ReportSetup.PostgreSqlTableAsync("erp");
+        try
+        {
+            await using var service = await ServiceHost.StartAsync(ReportSetup.PostgreSqlSetting);
+            var connection = await ReportSetup.PostgreSqlConnectionAsync(service, "Rapor veritabanı");
+            var query = await ReportSetup.QueryAsync(service, connection, "Siparisler", "public", table,
+                ["SiparisId=siparis_id", "Musteri=musteri", "Tutar=tutar"],
+                [new { column = new { slot = 0, name = "siparis_id" }, @operator = ">=", valueKind = "parameter", value = "IlkSiparis" }],
+                [new { name = "IlkSiparis", type = "integer", label = "İlk sipariş" }], new { IlkSiparis = 1 });
+            var choices = await ReportSetup.QueryAsync(service, connection, "Sipariş seçenekleri", "public", table, ["Id=siparis_id", "Ad=musteri"]);
+            await ReportSetup.PublishAsync(service, connection, "erp-siparisler", ReportSetup.Report("ERP siparişleri", ReportSetup.Source(query), $"""
+                <Parameters><Parameter name="IlkSiparis" type="number" required="true" inputType="integer" label="İlk sipariş"><Lookup query="{choices}" valueColumn="Id" labelColumn="Ad" /></Parameter></Parameters>
+                """ + ReportSetup.ExcelProfile, ReportSetup.Rows));
+
+            var described = await service.GetJsonAsync("/api/v1/reports/erp-siparisler/parameters");
+            Assert.Equal(("ERP siparişleri", 1), (described.GetProperty("title").GetString(), described.GetProperty("version").GetInt32()));
+            var input = Assert.Single(described.GetProperty("inputs").EnumerateArray());
+            Assert.Equal(("IlkSiparis", "integer"), (input.GetProperty("name").GetString(), input.GetProperty("type").GetString()));
+            var options = await service.PostJsonAsync("/api/v1/reports/erp-siparisler/options",
+                new { name = "IlkSiparis", parameters = new { }, expectedVersion = 1, search = "Meh" });
+            Assert.Equal(["2 Mehmet"], options.GetProperty("options").EnumerateArray()
+                .Select(option => $"{option.GetProperty("value")} {option.GetProperty("label").GetString()}"));
+            Assert.Equal(HttpStatusCode.Conflict, (await service.Http.PostAsJsonAsync("/api/v1/reports/erp-siparisler/options",
+                new { name = "IlkSiparis", parameters = new { }, expectedVersion = 2 })).StatusCode);
+
+            async Task<HttpResponseMessage> Render(string accept)
+            {
+                using var message = new HttpRequestMessage(HttpMethod.Post, "/api/v1/reports/erp-siparisler/render")
+                    { Content = JsonContent.Create(new { siparisId = (int?)null, parameters = new { IlkSiparis = 2 }, expectedVersion = 1 }) };
+                message.Headers.Add("Accept", accept);
+                var response = await service.Http.SendAsync(message);
+                Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+                Assert.Equal("1", response.Headers.GetValues("X-Report-Version").Single());
+                return response;
+            }
+            var pdf = await Render("application/pdf");
+            Assert.Equal("application/pdf", pdf.Content.Headers.ContentType?.MediaType);
+            var (ok, text) = await DesignerService.PopplerAsync("pdftotext", await pdf.Content.ReadAsByteArrayAsync());
+            Assert.True(ok, text);
+            Assert.Contains("Mehmet", text);
+            Assert.Contains("Ali", text);
+            Assert.DoesNotContain("Ayse", text);
+            var excel = await Render("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
+            Assert.Equal("erp-siparisler.xlsx", excel.Content.Headers.ContentDisposition?.FileName);
+            using var workbook = new System.IO.Compression.ZipArchive(await excel.Content.ReadAsStreamAsync());
+            using var sheet = new StreamReader(workbook.GetEntry("xl/worksheets/sheet1.xml")!.Open());
+            var cells = await sheet.ReadToEndAsync();
+            Assert.Contains("<v>250.25</v>", cells);
+        }
+        finally
+        {
+            await ReportSetup.PostgreSqlAsync($"DROP TABLE IF EXISTS public.{table}");
+        }
+    }
 }

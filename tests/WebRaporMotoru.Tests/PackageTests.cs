@@ -1,0 +1,178 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace WebRaporMotoru.Tests;
+
+/// <summary>
+/// Signed report packages between two data directories, signing-key trust, and chain batches with
+/// their PDF + Excel + Word acceptance.
+/// </summary>
+public class PackageTests
+{
+    /// <summary>An RSA key pair written as PKCS#8 PEM; its id is the SHA-256 of the public key.</summary>
+    private sealed record SigningKey(string PrivateKeyPath, string Id, string PublicPem)
+    {
+        public static SigningKey Create()
+        {
+            using var rsa = RSA.Create(2048);
+            var path = Path.Combine(ServiceHost.NewDirectory(), "imza.pem");
+            File.WriteAllText(path, rsa.ExportPkcs8PrivateKeyPem());
+            return new(path, Convert.ToHexString(SHA256.HashData(rsa.ExportSubjectPublicKeyInfo())), rsa.ExportSubjectPublicKeyInfoPem());
+        }
+
+        /// <summary>A directory holding this key as &lt;keyid&gt;.pem, as ReportPackages:TrustedKeysDirectory reads it.</summary>
+        public string TrustedDirectory()
+        {
+            var directory = ServiceHost.NewDirectory();
+            File.WriteAllText(Path.Combine(directory, Id + ".pem"), PublicPem);
+            return directory;
+        }
+    }
+
+    private static string Reports(Guid connection) => $"/api/connections/{connection}/reports";
+
+    private static string SharedSource(Guid query, Guid dataset) => $"""
+        <Query id="sales" savedQueryId="{query}" label="Siparişler">
+          <Column name="SiparisId" type="number" />
+          <Column name="Musteri" type="text" />
+          <Column name="Tutar" type="number" defaultFormat="number2" />
+          <SharedDataset id="{dataset}" version="1"><Field name="SiparisId" key="SiparisNo" /><Field name="Musteri" key="Musteri" /><Field name="Tutar" key="Tutar" /></SharedDataset>
+        </Query>
+        """;
+
+    /// <summary>
+    /// A file connection with a saved query, a dictionary and a shared dataset over it, and two
+    /// published reports: one reads the shared dataset, one the query itself.
+    /// </summary>
+    private static async Task<(Guid Connection, Guid[] Reports)> PublishedReportsAsync(ServiceHost service)
+    {
+        var connection = await ReportSetup.FileConnectionAsync(service, "Siparisler", ReportSetup.Orders);
+        var query = await ReportSetup.QueryAsync(service, connection, "Siparişler", "main", "Veri", ["SiparisId", "Musteri", "Tutar"]);
+        var datasets = $"/api/connections/{connection}/datasets";
+        await service.JsonAsync(await service.Http.PutAsJsonAsync($"{datasets}/dictionary", new
+        {
+            expectedVersion = 0,
+            fields = new object[]
+            {
+                new { key = "SiparisNo", label = "Sipariş No", type = "Number", format = "Number0" },
+                new { key = "Musteri", label = "Müşteri", type = "Text" },
+                new { key = "Tutar", label = "Tutar", type = "Number", format = "Number2" },
+            },
+        }));
+        var dataset = (await service.PostJsonAsync(datasets, new
+        {
+            expectedVersion = 0, name = "Siparişler", queryId = query, queryVersion = 1, dictionaryVersion = 1,
+            columns = new Dictionary<string, string> { ["SiparisNo"] = "SiparisId", ["Musteri"] = "Musteri", ["Tutar"] = "Tutar" },
+        })).GetProperty("definition").GetProperty("id").GetGuid();
+        var shared = await ReportSetup.PublishAsync(service, connection, "siparis-listesi",
+            ReportSetup.Report("Sipariş listesi", SharedSource(query, dataset), "", ReportSetup.Rows));
+        var plain = await ReportSetup.PublishAsync(service, connection, "musteri-listesi",
+            ReportSetup.Report("Müşteri listesi", ReportSetup.Source(query), "", ReportSetup.Rows));
+        return (connection, [shared, plain]);
+    }
+
+    private static async Task<byte[]> ExportAsync(ServiceHost service, Guid connection, Guid[] reports)
+    {
+        var response = await service.Http.PostAsJsonAsync($"{Reports(connection)}/package/export",
+            new { reportIds = reports, published = true, includeQueries = true });
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return await response.Content.ReadAsByteArrayAsync();
+    }
+
+    private static Task<HttpResponseMessage> PackageAsync(ServiceHost service, Guid connection, string action, byte[] package, object? options = null)
+    {
+        var form = new MultipartFormDataContent { { new ByteArrayContent(package), "package", "rapor-paketi.zip" } };
+        if (options is not null) form.Add(new StringContent(JsonSerializer.Serialize(options, JsonSerializerOptions.Web)), "options");
+        return service.Http.PostAsync($"{Reports(connection)}/package/{action}", form);
+    }
+
+    private static JsonElement[] Items(JsonElement array) => [.. array.EnumerateArray()];
+
+    [Fact]
+    public async Task TwoPublishedReportsExportInspectValidateAndImportIntoASecondDirectoryAsABatchThatPublishesAndRollsBack()
+    {
+        var key = SigningKey.Create();
+        byte[] package;
+        await using (var source = await ServiceHost.StartAsync($"--ReportPackages:SigningKeyPath={key.PrivateKeyPath}"))
+        {
+            var (connection, reports) = await PublishedReportsAsync(source);
+            package = await ExportAsync(source, connection, reports);
+            using (var zip = new ZipArchive(new MemoryStream(package)))
+                Assert.Equal(["imza.json", "manifest.json", "reports/1.rapor.xml", "reports/2.rapor.xml", "veri-setleri.json"],
+                    zip.Entries.Select(entry => entry.FullName).Order(StringComparer.Ordinal));
+            var exported = Items(await source.GetJsonAsync("/api/pilot/report-package-history")).Single();
+            Assert.Equal(("export", 200, key.Id), (exported.GetProperty("action").GetString(), exported.GetProperty("status").GetInt32(),
+                exported.GetProperty("keyId").GetString()));
+            Assert.Equal(Convert.ToHexString(SHA256.HashData(package)), exported.GetProperty("packageHash").GetString());
+        }
+
+        await using var target = await ServiceHost.StartAsync($"--ReportPackages:TrustedKeysDirectory={key.TrustedDirectory()}");
+        var connectionB = await ReportSetup.FileConnectionAsync(target, "Siparisler", ReportSetup.Orders);
+        var inspected = await target.JsonAsync(await PackageAsync(target, connectionB, "inspect", package));
+        Assert.Equal(key.Id, inspected.GetProperty("signedBy").GetString());
+        Assert.Equal(["Sipariş listesi", "Müşteri listesi"], Items(inspected.GetProperty("reports")).Select(item => item.GetProperty("title").GetString()));
+        var query = Items(inspected.GetProperty("queries")).Single();
+        Assert.Equal("Siparişler", query.GetProperty("name").GetString());
+
+        // Validate plans the query and the dictionary and dataset versions to create.
+        var options = new Dictionary<string, object?>
+        {
+            ["titles"] = new[] { "Sipariş listesi", "Müşteri listesi" },
+            ["queries"] = new Dictionary<string, object> { [query.GetProperty("id").GetString()!] = new { newName = "Siparişler" } },
+        };
+        var validated = await target.JsonAsync(await PackageAsync(target, connectionB, "validate", package, options));
+        Assert.Equal((2, 0, 1), (validated.GetProperty("reports").GetInt32(), validated.GetProperty("updates").GetInt32(), validated.GetProperty("savedQueries").GetInt32()));
+        var plan = validated.GetProperty("chignoreMoves");
+        Assert.Equal((1, true), (plan.GetProperty("dictionaryVersions")[0].GetProperty("targetVersion").GetInt32(), plan.GetProperty("dictionaryVersions")[0].GetProperty("added").GetBoolean()));
+        var datasetMove = Items(plan.GetProperty("datasetVersions")).Single();
+        Assert.Equal(("Siparişler", 1, true), (datasetMove.GetProperty("name").GetString(), datasetMove.GetProperty("targetVersion").GetInt32(), datasetMove.GetProperty("added").GetBoolean()));
+        options["preview"] = validated.GetProperty("preview").GetString();
+
+        var imported = await target.JsonAsync(await PackageAsync(target, connectionB, "import", package, options));
+        var ids = Items(imported.GetProperty("reports")).Select(item => item.GetProperty("id").GetGuid()).ToArray();
+        Assert.Equal(JsonValueKind.Null, imported.GetProperty("batchId").ValueKind);
+        Assert.Single((await target.GetJsonAsync($"/api/connections/{connectionB}/queries")).EnumerateArray());
+        await ReportSetup.PublishDraftAsync(target, connectionB, ids[0], "siparis-listesi");
+        await ReportSetup.PublishDraftAsync(target, connectionB, ids[1], "musteri-listesi");
+
+        // The same package imported again over the published reports becomes a batch; its query and
+        // dataset are reused.
+        options["updates"] = await Task.WhenAll(ids.Select(async id => (object)new
+        {
+            reportId = id,
+            draftRevision = (await target.GetJsonAsync($"{Reports(connectionB)}/{id}")).GetProperty("draftRevision").GetString(),
+        }));
+        options.Remove("preview");
+        validated = await target.JsonAsync(await PackageAsync(target, connectionB, "validate", package, options));
+        Assert.Equal((2, 0), (validated.GetProperty("updates").GetInt32(), validated.GetProperty("savedQueries").GetInt32()));
+        Assert.False(validated.GetProperty("chignoreMoves").GetProperty("datasetVersions")[0].GetProperty("added").GetBoolean());
+        options["preview"] = validated.GetProperty("preview").GetString();
+        var batchId = (await target.JsonAsync(await PackageAsync(target, connectionB, "import", package, options))).GetProperty("batchId").GetGuid();
+
+        var batches = $"{Reports(connectionB)}/package/batches";
+        var batch = Items(await target.GetJsonAsync(batches)).Single();
+        Assert.Equal((batchId, key.Id), (batch.GetProperty("id").GetGuid(), batch.GetProperty("signingKeyId").GetString()));
+        Assert.Equal([1, 1], Items(batch.GetProperty("reports")).Select(member => member.GetProperty("fromVersion").GetInt32()));
+        var published = await target.PostJsonAsync($"{batches}/{batchId}/publish", new { });
+        Assert.Equal([2, 2], Items(published.GetProperty("reports")).Select(member => member.GetProperty("toVersion").GetInt32()));
+        foreach (var id in ids)
+            Assert.Equal(2, (await target.GetJsonAsync($"{Reports(connectionB)}/{id}/publication")).GetProperty("activeVersion").GetInt32());
+        var rolledBack = await target.PostJsonAsync($"{batches}/{batchId}/rollback", new { });
+        Assert.NotEqual(JsonValueKind.Null, rolledBack.GetProperty("rolledBackAt").ValueKind);
+        foreach (var id in ids)
+            Assert.Equal(1, (await target.GetJsonAsync($"{Reports(connectionB)}/{id}/publication")).GetProperty("activeVersion").GetInt32());
+
+        // History, newest first, and the distribution report of this package.
+        var history = Items(await target.GetJsonAsync("/api/pilot/report-package-history"));
+        Assert.Equal(["rollback", "publish", "import", "validate", "import", "validate", "inspect"],
+            history.Select(item => item.GetProperty("action").GetString()));
+        Assert.All(history, item => Assert.Equal(key.Id, item.GetProperty("keyId").GetString()));
+        Assert.Equal([2, 2], Items(history[1].GetProperty("reports")).Select(report => report.GetProperty("activeVersion").GetInt32()));
+        var distribution = await target.GetJsonAsync($"/api/pilot/report-package-distribution?packageHash={Convert.ToHexString(SHA256.HashData(package))}");
+        Assert.Equal("Siparisler", Items(distribution.GetProperty("connections")).Single().GetProperty("name").GetString());
+        Assert.Equal(7, distribution.GetProperty("events").GetArrayLength());
+    }
+}

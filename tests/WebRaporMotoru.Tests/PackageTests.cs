@@ -32,6 +32,12 @@ public class PackageTests
         }
     }
 
+    private const string Summary = """
+        <Band id="summary" type="reportSummary" minHeight="8">
+          <Text id="total" x="110" y="0" width="40" height="6" format="number2"><Value kind="aggregate" source="sales" column="Tutar" function="sum" /></Text>
+        </Band>
+        """;
+
     private static string Reports(Guid connection) => $"/api/connections/{connection}/reports";
 
     private static string SharedSource(Guid query, Guid dataset) => $"""
@@ -68,7 +74,7 @@ public class PackageTests
             columns = new Dictionary<string, string> { ["SiparisNo"] = "SiparisId", ["Musteri"] = "Musteri", ["Tutar"] = "Tutar" },
         })).GetProperty("definition").GetProperty("id").GetGuid();
         var shared = await ReportSetup.PublishAsync(service, connection, "siparis-listesi",
-            ReportSetup.Report("Sipariş listesi", SharedSource(query, dataset), "", ReportSetup.Rows));
+            ReportSetup.Report("Sipariş listesi", SharedSource(query, dataset), ReportSetup.ExcelProfile, ReportSetup.Rows + Summary));
         var plain = await ReportSetup.PublishAsync(service, connection, "musteri-listesi",
             ReportSetup.Report("Müşteri listesi", ReportSetup.Source(query), "", ReportSetup.Rows));
         return (connection, [shared, plain]);
@@ -151,6 +157,18 @@ public class PackageTests
         Assert.False(validated.GetProperty("chignoreMoves").GetProperty("datasetVersions")[0].GetProperty("added").GetBoolean());
         options["preview"] = validated.GetProperty("preview").GetString();
         var batchId = (await target.JsonAsync(await PackageAsync(target, connectionB, "import", package, options))).GetProperty("batchId").GetGuid();
+
+        // A member that binds a shared dataset publishes only with passed acceptance cases for
+        // its imported draft: a first run approved as the reference, then a passing run.
+        var acceptance = $"{Reports(connectionB)}/{ids[0]}/acceptance";
+        await target.JsonAsync(await target.Http.PutAsJsonAsync(acceptance, new
+        {
+            revision = (Guid?)null,
+            cases = new[] { new { id = Guid.NewGuid(), name = "Tümü", parameters = new { }, rows = 3, pages = 1, grandTotal = 350.75m } },
+        }));
+        var first = (await target.PostJsonAsync(acceptance + "/run", new { })).GetProperty("run");
+        await target.PostJsonAsync(acceptance + "/approve", new { runId = first.GetProperty("id").GetGuid() });
+        Assert.True((await target.PostJsonAsync(acceptance + "/run", new { })).GetProperty("run").GetProperty("approvable").GetBoolean());
 
         var batches = $"{Reports(connectionB)}/package/batches";
         var batch = Items(await target.GetJsonAsync(batches)).Single();

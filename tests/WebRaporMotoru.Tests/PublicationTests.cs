@@ -132,12 +132,13 @@ public class PublicationTests
             await ReportSetup.PublishDraftAsync(service, connection, imported.GetProperty("id").GetGuid(), "aktarilan");
             using var render = new HttpRequestMessage(HttpMethod.Post, "/api/v1/reports/aktarilan/render")
                 { Content = JsonContent.Create(new { siparisId = (int?)null, parameters = new { AltSinir = 100 } }) };
-            render.Headers.Add("Accept", "text/html");
+            render.Headers.Add("Accept", "application/pdf");
             var rendered = await service.Http.SendAsync(render);
-            var html = await rendered.Content.ReadAsStringAsync();
-            Assert.True(rendered.IsSuccessStatusCode, html);
-            Assert.Contains("Mehmet", html);
-            Assert.DoesNotContain("Ali", html);
+            Assert.True(rendered.IsSuccessStatusCode, await rendered.Content.ReadAsStringAsync());
+            var (ok, text) = await DesignerService.PopplerAsync("pdftotext", await rendered.Content.ReadAsByteArrayAsync());
+            Assert.True(ok, text);
+            Assert.Contains("2 Mehmet", string.Join(' ', text.Split((char[])[' ', '\n'], StringSplitOptions.RemoveEmptyEntries)));
+            Assert.DoesNotContain("Ali", text);
         }
         finally
         {
@@ -196,6 +197,40 @@ public class PublicationTests
             using var sheet = new StreamReader(workbook.GetEntry("xl/worksheets/sheet1.xml")!.Open());
             var cells = await sheet.ReadToEndAsync();
             Assert.Contains("<v>250.25</v>", cells);
+        }
+        finally
+        {
+            await ReportSetup.PostgreSqlAsync($"DROP TABLE IF EXISTS public.{table}");
+        }
+    }
+
+    [Fact]
+    public async Task ErpPageShowsTheRenderedReportForACodeAndOrderInHeadlessChromium()
+    {
+        var table = await ReportSetup.PostgreSqlTableAsync("erp_sayfa");
+        try
+        {
+            await using var service = await ServiceHost.StartAsync(ReportSetup.PostgreSqlSetting);
+            var connection = await ReportSetup.PostgreSqlConnectionAsync(service, "Rapor veritabanı");
+            var query = await ReportSetup.QueryAsync(service, connection, "Sipariş", "public", table,
+                ["SiparisId=siparis_id", "Musteri=musteri", "Tutar=tutar"],
+                [new { column = new { slot = 0, name = "siparis_id" }, @operator = "=", valueKind = "siparisId", value = "" }], siparisId: 1);
+            await ReportSetup.PublishAsync(service, connection, "siparis-formu", ReportSetup.Report("Sipariş formu", ReportSetup.Source(query),
+                """<Parameters><Parameter name="SiparisId" type="number" required="true" /></Parameters>""", ReportSetup.Rows));
+
+            using var playwright = await Microsoft.Playwright.Playwright.CreateAsync();
+            await using var browser = await playwright.Chromium.LaunchAsync(new() { ChromiumSandbox = true });
+            var page = await browser.NewPageAsync();
+            await page.GotoAsync(new Uri(service.Http.BaseAddress!, "/erp/yazdir?kod=siparis-formu&siparisId=2").ToString());
+            await page.WaitForFunctionAsync("() => document.getElementById('durum').textContent === ''");
+            Assert.Equal("Sipariş formu", await page.TextContentAsync("#baslik"));
+            var pages = page.FrameLocator("#rapor").Locator("[data-report-page]");
+            await pages.First.WaitForAsync();
+            var report = await pages.First.TextContentAsync();
+            Assert.Contains("Mehmet", report);
+            Assert.DoesNotContain("Ayse", report);
+            Assert.Equal(".pdf", Path.GetExtension(await page.GetAttributeAsync("#pdf", "download")));
+            await page.ScreenshotAsync(new() { Path = Path.Combine(Path.GetTempPath(), "erp-yazdir.png") });
         }
         finally
         {

@@ -115,6 +115,7 @@ public class ReportAcceptanceTests
             await ReportSetup.PostgreSqlAsync($"UPDATE public.{table} SET tutar = 250.25 WHERE siparis_id = 2");
 
             // Daily at the next minute of Istanbul time; the background loop picks it up when due.
+            if (DateTime.UtcNow.Second >= 55) await Task.Delay(TimeSpan.FromSeconds(6));
             var istanbul = TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul");
             var time = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow.AddMinutes(1), istanbul).ToString("HH:mm");
             var schedule = await service.JsonAsync(await service.Http.PutAsJsonAsync($"/api/pilot/acceptance/{report}/schedule",

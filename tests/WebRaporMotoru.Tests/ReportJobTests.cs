@@ -301,6 +301,8 @@ public class ReportJobTests
             ReportSetup.Rows));
 
         const string path = "/api/v1/reports/siparis-listesi/schedules";
+        // Both schedules must be saved within the same minute.
+        if (DateTime.Now.Second >= 55) await Task.Delay(TimeSpan.FromSeconds(6));
         var now = DateTime.Now;
         var time = now.AddMinutes(1).ToString("HH:mm");
         Assert.Equal(HttpStatusCode.BadRequest, (await service.Http.PostAsJsonAsync(path,

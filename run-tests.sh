@@ -15,16 +15,17 @@ cp -r tests/WebRaporMotoru.Tests/bin/Release/net10.0 "$run/tests"
 cp -r stubs/TdsServer/bin/Release/net10.0 "$run/tds"
 cp -r stubs/smtp/bin/Release/net10.0 "$run/smtp"
 cp -r stubs/pdf-worker/build "$run/pdf-worker"
+cp stubs/fleet-agent/fleet-agent.py "$run/fleet-agent.py"
 export PLAYWRIGHT_BROWSERS_PATH="$run/browsers"
 bash stubs/playwright/link-chromium.sh "$PLAYWRIGHT_BROWSERS_PATH" >/dev/null
-export RAPOR_TDS="$run/tds/TdsServer.dll" RAPOR_SMTP="$run/smtp/SmtpServer.dll" RAPOR_PDF_WORKER="$run/pdf-worker" RAPOR_PG_CA="$run/postgres/ca.pem"
+export RAPOR_TDS="$run/tds/TdsServer.dll" RAPOR_SMTP="$run/smtp/SmtpServer.dll" RAPOR_FLEET_AGENT="$run/fleet-agent.py" RAPOR_PDF_WORKER="$run/pdf-worker" RAPOR_PG_CA="$run/postgres/ca.pem"
 if [ "$(id -u)" = 0 ]; then
   bash tests/start-postgres.sh "$run/postgres"
   id rapor >/dev/null 2>&1 || useradd -m rapor
   chown -R rapor "$run/tests" "$run/tds" "$run/smtp" "$run/pdf-worker"
   chmod a+rx "$run"
   exec runuser -u rapor -- env HOME=/home/rapor PLAYWRIGHT_BROWSERS_PATH="$PLAYWRIGHT_BROWSERS_PATH" \
-    RAPOR_TDS="$RAPOR_TDS" RAPOR_SMTP="$RAPOR_SMTP" RAPOR_PDF_WORKER="$RAPOR_PDF_WORKER" RAPOR_PG_CA="$RAPOR_PG_CA" \
+    RAPOR_TDS="$RAPOR_TDS" RAPOR_SMTP="$RAPOR_SMTP" RAPOR_FLEET_AGENT="$RAPOR_FLEET_AGENT" RAPOR_PDF_WORKER="$RAPOR_PDF_WORKER" RAPOR_PG_CA="$RAPOR_PG_CA" \
     dotnet test "$run/tests/WebRaporMotoru.Tests.dll" "$@"
 fi
 exec dotnet test "$run/tests/WebRaporMotoru.Tests.dll" "$@"

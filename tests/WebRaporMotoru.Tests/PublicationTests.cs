@@ -237,4 +237,90 @@ public class PublicationTests
             await ReportSetup.PostgreSqlAsync($"DROP TABLE IF EXISTS public.{table}");
         }
     }
+
+    [Fact]
+    public async Task XrmPortalUsersSearchAndCheckTheirCustomersAndAProtectedReportRendersOnlyTheirOrders()
+    {
+        // The XRM database: stubs/XrmDatabase/xrm.sql on a SQLite file behind the SQL Server stand-in.
+        var directory = ServiceHost.NewDirectory();
+        var database = Path.Combine(directory, "xrm.sqlite");
+        await using (var sqlite = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={database};Pooling=False"))
+        {
+            await sqlite.OpenAsync();
+            await using var seed = sqlite.CreateCommand();
+            seed.CommandText = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "xrm.sql"));
+            await seed.ExecuteNonQueryAsync();
+        }
+        using var tds = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+            [Environment.GetEnvironmentVariable("RAPOR_TDS")!, "--db", database, "--port", "0", "--user", "xrm", "--password", TestSources.SqlPassword])
+            { RedirectStandardOutput = true })!;
+        try
+        {
+            var port = System.Text.RegularExpressions.Regex.Match(await tds.StandardOutput.ReadLineAsync() ?? "", @"127\.0\.0\.1:(\d+)").Groups[1].Value;
+            var key = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+            await File.WriteAllTextAsync(Path.Combine(directory, "xrm.key"), key);
+            await using var service = await ServiceHost.StartAsync("--XrmOffice:Enabled=true", $"--XrmOffice:KeyPath={Path.Combine(directory, "xrm.key")}",
+                $"--XrmOffice:ConnectionString=Server=127.0.0.1,{port};Database=xrm;User Id=xrm;Password={TestSources.SqlPassword};Encrypt=Mandatory;TrustServerCertificate=true");
+
+            // The designer publishes the order list over its own query; XRM columns are mapped by name.
+            var connection = await ReportSetup.FileConnectionAsync(service, "Siparisler", ReportSetup.Orders);
+            var query = await ReportSetup.QueryAsync(service, connection, "Siparisler", "main", "Veri", ["SiparisId", "Musteri", "Tutar"]);
+            await ReportSetup.PublishAsync(service, connection, "siparis-listesi", ReportSetup.Report("Sipariş listesi",
+                ReportSetup.Source(query).Replace("\"Musteri\" type=\"text\"", "\"Musteri\" type=\"text\" xrmColumn=\"Müşteri\""),
+                """<Parameters><Parameter name="Baslangic" type="date" /><Parameter name="Bitis" type="date" /></Parameters>""", ReportSetup.Rows));
+
+            async Task<string> Ticket(int user, string withKey)
+            {
+                using var message = new HttpRequestMessage(HttpMethod.Post, "/api/xrm/tickets");
+                message.Headers.Add("X-Xrm-Key", withKey);
+                message.Headers.Add("X-Xrm-User", user.ToString());
+                var response = await service.Http.SendAsync(message);
+                return response.IsSuccessStatusCode ? (await service.JsonAsync(response)).GetProperty("ticket").GetString()! : response.StatusCode.ToString();
+            }
+            Assert.Equal(nameof(HttpStatusCode.Unauthorized), await Ticket(7, new string('0', 64)));
+            var (seven, eight) = (await Ticket(7, key), await Ticket(8, key));
+            async Task<HttpResponseMessage> Post(string ticket, string path, object body, string accept = "application/json")
+            {
+                using var message = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent.Create(body) };
+                message.Headers.Add("X-Xrm-Ticket", ticket);
+                message.Headers.Add("Accept", accept);
+                return await service.Http.SendAsync(message);
+            }
+
+            async Task<int[]> Customers(string ticket, string search) =>
+                [.. (await service.JsonAsync(await Post(ticket, "/api/v1/reports/siparis-listesi/cariler", new { search })))
+                    .EnumerateArray().Select(customer => customer.GetProperty("cari_id").GetInt32())];
+            Assert.Equal([101, 102, 104], await Customers(seven, ""));
+            Assert.Equal([104], await Customers(seven, "%50"));
+            Assert.Equal([103], await Customers(eight, ""));
+            Assert.Equal(HttpStatusCode.OK, (await Post(seven, "/api/v1/reports/siparis-listesi/cari-yetki", new { customerId = 102 })).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await Post(seven, "/api/v1/reports/siparis-listesi/cari-yetki", new { customerId = 103 })).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await Post(seven, $"/api/connections/{connection}/reports", new { })).StatusCode);
+
+            // The protected report reads the XRM orders of the ticket's user, never the designer's data.
+            var period = new { siparisId = (int?)null, parameters = new { Baslangic = "2026-03-01", Bitis = "2026-04-30" } };
+            async Task<string> Render(string ticket)
+            {
+                var response = await Post(ticket, "/api/v1/reports/siparis-listesi/render", period, "application/pdf");
+                var (ok, text) = await DesignerService.PopplerAsync("pdftotext", await response.Content.ReadAsByteArrayAsync());
+                Assert.True(ok, text);
+                return text;
+            }
+            var own = await Render(seven);
+            Assert.Contains("Anadolu Gıda Ltd.", own);
+            Assert.Contains("Boğaziçi Yapı A.Ş.", own);
+            Assert.DoesNotContain("Çukurova", own);
+            Assert.DoesNotContain("Mehmet", own);
+            var other = await Render(eight);
+            Assert.Contains("Çukurova Tekstil", other);
+            Assert.DoesNotContain("Anadolu", other);
+            Assert.Equal(HttpStatusCode.NotFound, (await service.Http.PostAsJsonAsync("/api/v1/reports/siparis-listesi/render", period)).StatusCode);
+        }
+        finally
+        {
+            tds.Kill();
+            await tds.WaitForExitAsync();
+            Directory.Delete(directory, true);
+        }
+    }
 }

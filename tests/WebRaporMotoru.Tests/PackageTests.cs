@@ -193,4 +193,58 @@ public class PackageTests
         Assert.Equal("Siparisler", Items(distribution.GetProperty("connections")).Single().GetProperty("name").GetString());
         Assert.Equal(7, distribution.GetProperty("events").GetArrayLength());
     }
+
+    [Fact]
+    public async Task PackagesSignedByAnUntrustedOrRevokedKeyAreRefusedAndKeysAreTrustedListedAndRevoked()
+    {
+        var key = SigningKey.Create();
+        var configured = SigningKey.Create();
+        byte[] package;
+        await using (var source = await ServiceHost.StartAsync($"--ReportPackages:SigningKeyPath={key.PrivateKeyPath}"))
+        {
+            var (connection, reports) = await PublishedReportsAsync(source);
+            package = await ExportAsync(source, connection, reports);
+        }
+        // The target trusts only another, configured key.
+        await using var target = await ServiceHost.StartAsync($"--ReportPackages:TrustedKeysDirectory={configured.TrustedDirectory()}");
+        var connectionB = await ReportSetup.FileConnectionAsync(target, "Siparisler", ReportSetup.Orders);
+        const string keys = "/api/pilot/report-package-keys";
+        var listed = Items(await target.GetJsonAsync(keys)).Single();
+        Assert.Equal((configured.Id, "configuration"), (listed.GetProperty("keyId").GetString(), listed.GetProperty("source").GetString()));
+
+        var untrusted = await PackageAsync(target, connectionB, "inspect", package);
+        Assert.Equal(HttpStatusCode.BadRequest, untrusted.StatusCode);
+        Assert.Contains("imzası geçersiz", await untrusted.Content.ReadAsStringAsync());
+
+        // A public key that does not match the given id is refused; the right one is trusted once.
+        Assert.Equal(HttpStatusCode.BadRequest, (await target.Http.PostAsJsonAsync(keys, new { keyId = configured.Id, publicKey = key.PublicPem })).StatusCode);
+        Assert.Equal(HttpStatusCode.Created, (await target.Http.PostAsJsonAsync(keys, new { keyId = key.Id.ToLowerInvariant(), publicKey = key.PublicPem })).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await target.Http.PostAsJsonAsync(keys, new { keyId = key.Id, publicKey = key.PublicPem })).StatusCode);
+        Assert.Equal(key.Id, (await target.JsonAsync(await PackageAsync(target, connectionB, "inspect", package))).GetProperty("signedBy").GetString());
+
+        // Revoked, the managed key and the configured key are both listed as revoked, and the
+        // package is refused again; a revoked key cannot be trusted again.
+        Assert.Equal(key.Id, (await target.PostJsonAsync($"{keys}/{key.Id}/revoke", new { })).GetProperty("keyId").GetString());
+        await target.PostJsonAsync($"{keys}/{configured.Id}/revoke", new { });
+        Assert.Equal(HttpStatusCode.Conflict, (await target.Http.PostAsync($"{keys}/{key.Id}/revoke", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await target.Http.PostAsync($"{keys}/{new string('A', 64)}/revoke", null)).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await target.Http.PostAsJsonAsync(keys, new { keyId = key.Id, publicKey = key.PublicPem })).StatusCode);
+        var revoked = Items(await target.GetJsonAsync(keys));
+        Assert.Equal(new[] { key.Id, configured.Id }.Order(StringComparer.Ordinal).Select(id => (id, id == key.Id ? "managed" : "configuration")),
+            revoked.Select(item => (item.GetProperty("keyId").GetString()!, item.GetProperty("source").GetString()!)));
+        Assert.All(revoked, item => Assert.NotEqual(JsonValueKind.Null, item.GetProperty("revokedAt").ValueKind));
+        foreach (var action in new[] { "inspect", "import" })
+        {
+            var refused = await PackageAsync(target, connectionB, action, package, new { titles = new[] { "A", "B" }, queries = new { } });
+            Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+            Assert.Contains("iptal edilmiş", await refused.Content.ReadAsStringAsync());
+        }
+        Assert.Empty((await target.GetJsonAsync($"/api/connections/{connectionB}/reports")).EnumerateArray());
+
+        var history = Items(await target.GetJsonAsync("/api/pilot/report-package-history"));
+        Assert.Equal([("import", 400, "revoked-key"), ("inspect", 400, "revoked-key"), ("trust-key", 409, "revoked-key"), ("revoke-key", 404, "unknown-key"),
+                ("revoke-key", 409, "revoked-key"), ("revoke-key", 200, null), ("revoke-key", 200, null), ("inspect", 200, null), ("trust-key", 409, "already-trusted"),
+                ("trust-key", 201, null), ("trust-key", 400, "key-mismatch"), ("inspect", 400, "invalid-signature")],
+            history.Select(item => (item.GetProperty("action").GetString()!, item.GetProperty("status").GetInt32(), item.GetProperty("reason").GetString())));
+    }
 }

@@ -290,9 +290,9 @@ public class PublicationTests
             async Task<int[]> Customers(string ticket, string search) =>
                 [.. (await service.JsonAsync(await Post(ticket, "/api/v1/reports/siparis-listesi/cariler", new { search })))
                     .EnumerateArray().Select(customer => customer.GetProperty("cari_id").GetInt32())];
-            Assert.Equal([101, 102, 104], await Customers(seven, ""));
-            Assert.Equal([104], await Customers(seven, "%50"));
-            Assert.Equal([103], await Customers(eight, ""));
+            Assert.Equal(new[] { 101, 102, 104 }, await Customers(seven, ""));
+            Assert.Equal(new[] { 104 }, await Customers(seven, "%50"));
+            Assert.Equal(new[] { 103 }, await Customers(eight, ""));
             Assert.Equal(HttpStatusCode.OK, (await Post(seven, "/api/v1/reports/siparis-listesi/cari-yetki", new { customerId = 102 })).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await Post(seven, "/api/v1/reports/siparis-listesi/cari-yetki", new { customerId = 103 })).StatusCode);
             Assert.Equal(HttpStatusCode.Forbidden, (await Post(seven, $"/api/connections/{connection}/reports", new { })).StatusCode);

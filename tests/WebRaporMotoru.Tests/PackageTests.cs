@@ -243,8 +243,118 @@ public class PackageTests
 
         var history = Items(await target.GetJsonAsync("/api/pilot/report-package-history"));
         Assert.Equal([("import", 400, "revoked-key"), ("inspect", 400, "revoked-key"), ("trust-key", 409, "revoked-key"), ("revoke-key", 404, "unknown-key"),
-                ("revoke-key", 409, "revoked-key"), ("revoke-key", 200, null), ("revoke-key", 200, null), ("inspect", 200, null), ("trust-key", 409, "already-trusted"),
+                ("revoke-key", 409, "revoked-key"), ("revoke-key", 200, null), ("revoke-key", 200, null), ("inspect", 200, "preview-only"), ("trust-key", 409, "already-trusted"),
                 ("trust-key", 201, null), ("trust-key", 400, "key-mismatch"), ("inspect", 400, "invalid-signature")],
             history.Select(item => (item.GetProperty("action").GetString()!, item.GetProperty("status").GetInt32(), item.GetProperty("reason").GetString())));
+    }
+
+    private const string Movements = "SiparisId,CariId,Musteri,Tutar\n1,1,Ayse,100.50\n2,2,Mehmet,200.25\n3,1,Ayse,50\n";
+    private static readonly string[] MovementColumns = ["SiparisId", "CariId", "Musteri", "Tutar"];
+
+    private static string MovementSource(Guid query) => $"""
+        <Query id="sales" savedQueryId="{query}" label="Hareketler">
+          <Column name="SiparisId" type="number" />
+          <Column name="CariId" type="number" />
+          <Column name="Musteri" type="text" />
+          <Column name="Tutar" type="number" defaultFormat="number2" />
+        </Query>
+        """;
+
+    private const string Period = """<Parameter name="Baslangic" type="date" required="true" /><Parameter name="Bitis" type="date" required="true" />""";
+
+    /// <summary>
+    /// Three linked reports: the sales summary's customer subtotals open the customer movements,
+    /// whose order rows open the invoice. Published invoice first, so each link finds its target.
+    /// </summary>
+    private static async Task<(Guid Connection, Guid Summary, Guid Movements, Guid Invoice)> ChainAsync(ServiceHost service)
+    {
+        var connection = await ReportSetup.FileConnectionAsync(service, "Hareketler", Movements);
+        var all = await ReportSetup.QueryAsync(service, connection, "Satışlar", "main", "Veri", MovementColumns);
+        var byCustomer = await ReportSetup.QueryAsync(service, connection, "Cari hareketleri", "main", "Veri", MovementColumns,
+            [new { column = new { slot = 0, name = "CariId" }, @operator = "=", valueKind = "parameter", value = "CariId" }], [new { name = "CariId", type = "integer" }], new { CariId = 1 });
+        var byOrder = await ReportSetup.QueryAsync(service, connection, "Fatura", "main", "Veri", MovementColumns,
+            [new { column = new { slot = 0, name = "SiparisId" }, @operator = "=", valueKind = "siparisId", value = (string?)null }], siparisId: 1);
+
+        var invoice = await ReportSetup.PublishAsync(service, connection, "fatura", ReportSetup.Report("Fatura", MovementSource(byOrder),
+            """<Parameters><Parameter name="SiparisId" type="number" required="true" inputType="integer" /></Parameters>""" + ReportSetup.ExcelProfile,
+            ReportSetup.Rows));
+        var movements = await ReportSetup.PublishAsync(service, connection, "cari-hareketleri", ReportSetup.Report("Cari hareketleri", MovementSource(byCustomer),
+            $"""<Parameters><Parameter name="CariId" type="number" required="true" inputType="integer" />{Period}</Parameters>""" +
+            """<InvoiceLink source="sales" column="SiparisId" targetCode="fatura" targetParameter="SiparisId" rowLinks="true" />""" + ReportSetup.ExcelProfile,
+            ReportSetup.Rows));
+        var summary = await ReportSetup.PublishAsync(service, connection, "satis-ozeti", ReportSetup.Report("Satış özeti", MovementSource(all),
+            $"""<Parameters>{Period}</Parameters><GroupLink group="cari" column="CariId" targetCode="cari-hareketleri" targetParameter="CariId" />""" +
+            """<Groups><Group id="cari" source="sales" column="CariId" /></Groups><Sort><Field source="sales" column="CariId" /></Sort>""" + ReportSetup.ExcelProfile,
+            ReportSetup.Rows + """
+                <Band id="customerFooter" type="groupFooter" group="cari" minHeight="8">
+                  <Text id="customerTotal" x="110" y="0" width="40" height="6" format="number2"><Value kind="aggregate" source="sales" column="Tutar" function="sum" group="cari" /></Text>
+                </Band>
+                """));
+        return (connection, summary, movements, invoice);
+    }
+
+    [Fact]
+    public async Task AChainOfLinkedReportsPreparesABatchWhoseAcceptanceIsConfiguredRunApprovedAndThenPublishes()
+    {
+        await using var service = await ServiceHost.StartAsync();
+        var (connection, summary, movements, invoice) = await ChainAsync(service);
+        var chain = $"{Reports(connection)}/{summary}/publication/chain-batches";
+        var acceptance = chain + "/acceptance";
+        var scenario = new
+        {
+            name = "Ayşe'nin ilk siparişi", customerId = 1, invoiceId = 3,
+            parameters = new { Baslangic = "2024-03-01", Bitis = "2024-03-31" },
+        };
+        var configured = await service.JsonAsync(await service.Http.PutAsJsonAsync(acceptance, new { revision = (Guid?)null, scenario }));
+        Assert.Equal(["Baslangic", "Bitis"], Items((await service.GetJsonAsync(acceptance)).GetProperty("inputs")).Select(input => input.GetProperty("name").GetString()));
+        Assert.Equal(HttpStatusCode.Conflict, (await service.Http.PutAsJsonAsync(acceptance, new { revision = (Guid?)null, scenario })).StatusCode);
+
+        // The first run over the active chain renders all three reports without references; its
+        // approval makes their PDF, Excel and Word fingerprints the references.
+        var first = (await service.PostJsonAsync(acceptance + "/run", new { batchId = (Guid?)null })).GetProperty("run");
+        Assert.Equal((true, false), (first.GetProperty("complete").GetBoolean(), first.GetProperty("passed").GetBoolean()));
+        Assert.Equal([("satis-ozeti", 3), ("cari-hareketleri", 2), ("fatura", 1)],
+            Items(first.GetProperty("steps")).Select(step => (step.GetProperty("code").GetString(), step.GetProperty("rows").GetInt32())));
+        var approved = await service.PostJsonAsync(acceptance + "/approve", new { runId = first.GetProperty("id").GetGuid() });
+        Assert.Equal("yerel", approved.GetProperty("approvedBy").GetString());
+        Assert.NotEqual(configured.GetProperty("acceptance").GetGuid(), approved.GetProperty("acceptance").GetGuid());
+
+        // The invoice draft gains a heading; the chain batch pins the three drafts.
+        var draft = await service.GetJsonAsync($"{Reports(connection)}/{invoice}");
+        var document = ReportXml.Read((await service.Http.GetStringAsync($"{Reports(connection)}/{invoice}/xml")));
+        document = document with { Page = document.Page with { Bands = [new ReportBand { Id = "baslik", Kind = ReportBandKind.ReportTitle, MinHeight = 10,
+            Objects = [TemplateKit.Text("yazi", TemplateKit.Lit("Fatura dökümü"), 0, 0, 80, 8)] },
+            .. document.Page.Bands] } };
+        await service.JsonAsync(await service.Http.PutAsJsonAsync($"{Reports(connection)}/{invoice}",
+            new { document, draftRevision = draft.GetProperty("draftRevision").GetString() }));
+        var batch = await service.PostJsonAsync(chain + "/prepare", new { });
+        var batchId = batch.GetProperty("id").GetGuid();
+        Assert.Equal([("cari-hareketleri", 1), ("fatura", 1), ("satis-ozeti", 1)],
+            Items(batch.GetProperty("reports")).Select(member => (member.GetProperty("code").GetString()!, member.GetProperty("fromVersion").GetInt32())).Order());
+        var refused = await service.Http.PostAsync($"{chain}/{batchId}/publish", null);
+        Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
+
+        // The draft run shows the changed invoice page; approving it records the new references
+        // and the compared snapshots, and the batch publishes.
+        var run = (await service.PostJsonAsync(acceptance + "/run", new { batchId })).GetProperty("run");
+        Assert.Equal((true, false, batchId), (run.GetProperty("complete").GetBoolean(), run.GetProperty("passed").GetBoolean(), run.GetProperty("batchId").GetGuid()));
+        Assert.Equal([("satis-ozeti", 0), ("cari-hareketleri", 0), ("fatura", 1)],
+            Items(run.GetProperty("steps")).Select(step => (step.GetProperty("code").GetString(), step.GetProperty("pdfChanges").GetArrayLength())));
+        await service.PostJsonAsync(acceptance + "/approve", new { runId = run.GetProperty("id").GetGuid() });
+        var published = await service.PostJsonAsync($"{chain}/{batchId}/publish", new { });
+        Assert.All(Items(published.GetProperty("reports")), member => Assert.Equal(2, member.GetProperty("toVersion").GetInt32()));
+        foreach (var report in new[] { summary, movements, invoice })
+            Assert.Equal(2, (await service.GetJsonAsync($"{Reports(connection)}/{report}/publication")).GetProperty("activeVersion").GetInt32());
+        Assert.Equal(batchId, Items(await service.GetJsonAsync(chain)).Single().GetProperty("id").GetGuid());
+
+        // The package history holds both runs and approvals with their evidence; the distribution
+        // report narrows them to the batch.
+        var history = Items(await service.GetJsonAsync("/api/pilot/report-package-history"));
+        Assert.Equal([("acceptance-approve", "complete"), ("acceptance-run", "complete"), ("acceptance-approve", "complete"), ("acceptance-run", "complete")],
+            history.Select(item => (item.GetProperty("action").GetString(), item.GetProperty("acceptance").GetProperty("result").GetString())));
+        Assert.Equal("create-signed-package", history[0].GetProperty("reason").GetString());
+        var distribution = await service.GetJsonAsync($"/api/pilot/report-package-distribution?batchId={batchId}");
+        Assert.Equal(["acceptance-approve", "acceptance-run"], Items(distribution.GetProperty("events")).Select(item => item.GetProperty("action").GetString()));
+        Assert.Equal(3, distribution.GetProperty("events")[1].GetProperty("acceptance").GetProperty("steps").GetArrayLength());
     }
 }

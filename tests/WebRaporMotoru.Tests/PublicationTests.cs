@@ -1,13 +1,19 @@
+using System.Diagnostics;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Microsoft.Data.Sqlite;
+using Microsoft.Playwright;
 
 namespace WebRaporMotoru.Tests;
 
 /// <summary>
 /// Drafts, design import, publication and the ERP routes by report code, through the running
-/// service, over a Siparişler table on the test PostgreSQL (ReportSetup).
+/// service, over a Siparişler table on the test PostgreSQL (ReportSetup); the ERP page in headless
+/// Chromium; XRM portal access over stubs/XrmDatabase/xrm.sql behind the SQL Server stand-in.
 /// </summary>
 public class PublicationTests
 {
@@ -57,6 +63,9 @@ public class PublicationTests
             var first = await service.PostJsonAsync($"{reports}/{id}/publication",
                 new { code = "pg-siparisler", draftRevision = updated.GetProperty("draftRevision").GetString(), note = "İlk yayın" });
             Assert.Equal(("pg-siparisler", 1), (first.GetProperty("code").GetString(), first.GetProperty("activeVersion").GetInt32()));
+            // The chain preview takes the stored code, not the one asked for.
+            var chain = await service.PostJsonAsync($"{reports}/{id}/publication/chain", new { code = "x", draftRevision = updated.GetProperty("draftRevision").GetString() });
+            Assert.Equal("pg-siparisler", Assert.Single(chain.GetProperty("nodes").EnumerateArray()).GetProperty("code").GetString());
 
             // A draft without the customer column: the comparison renders both and names what changed.
             var changed = document.DeepClone();
@@ -193,7 +202,7 @@ public class PublicationTests
             Assert.DoesNotContain("Ayse", text);
             var excel = await Render("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet");
             Assert.Equal("erp-siparisler.xlsx", excel.Content.Headers.ContentDisposition?.FileName);
-            using var workbook = new System.IO.Compression.ZipArchive(await excel.Content.ReadAsStreamAsync());
+            using var workbook = new ZipArchive(await excel.Content.ReadAsStreamAsync());
             using var sheet = new StreamReader(workbook.GetEntry("xl/worksheets/sheet1.xml")!.Open());
             var cells = await sheet.ReadToEndAsync();
             Assert.Contains("<v>250.25</v>", cells);
@@ -218,7 +227,7 @@ public class PublicationTests
             await ReportSetup.PublishAsync(service, connection, "siparis-formu", ReportSetup.Report("Sipariş formu", ReportSetup.Source(query),
                 """<Parameters><Parameter name="SiparisId" type="number" required="true" /></Parameters>""", ReportSetup.Rows));
 
-            using var playwright = await Microsoft.Playwright.Playwright.CreateAsync();
+            using var playwright = await Playwright.CreateAsync();
             await using var browser = await playwright.Chromium.LaunchAsync(new() { ChromiumSandbox = true });
             var page = await browser.NewPageAsync();
             await page.GotoAsync(new Uri(service.Http.BaseAddress!, "/erp/yazdir?kod=siparis-formu&siparisId=2").ToString());
@@ -244,19 +253,19 @@ public class PublicationTests
         // The XRM database: stubs/XrmDatabase/xrm.sql on a SQLite file behind the SQL Server stand-in.
         var directory = ServiceHost.NewDirectory();
         var database = Path.Combine(directory, "xrm.sqlite");
-        await using (var sqlite = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={database};Pooling=False"))
+        await using (var sqlite = new SqliteConnection($"Data Source={database};Pooling=False"))
         {
             await sqlite.OpenAsync();
             await using var seed = sqlite.CreateCommand();
             seed.CommandText = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "xrm.sql"));
             await seed.ExecuteNonQueryAsync();
         }
-        using var tds = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("dotnet",
+        using var tds = Process.Start(new ProcessStartInfo("dotnet",
             [Environment.GetEnvironmentVariable("RAPOR_TDS")!, "--db", database, "--port", "0", "--user", "xrm", "--password", TestSources.SqlPassword])
             { RedirectStandardOutput = true })!;
         try
         {
-            var port = System.Text.RegularExpressions.Regex.Match(await tds.StandardOutput.ReadLineAsync() ?? "", @"127\.0\.0\.1:(\d+)").Groups[1].Value;
+            var port = Regex.Match(await tds.StandardOutput.ReadLineAsync() ?? "", @"127\.0\.0\.1:(\d+)").Groups[1].Value;
             var key = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
             await File.WriteAllTextAsync(Path.Combine(directory, "xrm.key"), key);
             await using var service = await ServiceHost.StartAsync("--XrmOffice:Enabled=true", $"--XrmOffice:KeyPath={Path.Combine(directory, "xrm.key")}",

@@ -321,9 +321,9 @@ internal sealed partial class ReportPublicationStore
             var parameters = ReportLinks.LinkParameters(ReportXml.Read(reader.GetString(3)))
                 .Select(parameter => new ReportLinkParameter(parameter.Name, parameter.Label ?? parameter.Name, parameter.Type))
                 .ToArray();
-            // Only reports with at least one Text-typed link parameter are offered as link
-            // targets.
-            if (parameters.Any(parameter => parameter.Type == ReportValueType.Text))
+            // Only reports with at least one integer link parameter, which ReportLinks.Matches
+            // needs as the primary one, are offered as link targets.
+            if (parameters.Any(parameter => parameter.Type == ReportValueType.Number))
                 targets.Add(new(reader.GetString(0), reader.GetString(1), reader.GetInt32(2), parameters));
         }
         return targets;

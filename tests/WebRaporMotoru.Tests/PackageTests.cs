@@ -12,24 +12,31 @@ namespace WebRaporMotoru.Tests;
 /// </summary>
 public class PackageTests
 {
-    /// <summary>An RSA key pair written as PKCS#8 PEM; its id is the SHA-256 of the public key.</summary>
-    private sealed record SigningKey(string PrivateKeyPath, string Id, string PublicPem)
+    /// <summary>
+    /// An RSA key pair written as PKCS#8 PEM in a directory of its own; its id is the SHA-256 of
+    /// the public key. The directory goes on Dispose.
+    /// </summary>
+    private sealed record SigningKey(string Directory, string Id, string PublicPem) : IDisposable
     {
+        public string PrivateKeyPath => Path.Combine(Directory, "imza.pem");
+
         public static SigningKey Create()
         {
             using var rsa = RSA.Create(2048);
-            var path = Path.Combine(ServiceHost.NewDirectory(), "imza.pem");
-            File.WriteAllText(path, rsa.ExportPkcs8PrivateKeyPem());
-            return new(path, Convert.ToHexString(SHA256.HashData(rsa.ExportSubjectPublicKeyInfo())), rsa.ExportSubjectPublicKeyInfoPem());
+            var key = new SigningKey(ServiceHost.NewDirectory(), Convert.ToHexString(SHA256.HashData(rsa.ExportSubjectPublicKeyInfo())), rsa.ExportSubjectPublicKeyInfoPem());
+            File.WriteAllText(key.PrivateKeyPath, rsa.ExportPkcs8PrivateKeyPem());
+            return key;
         }
 
         /// <summary>A directory holding this key as &lt;keyid&gt;.pem, as ReportPackages:TrustedKeysDirectory reads it.</summary>
         public string TrustedDirectory()
         {
-            var directory = ServiceHost.NewDirectory();
+            var directory = System.IO.Directory.CreateDirectory(Path.Combine(Directory, "guvenilen")).FullName;
             File.WriteAllText(Path.Combine(directory, Id + ".pem"), PublicPem);
             return directory;
         }
+
+        public void Dispose() => System.IO.Directory.Delete(Directory, true);
     }
 
     private const string Summary = """
@@ -100,7 +107,7 @@ public class PackageTests
     [Fact]
     public async Task TwoPublishedReportsExportInspectValidateAndImportIntoASecondDirectoryAsABatchThatPublishesAndRollsBack()
     {
-        var key = SigningKey.Create();
+        using var key = SigningKey.Create();
         byte[] package;
         await using (var source = await ServiceHost.StartAsync($"--ReportPackages:SigningKeyPath={key.PrivateKeyPath}"))
         {
@@ -174,6 +181,10 @@ public class PackageTests
         var batch = Items(await target.GetJsonAsync(batches)).Single();
         Assert.Equal((batchId, key.Id), (batch.GetProperty("id").GetGuid(), batch.GetProperty("signingKeyId").GetString()));
         Assert.Equal([1, 1], Items(batch.GetProperty("reports")).Select(member => member.GetProperty("fromVersion").GetInt32()));
+        // Before publishing, a member's inputs read and its draft compares with its active version.
+        Assert.Empty((await target.GetJsonAsync($"{batches}/{batchId}/reports/{ids[1]}/inputs")).EnumerateArray());
+        var compared = await target.PostJsonAsync($"{batches}/{batchId}/reports/{ids[1]}/compare", new { parameters = new { } });
+        Assert.Equal((1, 0, 0), (compared.GetProperty("activeVersion").GetInt32(), compared.GetProperty("changedPages").GetArrayLength(), compared.GetProperty("changedRows").GetInt32()));
         var published = await target.PostJsonAsync($"{batches}/{batchId}/publish", new { });
         Assert.Equal([2, 2], Items(published.GetProperty("reports")).Select(member => member.GetProperty("toVersion").GetInt32()));
         foreach (var id in ids)
@@ -197,8 +208,8 @@ public class PackageTests
     [Fact]
     public async Task PackagesSignedByAnUntrustedOrRevokedKeyAreRefusedAndKeysAreTrustedListedAndRevoked()
     {
-        var key = SigningKey.Create();
-        var configured = SigningKey.Create();
+        using var key = SigningKey.Create();
+        using var configured = SigningKey.Create();
         byte[] package;
         await using (var source = await ServiceHost.StartAsync($"--ReportPackages:SigningKeyPath={key.PrivateKeyPath}"))
         {
@@ -293,24 +304,27 @@ public class PackageTests
         return (connection, summary, movements, invoice);
     }
 
-    [Fact]
-    public async Task AChainOfLinkedReportsPreparesABatchWhoseAcceptanceIsConfiguredRunApprovedAndThenPublishes()
+    private static readonly object Scenario = new
     {
-        await using var service = await ServiceHost.StartAsync();
-        var (connection, summary, movements, invoice) = await ChainAsync(service);
+        name = "Ayşe'nin ikinci siparişi", customerId = 1, invoiceId = 3,
+        parameters = new { Baslangic = "2024-03-01", Bitis = "2024-03-31" },
+    };
+
+    /// <summary>
+    /// Saves the chain's acceptance scenario on the summary, runs it over the active chain and
+    /// approves that run as the reference. Returns the chain-batches route.
+    /// </summary>
+    private static async Task<string> ApprovedChainAsync(ServiceHost service, Guid connection, Guid summary)
+    {
         var chain = $"{Reports(connection)}/{summary}/publication/chain-batches";
         var acceptance = chain + "/acceptance";
-        var scenario = new
-        {
-            name = "Ayşe'nin ilk siparişi", customerId = 1, invoiceId = 3,
-            parameters = new { Baslangic = "2024-03-01", Bitis = "2024-03-31" },
-        };
-        var configured = await service.JsonAsync(await service.Http.PutAsJsonAsync(acceptance, new { revision = (Guid?)null, scenario }));
+        var configured = await service.JsonAsync(await service.Http.PutAsJsonAsync(acceptance, new { revision = (Guid?)null, scenario = Scenario }));
         Assert.Equal(["Baslangic", "Bitis"], Items((await service.GetJsonAsync(acceptance)).GetProperty("inputs")).Select(input => input.GetProperty("name").GetString()));
-        Assert.Equal(HttpStatusCode.Conflict, (await service.Http.PutAsJsonAsync(acceptance, new { revision = (Guid?)null, scenario })).StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await service.Http.PutAsJsonAsync(acceptance, new { revision = (Guid?)null, scenario = Scenario })).StatusCode);
 
-        // The first run over the active chain renders all three reports without references; its
-        // approval makes their PDF, Excel and Word fingerprints the references.
+        // The first run renders all three reports without references: the subtotal of customer 1
+        // opens the movements, whose row of order 3 opens the invoice. Its approval makes their
+        // PDF, Excel and Word fingerprints the references.
         var first = (await service.PostJsonAsync(acceptance + "/run", new { batchId = (Guid?)null })).GetProperty("run");
         Assert.Equal((true, false), (first.GetProperty("complete").GetBoolean(), first.GetProperty("passed").GetBoolean()));
         Assert.Equal([("satis-ozeti", 3), ("cari-hareketleri", 2), ("fatura", 1)],
@@ -318,24 +332,32 @@ public class PackageTests
         var approved = await service.PostJsonAsync(acceptance + "/approve", new { runId = first.GetProperty("id").GetGuid() });
         Assert.Equal("yerel", approved.GetProperty("approvedBy").GetString());
         Assert.NotEqual(configured.GetProperty("acceptance").GetGuid(), approved.GetProperty("acceptance").GetGuid());
+        return chain;
+    }
+
+    [Fact]
+    public async Task AChainOfLinkedReportsPreparesABatchWhoseAcceptanceIsConfiguredRunApprovedAndThenPublishes()
+    {
+        await using var service = await ServiceHost.StartAsync();
+        var (connection, summary, movements, invoice) = await ChainAsync(service);
+        var chain = await ApprovedChainAsync(service, connection, summary);
+        var acceptance = chain + "/acceptance";
 
         // The invoice draft gains a heading; the chain batch pins the three drafts.
         var draft = await service.GetJsonAsync($"{Reports(connection)}/{invoice}");
-        var document = ReportXml.Read((await service.Http.GetStringAsync($"{Reports(connection)}/{invoice}/xml")));
+        var document = ReportXml.Read(await service.Http.GetStringAsync($"{Reports(connection)}/{invoice}/xml"));
         document = document with { Page = document.Page with { Bands = [new ReportBand { Id = "baslik", Kind = ReportBandKind.ReportTitle, MinHeight = 10,
-            Objects = [TemplateKit.Text("yazi", TemplateKit.Lit("Fatura dökümü"), 0, 0, 80, 8)] },
-            .. document.Page.Bands] } };
+            Objects = [TemplateKit.Text("yazi", TemplateKit.Lit("Fatura dökümü"), 0, 0, 80, 8)] }, .. document.Page.Bands] } };
         await service.JsonAsync(await service.Http.PutAsJsonAsync($"{Reports(connection)}/{invoice}",
             new { document, draftRevision = draft.GetProperty("draftRevision").GetString() }));
         var batch = await service.PostJsonAsync(chain + "/prepare", new { });
         var batchId = batch.GetProperty("id").GetGuid();
         Assert.Equal([("cari-hareketleri", 1), ("fatura", 1), ("satis-ozeti", 1)],
             Items(batch.GetProperty("reports")).Select(member => (member.GetProperty("code").GetString()!, member.GetProperty("fromVersion").GetInt32())).Order());
-        var refused = await service.Http.PostAsync($"{chain}/{batchId}/publish", null);
-        Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await service.Http.PostAsync($"{chain}/{batchId}/publish", null)).StatusCode);
 
         // The draft run shows the changed invoice page; approving it records the new references
-        // and the compared snapshots, and the batch publishes.
+        // and the compared snapshots, and the batch publishes and rolls back.
         var run = (await service.PostJsonAsync(acceptance + "/run", new { batchId })).GetProperty("run");
         Assert.Equal((true, false, batchId), (run.GetProperty("complete").GetBoolean(), run.GetProperty("passed").GetBoolean(), run.GetProperty("batchId").GetGuid()));
         Assert.Equal([("satis-ozeti", 0), ("cari-hareketleri", 0), ("fatura", 1)],
@@ -346,6 +368,8 @@ public class PackageTests
         foreach (var report in new[] { summary, movements, invoice })
             Assert.Equal(2, (await service.GetJsonAsync($"{Reports(connection)}/{report}/publication")).GetProperty("activeVersion").GetInt32());
         Assert.Equal(batchId, Items(await service.GetJsonAsync(chain)).Single().GetProperty("id").GetGuid());
+        Assert.NotEqual(JsonValueKind.Null, (await service.PostJsonAsync($"{chain}/{batchId}/rollback", new { })).GetProperty("rolledBackAt").ValueKind);
+        Assert.Equal(1, (await service.GetJsonAsync($"{Reports(connection)}/{invoice}/publication")).GetProperty("activeVersion").GetInt32());
 
         // The package history holds both runs and approvals with their evidence; the distribution
         // report narrows them to the batch.
@@ -356,5 +380,50 @@ public class PackageTests
         var distribution = await service.GetJsonAsync($"/api/pilot/report-package-distribution?batchId={batchId}");
         Assert.Equal(["acceptance-approve", "acceptance-run"], Items(distribution.GetProperty("events")).Select(item => item.GetProperty("action").GetString()));
         Assert.Equal(3, distribution.GetProperty("events")[1].GetProperty("acceptance").GetProperty("steps").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task AnApprovedChainImportsAsASignedChainBatchWhoseReferencesAreRunApprovedAndPublished()
+    {
+        using var key = SigningKey.Create();
+        byte[] package;
+        await using (var source = await ServiceHost.StartAsync($"--ReportPackages:SigningKeyPath={key.PrivateKeyPath}"))
+        {
+            var (connection, summary, movements, invoice) = await ChainAsync(source);
+            await ApprovedChainAsync(source, connection, summary);
+            package = await ExportAsync(source, connection, [summary, movements, invoice]);
+        }
+        await using var target = await ServiceHost.StartAsync($"--ReportPackages:TrustedKeysDirectory={key.TrustedDirectory()}");
+        var connectionB = await ReportSetup.FileConnectionAsync(target, "Hareketler", Movements);
+        var inspected = await target.JsonAsync(await PackageAsync(target, connectionB, "inspect", package));
+        Assert.Equal((3, "Ayşe'nin ikinci siparişi"), (inspected.GetProperty("chain").GetProperty("references").GetInt32(),
+            inspected.GetProperty("chain").GetProperty("scenario").GetString()));
+        var imported = await target.JsonAsync(await PackageAsync(target, connectionB, "import", package, new
+        {
+            titles = new[] { "Satış özeti", "Cari hareketleri", "Fatura" },
+            queries = Items(inspected.GetProperty("queries")).ToDictionary(query => query.GetProperty("id").GetString()!,
+                query => new { newName = query.GetProperty("name").GetString() }),
+        }));
+        var root = imported.GetProperty("chainRootId").GetGuid();
+        var batchId = imported.GetProperty("batchId").GetGuid();
+        var chain = $"{Reports(connectionB)}/{root}/publication/chain-batches";
+        var acceptance = chain + "/acceptance";
+        Assert.True((await target.GetJsonAsync(acceptance)).GetProperty("pending").GetBoolean());
+        Assert.Equal(HttpStatusCode.Conflict, (await target.Http.PostAsync($"{chain}/{batchId}/publish", null)).StatusCode);
+
+        // The imported drafts render as the signed references; approving the passing run clears
+        // the pending references and the chain publishes as three new reports.
+        var run = (await target.PostJsonAsync(acceptance + "/run", new { batchId })).GetProperty("run");
+        Assert.True(run.GetProperty("passed").GetBoolean());
+        var approved = await target.PostJsonAsync(acceptance + "/approve", new { runId = run.GetProperty("id").GetGuid() });
+        Assert.False(approved.GetProperty("pending").GetBoolean());
+        var published = await target.PostJsonAsync($"{chain}/{batchId}/publish", new { });
+        Assert.All(Items(published.GetProperty("reports")), member =>
+            Assert.Equal((0, 1), (member.GetProperty("fromVersion").GetInt32(), member.GetProperty("toVersion").GetInt32())));
+
+        var history = Items(await target.GetJsonAsync($"/api/pilot/report-package-history?batchId={batchId}"));
+        Assert.Equal(["publish", "acceptance-approve", "acceptance-run", "import"], history.Select(item => item.GetProperty("action").GetString()));
+        Assert.Equal("rebuild-signed-package", history[1].GetProperty("reason").GetString());
+        Assert.All(history, item => Assert.Equal(key.Id, item.GetProperty("keyId").GetString()));
     }
 }

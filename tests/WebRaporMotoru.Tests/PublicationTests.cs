@@ -226,6 +226,9 @@ public class PublicationTests
                 [new { column = new { slot = 0, name = "siparis_id" }, @operator = "=", valueKind = "siparisId", value = "" }], siparisId: 1);
             await ReportSetup.PublishAsync(service, connection, "siparis-formu", ReportSetup.Report("Sipariş formu", ReportSetup.Source(query),
                 """<Parameters><Parameter name="SiparisId" type="number" required="true" /></Parameters>""", ReportSetup.Rows));
+            // Its integer SiparisId makes it a report link target.
+            var target = Assert.Single((await service.GetJsonAsync("/api/designer/report-link-targets")).EnumerateArray());
+            Assert.Equal("siparis-formu", target.GetProperty("code").GetString());
 
             using var playwright = await Playwright.CreateAsync();
             await using var browser = await playwright.Chromium.LaunchAsync(new() { ChromiumSandbox = true });

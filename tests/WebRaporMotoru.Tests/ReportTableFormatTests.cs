@@ -15,7 +15,7 @@ public class ReportTableFormatTests
     static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
     [Fact]
-    public void EveryTableFormatCarriesTheReportRows()
+    public async Task EveryTableFormatCarriesTheReportRows()
     {
         // The expense summary's sample data has 13 rows; its Excel profile exports Kategori,
         // Tarih, Açıklama, Tedarikçi and Tutar.
@@ -97,6 +97,15 @@ public class ReportTableFormatTests
             Assert.All(descriptions, description => Assert.Contains(dialect == ReportSqlDialect.MySql
                 ? Convert.ToHexString(Encoding.UTF8.GetBytes(description)) : "'" + description + "'", sql));
             Assert.All(rows, row => Assert.Contains(decimal.Parse(row[4]!, Invariant).ToString(Invariant), sql));
+            if (dialect != ReportSqlDialect.PostgreSql) continue;
+            // The PostgreSQL script loads into PostgreSQL and gives every row back.
+            var schema = "tf_" + Guid.NewGuid().ToString("N")[..12];
+            await ReportSetup.PostgreSqlAsync($$"""
+                CREATE SCHEMA {{schema}}; SET search_path TO {{schema}};
+                {{sql}}
+                DO $$ BEGIN IF (SELECT count(*) FROM rapor_verisi) <> {{rows.Count}} THEN RAISE EXCEPTION 'satır sayısı'; END IF; END $$;
+                DROP SCHEMA {{schema}} CASCADE;
+                """);
         }
 
         // Plain text, Markdown and YAML hold every row's text; RTF has the heading row and a row each.

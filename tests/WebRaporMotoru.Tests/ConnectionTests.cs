@@ -24,8 +24,8 @@ public sealed class TestSources : IAsyncDisposable
     public string Schema { get; }
     public string OtherSchema => Schema + "_dis";
     public int SqlServerPort { get; }
-    public static string CaFile => Environment.GetEnvironmentVariable("RAPOR_PG_CA") ?? "/tmp/rapor-run/postgres/ca.pem";
-    public static string AdminConnection => $"Host=localhost;Database=rapor;Username=rapor_admin;Password=rapor_admin;SslMode=VerifyFull;RootCertificate={CaFile}";
+    public static string CaFile => ServiceHost.PostgreSqlCa;
+    public static string AdminConnection => ServiceHost.PostgreSqlAdmin;
 
     private TestSources(string schema, Process tds, int port, string directory)
     {

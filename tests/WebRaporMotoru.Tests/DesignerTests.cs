@@ -26,7 +26,7 @@ public sealed class DesignerService : IAsyncLifetime
     public Guid SalesQuery { get; private set; }
     public Guid CustomerQuery { get; private set; }
 
-    public static string CaFile => Environment.GetEnvironmentVariable("RAPOR_PG_CA") ?? "/tmp/rapor-run/postgres/ca.pem";
+    public static string CaFile => ServiceHost.PostgreSqlCa;
 
     public static string[] Settings()
     {
@@ -41,7 +41,7 @@ public sealed class DesignerService : IAsyncLifetime
     public async Task InitializeAsync()
     {
         var schema = "d" + Guid.NewGuid().ToString("N")[..12];
-        await using (var db = new NpgsqlConnection($"Host=localhost;Database=rapor;Username=rapor_admin;Password=rapor_admin;SslMode=VerifyFull;RootCertificate={CaFile}"))
+        await using (var db = new NpgsqlConnection(ServiceHost.PostgreSqlAdmin))
         {
             await db.OpenAsync();
             await using var seed = db.CreateCommand();

@@ -15,7 +15,7 @@ namespace WebRaporMotoru.Tests;
 internal static class ReportSetup
 {
     public const string Orders = "SiparisId,Musteri,Bolge,Tutar\n1,Ayse,Ege,100.50\n2,Mehmet,Marmara,200.25\n3,Ali,Ege,50\n";
-    public static readonly string PostgreSqlCa = Environment.GetEnvironmentVariable("RAPOR_PG_CA") ?? "/tmp/rapor-run/postgres/ca.pem";
+    public static readonly string PostgreSqlCa = ServiceHost.PostgreSqlCa;
     public static string PostgreSqlSetting => $"--ReportSources:PostgreSqlRootCertificate={PostgreSqlCa}";
 
     public static async Task<Guid> FileConnectionAsync(ServiceHost service, string name, string csv)
@@ -117,8 +117,7 @@ internal static class ReportSetup
 
     public static async Task PostgreSqlAsync(string sql)
     {
-        await using var source = NpgsqlDataSource.Create(
-            $"Host=localhost;Port=5432;Database=rapor;Username=rapor_admin;Password=rapor_admin;SSL Mode=VerifyFull;Root Certificate={PostgreSqlCa}");
+        await using var source = NpgsqlDataSource.Create(ServiceHost.PostgreSqlAdmin);
         await using var command = source.CreateCommand(sql);
         await command.ExecuteNonQueryAsync();
     }

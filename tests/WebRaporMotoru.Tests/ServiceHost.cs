@@ -14,6 +14,11 @@ public sealed class ServiceHost : IAsyncDisposable
 {
     private readonly WebApplication _app;
     public string DataDirectory { get; }
+
+    /// <summary>The CA of the test PostgreSQL (tests/start-postgres.sh) and its superuser connection.</summary>
+    public static string PostgreSqlCa => Environment.GetEnvironmentVariable("RAPOR_PG_CA") ?? "/tmp/rapor-run/postgres/ca.pem";
+    public static string PostgreSqlAdmin =>
+        $"Host=localhost;Database=rapor;Username=rapor_admin;Password=rapor_admin;SslMode=VerifyFull;RootCertificate={PostgreSqlCa}";
     public HttpClient Http { get; }
 
     private ServiceHost(WebApplication app, string directory)

@@ -11,6 +11,9 @@ switch (args)
         return Microsoft.Playwright.Program.Main(["install-deps", "chromium"]);
     case ["verify-license", var licensePath, var publicKeyPath, var installationId]:
         return OfficeLicense.VerifyCandidate(licensePath, publicKeyPath, installationId);
+    case ["verify-license", ..]:
+        Console.Error.WriteLine("Kullanım: verify-license <lisans dosyası> <genel anahtar PEM> <kurulum kimliği>");
+        return 1;
 }
 ConnectionApplication.Build(args).Run();
 return 0;

@@ -105,15 +105,12 @@ internal sealed class FirstRunDemo : Microsoft.Extensions.Hosting.BackgroundServ
             await started.Task.WaitAsync(stop);
         try
         {
-            // BindingAddress also reads wildcard hosts (http://+:5000, http://*:5000) that Uri
-            // refuses; the first plain HTTP binding is used, because the call below is plain HTTP.
-            int port = server.Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses
-                .Select(Microsoft.AspNetCore.Http.BindingAddress.Parse).First(address => address.Scheme == "http").Port;
+            int port = new Uri(server.Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses.First()).Port;
             using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
             bool created = await SeedAsync(http, stop);
             if (created) log.LogInformation("Örnek bağlantı, sorgu ve '{Title}' raporu oluşturuldu.", ReportTitle);
-            else log.LogInformation("Örnek rapor zaten kayıtlı; örnek veri yeniden oluşturulmadı.");
-            // The marker is written only after seeding succeeds or the report already exists.
+            else log.LogInformation("Örnek bağlantı zaten kayıtlı; örnek veri yeniden oluşturulmadı.");
+            // The marker is written only after seeding succeeds or the connection already exists.
             // The listed failures skip it, so the next start tries again.
             await File.WriteAllTextAsync(marker, DateTimeOffset.UtcNow.ToString("O"), stop);
         }
@@ -132,12 +129,10 @@ internal sealed class FirstRunDemo : Microsoft.Extensions.Hosting.BackgroundServ
             { new System.Net.Http.ByteArrayContent(Resource("demo/siparisler.json")), "file", "siparisler.json" },
         };
         using var created = await http.PostAsync("/api/connections/files", upload, stop);
-        // A conflict means a connection with this name is already registered, for instance by an
-        // earlier start that stopped part way. Seeding carries on with it and creates only the
-        // query and the report that are still missing.
-        Guid connectionId = created.StatusCode == System.Net.HttpStatusCode.Conflict
-            ? await FindAsync(http, "/api/connections", "name", ConnectionName, stop) ?? throw new InvalidOperationException("Örnek bağlantı bulunamadı.")
-            : (await ReadAsync(created, stop)).GetProperty("id").GetGuid();
+        // A conflict means a connection with this name is already registered. Nothing further is
+        // created, but the caller still writes the marker.
+        if (created.StatusCode == System.Net.HttpStatusCode.Conflict) return false;
+        Guid connectionId = (await ReadAsync(created, stop)).GetProperty("id").GetGuid();
         var designer = new
         {
             name = "Tüm siparişler",
@@ -153,33 +148,14 @@ internal sealed class FirstRunDemo : Microsoft.Extensions.Hosting.BackgroundServ
                 },
             },
         };
-        string queries = $"/api/connections/{connectionId}/queries", reports = $"/api/connections/{connectionId}/reports";
-        if (await FindAsync(http, reports, "title", ReportTitle, stop) is not null) return false;
-        Guid? queryId = await FindAsync(http, queries, "name", designer.name, stop);
-        if (queryId is null)
-        {
-            using var query = await http.PostAsJsonAsync(queries, designer, stop);
-            queryId = (await ReadAsync(query, stop)).GetProperty("id").GetGuid();
-        }
+        using var query = await http.PostAsJsonAsync($"/api/connections/{connectionId}/queries", designer, stop);
+        Guid queryId = (await ReadAsync(query, stop)).GetProperty("id").GetGuid();
         string report = WithDefaultOrder(Encoding.UTF8.GetString(Resource("demo/siparis-formu.rapor.xml")));
-        using var import = await http.PostAsJsonAsync($"{reports}/import",
-            new { xml = report, title = ReportTitle, queryMappings = new Dictionary<string, Guid> { ["orders"] = queryId.Value } },
+        using var import = await http.PostAsJsonAsync($"/api/connections/{connectionId}/reports/import",
+            new { xml = report, title = ReportTitle, queryMappings = new Dictionary<string, Guid> { ["orders"] = queryId } },
             stop);
         await ReadAsync(import, stop);
         return true;
-    }
-
-    /// <summary>
-    /// The id of the listed item whose property equals the value; the connection list wraps its
-    /// items in an object.
-    /// </summary>
-    private static async Task<Guid?> FindAsync(System.Net.Http.HttpClient http, string path, string property, string value, CancellationToken stop)
-    {
-        using var response = await http.GetAsync(path, stop);
-        JsonElement list = await ReadAsync(response, stop);
-        if (list.ValueKind == JsonValueKind.Object) list = list.GetProperty("items");
-        return list.EnumerateArray().Where(item => item.GetProperty(property).GetString() == value)
-            .Select(item => (Guid?)item.GetProperty("id").GetGuid()).FirstOrDefault();
     }
 
     internal static string WithDefaultOrder(string xml)

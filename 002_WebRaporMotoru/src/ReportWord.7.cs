@@ -19,7 +19,7 @@ namespace WebRaporMotoru
         {
             /// <summary>
             /// Objects are grouped into rows by exact Y and written left to right by X. Containers
-            /// and objects with a PrintOn value are skipped. The flags and target are shared with
+            /// and objects with a PrintOn value are skipped. The flags and target are passed on
             /// to AppendParagraph on each write, and written records whether anything reached it.
             /// </summary>
             public async Task AddObjectsAsync(OpenXmlCompositeElement target, PreparedObject[] objects, bool pageBreakBefore, bool keepWithNext, string? fill, OpenXmlPart part)

@@ -287,20 +287,10 @@ public class PilotTests
     }
 
     [Fact]
-    public async Task FirstRunDemoSeedsAConnectionAQueryAndAReportThatRendersAndResumesAfterAPartialRun()
+    public async Task FirstRunDemoSeedsAConnectionAQueryAndAReportThatRenders()
     {
         var data = ServiceHost.NewDirectory();
-        await using (var earlier = await ServiceHost.StartAsync($"--ConnectionStorage:Directory={data}"))
-        {
-            // An earlier start that stopped after creating the connection.
-            using var stream = typeof(FirstRunDemo).Assembly.GetManifestResourceStream("demo/siparisler.json")!;
-            var form = new MultipartFormDataContent { { new StringContent("json"), "provider" },
-                { new StringContent(FirstRunDemo.ConnectionName), "name" }, { new StreamContent(stream), "file", "siparisler.json" } };
-            Assert.Equal(HttpStatusCode.Created, (await earlier.Http.PostAsync("/api/connections/files", form)).StatusCode);
-        }
-        // A wildcard binding, which the demo has to reach itself through as well.
-        await using var service = await ServiceHost.StartAsync($"--ConnectionStorage:Directory={data}", "--Demo:Seed=true", "--urls=http://+:0");
-        service.Http.BaseAddress = new Uri($"http://127.0.0.1:{service.Http.BaseAddress!.Port}");
+        await using var service = await ServiceHost.StartAsync($"--ConnectionStorage:Directory={data}", "--Demo:Seed=true");
         await EventuallyAsync(() => Task.FromResult(File.Exists(Path.Combine(data, FirstRunDemo.Marker)) ? true : (bool?)null), 60);
 
         var connection = Assert.Single((await service.GetJsonAsync("/api/connections")).GetProperty("items").EnumerateArray());

@@ -223,4 +223,23 @@ public class ReportPdfTests
         Assert.Contains("Müşteri 36", System.Text.Encoding.UTF8.GetString(html));
         Assert.Throws<InvalidDataException>(() => ReportOutputFormats.ForPath("satis.gif"));
     }
+
+    [Fact]
+    public async Task Example_RendersItsSampleAsATableAndAsPageImages()
+    {
+        // The example's own files and its two paths: a table format, and page images by name.
+        var report = ReportXml.Read(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "example", "satis.xml")));
+        var rows = File.ReadLines(Path.Combine(AppContext.BaseDirectory, "example", "satis.csv")).Skip(1).Select(line => line.Split(';')).ToArray();
+        var data = new ReportDataContext(report, new Dictionary<string, ReportDataSet> { ["sales"] = new(report.DataSources[0].Columns, rows) });
+
+        Assert.Null(ReportPageImages.Target("satis.csv"));
+        var csv = System.Text.Encoding.UTF8.GetString(await ReportOutputFormats.RenderAsync(report, data, "satis.csv"));
+        Assert.Contains("\"Marmara\",\"Boğaziçi Lojistik\",\"3100\"", csv);
+        Assert.Equal(new ReportPageImageTarget(true, false), ReportPageImages.Target("satis.PNG"));
+        Assert.Equal(new ReportPageImageTarget(false, true), ReportPageImages.Target("satis.svg.zip"));
+        var svg = await ReportPageImages.RenderSvgAsync(report, data);
+        Assert.Equal(["satis.svg"], ReportPageImages.PageFiles("satis.svg", svg.Pages.Length));
+        Assert.Equal(["satis-001.png", "satis-002.png"], ReportPageImages.PageFiles("satis.png", 2));
+        Assert.Contains("Genel toplam", System.Text.Encoding.UTF8.GetString(svg.Pages[0]));
+    }
 }

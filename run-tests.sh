@@ -21,7 +21,6 @@ bash stubs/playwright/link-chromium.sh "$PLAYWRIGHT_BROWSERS_PATH" >/dev/null
 export RAPOR_TDS="$run/tds/TdsServer.dll" RAPOR_SMTP="$run/smtp/SmtpServer.dll" RAPOR_FLEET_AGENT="$run/fleet-agent.py" RAPOR_PDF_WORKER="$run/pdf-worker" RAPOR_PG_CA="$run/postgres/ca.pem"
 if [ "$(id -u)" = 0 ]; then
   bash tests/start-postgres.sh "$run/postgres"
-  id rapor >/dev/null 2>&1 || useradd -m rapor
   chown -R rapor "$run/tests" "$run/tds" "$run/smtp" "$run/pdf-worker"
   chmod a+rx "$run"
   exec runuser -u rapor -- env HOME=/home/rapor PLAYWRIGHT_BROWSERS_PATH="$PLAYWRIGHT_BROWSERS_PATH" \

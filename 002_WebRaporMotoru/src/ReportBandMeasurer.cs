@@ -206,7 +206,7 @@ internal sealed class ReportBandMeasurer(IPage page, ReportDataContext data, Can
 
     private PreparedDocumentLink? DocumentLink(ReportObjectAction? action, int? row, ReportGroupScope? scope)
     {
-        if (action is null || !Enum.IsDefined(action.Kind))
+        if (action is null)
             return null;
         // Bookmarks are returned even when external links are turned off.
         if (action.Kind is ReportActionKind.Bookmark)

@@ -69,12 +69,12 @@ public static class ReportPptx
             presentation.AddPart(theme, "rId2");
             SlideLayoutPart layout = master.AddNewPart<SlideLayoutPart>("rId1");
             layout.AddPart(master, "rId1");
-            Feed(theme, Theme());
-            Feed(master, new XElement(P + "sldMaster", Namespaces(), Tree(),
+            ReportWord.WritePart(theme, Theme());
+            ReportWord.WritePart(master, new XElement(P + "sldMaster", Namespaces(), Tree(),
                 new XElement(P + "clrMap", new[] { ("bg1", "lt1"), ("tx1", "dk1"), ("bg2", "lt2"), ("tx2", "dk2"), ("accent1", "accent1"), ("accent2", "accent2"), ("accent3", "accent3"),
                     ("accent4", "accent4"), ("accent5", "accent5"), ("accent6", "accent6"), ("hlink", "hlink"), ("folHlink", "folHlink") }.Select(item => new XAttribute(item.Item1, item.Item2))),
                 new XElement(P + "sldLayoutIdLst", new XElement(P + "sldLayoutId", new XAttribute("id", 2147483649u), new XAttribute(R + "id", "rId1")))));
-            Feed(layout, new XElement(P + "sldLayout", Namespaces(), new XAttribute("type", "blank"), Tree(),
+            ReportWord.WritePart(layout, new XElement(P + "sldLayout", Namespaces(), new XAttribute("type", "blank"), Tree(),
                 new XElement(P + "clrMapOvr", new XElement(A + "masterClrMapping"))));
             var slideIds = new List<XElement>();
             for (int index = 0; index < slides.Length; index++)
@@ -86,10 +86,10 @@ public static class ReportPptx
                 ImagePart image = part.AddImagePart(ImagePartType.Png, "rId2");
                 using (var png = new MemoryStream(slide.Png))
                     image.FeedData(png);
-                Feed(part, Slide(slide, slideWidth, slideHeight));
+                ReportWord.WritePart(part, Slide(slide, slideWidth, slideHeight));
                 slideIds.Add(new XElement(P + "sldId", new XAttribute("id", 256 + index), new XAttribute(R + "id", id)));
             }
-            Feed(presentation, new XElement(P + "presentation", Namespaces(),
+            ReportWord.WritePart(presentation, new XElement(P + "presentation", Namespaces(),
                 new XElement(P + "sldMasterIdLst", new XElement(P + "sldMasterId", new XAttribute("id", 2147483648u), new XAttribute(R + "id", "rId1"))),
                 new XElement(P + "sldIdLst", slideIds),
                 new XElement(P + "sldSz", new XAttribute("cx", slideWidth), new XAttribute("cy", slideHeight)),
@@ -130,8 +130,8 @@ public static class ReportPptx
                     new XElement(P + "cNvSpPr", new XAttribute("txBox", 1)),
                     new XElement(P + "nvPr")),
                 new XElement(P + "spPr", ReportOfficeShape.Transform(X(item.X), Y(item.Y), Size(text.Width), Size(text.Height)), ReportOfficeShape.Preset("rect"),
-                    text.Fill is { } fill ? Solid(fill) : new XElement(A + "noFill"),
-                    text.Stroke is { } stroke ? new XElement(A + "ln", new XAttribute("w", Size(stroke.Width)), Solid(stroke.Color)) : null),
+                    ReportOfficeShape.Solid(text.Fill),
+                    text.Stroke is { } stroke ? new XElement(A + "ln", new XAttribute("w", Size(stroke.Width)), ReportOfficeShape.Solid(stroke.Color)) : null),
                 new XElement(P + "txBody",
                     new XElement(A + "bodyPr", new XAttribute("wrap", "none"), new XAttribute("lIns", Size(style.Padding.Left)), new XAttribute("rIns", Size(style.Padding.Right)),
                         new XAttribute("tIns", Size(layout.Lines[0].Top)), new XAttribute("bIns", 0), new XAttribute("anchor", "t"), new XElement(A + "noAutofit")),
@@ -151,13 +151,11 @@ public static class ReportPptx
             new XElement(A + "rPr", new XAttribute("lang", "tr-TR"), new XAttribute("sz", Math.Clamp((int)Math.Round(sizePt * 100), 100, 400000)),
                 new XAttribute("b", bold ? 1 : 0), new XAttribute("i", italic ? 1 : 0),
                 underline ? new XAttribute("u", "sng") : null, strike ? new XAttribute("strike", "sngStrike") : null,
-                Solid(color), new XElement(A + "latin", new XAttribute("typeface", "Arial"))),
+                ReportOfficeShape.Solid(color), new XElement(A + "latin", new XAttribute("typeface", "Arial"))),
             new XElement(A + "t", text));
 
     /// <summary>Millimetres to hundredths of a point, as a:spcPts takes them.</summary>
-    private static int Points(decimal millimeters) => Math.Clamp((int)Math.Round(millimeters / ReportUnits.MillimetresPerInch * ReportUnits.PointsPerInch * 100), 0, 158400);
-
-    private static XElement Solid(string color) => new(A + "solidFill", new XElement(A + "srgbClr", new XAttribute("val", color.TrimStart('#').ToUpperInvariant())));
+    private static int Points(decimal millimeters) => Math.Clamp((int)Math.Round(ReportUnits.ToPoints(millimeters) * 100), 0, 158400);
 
     private static XAttribute[] Namespaces() =>
         [new(XNamespace.Xmlns + "a", A.NamespaceName), new(XNamespace.Xmlns + "r", R.NamespaceName), new(XNamespace.Xmlns + "p", P.NamespaceName)];
@@ -186,13 +184,5 @@ public static class ReportPptx
                     new XElement(A + "lnStyleLst", Enumerable.Range(0, 3).Select(_ => new XElement(A + "ln", new XAttribute("w", 9525), Placeholder()))),
                     new XElement(A + "effectStyleLst", Enumerable.Range(0, 3).Select(_ => new XElement(A + "effectStyle", new XElement(A + "effectLst")))),
                     new XElement(A + "bgFillStyleLst", Placeholder(), Placeholder(), Placeholder()))));
-    }
-
-    private static void Feed(OpenXmlPart part, XElement xml)
-    {
-        using var stream = new MemoryStream();
-        xml.Save(stream);
-        stream.Position = 0;
-        part.FeedData(stream);
     }
 }

@@ -181,7 +181,7 @@ public static partial class ReportWord
         return run;
     }
 
-    private static void WritePart(OpenXmlPart part, XElement xml)
+    internal static void WritePart(OpenXmlPart part, XElement xml)
     {
         using var stream = new MemoryStream();
         xml.Save(stream);

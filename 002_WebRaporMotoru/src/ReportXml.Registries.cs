@@ -167,14 +167,12 @@ public static partial class ReportXml
     /// Any namespace on the element is rejected. Attributes() also returns namespace declarations,
     /// so an xmlns attribute fails the name check too. Whitespace-only text is always allowed so
     /// indentation passes. Only text nodes are inspected, so comments pass. This checks names only;
-    /// how many times a child may appear is enforced separately through Single. requireAllChildren
-    /// also demands that every listed child is present.
+    /// how many times a child may appear is enforced separately through Single.
     /// </summary>
     static void Shape(XElement element, string[] attributes, string[]? children = null, bool text = false, bool requireAllChildren = false)
     {
         children ??= [];
         if (element.Name.Namespace != XNamespace.None
-            || requireAllChildren && children.Any(child => element.Element(child) is null)
             || element.Attributes().Any(attribute => !attributes.Contains(attribute.Name.ToString(), StringComparer.Ordinal))
             || element.Elements().Any(child => !children.Contains(child.Name.ToString(), StringComparer.Ordinal))
             || (!text && element.Nodes().OfType<XText>().Any(node => !string.IsNullOrWhiteSpace(node.Value))))

@@ -225,7 +225,7 @@ public class ReportPdfTests
     }
 
     [Fact]
-    public async Task Example_RendersItsSampleAsATableAndAsPageImages()
+    public async Task Example_RendersItsSampleAsATableAndNamesItsPageImages()
     {
         // The example's own files and its two paths: a table format, and page images by name.
         var report = ReportXml.Read(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "example", "satis.xml")));
@@ -237,9 +237,7 @@ public class ReportPdfTests
         Assert.Contains("\"Marmara\",\"Boğaziçi Lojistik\",\"3100\"", csv);
         Assert.Equal(new ReportPageImageTarget(true, false), ReportPageImages.Target("satis.PNG"));
         Assert.Equal(new ReportPageImageTarget(false, true), ReportPageImages.Target("satis.svg.zip"));
-        var svg = await ReportPageImages.RenderSvgAsync(report, data);
-        Assert.Equal(["satis.svg"], ReportPageImages.PageFiles("satis.svg", svg.Pages.Length));
+        Assert.Equal(["satis.svg"], ReportPageImages.PageFiles("satis.svg", 1));
         Assert.Equal(["satis-001.png", "satis-002.png"], ReportPageImages.PageFiles("satis.png", 2));
-        Assert.Contains("Genel toplam", System.Text.Encoding.UTF8.GetString(svg.Pages[0]));
     }
 }

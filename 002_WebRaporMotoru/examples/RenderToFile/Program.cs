@@ -17,10 +17,9 @@ if (ReportPageImages.Target(args[0]) is { } target)
 {
     // Page images: one archive for a .zip path, else one file per page.
     var set = target.Png ? await ReportPageImages.RenderPngAsync(report, data) : await ReportPageImages.RenderSvgAsync(report, data);
-    string[] files = target.Archive ? [args[0]] : ReportPageImages.PageFiles(args[0], set.Pages.Length);
     if (target.Archive) File.WriteAllBytes(args[0], set.Archive());
-    else for (var page = 0; page < files.Length; page++) File.WriteAllBytes(files[page], set.Pages[page]);
-    Console.WriteLine($"{string.Join(", ", files)}: {set.Pages.Length} sayfa");
+    else foreach (var (file, page) in ReportPageImages.PageFiles(args[0], set.Pages.Length).Zip(set.Pages)) File.WriteAllBytes(file, page);
+    Console.WriteLine($"{args[0]}: {set.Pages.Length} sayfa");
     return 0;
 }
 File.WriteAllBytes(args[0], await ReportOutputFormats.RenderAsync(report, data, args[0]));

@@ -24,8 +24,6 @@ public sealed class TestSources : IAsyncDisposable
     public string Schema { get; }
     public string OtherSchema => Schema + "_dis";
     public int SqlServerPort { get; }
-    public static string CaFile => ServiceHost.PostgreSqlCa;
-    public static string AdminConnection => ServiceHost.PostgreSqlAdmin;
 
     private TestSources(string schema, Process tds, int port, string directory)
     {
@@ -38,7 +36,7 @@ public sealed class TestSources : IAsyncDisposable
     public static async Task<TestSources> StartAsync()
     {
         var schema = "t" + Guid.NewGuid().ToString("N")[..12];
-        await using (var db = new NpgsqlConnection(AdminConnection))
+        await using (var db = new NpgsqlConnection(ServiceHost.PostgreSqlAdmin))
         {
             await db.OpenAsync();
             await using var seed = db.CreateCommand();
@@ -71,16 +69,23 @@ public sealed class TestSources : IAsyncDisposable
                 """;
             await seed.ExecuteNonQueryAsync();
         }
+        var (tds, port) = await StartTdsAsync(file, "rapor");
+        return new TestSources(schema, tds, port, directory);
+    }
+
+    /// <summary>Starts the SQL Server stand-in (RAPOR_TDS) over the SQLite file; returns it and the port it listens on.</summary>
+    public static async Task<(Process Tds, int Port)> StartTdsAsync(string database, string user)
+    {
         var tds = Process.Start(new ProcessStartInfo("dotnet", [Environment.GetEnvironmentVariable("RAPOR_TDS")
             ?? throw new InvalidOperationException("RAPOR_TDS must name the built stubs/TdsServer dll."),
-            "--db", file, "--port", "0", "--user", "rapor", "--password", SqlPassword])
+            "--db", database, "--port", "0", "--user", user, "--password", SqlPassword])
             { RedirectStandardOutput = true })!;
         var started = await tds.StandardOutput.ReadLineAsync() ?? "";
-        return new TestSources(schema, tds, int.Parse(Regex.Match(started, @"127\.0\.0\.1:(\d+)").Groups[1].Value), directory);
+        return (tds, int.Parse(Regex.Match(started, @"127\.0\.0\.1:(\d+)").Groups[1].Value));
     }
 
     public static Task<ServiceHost> StartServiceAsync() =>
-        ServiceHost.StartAsync($"--ReportSources:PostgreSqlRootCertificate={CaFile}");
+        ServiceHost.StartAsync(ReportSetup.PostgreSqlSetting);
 
     public object PostgreSql(string name, string role) => new
     {
@@ -109,7 +114,7 @@ public sealed class TestSources : IAsyncDisposable
     {
         _tds.Kill();
         await _tds.WaitForExitAsync();
-        await using var db = new NpgsqlConnection(AdminConnection);
+        await using var db = new NpgsqlConnection(ServiceHost.PostgreSqlAdmin);
         await db.OpenAsync();
         await using var drop = db.CreateCommand();
         drop.CommandText = $"DROP SCHEMA {Schema} CASCADE; DROP SCHEMA {OtherSchema} CASCADE;";

@@ -26,13 +26,10 @@ public sealed class DesignerService : IAsyncLifetime
     public Guid SalesQuery { get; private set; }
     public Guid CustomerQuery { get; private set; }
 
-    public static string CaFile => ServiceHost.PostgreSqlCa;
-
     public static string[] Settings()
     {
-        var worker = Environment.GetEnvironmentVariable("RAPOR_PDF_WORKER")
-            ?? throw new InvalidOperationException("RAPOR_PDF_WORKER must name the folder of the built stubs/pdf-worker jars.");
-        return [$"--ReportSources:PostgreSqlRootCertificate={CaFile}",
+        var worker = PdfArchiveFixture.Worker;
+        return [ReportSetup.PostgreSqlSetting,
             "--ReportPdfArchive:JavaPath=/usr/bin/java", $"--ReportPdfArchive:WorkerJar={worker}/archive-worker.jar",
             "--ReportPdfArchive:PdfBoxJar=/usr/share/java/pdfbox2.jar", "--ReportPdfArchive:XmpBoxJar=/usr/share/java/xmpbox.jar",
             "--ReportPdfArchive:IccProfile=/usr/share/color/icc/sRGB.icc", $"--ReportPdfArchive:ValidatorJar={worker}/pdfa-validator.jar"];
@@ -56,7 +53,7 @@ public sealed class DesignerService : IAsyncLifetime
             await seed.ExecuteNonQueryAsync();
         }
         Service = await ServiceHost.StartAsync(Settings());
-        ConnectionId = await ConnectAsync(Service);
+        ConnectionId = await ReportSetup.PostgreSqlConnectionAsync(Service, "Satış veritabanı");
         object Column(string name, string alias) => new { column = new { slot = 0, name }, alias };
         object Query(string name, object[] columns, object[] filters, object[]? parameters) => new
         {
@@ -70,12 +67,6 @@ public sealed class DesignerService : IAsyncLifetime
         CustomerQuery = (await Service.PostJsonAsync($"/api/connections/{ConnectionId}/queries", Query("Müşteriler",
             [Column("id", "Id"), Column("musteri", "Ad")], [], null))).GetProperty("id").GetGuid();
     }
-
-    public static async Task<Guid> ConnectAsync(ServiceHost service) => (await service.PostJsonAsync("/api/connections", new
-    {
-        name = "Satış veritabanı", server = "localhost", database = "rapor", authentication = "password",
-        username = "rapor_okur", password = "rapor_okur", trustServerCertificate = false, provider = "postgresql"
-    })).GetProperty("id").GetGuid();
 
     public async Task DisposeAsync() => await Service.DisposeAsync();
 

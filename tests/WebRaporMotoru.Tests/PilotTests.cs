@@ -72,7 +72,7 @@ public class PilotTests
     }
 
     /// <summary>A security directory for office mode behind the proxy, with its key and roles.</summary>
-    private static (string Directory, string Key) Office(string roles)
+    internal static (string Directory, string Key) Office(string roles)
     {
         var security = ServiceHost.NewDirectory();
         var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
@@ -289,9 +289,8 @@ public class PilotTests
     [Fact]
     public async Task FirstRunDemoSeedsAConnectionAQueryAndAReportThatRenders()
     {
-        var data = ServiceHost.NewDirectory();
-        await using var service = await ServiceHost.StartAsync($"--ConnectionStorage:Directory={data}", "--Demo:Seed=true");
-        await EventuallyAsync(() => Task.FromResult(File.Exists(Path.Combine(data, FirstRunDemo.Marker)) ? true : (bool?)null), 60);
+        await using var service = await ServiceHost.StartAsync("--Demo:Seed=true");
+        await EventuallyAsync(() => Task.FromResult(File.Exists(Path.Combine(service.DataDirectory, FirstRunDemo.Marker)) ? true : (bool?)null), 60);
 
         var connection = Assert.Single((await service.GetJsonAsync("/api/connections")).GetProperty("items").EnumerateArray());
         Assert.Equal(FirstRunDemo.ConnectionName, connection.GetProperty("name").GetString());
@@ -309,6 +308,5 @@ public class PilotTests
         var svg = string.Concat(preview.GetProperty("svgPages").EnumerateArray().Select(page => page.GetString()));
         Assert.Contains("Dosya klasörü", svg);
         Assert.DoesNotContain("Zımba makinesi", svg);
-        Directory.Delete(data, true);
     }
 }

@@ -1,10 +1,8 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.Playwright;
 
@@ -263,12 +261,10 @@ public class PublicationTests
             seed.CommandText = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "xrm.sql"));
             await seed.ExecuteNonQueryAsync();
         }
-        using var tds = Process.Start(new ProcessStartInfo("dotnet",
-            [Environment.GetEnvironmentVariable("RAPOR_TDS")!, "--db", database, "--port", "0", "--user", "xrm", "--password", TestSources.SqlPassword])
-            { RedirectStandardOutput = true })!;
+        var (started, port) = await TestSources.StartTdsAsync(database, "xrm");
+        using var tds = started;
         try
         {
-            var port = Regex.Match(await tds.StandardOutput.ReadLineAsync() ?? "", @"127\.0\.0\.1:(\d+)").Groups[1].Value;
             var key = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
             await File.WriteAllTextAsync(Path.Combine(directory, "xrm.key"), key);
             await using var service = await ServiceHost.StartAsync("--XrmOffice:Enabled=true", $"--XrmOffice:KeyPath={Path.Combine(directory, "xrm.key")}",

@@ -214,7 +214,7 @@ public class QueryTests
     public async Task ParameterLookupsPageSearchAndReadSelectedOptionsOnEverySource()
     {
         await using var sources = await TestSources.StartAsync();
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["ReportSources:PostgreSqlRootCertificate"] = TestSources.CaFile }).Build();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["ReportSources:PostgreSqlRootCertificate"] = ServiceHost.PostgreSqlCa }).Build();
         var connections = new (SourceConnection Connection, string Schema)[]
         {
             (PostgreSqlSource.Build(new ConnectionRequest("pg", "localhost", "rapor", "password", "rapor_okur", "rapor_okur", false, "postgresql"), configuration), sources.Schema),

@@ -171,23 +171,11 @@ public class ReportDeliveryTests
             { new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(Orders)), "file", "siparisler.json" },
         };
         var connection = (await service.JsonAsync(await service.Http.PostAsync("/api/connections/files", upload))).GetProperty("id").GetGuid();
-        var query = await service.PostJsonAsync($"/api/connections/{connection}/queries", new
-        {
-            name = "Siparişler",
-            design = new
-            {
-                mode = "visual", sql = "",
-                visual = new
-                {
-                    source = new { schema = "main", name = "Veri" }, joins = Array.Empty<object>(), filters = Array.Empty<object>(),
-                    columns = new[] { "SiparisId", "Musteri", "Tutar" }.Select(name => new { column = new { slot = 0, name }, alias = name }),
-                },
-            },
-        });
+        var query = await ReportSetup.QueryAsync(service, connection, "Siparişler", "main", "Veri", ["SiparisId", "Musteri", "Tutar"]);
         var draft = await service.PostJsonAsync($"/api/connections/{connection}/reports/import", new
         {
             xml = Report, title = "Sipariş listesi",
-            queryMappings = new Dictionary<string, Guid> { ["orders"] = query.GetProperty("id").GetGuid() },
+            queryMappings = new Dictionary<string, Guid> { ["orders"] = query },
         });
         await service.PostJsonAsync($"/api/connections/{connection}/reports/{draft.GetProperty("id").GetGuid()}/publication",
             new { code = "siparis-listesi", draftRevision = draft.GetProperty("draftRevision").GetString() });

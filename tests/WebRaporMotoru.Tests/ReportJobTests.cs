@@ -15,8 +15,7 @@ namespace WebRaporMotoru.Tests;
 internal static class ReportSetup
 {
     public const string Orders = "SiparisId,Musteri,Bolge,Tutar\n1,Ayse,Ege,100.50\n2,Mehmet,Marmara,200.25\n3,Ali,Ege,50\n";
-    public static readonly string PostgreSqlCa = ServiceHost.PostgreSqlCa;
-    public static string PostgreSqlSetting => $"--ReportSources:PostgreSqlRootCertificate={PostgreSqlCa}";
+    public static string PostgreSqlSetting => $"--ReportSources:PostgreSqlRootCertificate={ServiceHost.PostgreSqlCa}";
 
     public static async Task<Guid> FileConnectionAsync(ServiceHost service, string name, string csv)
     {

@@ -103,19 +103,6 @@ public sealed class PdfArchiveFixture : IAsyncLifetime
             TemplateKit.Label("metin", "Arşivlenecek rapor", 0, 0, 120, 10, 14, true))] }
     };
 
-    /// <summary>Runs a tool on the PDF and returns its exit code and output.</summary>
-    public static async Task<(int Code, string Output)> RunAsync(byte[] pdf, string tool, params string[] arguments)
-    {
-        var file = Path.GetTempFileName();
-        await File.WriteAllBytesAsync(file, pdf);
-        using var process = Process.Start(new ProcessStartInfo(tool, [.. arguments, file])
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = await process.StandardOutput.ReadToEndAsync() + await process.StandardError.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        File.Delete(file);
-        return (process.ExitCode, output);
-    }
-
     /// <summary>Polls until the value holds or a minute and a half has passed.</summary>
     public static async Task<JsonElement> UntilAsync(Func<Task<JsonElement>> read, Func<JsonElement, bool> done)
     {
@@ -150,8 +137,8 @@ public class ReportPdfArchiveTests(PdfArchiveFixture fixture)
             new { document = PdfArchiveFixture.Report(), connectionId = connection, outputProfileId = "arsiv" });
         var pdf = await response.Content.ReadAsByteArrayAsync();
         Assert.True(response.IsSuccessStatusCode, System.Text.Encoding.UTF8.GetString(pdf));
-        var (code, output) = await PdfArchiveFixture.RunAsync(pdf, "java", Pdf);
-        Assert.Equal(0, code);
+        var (ok, output) = await DesignerService.PopplerAsync("java", pdf, Pdf);
+        Assert.True(ok, output);
         Assert.Contains("\"compliant\":true", output);
     }
 
@@ -225,12 +212,12 @@ public class ReportPdfArchiveTests(PdfArchiveFixture fixture)
         var pdf = await download.Content.ReadAsByteArrayAsync();
         Assert.True(download.IsSuccessStatusCode);
         Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(pdf)), download.Headers.GetValues("X-Report-File-SHA256").Single());
-        var (_, signatures) = await PdfArchiveFixture.RunAsync(pdf, "pdfsig");
+        var (_, signatures) = await DesignerService.PopplerAsync("pdfsig", pdf);
         Assert.Contains("Signer Certificate Common Name: Rapor İmza Testi", signatures);
         Assert.Contains("Signature Type: ETSI.CAdES.detached", signatures);
         Assert.Contains("Signature is Valid.", signatures);
         Assert.Contains("Signer Certificate Common Name: Rapor Test TSA", signatures);
-        Assert.Contains("\"compliant\":true", (await PdfArchiveFixture.RunAsync(pdf, "java", Pdf)).Output);
+        Assert.Contains("\"compliant\":true", (await DesignerService.PopplerAsync("java", pdf, Pdf)).Output);
 
         Assert.Equal(HttpStatusCode.Accepted, (await service.Http.PostAsJsonAsync($"/api/pilot/pdf-archive/documents/{id}/renew",
             new { expectedRevision = 0 })).StatusCode);
@@ -238,7 +225,7 @@ public class ReportPdfArchiveTests(PdfArchiveFixture fixture)
             value => value.GetProperty("record").GetProperty("revision").GetInt32() == 1);
         Assert.Equal(1, renewed.GetProperty("record").GetProperty("revision").GetInt32());
         Assert.Equal(2, renewed.GetProperty("revisions")[1].GetProperty("stamp").GetProperty("count").GetInt32());
-        var (_, again) = await PdfArchiveFixture.RunAsync(await service.Http.GetByteArrayAsync($"/api/v1/reports/{code}/archives/{id}/1"), "pdfsig");
+        var (_, again) = await DesignerService.PopplerAsync("pdfsig", await service.Http.GetByteArrayAsync($"/api/v1/reports/{code}/archives/{id}/1"));
         Assert.Contains("Signature #3", again);
 
         // With the TSA down the renewal fails as TSA_UNAVAILABLE and is queued for a retry in 15 minutes.
@@ -279,10 +266,9 @@ public class ReportPdfArchiveTests(PdfArchiveFixture fixture)
     /// <summary>Starts a job in the format with the output profile and waits until it completes; returns its id.</summary>
     private static async Task<string> JobAsync(ServiceHost service, string code, string format, string profile)
     {
-        var id = (await service.PostJsonAsync($"/api/v1/reports/{code}/jobs", new { format, report = new { siparisId = (int?)null, outputProfileId = profile } }))
+        var id = (await ReportSetup.StartJobAsync(service, code, new { format, report = new { siparisId = (int?)null, outputProfileId = profile } }))
             .GetProperty("id").GetString()!;
-        var job = await PdfArchiveFixture.UntilAsync(() => service.GetJsonAsync($"/api/v1/reports/{code}/jobs/{id}"),
-            value => value.GetProperty("state").GetString() is "completed" or "failed");
+        var job = await ReportSetup.WaitJobAsync(service, code, Guid.Parse(id), "completed", "failed");
         Assert.True(job.GetProperty("state").GetString() == "completed", job.ToString());
         return id;
     }

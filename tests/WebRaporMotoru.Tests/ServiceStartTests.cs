@@ -28,10 +28,7 @@ public class ServiceStartTests
     [Fact]
     public async Task OfficeModeTakesTheProxyUserAndRefusesMissingKeysAndRoles()
     {
-        var security = ServiceHost.NewDirectory();
-        var key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        File.WriteAllText(Path.Combine(security, "proxy.key"), key);
-        File.WriteAllText(Path.Combine(security, "roles.json"), """{"ayse":"designer","mehmet":"operator"}""");
+        var (security, key) = PilotTests.Office("""{"ayse":"designer","mehmet":"operator"}""");
         await using var service = await ServiceHost.StartAsync("--OfficePilot:Enabled=true",
             $"--OfficePilot:SecurityDirectory={security}");
 

@@ -52,11 +52,11 @@ internal sealed class ReleaseAcceptanceInbox(
                     try {
                         await using var stream = file.OpenRead();
                         await ReleaseAcceptanceEndpoints.ImportAsync(stream, settings, store, "ci", "CI", Path.GetFileNameWithoutExtension(file.Name), stoppingToken);
-                        // Recorded only after ImportAsync returns, rejects included. An
-                        // IOException leaves the entry unset, so the file is read again on the
+                        // Recorded only after ImportAsync returns, rejects included. An I/O or
+                        // access error leaves the entry unset, so the file is read again on the
                         // next tick.
                         cache[file.Name] = stamp;
-                    } catch (IOException error) {
+                    } catch (Exception error) when (error is IOException or UnauthorizedAccessException) {
                         logger.LogWarning("CI kabul girdisi okunamadı: {Error}", error.GetType().Name);
                     }
                 }

@@ -443,7 +443,7 @@ public sealed class ReportDataContext
         // magnitude 10, width 20.
         var raw = (max - min) / (decimal)Math.Ceiling(Math.Log2(count) + 1);
         var magnitude = (decimal)Math.Pow(10, Math.Floor(Math.Log10((double)raw)));
-        return new decimal[] { 1, 2, decimal.Parse("2.5"), 5, 10 }.Select(step => step * magnitude).First(step => step >= raw);
+        return new decimal[] { 1, 2, 2.5m, 5, 10 }.Select(step => step * magnitude).First(step => step >= raw);
     }
     /// <summary>Ara tutarlar negatif kümülatif değer üretemez; sona toplam kolonu eklenir.</summary>
     private static ReportChartData Waterfall(ReportChartCategory[] categories, ReportChartValues series, string[]? themeColors)

@@ -31,6 +31,7 @@ internal static class ReportDates
     /// <summary>
     /// Offset values compare as UTC instants; other values use their ticks as written.
     /// </summary>
-    public static long Ticks(string value) => OffsetDate(value)?.UtcTicks ?? (Date(value)?.Ticks ??
-        throw new InvalidDataException("Tarih değeri karşılaştırılamadı."));
+    public static long Ticks(string value) => DateTime.TryParseExact(value, Formats, CultureInfo.InvariantCulture,
+        DateTimeStyles.AllowWhiteSpaces, out var plain) ? plain.Ticks : OffsetDate(value)?.UtcTicks ??
+        throw new InvalidDataException("Tarih değeri karşılaştırılamadı.");
 }

@@ -1319,7 +1319,7 @@ static partial class ReportDefinitionValidation
         if (chart.LabelDecimals is < 0 or > 4) Fail("Etiket ondalık basamağı 0 ile 4 arasında olmalı.");
         if (chart.Explosion is < 0 or > 50 || chart.Explosion != 0 && !circular)
             Fail("Dilim ayrıştırma yalnızca pasta ve halka grafiğinde, yüzde 0 ile 50 arasında kullanılabilir.");
-        if (chart.HideGridlines && !circular && chart.ChartType is not (ReportChartType.Funnel or ReportChartType.Gauge))
+        if (chart.HideGridlines && (circular || chart.ChartType is ReportChartType.Funnel or ReportChartType.Gauge))
             Fail("Izgara çizgileri pasta, halka, huni ve gösterge grafiğinde bulunmadığı için gizlenemez.");
         ValidateGauge(chart);
         foreach (var (axis, min, max, log) in new[]

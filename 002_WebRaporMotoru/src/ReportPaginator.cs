@@ -236,10 +236,13 @@ internal sealed class ReportPaginator
             {
                 var limit = Math.Min(layout.Height, start + Space);
                 // When the rest would fit but the reserve would not, pull the cut up to the top of
-                // the last text line, so that line moves on with the reserved bands. With no text
-                // lines the limit becomes 0 and nothing is placed here.
+                // the last text line, so that line moves on with the reserved bands. When that
+                // leaves no cut above the start, the rest is placed whole here instead.
                 if (limit >= layout.Height - Tolerance && reserve > 0)
-                    limit = Math.Min(limit, layout.Objects.Where(item => item.Text is not null).SelectMany(item => item.Text!.Lines.Select(line => item.Y + line.Top)).DefaultIfEmpty(0).Max());
+                {
+                    var lineTop = Math.Min(limit, layout.Objects.Where(item => item.Text is not null).SelectMany(item => item.Text!.Lines.Select(line => item.Y + line.Top)).DefaultIfEmpty(0).Max());
+                    if (SafeCut(layout, start, lineTop) > start + Tolerance) limit = lineTop;
+                }
                 var cut = SafeCut(layout, start, limit);
                 // Nothing fits above the cut. If the page or column is already as empty as it
                 // gets, another break would repeat forever, so this throws instead.

@@ -20,8 +20,10 @@ public class ReportExcelTests
         (index % 5 + 1).ToString(Invariant),
     })];
 
-    private static ReportDefinition Report(string? visibleWhen = null, bool visibleTotalsOnly = false)
+    private static ReportDefinition Report(string? visibleWhen = null, bool visibleTotalsOnly = false,
+        Func<ReportChartObject, ReportChartObject>? chart = null)
     {
+        chart ??= column => column;
         static ReportTextObject Field(string column, decimal x) => new()
         {
             Id = "field" + column, X = x, Width = 30, Height = 6,
@@ -49,9 +51,9 @@ public class ReportExcelTests
                     new ReportBand { Id = "rows", Kind = ReportBandKind.Data, DataSourceId = "sales", VisibleWhen = visibleWhen,
                         Objects = [Field("Musteri", 0), Field("Tutar", 40)] },
                     new ReportBand { Id = "summary", Kind = ReportBandKind.ReportSummary, MinHeight = 80,
-                        Objects = [new ReportChartObject { Id = "chart", Width = 186, Height = 80, ChartType = ReportChartType.Column,
+                        Objects = [chart(new ReportChartObject { Id = "chart", Width = 186, Height = 80, ChartType = ReportChartType.Column,
                             DataSourceId = "sales", CategoryColumn = "Bolge", ValueColumn = "Tutar", IncludeInExcel = true,
-                            Title = "Bölgeye göre tutar" }] },
+                            Title = "Bölgeye göre tutar" })] },
                 ],
             },
             Excel = new ReportExcelProfile("sales",
@@ -131,6 +133,45 @@ public class ReportExcelTests
         Assert.Equal(Totals(cells, "Şehir toplamı"), totals.Where(total => total.Heading == "Şehir toplamı").Select(total => decimal.Parse(total.Value, Invariant)));
         Assert.Equal("Bolge: Ege · Sehir: İzmir", totals.First(total => total.Heading == "Şehir toplamı").Group);
         Assert.Equal(Sum(_ => true), decimal.Parse(totals.Single(total => total.Heading == "Genel toplam").Value, Invariant));
+    }
+
+    [Fact]
+    public void ChartSheetHidesGridlinesAndBinsAHistogramWhateverTheCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("tr-TR");
+        try
+        {
+            // A column chart may hide its gridlines.
+            var plain = Report(chart: column => column with { HideGridlines = true });
+            using (var archive = new ZipArchive(new MemoryStream(ReportExcel.Render(plain, Data(plain)))))
+                Assert.DoesNotContain("majorGridlines", new StreamReader(archive.GetEntry("xl/charts/chart1.xml")!.Open()).ReadToEnd());
+            // Adet runs 1 to 5 over 24 rows: six bins of 0.67 round up to a width of 1, also where
+            // the culture writes decimals with a comma.
+            var histogram = Report(chart: column => column with { ChartType = ReportChartType.Histogram, CategoryColumn = "Adet" });
+            using var file = new ZipArchive(new MemoryStream(ReportExcel.Render(histogram, Data(histogram))));
+            var bins = Cells(file, "xl/worksheets/sheet2.xml");
+            Assert.Equal(["1 – 2", "2 – 3", "3 – 4", "4 – 5"], bins.Where(cell => cell.Value.Contains(" – ")).Select(cell => cell.Value));
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
+    public void MatrixSheetHeadsEachColumnOnceOnEveryLevel()
+    {
+        var report = Report();
+        var matrix = new ReportMatrixObject { Id = "matrix", Y = 84, Width = 186, Height = 40, DataSourceId = "sales", RowColumn = "Adet", ColumnColumn = "Sehir",
+            Layout = new ReportMatrixLayout([new("Adet")], [new("Bolge"), new("Sehir")], [new("Tutar", ReportChartAggregation.Sum, "Tutar")]) };
+        var summary = report.Page.Bands[1];
+        report = report with { Page = report.Page with { Bands = [report.Page.Bands[0], summary with { MinHeight = 130, Objects = [.. summary.Objects, matrix] }] } };
+        using var archive = new ZipArchive(new MemoryStream(ReportExcel.Render(report, Data(report))));
+        var cells = Cells(archive, "xl/worksheets/sheet2.xml");
+        string[] Row(int number) => [.. cells.Where(cell => cell.Key[1..] == number.ToString(Invariant)).Select(cell => cell.Value)];
+        // One heading per column key on each level, over the amounts below it.
+        Assert.Equal(["", "Ege", "Ege", "Ege", "Marmara", "Marmara", "Marmara", "Genel toplam"], Row(1));
+        Assert.Equal(["", "İzmir", "Manisa", "Ara toplam", "Bursa", "İstanbul", "Ara toplam", ""], Row(2));
+        Assert.Equal(["Adet", "", "", "Toplam", "", "", "Toplam", "Toplam"], Row(3));
+        Assert.Equal(8, Row(4).Length);
     }
 
     [Fact]

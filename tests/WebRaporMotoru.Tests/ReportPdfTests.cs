@@ -115,6 +115,14 @@ public class ReportPdfTests
         Assert.Contains("Müşteri 25", lines[0]);
         Assert.Contains("6.660,00", lines[1]);
         Assert.Equal(36, lines.Sum(page => page.Count(text => text.StartsWith("Müşteri "))));
+
+        // Breakable one-line rows and footers whose keep-together closing bands cannot share a
+        // fresh page with them are placed whole, and the closing bands follow on the next page.
+        var tall = ReportXml.Read(Report.Replace("""type="data" minHeight="7" """, """type="data" minHeight="7" canBreak="true" """)
+            .Replace("""type="groupFooter" group="region" minHeight="8">""", """type="groupFooter" group="region" minHeight="8" canBreak="true">""")
+            .Replace("""type="reportSummary" minHeight="8">""", """type="reportSummary" minHeight="270">"""));
+        var closing = await ReportPdfRenderer.PrepareAsync(tall, Data(tall));
+        Assert.Contains("6.660,00", closing.Pages[^1].Objects.Where(item => item.Text is not null).SelectMany(item => item.Text!.Lines).Select(line => line.Text));
     }
 
     [Fact]

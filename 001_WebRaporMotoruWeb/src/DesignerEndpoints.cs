@@ -350,7 +350,7 @@ static class DesignerEndpoints
             var value = evaluate(await loader.ReadAsync(request, cancellation));
             // A null result means the evaluation found no row under the chosen parameters, so the
             // message is sent instead of an empty value.
-            return Results.Ok(new { value, message = value is null ? "Seçili parametrelerle örnek bulunamadı." : (string?)null });
+            return Results.Ok(new { value, message = value is null ? "Seçili parametrelerle örnek bulunamadı." : null });
         }
         catch (InvalidDataException error) { return Results.Ok(new { error = error.Message }); }
         catch (QueryDesignException error) { return Results.Ok(new { error = error.Message }); }

@@ -499,7 +499,7 @@ internal sealed partial class ReportPackageEndpoints(
             var sourceQueries = package.Queries.ToDictionary(static item => item.Id);
             // The target schema is read only when there are queries to compile.
             var connectionSchema = package.Queries.Length == 0
-                ? (IReadOnlyList<CatalogObject>)[]
+                ? []
                 : await runtime.SchemaAsync(connection, cancellation);
             var resolved = new Dictionary<Guid, SavedQuery>();
             var createQueries = new List<SavedQuery>();

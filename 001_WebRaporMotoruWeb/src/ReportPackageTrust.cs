@@ -166,7 +166,7 @@ internal sealed class ReportPackageTrust(string path, Guid? installationId = nul
                 ? (stored.PublicKey is null && !configured ? 201 : 409,
                     stored.PublicKey is null && !configured ? null : "already-trusted")
                 : stored.PublicKey is not null || configured
-                    ? (200, (string?)null)
+                    ? (200, null)
                     : (404, "unknown-key")
             : (409, "revoked-key");
         if (status is 200 or 201)

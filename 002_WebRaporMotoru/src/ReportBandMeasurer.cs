@@ -435,7 +435,7 @@ internal sealed class ReportBandMeasurer(IPage page, ReportDataContext data, Can
                 };
                 if (matrix.ResolvedStyle is { } style)
                     definition = definition with { Style = ReportStyles.Text(definition.Style, style) };
-                cells.Add(new((decimal)column * columnWidth, (decimal)row * rowHeight, columnWidth, rowHeight, value.Heading,
+                cells.Add(new(column * columnWidth, row * rowHeight, columnWidth, rowHeight, value.Heading,
                     await TextAsync(definition, definition.Value.Text)));
             }
         return (height, [.. cells]);

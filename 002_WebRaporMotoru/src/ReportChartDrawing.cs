@@ -125,7 +125,7 @@ internal static class ReportChartDrawing
         double step = (right - left) / categories.Length;
         // On a date axis, centres are spaced by day number rather than by index. A daySpan of zero
         // (a single date) falls back to even spacing.
-        int daySpan = dated ? (int)(categories[^1].Date!.Value.DayNumber - categories[0].Date!.Value.DayNumber) : 0;
+        int daySpan = dated ? categories[^1].Date!.Value.DayNumber - categories[0].Date!.Value.DayNumber : 0;
         decimal xMin = scatter ? (decimal)categories[0].Number! : 0;
         decimal xMax = scatter ? (decimal)categories[^1].Number! : 0;
         // Scatter centres come from each category's numeric x value. All other charts place
@@ -181,7 +181,7 @@ internal static class ReportChartDrawing
                 // Unstacked areas break at null values. Stacked areas use the stack's upper edge
                 // at every position, so they have no gaps.
                 if (form == ReportChartSeriesForm.Area)
-                    svg.Add(AreaFill(series, centres, zero, upper: index => stack == null && series.Values[index] is null ? null : (double?)Y(stack == null ? series.Values[index]!.Value : stack[index].Item2, seriesScale),
+                    svg.Add(AreaFill(series, centres, zero, upper: index => stack == null && series.Values[index] is null ? null : Y(stack == null ? series.Values[index]!.Value : stack[index].Item2, seriesScale),
                         stack == null ? null : index => Y(stack[index].Item1, seriesScale), color));
                 // A point after a null starts a new subpath ('M'), so lines break at gaps instead
                 // of bridging them. Null positions add only empty strings to the path.
@@ -819,7 +819,7 @@ internal static class ReportChartDrawing
         svg.Add(Line(left, top, left, bottom, "#97a8ba"), Line(left, bottom, right, bottom, "#97a8ba"));
         if (hasPrimaryTitle) svg.Add(AxisTitle(legend == ReportChartLegend.Left ? 96 : 8, (top + bottom) / 2, Shorten(chart.PrimaryAxisTitle, (int)((bottom - top + 28) / 4.5)), "primary", -90));
         double step = (right - left) / categories.Length;
-        int daySpan = dated ? (int)(categories[^1].Date!.Value.DayNumber - categories[0].Date!.Value.DayNumber) : 0;
+        int daySpan = dated ? categories[^1].Date!.Value.DayNumber - categories[0].Date!.Value.DayNumber : 0;
         double[] centres = categories.Select((category, index) => left + step / 2 + (daySpan == 0 ? index * step : (right - left - step) * (category.Date!.Value.DayNumber - categories[0].Date!.Value.DayNumber) / daySpan)).ToArray();
         // The body is 60% of the narrowest centre spacing, and never under 1 unit.
         double barWidth = Math.Max(1, Math.Min(step, centres.Zip(centres.Skip(1), (first, second) => second - first).DefaultIfEmpty(step).Min()) * .6);

@@ -1350,7 +1350,7 @@ public sealed class ReportDataContext
             // The match row is the current row, or the group's first row when the group is on the
             // row's source. Without either the series is empty.
             var current = rowIndex ?? (scope is not null && scope.Definition.DataSourceId == rowSourceId
-                ? (int?)scope.Start : null);
+                ? scope.Start : null);
             if (rowSourceId is null || current is null)
                 return [];
             var anchor = Source(rowSourceId);
@@ -1490,7 +1490,7 @@ public sealed class ReportDataContext
                 binding.Function!.Value, binding.Percentile, 0, Rows(binding.DataSourceId!).Count,
                 visibility?.GetValueOrDefault(binding.DataSourceId!));
             // The raw value of an inexact aggregate is rounded to 8 decimal places.
-            var raw = (decimal?)(result is null ? null : (result.IsExact ? result.Number : result.Rounded(8)));
+            var raw = result is null ? null : (result.IsExact ? result.Number : result.Rounded(8));
             return new(raw?.ToString(System.Globalization.CultureInfo.InvariantCulture), ReportValueType.Number,
                 FormatAggregate(result, cell.Format), cell.Format);
         }
@@ -1584,7 +1584,7 @@ public sealed class ReportDataContext
             ? null : SampleBand(page, band, !bandVisibility, null, index);
         // Without a band, the index is the row when a source is given. With a band, the sample row
         // is used, or the sampled group's first row.
-        var row = band is null ? sourceId is null ? null : (int?)index : sample?.Row ?? sample?.Scope?.Start;
+        var row = band is null ? sourceId is null ? null : index : sample?.Row ?? sample?.Scope?.Start;
         return Debug(row, sample?.Scope?.Count, cancellation, observe =>
         {
             if (band is not null && sample is null || sourceId is not null && row is { } current && current >= Rows(sourceId).Count)

@@ -13,7 +13,7 @@ internal static class ReportDateFunctions
     /// </summary>
     internal static decimal Difference(DateTime start, DateTime end, string unit) => unit switch
     {
-        "day" => (decimal)(end.Date - start.Date).Days,
+        "day" => (end.Date - start.Date).Days,
         "week" => decimal.Truncate((decimal)(end.Date - start.Date).Days / 7),
         "month" => WholeMonths(start.Date, end.Date),
         "year" => decimal.Truncate((decimal)WholeMonths(start.Date, end.Date) / 12),

@@ -1697,7 +1697,7 @@ static partial class ReportDefinitionValidation
         if (layout == null) return;
         if (!ReportTextOptions.Rotations.Contains(layout.Rotation))
             Fail("Metin döndürmesi 0, 90, 180 veya 270 derece olmalı.");
-        if (layout.MinFontSizePt is < (decimal)1 or > 300 || !Enum.IsDefined(layout.Wrap))
+        if (layout.MinFontSizePt is < 1 or > 300 || !Enum.IsDefined(layout.Wrap))
             Fail($"Metin sığdırma alt sınırı {1}-{300} punto arasında, sarma modu geçerli olmalı.");
         if (layout.LetterSpacingPt is < -5 or > 50) Fail("Harf aralığı -5 ile 50 punto arasında olmalı.");
         var (width, _, inset) = ReportTextOptions.Frame(text);

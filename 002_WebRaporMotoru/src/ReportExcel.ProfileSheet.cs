@@ -369,7 +369,7 @@ public static partial class ReportExcel
                     bold ?? (cell.ResolvedStyle?.TextColor is null && rule?.TextColor is null &&
                         rule?.ResolvedStyle?.TextColor is null
                         ? null
-                        : (bool?)(cell.Style?.Bold ?? header)), italic));
+                        : cell.Style?.Bold ?? header), italic));
                 var address = Address(cellColumn, column);
                 var element = new XElement(Sheet + "c", new XAttribute("r", address),
                     new XAttribute("s", index));

@@ -328,7 +328,7 @@ public static partial class ReportExcel
                     drawing.Add(ShapeAnchor(shape, nextId++, rowIndex, shapeName));
                     for (int row = 0; row < rowSpan; row++)
                     {
-                        decimal residual = Math.Min(409m, height - (decimal)(row * 409));
+                        decimal residual = Math.Min(409m, height - row * 409);
                         rows.Add(new XElement(Sheet + "row", new XAttribute("r", rowIndex),
                             new XAttribute("ht", Math.Max(15m, residual)), new XAttribute("customHeight", 1),
                             row == 0 ? TextCell(Address(1, rowIndex), shapeName, 0) : null));

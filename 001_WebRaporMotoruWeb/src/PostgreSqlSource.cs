@@ -134,7 +134,7 @@ internal static class PostgreSqlSource
             // the query runs.
             await RequireReadRoleAsync(command, schemas, cancellation);
         }
-        var limit = forReport ? 5_000 : 50;
+        var limit = forReport ? SqlQueryPreview.ReportRowLimit : 50;
         // Trailing semicolons are stripped so the wrapper or appended LIMIT stays one statement.
         var source = prepared.Sql.TrimEnd().TrimEnd(';');
         // One extra row detects truncation. For reports, LIMIT 5001 is fetched, and reaching row

@@ -63,7 +63,7 @@ internal static partial class ReportExpressions
         new("INDEXOF", [Kind.Text, Kind.Text], 2, ReportValueType.Number, a => { int index = S(a[0]).IndexOf(S(a[1]), StringComparison.Ordinal); return index < 0 ? 0m : (decimal)Length(S(a[0])[..index]) + 1; }),
         new("PADLEFT", [Kind.Text, Kind.Number, Kind.Text], 2, ReportValueType.Text, a => Pad(a, true)),
         new("PADRIGHT", [Kind.Text, Kind.Number, Kind.Text], 2, ReportValueType.Text, a => Pad(a, false)),
-        new("REPEAT", [Kind.Text, Kind.Number], 2, ReportValueType.Text, a => { int count = Whole(a[1], "REPEAT", 0, MaxTextResult); return (long)S(a[0]).Length * count <= 100000 ? string.Concat(Enumerable.Repeat(S(a[0]), count)) : throw TooLong(); }),
+        new("REPEAT", [Kind.Text, Kind.Number], 2, ReportValueType.Text, a => { int count = Whole(a[1], "REPEAT", 0, MaxTextResult); return (long)S(a[0]).Length * count <= MaxTextResult ? string.Concat(Enumerable.Repeat(S(a[0]), count)) : throw TooLong(); }),
         new("CAPITALIZE", [Kind.Text], 1, ReportValueType.Text, a => Locale.TextInfo.ToTitleCase(S(a[0]).ToLower(Locale))),
         new("ADDMONTHS", [Kind.Date, Kind.Number], 2, ReportValueType.Date, a => D(a[0]).Date.AddMonths(Whole(a[1], "ADDMONTHS", -120_000, 120_000))),
         new("ADDYEARS", [Kind.Date, Kind.Number], 2, ReportValueType.Date, a => D(a[0]).Date.AddYears(Whole(a[1], "ADDYEARS", -10_000, 10_000))),
@@ -71,7 +71,7 @@ internal static partial class ReportExpressions
         new("HOUR", [Kind.Moment], 1, ReportValueType.Number, a => (decimal)D(a[0]).Hour),
         new("MINUTE", [Kind.Moment], 1, ReportValueType.Number, a => (decimal)D(a[0]).Minute),
         new("SECOND", [Kind.Moment], 1, ReportValueType.Number, a => (decimal)D(a[0]).Second),
-        new("WEEKDAY", [Kind.Date], 1, ReportValueType.Number, a => (int)D(a[0]).DayOfWeek == 0 ? 7M : (decimal)(int)D(a[0]).DayOfWeek),
+        new("WEEKDAY", [Kind.Date], 1, ReportValueType.Number, a => (int)D(a[0]).DayOfWeek == 0 ? 7M : (int)D(a[0]).DayOfWeek),
         new("DAYOFYEAR", [Kind.Date], 1, ReportValueType.Number, a => (decimal)D(a[0]).DayOfYear),
         new("WEEKNUMBER", [Kind.Date], 1, ReportValueType.Number, a => (decimal)ISOWeek.GetWeekOfYear(D(a[0]))),
         new("QUARTER", [Kind.Date], 1, ReportValueType.Number, a => (decimal)((D(a[0]).Month - 1) / 3 + 1)),
@@ -187,7 +187,7 @@ internal static partial class ReportExpressions
         for (int at = text.IndexOf(old, StringComparison.Ordinal); at >= 0; at = text.IndexOf(old, at + old.Length, StringComparison.Ordinal)) count++;
         // The result length is checked before any string is built. For example, 10 characters with
         // 3 matches of `ab` replaced by `abcd` give 10 + 3 × 2 = 16.
-        return (long)text.Length + (long)count * (replacement.Length - old.Length) <= 100000 ? text.Replace(old, replacement, StringComparison.Ordinal) : throw TooLong();
+        return text.Length + (long)count * (replacement.Length - old.Length) <= MaxTextResult ? text.Replace(old, replacement, StringComparison.Ordinal) : throw TooLong();
     }
 
     /// <summary>
@@ -197,7 +197,7 @@ internal static partial class ReportExpressions
     private static string Pad(object[] arguments, bool left)
     {
         string text = S(arguments[0]);
-        int length = Whole(arguments[1], left ? "PADLEFT" : "PADRIGHT", 0, 100000);
+        int length = Whole(arguments[1], left ? "PADLEFT" : "PADRIGHT", 0, MaxTextResult);
         string filler = arguments.Length > 2 ? S(arguments[2]) : " ";
         if (Length(filler) != 1) throw new InvalidDataException("Dolgu tek karakter olmalı.");
         int count = length - Length(text);
@@ -870,7 +870,7 @@ internal static partial class ReportExpressions
                         "TRIM" => text.Trim(),
                         "UPPER" => text.ToUpper(Locale),
                         "LOWER" => text.ToLower(Locale),
-                        _ => (object)(decimal)Length(text),
+                        _ => (decimal)Length(text),
                     };
                 });
             }

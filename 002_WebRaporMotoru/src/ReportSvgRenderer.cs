@@ -288,7 +288,7 @@ public static class ReportSvgRenderer
             ? rectangle.Shape
             : ReportShape.Rectangle) switch
         {
-            ReportShape.Ellipse => (XElement)new XElement(Svg + "ellipse",
+            ReportShape.Ellipse => new XElement(Svg + "ellipse",
                 new XAttribute("cx", cx), new XAttribute("cy", cy),
                 new XAttribute("rx", cx), new XAttribute("ry", cy)),
             ReportShape.Triangle => new XElement(Svg + "polygon",
@@ -345,7 +345,7 @@ internal static class ReportSvgText
         return new XElement(Svg + "text",
             new XAttribute("transform", FormattableString.Invariant($"translate({x} {y}) scale({scale})")),
             new XAttribute("font-family", family),
-            new XAttribute("font-size", 2048),
+            new XAttribute("font-size", designUnitsPerEm),
             new XAttribute("font-weight", bold ? "700" : "400"),
             new XAttribute("font-style", italic ? "italic" : "normal"),
             underline || strike ? new XAttribute("text-decoration", underline && strike

@@ -19,10 +19,7 @@ internal static class TemplateKit
     internal const string Hairline = "#D5DCE4";
     internal const string Soft = "#EEF2F6";
     internal const string White = "#FFFFFF";
-    /// <summary>
-    /// Footer's default width and TitleBand's rule hard-code 186 as well, so changing this alone
-    /// does not move them.
-    /// </summary>
+    /// <summary>Content width; Footer's default width and TitleBand's rule use it too.</summary>
     internal const decimal Content = 186m;
     /// <summary>Header and row band height the lists share with the Grid header default.</summary>
     internal const decimal RowH = 8m;
@@ -164,7 +161,7 @@ internal static class TemplateKit
     /// The pieces tile the width exactly. With 186: note 0–146, "Sayfa" 146–172, page 172–178, "/"
     /// 178–181, count 181–186.
     /// </summary>
-    internal static ReportBand Footer(string note, decimal width = 186m)
+    internal static ReportBand Footer(string note, decimal width = Content)
         => Band("pageFooter", ReportBandKind.PageFooter, 7m, null,
             Label("footerNote", note, 0m, 0m, width - 40m, 6m, 8m, false, Muted),
             Label("footerPageLabel", "Sayfa", width - 40m, 0m, 26m, 6m, 8m, false, Muted, ReportHorizontalAlignment.Right),
@@ -259,7 +256,7 @@ internal static class TemplateKit
             objects.Add(Text($"metaValue{i}", Param(meta[i].Item2), 30m, y, 100m, 5m, 9m, true, Ink));
         }
         int height = 15 + meta.Length * 5;
-        objects.Add(Rule("titleRule", 0m, height - 1.5m, 186m, Accent, 0.5m));
+        objects.Add(Rule("titleRule", 0m, height - 1.5m, Content, Accent, 0.5m));
         return Band("title", ReportBandKind.ReportTitle, height, null, objects.ToArray());
     }
 

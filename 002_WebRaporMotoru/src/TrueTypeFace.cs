@@ -29,22 +29,22 @@ internal sealed record TrueTypeFace(string Name, HashSet<int> Scalars)
             // repeated tag fails.
             if (offset > data.Length || length > data.Length - offset || !tables.TryAdd(Encoding.ASCII.GetString(table.Slice(0, 4)), ((int)offset, (int)length))) throw Invalid();
         }
-        ReadOnlySpan<byte> Emm(string tag) => Slice(data, tables[tag].Offset, tables[tag].Length);
+        ReadOnlySpan<byte> Table(string tag) => Slice(data, tables[tag].Offset, tables[tag].Length);
         if (new[] { "head", "hhea", "hmtx", "glyf", "loca", "maxp", "OS/2", "cmap", "name" }.Any(tag => !tables.ContainsKey(tag)) || tables.Keys.Any(tag => tag is "fvar" or "SVG " or "CFF " or "CFF2" or "COLR")) throw Invalid();
-        var os2 = Emm("OS/2"); var flags = U16(os2, 8);
+        var os2 = Table("OS/2"); var flags = U16(os2, 8);
         // In OS/2 fsType, the low nibble must be 0 or 8, and the no-subsetting and bitmap-only
         // bits must be clear.
         if ((flags & 0x000F) is not (0 or 8) || (flags & 0x0300) != 0) throw new InvalidDataException("TTF fontu düzenlenebilir belgeye gömmeye veya PDF alt kümesine izin vermiyor.");
         // Offset 62 is OS/2 fsSelection, where bit 5 is bold and bit 0 is italic.
-        var head = U16(os2, 62); if (((head & 0x0020) != 0) != face.Bold || ((head & 0x0001) != 0) != face.Italic) throw new InvalidDataException("'" + face.Family + "' font dosyasının kalın ve italik bilgisi seçilen yüzle uyuşmuyor.");
-        var glyphs = U16(Emm("maxp"), 4); if (glyphs < 2) throw Invalid();
-        var cmap = Emm("cmap"); var count = U16(cmap, 2); if (count is < 1 or > 64) throw Invalid();
+        var selection = U16(os2, 62); if (((selection & 0x0020) != 0) != face.Bold || ((selection & 0x0001) != 0) != face.Italic) throw new InvalidDataException("'" + face.Family + "' font dosyasının kalın ve italik bilgisi seçilen yüzle uyuşmuyor.");
+        var glyphs = U16(Table("maxp"), 4); if (glyphs < 2) throw Invalid();
+        var cmap = Table("cmap"); var count = U16(cmap, 2); if (count is < 1 or > 64) throw Invalid();
         HashSet<int> scalars = new(); HashSet<uint> subtableOffset = new();
         // Only platform 0 and Windows BMP or full-repertoire maps are read. A shared subtable is
         // parsed once, and other formats are skipped.
         for (var i = 0; i < count; i++) { var record = Slice(cmap, 4 + i * 8, 8); if (U16(record, 0) == 0 || (U16(record, 0) == 3 && U16(record, 2) is 1 or 10)) { var offset = U32(record, 4); if (!subtableOffset.Add(offset)) continue; if (offset >= cmap.Length) throw Invalid(); var subtable = cmap.Slice((int)offset); var format = U16(subtable, 0); if (format == 4) ReadBmp(Slice(subtable, 0, U16(subtable, 2)), glyphs, scalars); if (format == 12) { var available = U32(subtable, 4); if (available > subtable.Length) throw Invalid(); ReadFull(subtable.Slice(0, (int)available), glyphs, scalars); } } }
         if (scalars.Count == 0) throw Invalid();
-        return new TrueTypeFace(ReadName(Emm("name")), scalars);
+        return new TrueTypeFace(ReadName(Table("name")), scalars);
     }
 
     /// <summary>

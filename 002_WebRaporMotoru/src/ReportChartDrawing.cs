@@ -533,10 +533,10 @@ internal static class ReportChartDrawing
                     // the bar end. value < 0 == outside picks end-anchoring for both left-side
                     // cases.
                     bool outside = value < 0 ? end - 3 - labelWidth >= left : end + 3 + labelWidth <= 336;
-                    XElement value2 = box != null ? ValueLabel(series, label, (start + end) / 2, y + barHeightInSeries * .46 + 3, "middle") :
+                    XElement valueLabel = box != null ? ValueLabel(series, label, (start + end) / 2, y + barHeightInSeries * .46 + 3, "middle") :
                         ValueLabel(series, label, value < 0 == outside ? end - 3 : end + 3, y + barHeightInSeries * .46 + 3, value < 0 == outside ? "end" : "start");
-                    value2.Add(new XAttribute("stroke", "white"), new XAttribute("stroke-width", 2), new XAttribute("paint-order", "stroke"));
-                    deferred.Add(value2);
+                    valueLabel.Add(new XAttribute("stroke", "white"), new XAttribute("stroke-width", 2), new XAttribute("paint-order", "stroke"));
+                    deferred.Add(valueLabel);
                 }
             }
         }

@@ -836,8 +836,8 @@ static partial class ReportDefinitionValidation
                     // Each cell is checked as a text object of the cell's size, so style, padding,
                     // font and binding rules match normal text. A cell without a value is checked
                     // as a literal in General format.
-                    var item2 = new ReportTextObject { Id = "gridCell", Width = width, Height = height, Style = cellStyle, Value = cell.Value ?? new ReportValueBinding { Kind = ReportValueKind.Literal, Text = "" }, Format = cell.Value == null ? ReportTextFormat.General : cell.Format };
-                    ValidateText(item2, context, sources, parameters, groups, variables, running, fonts);
+                    var cellText = new ReportTextObject { Id = "gridCell", Width = width, Height = height, Style = cellStyle, Value = cell.Value ?? new ReportValueBinding { Kind = ReportValueKind.Literal, Text = "" }, Format = cell.Value == null ? ReportTextFormat.General : cell.Format };
+                    ValidateText(cellText, context, sources, parameters, groups, variables, running, fonts);
                     // This type is exposed to cell rules as the "Hücre" variable. Field and First
                     // bindings take the column type, parameters take the parameter type, numeric
                     // aggregates give Number, and everything else is Text. A formula overrides it

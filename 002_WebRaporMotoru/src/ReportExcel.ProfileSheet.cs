@@ -666,18 +666,18 @@ public static partial class ReportExcel
                 if (summary.Function == ReportAggregateFunction.CountRows) value = NumberCell(columnIndex, scopeRows.Count.ToString(Invariant), style, false);
                 else if (ReportAggregation.Calculate(scopeRows, indexes[summary.Column], summary.Function.ToString().ToLowerInvariant(), summary.Percentile, source.Columns.Single(item => item.Name == summary.Column).Type) is { } aggregate)
                 {
-                    var value64 = aggregate.Number;
+                    var amount = aggregate.Number;
                     if (!aggregate.IsExact)
                     {
                         // Compares a 2-decimal rounding of the double's 15-digit form with the
                         // aggregate's own rounding; only when they disagree is the rounded value
                         // written instead of the raw number.
-                        var decimalValue = decimal.Parse(value64.ToString("G15", Invariant), NumberStyles.Float, Invariant);
+                        var decimalValue = decimal.Parse(amount.ToString("G15", Invariant), NumberStyles.Float, Invariant);
                         var rounded = aggregate.Rounded(2) ?? throw new InvalidDataException("Excel özeti sayısal aralık dışında.");
                         if (decimal.Round(decimalValue, 2, MidpointRounding.AwayFromZero) != rounded)
-                            value64 = rounded;
+                            amount = rounded;
                     }
-                    value = NumberCell(columnIndex, value64.ToString(Invariant), style + 12, !aggregate.IsExact);
+                    value = NumberCell(columnIndex, amount.ToString(Invariant), style + 12, !aggregate.IsExact);
                 }
                 for (var index = 2; index <= count; index++)
                     headerCells.Add(index == columnIndex && value is not null ? value : new XElement(Sheet + "c", new XAttribute("r", Address(index, rowNumber)), new XAttribute("s", style)));

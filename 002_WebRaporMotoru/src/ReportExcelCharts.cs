@@ -484,13 +484,13 @@ internal static class ReportExcelCharts
                 Stroke("FFFFFF", 12700))));
         // The last category is the rest of the ring. It has no fill or line, and its legend entry
         // is deleted.
-        var value2 = new XElement(Chart + "dPt", Value("idx", pointCount), new XElement(Chart + "spPr", new XElement(Graphic + "noFill"),
+        var restPoint = new XElement(Chart + "dPt", Value("idx", pointCount), new XElement(Chart + "spPr", new XElement(Graphic + "noFill"),
             new XElement(Graphic + "ln", new XElement(Graphic + "noFill"))));
         var plot = new XElement(Chart + "doughnutChart", Value("varyColors", 1),
             new XElement(Chart + "ser", Value("idx", 0), Value("order", 0),
                 new XElement(Chart + "tx", new XElement(Chart + "strRef", Ref('B', first - 1), new XElement(Chart + "strCache", Value("ptCount", 1),
                     new XElement(Chart + "pt", new XAttribute("idx", 0), new XElement(Chart + "v", data.Series[0].Label))))),
-                points, value2,
+                points, restPoint,
                 new XElement(Chart + "cat", new XElement(Chart + "strRef", Ref('A', first, last), new XElement(Chart + "strCache", Value("ptCount", data.Categories.Length),
                     data.Categories.Select((category, index) => new XElement(Chart + "pt", new XAttribute("idx", index), new XElement(Chart + "v", category.Label)))))),
                 new XElement(Chart + "val", new XElement(Chart + "numRef", Ref('B', first, last), new XElement(Chart + "numCache",

@@ -205,11 +205,10 @@ namespace WebRaporMotoru
                 var listKind = ReportParagraphKind.Paragraph;
                 int listInstance = 0;
                 string? office = fonts.OfficeName(style.FontFamily, "Arial");
-                ResolvedParagraph[] array = paragraphs;
 
-                for (int parIndex = 0; parIndex < array.Length; parIndex++)
+                for (int parIndex = 0; parIndex < paragraphs.Length; parIndex++)
                 {
-                    var item = array[parIndex];
+                    var item = paragraphs[parIndex];
                     // Each paragraph's own alignment overrides the one in the shared style.
                     var paragraph = ReportWord.Paragraph("", style with { Alignment = item.Alignment }, "Arial");
                     if (item.Kind is not ReportParagraphKind.Paragraph)

@@ -108,9 +108,8 @@ internal sealed class FirstRunDemo : Microsoft.Extensions.Hosting.BackgroundServ
             var addresses = server.Features.Get<Microsoft.AspNetCore.Hosting.Server.Features.IServerAddressesFeature>()!.Addresses;
             // A plain HTTP address is preferred; otherwise the first address is used with its own scheme.
             var address = new Uri(addresses.FirstOrDefault(item => item.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) ?? addresses.First());
-            int port = address.Port;
             string host = address.Scheme == Uri.UriSchemeHttps ? "localhost" : "127.0.0.1";
-            using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri($"{address.Scheme}://{host}:{port}") };
+            using var http = new System.Net.Http.HttpClient { BaseAddress = new Uri($"{address.Scheme}://{host}:{address.Port}") };
             bool created = await SeedAsync(http, stop);
             if (created) log.LogInformation("Örnek bağlantı, sorgu ve '{Title}' raporu oluşturuldu.", ReportTitle);
             else log.LogInformation("Örnek bağlantı zaten kayıtlı; örnek veri yeniden oluşturulmadı.");

@@ -156,8 +156,8 @@ internal static class QueryCompiler
         { } list || !bindings.IsList(list))
             throw new QueryDesignException("Liste filtresi için bir tamsayı listesi parametresi seçin.");
         var places = bindings.BindList(list);
-        // The list input is bound as optional, and its own parameter acts as the on/off switch for
-        // the IN predicate.
+        // The list input is also bound whole (a list is allowed here), and its own parameter acts
+        // as the on/off switch for the IN predicate.
         return (bindings.Bind(list, allowList: true), places);
     }
     /// <summary>

@@ -67,10 +67,9 @@ public static partial class ReportExcel
             var cell = new XElement(bases[style.BaseStyle]);
             if (style.TextColor is not null || style.Bold.HasValue || style.Italic.HasValue)
             {
-                // A colour-only change starts from plain font 0 rather than the base role's font.
-                // Only a bold or italic override keeps the base font. Equal combinations share one
-                // font through the key.
-                var baseFontId = style.Bold.HasValue || style.Italic.HasValue ? (int)cell.Attribute("fontId")! : 0;
+                // Every change starts from the base role's font, so a colour-only change keeps its
+                // weight and size. Equal combinations share one font through the key.
+                var baseFontId = (int)cell.Attribute("fontId")!;
                 var key = (baseFontId, style.TextColor, style.Bold, style.Italic);
                 if (!fontIds.TryGetValue(key, out var fontId))
                 {

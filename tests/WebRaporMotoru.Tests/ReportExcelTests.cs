@@ -175,6 +175,25 @@ public class ReportExcelTests
     }
 
     [Fact]
+    public void GridHeaderCellKeepsItsRoleFontUnderItsOwnStyle()
+    {
+        // A bold header cell with a style of its own (black text) stays bold on the sheet.
+        var report = Report();
+        var table = new ReportTableObject { Id = "grid", Width = 100, Height = 12, DataSourceId = "sales", Columns = [new("Musteri", "Müşteri")],
+            Grid = new ReportCellGrid([100], [new ReportGridRow(6, [new(0, new ReportValueBinding { Kind = ReportValueKind.Literal, Text = "Müşteri" },
+                Style: new ReportTextStyle { Bold = true })])], new ReportGridRow(6, [new(0, TemplateKit.Field("sales", "Musteri"))]), []) };
+        report = report with { Page = report.Page with { Bands = [report.Page.Bands[0] with { Objects = [table] }, report.Page.Bands[1]] },
+            Excel = report.Excel with { TableObjectId = "grid" } };
+        using var archive = new ZipArchive(new MemoryStream(ReportExcel.Render(report, Data(report))));
+        var sheet = XDocument.Load(archive.GetEntry("xl/worksheets/sheet1.xml")!.Open());
+        var heading = sheet.Descendants(Main + "c").First(cell => cell.Descendants(Main + "t").Any(text => text.Value == "Müşteri"));
+        var styles = XDocument.Load(archive.GetEntry("xl/styles.xml")!.Open());
+        var format = styles.Descendants(Main + "cellXfs").Single().Elements().ElementAt((int)heading.Attribute("s")!);
+        var font = styles.Descendants(Main + "fonts").Single().Elements().ElementAt((int)format.Attribute("fontId")!);
+        Assert.NotNull(font.Element(Main + "b"));
+    }
+
+    [Fact]
     public void VisibleTotalsOnlyCountsOnlyShownRowsInGroupTotals()
     {
         // The data band shows amounts of 300 and more. Every row stays on the sheet, but with
